@@ -1,0 +1,202 @@
+using Jint;
+using Jint.Native;
+using Dalvidex.Models.App;
+using Dalvidex.Ui.Core;
+
+using Dalvidex.DalvidexScript.Runtime;
+using Dalvidex.DalvidexUtils;
+using Windows.Graphics.Capture;
+
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq.Expressions;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Security;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NotificationsExtensions;
+using NotificationsExtensions.Badges;
+using NotificationsExtensions.Tiles;
+using NotificationsExtensions.Toasts;
+
+using Windows.ApplicationModel;
+using Windows.ApplicationModel.Resources.Core;
+using Windows.ApplicationModel.Core;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Devices.Input;
+using Windows.Devices.Enumeration;
+using Windows.Devices.WiFiDirect;
+using Windows.Devices.WiFiDirect.Services;
+using Windows.Foundation;
+using Windows.Foundation.Metadata;
+using Windows.Networking.PushNotifications;
+using Windows.Networking.BackgroundTransfer;
+using Windows.UI.StartScreen;
+using Windows.UI.ViewManagement;
+using Windows.UI.Popups;
+using Windows.UI.Core;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Windows.Storage;
+using Windows.Storage.Streams;
+using Windows.Storage.Search;
+using Windows.System.Profile;
+using Windows.Security.Authentication.OnlineId;
+
+namespace Dalvidex.Runtime.Core
+{
+	[Guid("8C7BB0D2-DEF7-4a7f-8355-916E66198366")]
+
+	public partial class CDalvidexApplication : Dalvidex.Interfaces.IDalvidexApp, ParserLib.IScriptRuntime, ParserLib.IRuntimeObject,
+		ICASDataApp, ParserLib.Interfaces.IDebugger, Dalvidex.Interfaces.IDalvidexFileUtils, IDisposable,
+		ParserLib.Interfaces.IDebuggingProcess, Dalvidex.Interfaces.IScriptLineCacheHolder
+	{
+		public delegate void CodeLineChanged(int NewLine);
+		protected delegate object DalvidexAppMethodCaller(CDalvidexApplication Appl,string FunctionName,
+			ParserLib.InvokeType FunctionType,object[] FunctionParams);
+
+		/// <summary>
+		/// Each file helper returns null when no file utility object is set, so callers must handle
+		/// a null result.
+		/// </summary>
+		public async Task<Uri> GetFileUriAsync(string FileName,int timeout)
+		{
+			if(m_fileUtils!=null)
+				return await m_fileUtils.GetImageUriAsync(FileName,timeout);
+
+			return null;
+		}
+
+		public async Task<Windows.Storage.Streams.IRandomAccessStream>
+			OpenImageRegularStreamAsync(string FileName)
+		{
+			if(m_fileUtils!=null)
+				return await m_fileUtils.OpenImageRegularStreamAsync(FileName);
+
+			return null;
+		}
+
+		public async Task<Stream>
+			OpenStreamAsync(string FileName)
+		{
+			if(m_fileUtils!=null)
+				return await m_fileUtils.OpenStreamAsync(FileName);
+
+			return null;
+		}
+
+		public async Task<Stream>
+			OpenStreamForWriteAsync(string FileName)
+		{
+			if(m_fileUtils!=null)
+				return await m_fileUtils.OpenStreamForWriteAsync(FileName);
+
+			return null;
+		}
+
+		/// <summary>
+		/// Returns true once a logon attempt finishes, whether it succeeded or failed. Returns
+		/// false if a parameter is missing or not an object, or if a callback or logon step throws.
+		/// </summary>
+		public async Task<object> AddEntryPointFromBoot(JsValue parameters)
+		{
+			try
+			{
+				var o = parameters.AsObject();
+
+				string UserName = o.GetProperty("userName").Value.ToString();
+				string Password = o.GetProperty("password").Value.ToString();
+				string EntryPoint = o.GetProperty("entryPoint").Value.ToString();
+				JsValue onLoginSuccessful = o.GetProperty("onLoginSuccessful").Value;
+				JsValue onLoginFailed = o.GetProperty("onLoginFailed").Value;
+
+				try
+				{
+					// The third argument is passed as null. The success callback runs before the
+					// entry point is looked up and shown.
+					if(LogonUser(UserName,Password,null))
+					{
+						onLoginSuccessful.Invoke();
+
+						CDalvidexDataCollection coll = GetCollection(EntryPoint);
+
+						if(m_ui is CDalvidexUserInterface)
+						{
+							// UI objects must be touched on the dispatcher thread, so the screen
+							// switch is marshalled there.
+							await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal,
+								async () =>
+								{
+									CDalvidexUserInterface ui = m_ui as CDalvidexUserInterface;
+
+									// An unknown entry point falls back to the setup wizard.
+									if(coll==null)
+										ui.UiApp.ShowAppwizard();
+									else
+										ui.UiApp.ShowCustomEntryPoint(coll);
+								});
+						}
+					}
+					else
+						onLoginFailed.Invoke();
+				}
+				catch(Exception)
+				{
+					return false;
+				}
+
+				return true;
+			}
+			catch(Exception)
+			{
+			}
+
+			return false;
+		}
+
+		/// <summary>
+		/// Background log writer. It loops until a stop is requested and clears m_bLoggerRunning on
+		/// exit so the logger can be started again.
+		/// </summary>
+		private async Task RunLoggerAsync()
+		{
+			StorageFolder folder = null;
+
+			while(!m_bStopRequested)
+			{
+				// The app folder is looked up only once. If the lookup fails, it is retried on the
+				// next pass before any lines are written.
+				if(folder==null)
+				{
+					try
+					{
+						folder = await StorageFolder.GetFolderFromPathAsync(m_strAppPath);
+					}
+					catch
+					{
+						continue;
+					}
+				}
+
+				await WriteLogLines(folder);
+				// Waits up to 10 seconds, or less if m_logEvent is signalled, before flushing
+				// again.
+				m_logEvent.WaitOne(10000);
+			}
+
+			m_bLoggerRunning = false;
+		}
+	}
+}

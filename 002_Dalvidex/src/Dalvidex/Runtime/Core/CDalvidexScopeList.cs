@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+using Dalvidex.DalvidexUtils;
+using Dalvidex.Xdx;
+using Dalvidex.Interfaces;
+using Dalvidex.Crypto;
+
+using ParserLib;
+using Dalvidex.Runtime.Scripting;
+
+namespace Dalvidex.Runtime.Core
+{
+    public class CDalvidexScopeList : List<CEvalScope>
+    {
+        public CDalvidexScopeList()
+        {
+        }
+    }
+}

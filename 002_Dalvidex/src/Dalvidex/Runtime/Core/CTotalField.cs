@@ -1,0 +1,4 @@
+namespace Dalvidex.Runtime.Core {
+    public class CTotalField {
+    }
+}

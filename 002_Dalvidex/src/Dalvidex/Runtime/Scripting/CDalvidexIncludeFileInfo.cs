@@ -1,0 +1,24 @@
+using Dalvidex.Localization;
+using Dalvidex.DalvidexUtils;
+
+using Esprima;
+using Esprima.Ast;
+using ParserLib;
+
+namespace Dalvidex.Runtime.Scripting
+{
+    public class CDalvidexIncludeFileInfo
+    {
+        public DalvidexLanguageType Language { get; set; }
+
+        //given the language the script will be generated here
+        public CVbsScript VbsScript { get; set; }
+
+        public Program JsScript { get; set; }
+
+        //keep the raw source to regenerate the script if needed
+        public string ScriptSource { get; set; }
+
+        public string Filename { get; set; }
+    }
+}

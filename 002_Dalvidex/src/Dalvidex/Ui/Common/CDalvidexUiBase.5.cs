@@ -1,0 +1,310 @@
+namespace Dalvidex.Ui.Common
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Windows.Foundation;
+    using Windows.Storage;
+    using Windows.Storage.Streams;
+    using Windows.System;
+    using Windows.UI;
+    using Windows.UI.Core;
+    using Windows.UI.Popups;
+    using Windows.UI.Xaml;
+    using Windows.UI.Xaml.Controls;
+    using Windows.UI.Xaml.Media;
+    using Windows.UI.Xaml.Media.Imaging;
+    using Windows.UI.Xaml.Navigation;
+    using Windows.ApplicationModel.DataTransfer;
+    using Windows.Graphics.Imaging;
+    using ParserLib;
+    using Dalvidex.Runtime.Core;
+    using Dalvidex.Runtime.CDalvidex;
+    using Dalvidex.Runtime.Data;
+    using Dalvidex.DalvidexUtils;
+
+    public abstract partial class CDalvidexUiBase : IRuntimeObject, IDisposable
+    {
+        #region Protected Members
+        /// <summary>
+        /// Async void, so callers cannot await or observe failure; any exception is only logged.
+        /// Subject comes first so every later parameter can be joined with "&amp;". Only Body goes
+        /// through EscapeString.
+        /// </summary>
+        protected async void SendMail(string Address, string CcAddress, string Subject, string Body)
+        {
+            try
+            {
+                string strMailTo = "mailto:?subject=" + Subject;
+                if (!CStringUtils.IsEmptyString(Address))
+                    strMailTo += "&to=" + Address;
+
+                if (!CStringUtils.IsEmptyString(CcAddress))
+                    strMailTo += "&cc=" + CcAddress;
+
+                if (!CStringUtils.IsEmptyString(Body))
+                    strMailTo += "&body=" + CStringUtils.EscapeString(Body);
+
+                Uri mailto = new Uri(strMailTo);
+                // The mail app is launched from the UI dispatcher.
+                await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () => {
+                    await m_uiapp.LaunchUriWrapperAsync(mailto);
+                });
+            }
+            catch (Exception ex)
+            {
+                LoggerManager.DebugLog(this.GetType(), "DalvidexUserInterface::SendMail failed: {0}", ex.Message);
+            }
+        }
+
+        protected async void DataRequested(Windows.ApplicationModel.DataTransfer.DataTransferManager sender, Windows.ApplicationModel.DataTransfer.DataRequestedEventArgs args)
+        {
+            // The deferral keeps the share request open while file access below is awaited.
+            // Without it the target would read the package before the image is attached.
+            var deferral = args.Request.GetDeferral();
+
+            var requestData = args.Request.Data;
+            // The entry registered for this manager is used once and removed before the deferral
+            // completes.
+            var shareData = m_lstShareData[sender];
+
+            requestData.Properties.Title = shareData.ShareCaption;
+            requestData.Properties.Description = shareData.ShareDescription;
+
+            string dataFormat = shareData.DataFormat;
+
+            // An empty format, "text" or "T" (ordinal, case-sensitive) shares plain text. Any
+            // other value shares the text as HTML.
+            if (CStringUtils.IsEmptyString(dataFormat) || (CStringUtils.CompareStrings(dataFormat, "text", StringComparison.Ordinal) == 0) || (CStringUtils.CompareStrings(dataFormat, "T", StringComparison.Ordinal) == 0))
+            {
+                requestData.SetText(shareData.ShareText);
+            }
+            else
+            {
+                requestData.SetHtmlFormat(HtmlFormatHelper.CreateHtmlFormat(shareData.ShareText));
+            }
+
+            if (!CStringUtils.IsEmptyString(shareData.ShareUrl))
+            {
+                try
+                {
+                    // A malformed link is only logged; the text and image are still shared.
+                    requestData.SetWebLink(new Uri(shareData.ShareUrl));
+                }
+                catch (Exception ex)
+                {
+                    LoggerManager.DebugLog(this.GetType(), "DalvidexUserInterface::DataRequested failed: {0} ({1})", ex.Message, shareData.ShareUrl);
+                }
+            }
+
+            if (!CStringUtils.IsEmptyString(shareData.ShareImageFilename))
+            {
+                try
+                {
+                    string fullPath = m_uiapp.DalvidexApp.GetAbsoluteFilesPath(shareData.ShareImageFilename);
+                    StorageFile file = await StorageFile.GetFileFromPathAsync(fullPath);
+
+                    // The resource map key must match the img src below, or the target cannot
+                    // resolve the embedded image.
+                    requestData.ResourceMap[shareData.ShareImageFilename] = RandomAccessStreamReference.CreateFromFile(file);
+
+                    // This replaces any HTML format set above with text plus an inline image.
+                    requestData.SetHtmlFormat(HtmlFormatHelper.CreateHtmlFormat(string.Format("<p>{0}: <img src='{1}'>.</p>", shareData.ShareText, shareData.ShareImageFilename)));
+
+                    List<IStorageItem> imageItems = new List<IStorageItem>();
+                    imageItems.Add(file);
+                    requestData.SetStorageItems(imageItems);
+
+                    // The same file backs the storage item, thumbnail and bitmap, each through its
+                    // own stream reference.
+                    requestData.Properties.Thumbnail = RandomAccessStreamReference.CreateFromFile(file);
+
+                    requestData.SetBitmap(RandomAccessStreamReference.CreateFromFile(file));
+                }
+                catch(Exception ex)
+                {
+                    LoggerManager.DebugLog(this.GetType(), "DalvidexUserInterface::DataRequested() failed: {0}", ex.Message);
+                }
+            }
+
+            m_lstShareData.Remove(sender);
+
+            deferral.Complete();
+        }
+
+        /// <summary>
+        /// Returns a boxed bool, false when an exception reaches the catch below.
+        /// </summary>
+        protected async Task<object> OpenUrl(string Url)
+        {
+            bool bRetval = false;
+
+            try
+            {
+                await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+                {
+                    // Only a well-formed absolute URI goes to the URI launcher. Anything else is
+                    // treated as a path relative to the app's files folder.
+                    if (Uri.IsWellFormedUriString(Url, UriKind.Absolute))
+                    {
+                        await m_uiapp.LaunchUriWrapperAsync(new Uri(Url, UriKind.Absolute));
+                    }
+                    else
+                    {
+                        string fullPath = m_uiapp.GetAbsoluteFilesPath(Url);
+                        StorageFile file = await StorageFile.GetFileFromPathAsync(fullPath);
+
+                        await Launcher.LaunchFileAsync(file);
+                    }
+                });
+
+                bRetval = true;
+            }
+            catch (Exception ex)
+            {
+                LoggerManager.DebugLog(this.GetType(), "DalvidexUserInterface::OpenUrl failed: {0}", ex.Message);
+            }
+
+            return (bRetval);
+        }
+
+        /// <summary>
+        /// evt is set even when the current page is not an edit view or the frame is not found, so
+        /// a waiting caller is released.
+        /// </summary>
+        protected void SaveImageToObject(string PropName, string Frame, ManualResetEvent evt)
+        {
+            m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+            {
+                if (m_uiapp.CurrentPage is IDalvidexEditViewPage)
+                {
+                    var evp = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
+
+                    var f = evp.FindFrameByName(Frame);
+
+                    if (f != null)
+                    {
+                        RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap();
+
+                        await renderTargetBitmap.RenderAsync(f);
+
+                        var pPixels = await renderTargetBitmap.GetPixelsAsync();
+
+                        var image = m_uiapp.DalvidexApp.FilesPath;
+                        var imgFolder = await StorageFolder.GetFolderFromPathAsync(image);
+                        // The name is a new row id plus ".JPG". CreateFileAsync without an option
+                        // fails if the file already exists.
+                        string strName = evp.EditObject.OwnerCollection.GenerateRowId() + ".JPG";
+                        var imgFile = await imgFolder.CreateFileAsync(strName);
+
+                        using (var stream = await imgFile.OpenAsync(FileAccessMode.ReadWrite))
+                        {
+                            var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream);
+
+                            // Alpha is ignored because JPEG has no alpha channel. Resolution is 72
+                            // DPI on both axes.
+                            m_uiapp.SetEncoderPixelData(encoder, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)renderTargetBitmap.PixelWidth, (uint)renderTargetBitmap.PixelHeight, 72, 72, pPixels);
+                            await encoder.FlushAsync();
+                        }
+
+                        await Task.Run(() =>
+                        {
+                            // Only the file name is stored, not the full path.
+                            evp.EditObject[PropName] = strName;
+                        });
+                    }
+                }
+
+                evt.Set();
+            });
+        }
+
+        /// <summary>
+        /// Runs on the thread pool. The returned task ends once the copy and the updates are done.
+        /// </summary>
+        protected Task SaveImageToDocument(string PropName, CDalvidexDataDocument destDoc, StorageFile f, DispatchedHandler callback)
+        {
+            return Task.Run(async () =>
+            {
+                CDalvidexEditViewPageBase evp = null;
+                CDalvidexDataObject eo = null;
+
+                if (m_uiapp.CurrentPage is IDalvidexEditViewPage)
+                {
+                    evp = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
+
+                    if (evp.EditObject[PropName, ""] is CDalvidexDataObject)
+                    {
+                        eo = evp.EditObject[PropName, ""] as CDalvidexDataObject;
+                    }
+                }
+
+                string strName = m_xframe.GenerateRowId() + "." + GetFilenameExtension(f);
+                // GenerateUniqueName may change the file name, so newFile.Path can differ from
+                // strName.
+                var newFile = await m_xframe.RoamingFolder.CreateFileAsync(@"Objects\" + strName, CreationCollisionOption.GenerateUniqueName);
+
+                if (destDoc != null)
+                {
+                    // An existing attachment with this name is deleted before the new copy is
+                    // written.
+                    var destFile = await m_uiapp.DalvidexApp.GetFile(destDoc.GetObjectAttachmentPath(strName));
+                    if (destFile != null)
+                    {
+                        await destFile.DeleteAsync();
+                    }
+                }
+
+                var unlockedStream = (await f.OpenReadAsync()).AsStreamForRead();
+
+                using (unlockedStream)
+                {
+                    using (var strm = await newFile.OpenStreamForWriteAsync())
+                    {
+                        await unlockedStream.CopyToAsync(strm);
+                        await strm.FlushAsync();
+                    }
+                }
+
+                if (destDoc != null)
+                {
+                    // The attachment is registered under strName but read from the actual new file
+                    // path.
+                    await destDoc.PutObjectAttachmentFromPath(strName, newFile.Path);
+                }
+
+                if (eo != null)
+                {
+                    var vp = m_uiapp.GetViewPageForObject(eo);
+                    if (vp != null)
+                    {
+                        // UI refresh runs through the view's dispatcher. When no view shows the
+                        // object, the mobile object gets the full path instead.
+                        CDispatchHelper.Invoke(vp, () =>
+                        {
+                            vp.UpdateDataBindings(false, eo);
+                            vp.UpdateLayout();
+                        });
+                    }
+                    else
+                    {
+                        var mobj = m_xframe.GetMobileObject(eo.DataProvider, eo.DocumentType);
+                        if (mobj != null)
+                        {
+                            mobj[PropName] = newFile.Path;
+                        }
+                    }
+                }
+                else if(callback != null)
+                {
+                    await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, callback);
+                }
+            }
+            );
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,1427 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using ParserLib;
+using ParserLib.Interfaces;
+using Windows.ApplicationModel.Core;
+using Windows.Devices.Input;
+using Windows.Devices.Sensors;
+using Windows.Foundation;
+using Windows.Graphics.Display;
+using Windows.Storage;
+using Windows.UI.Core;
+using Windows.UI.ViewManagement;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Dalvidex.Css;
+using Dalvidex.Gpio;
+using Dalvidex.Interfaces;
+using Dalvidex.Runtime.Core;
+using Dalvidex.Ui.Base;
+using Dalvidex.Ui.Common.Controls;
+using Dalvidex.Ui.Common.Utils;
+using Dalvidex.Xml;
+using Dalvidex.DalvidexUtils;
+using static Dalvidex.DalvidexUtils.CStringUtils;
+using static Dalvidex.DalvidexUtils.Utils;
+using static Dalvidex.DalvidexUtils.LoggerManager;
+using static Dalvidex.DalvidexUtils.CThreadingUtils;
+using static Dalvidex.Replicator.Win8Client.CDalvidexUwpReplicator;
+using Dalvidex.Replicator.Win8Client;
+using Dalvidex.Ui.Tools.RecordBrowser;
+
+namespace Dalvidex.Ui.Common
+{
+    ///	<summary>
+    ///	 Generic base class for all client types running in Windows RT (I.E. Windows 8 and up)
+    ///</summary>
+    public abstract partial class CDalvidexWrtAppBase : IDalvidexLocationSource,IDalvidexAppController,IDalvidexFileUtils, IDalvidexObjectFactory,IScriptCompletionObserver, IDisposable
+    {
+        // children MUST override this method!!! 
+        protected abstract CDalvidexEditPage CreateEditPage();
+
+        /// <summary>
+        /// Copies FileName from Folder into DestFolder. Returns false on failure, and also when a
+        /// non-empty file of that name already exists there, so existing data is never overwritten.
+        /// Errors show a message box instead of throwing.
+        /// </summary>
+        protected async Task<bool> CopyFileToWriteableStorage(string FileName,StorageFolder DestFolder)
+        {
+            try
+            {
+                var writableStorage = await DestFolder.CreateFileAsync(FileName,
+                    Windows.Storage.CreationCollisionOption.OpenIfExists);
+                if (writableStorage == null) return false;
+
+                var localStorage = await StorageFile.GetFileFromPathAsync(Folder + "//" + FileName);
+                if (localStorage == null) return false;
+                
+                if (!writableStorage.IsOfType(Windows.Storage.StorageItemTypes.File))
+                {
+                    LaunchMessageBox(LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERRORMSG_TYPEMISMATCH##"),LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00001##"));
+                }
+
+                if ((writableStorage.DisplayName.Equals(FileName, StringComparison.InvariantCultureIgnoreCase)))
+                {
+                    var attributes = await writableStorage.GetBasicPropertiesAsync();
+                    if (attributes.Size > 0) return false;
+                }
+                    
+
+                await localStorage.CopyAndReplaceAsync(writableStorage);
+                return (writableStorage.Name.Equals(FileName, StringComparison.InvariantCultureIgnoreCase));
+            }
+            catch (Exception ex)
+            {
+                LaunchMessageBox(LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERRORMSG_WRITABLESTORAGE##"),LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00002##"));
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Presence is tested in the roaming folder, while the copies go to the local folder. If
+        /// either copy returns false, the method returns before the database and config are read.
+        /// fillItems is set only when both copies succeed, and only then is the replicator asked to
+        /// create the data items.
+        /// </summary>
+        protected async Task CheckWritableItems()
+        {
+            var fillItems = false;
+            StorageFolder roam = ApplicationData.Current.RoamingFolder;
+            var fRoam = await roam.TryGetItemAsync(StorageFileNameBase);
+            if (fRoam == null)
+            {
+                //
+                //	The database file is not in this device app folder, it needs to be copied in
+                //
+                
+                var folder = ApplicationData.Current.LocalFolder;
+
+                if (!(await CopyFileToWriteableStorage(StorageFileNameBase, folder)))
+                    return;
+
+                if (!(await CopyFileToWriteableStorage(StorageFileNameST, folder)))
+                    return;
+                fillItems = true;
+            }
+
+            if (!(await InitClientDatabase(StorageFileNameBase)))
+                return;
+
+            m_config = new CDalvidexIniFileHandler(ApplicationData.Current.LocalFolder);
+            try
+            {
+                await m_config.ParseFileAsync(ConfigFileName);
+            }
+            catch(Exception ex)
+            {
+                LaunchMessageBox(LOCALIZE("##DALVIDEX_UI_LOCALIZE_CONFIG_NOTFOUND##"),LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00002##"));
+                return;
+            }
+            // ClientType keeps its current value when the key is missing or empty.
+            var clienttype = m_config.GetValue("ClientType");
+            if (!Dalvidex.DalvidexUtils.CStringUtils.IsEmptyString(clienttype))
+                ClientType = clienttype;
+            else
+                LogWrite(LoggingLevel.Info, "Client type is not defined in the config.ini file");
+            // A UITYPE of DESKTOP, in any case, selects the desktop UI, and any other non-empty
+            // value selects mobile. A missing value leaves UiType unchanged.
+            if (!Dalvidex.DalvidexUtils.CStringUtils.IsEmptyString(clienttype = m_config.GetValue("UITYPE")))
+            {
+                switch (CStringUtils.ConvertToUpper(clienttype))
+                {
+                    case "DESKTOP":
+                        {
+                            UiType = ClientUiType.Desktop;
+                            break;
+                        }
+                    default:
+                        {
+                            UiType = ClientUiType.Mobile;
+                            break;
+                        }
+                }
+            }
+            
+            if (fillItems)
+            {
+                // ClientType must be read from the config before the replicator is set up.
+                SetupReplicator(ClientType);
+                var replicator = GetCurrentReplicator();
+                if (replicator != null)
+                {
+                    replicator.OnProgress = ShowSyncProgress;
+                    try
+                    {
+                        replicator.LogWrite = (m) =>
+                        {
+                            LogWrite(LoggingLevel.Verbose, m);
+                        };
+                        await replicator.CreateDataItemsAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failure here is reported but not rethrown, so the method finishes
+                        // normally.
+                        HideWaitUi();
+                        LaunchMessageBox(LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERROR_PREFLIGHT##")+ "\n" + ex.Message, LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00003##"));
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// m_config must already have been parsed by CheckWritableItems.
+        /// </summary>
+        protected String[] GetWritableManifest()
+        {
+            var writableitems = new String[1] { m_config.GetValue("ConnString")};
+            return writableitems;
+        }
+        
+        public static Point MakePoint(double x, double y)
+        {
+            return new Point(x, y);
+        }
+
+        /// <summary>
+        /// Returns null, after a message, whenever the splash file, its image or the default asset
+        /// cannot be read. Without a Name entry, the default asset, filter and background are used.
+        /// </summary>
+        protected async Task<Page> CreateSplashScreen()
+        {
+            var config = new CDalvidexIniFileHandler();
+
+            try
+            {
+                await config.ParseFileAsync(SplashFileName);
+            } catch (Exception)
+            {
+                await LaunchMessageBoxAsync(LOCALIZE("##DALVIDEX_UI_LOCALIZE_SPLASH_NOTEXISTS##"),Title,0);
+                return null;
+            }
+            var image=config.GetValue("Name");
+            StorageFile splashimage = null;
+
+            var Folder = Windows.ApplicationModel.Package.Current.InstalledLocation;
+            if (!IsEmptyString(image))
+            {
+                try
+                {
+                    splashimage = await GetSplashImageFileAsync(Folder);
+                }
+                catch (FileNotFoundException)
+                {
+                    // Only a missing file falls back to the default asset; other exceptions
+                    // propagate.
+                    splashimage = await Folder.GetFileAsync("Assets\\Splash.png");
+
+                }
+                SplashForeground = config.GetValue("Foreground");
+                SplashForegroundAlt = config.GetValue("Foreground-Alt");
+                ControlBackground = config.GetValue("ControlBackground");
+                var CtrlFilter = config.GetValue("CtrlFilter");
+                // Default filter when the config gives none.
+                if (IsEmptyString(CtrlFilter)) CtrlFilter = "0,(0,32,32,32)";
+                SplashControlFilter = new CDalvidexControlFilter(CtrlFilter);
+
+            } else {
+                try
+                {
+                    splashimage = await Folder.GetFileAsync("Assets\\Splash.png"); 
+                    CDalvidexControlFilter.RegisterCustomFilters();
+                    SplashControlFilter = new CDalvidexControlFilter("0,(0,32,32,32)");
+                    ControlBackground = "FFFFFFFF";
+                }
+                catch (Exception ex)
+                {
+                    await LaunchMessageBoxAsync(LOCALIZE("##DALVIDEX_UI_LOCALIZE_SPLASH_ASSETMISSING##"), LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00003##"));
+                    return null;
+                }
+            }
+
+            if (splashimage == null) {
+                await LaunchMessageBoxAsync(LOCALIZE("##DALVIDEX_UI_LOCALIZE_SPLASH_NOTFOUND##"), LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00003##"));
+                return null;
+            }
+            
+            var page = new CDalvidexSplashScreen(splashimage);
+            // The alternate foreground also draws a 1-pixel border.
+            if (!IsEmptyString(SplashForegroundAlt))
+            {
+                page.Foreground = CStringUtils.ANDARGBToSolidColorBrush(SplashForegroundAlt);
+                page.BorderBrush = page.Foreground;
+                page.BorderThickness = new Thickness(1);
+            }
+            return page as Page;
+        }
+
+        /// <summary>
+        /// An empty FolderPath, "assets" or ".\assets", in any case, is resolved as a subfolder of
+        /// Folder. Any other value is joined to Folder.Path as a path. A missing file surfaces as
+        /// FileNotFoundException, which CreateSplashScreen handles.
+        /// </summary>
+        public virtual async Task<StorageFile> GetSplashImageFileAsync(StorageFolder Folder)
+        {
+            var image = m_config.GetValue("Name");
+           
+                var folderpath = m_config.GetValue("FolderPath");
+                if ((!IsEmptyString(folderpath)) && (!folderpath.Equals("assets", StringComparison.InvariantCultureIgnoreCase)) &&
+                    (!folderpath.Equals(".\\assets", StringComparison.InvariantCultureIgnoreCase)))
+                {
+                    var image1 = image;
+                    if (!folderpath.EndsWith("\\")) folderpath += "\\";
+
+                    if (!image1.StartsWith("\\")) image1 = "\\" + image1;
+                    return await StorageFile.GetFileFromPathAsync(Folder.Path + "\\" + folderpath + image1);
+                }
+                else
+                {
+                    if (IsEmptyString(folderpath)) folderpath = "assets";
+
+                    var assets = await Folder.GetFolderAsync(folderpath);
+                    return await assets.GetFileAsync(image);
+                }
+            
+        }
+
+        /// <summary>
+        /// Returns null when there is no stack page, and awaiting that result throws. Callers that
+        /// await must therefore run after the first PushScreen.
+        /// </summary>
+        public Task ShowWaitUi()
+        {
+            DebugLog(GetType(), "DalvidexWrtAppBase::ShowWaitUi()");
+            if (m_stkPage != null) return m_stkPage.ShowWaitUi();
+            return null;
+        }
+
+        public Task HideWaitUi()
+        {
+            DebugLog(GetType(), "DalvidexWrtAppBase::HideWaitUi()");
+            if (m_stkPage != null) return m_stkPage.HideWaitUi();
+            return null;
+        }
+
+        /// <summary>
+        /// Earlier progress and wait UI are hidden first so only one indicator shows. A stack page
+        /// is required.
+        /// </summary>
+        public async Task ShowProgress(String message=null)
+        {
+            await HideProgress();
+            await HideWaitUi();
+            await m_stkPage.ShowProgress(message);
+        }
+
+        public async Task HideProgress()
+        {
+            DebugLog(GetType(), "DalvidexWrtAppBase::HideProgress()");
+            await m_stkPage.HideProgress();
+        }
+
+        public async Task SetProgressValue(int value)
+        {
+            
+            await m_stkPage.SetProgressValue(value);
+        }
+
+        public async Task SetProgressMaxValue(int value)
+        {
+            await m_stkPage.SetProgressMaxValue(value);
+        }
+
+        public async Task SetProgressMessage(string message)
+        {
+            await m_stkPage.SetProgressMessage(message);
+        }
+
+        /// <summary>
+        /// Allows all four orientations; ExitApplication calls it to undo SetFixedOrientation.
+        /// </summary>
+        protected void ResetAutorotationSettings()
+        {
+            var autoflags = DisplayOrientations.Portrait | DisplayOrientations.PortraitFlipped | DisplayOrientations.Landscape
+                            | DisplayOrientations.LandscapeFlipped;
+            DisplayInformation.AutoRotationPreferences = autoflags;
+        }
+
+        /// <summary>
+        /// Stopping is a handshake with MaintenanceTask. The flag ends its loop, Set cuts short its
+        /// one-second wait, and this thread polls every 10 ms until the loop clears
+        /// m_tskMaintenance and resets the flag. The caller is blocked until then. Clearing the
+        /// list lets a later LoadMaintenanceNodes rebuild it from scratch.
+        /// </summary>
+        protected void StopMaintenanceProcess()
+        {
+            m_bStopMaintenance = true;
+            if (m_tskMaintenance != null) m_evMaintenance.Set();
+
+            while (m_tskMaintenance != null) CDalvidexThreadingUtils.Wait(10);
+            if (m_lstMaintenances != null) m_lstMaintenances.Clear();
+        }
+
+        /// <summary>
+        /// Order matters. Background work is stopped before the app is terminated, so no job
+        /// touches it. Then the replicator is released and reset. Every screen is popped so the
+        /// last pop disposes the StackPage, and only then is rotation restored and the process
+        /// exited.
+        /// </summary>
+        public virtual void ExitApplication()
+        {
+            Stop();
+            StopMaintenanceProcess();
+            CDalvidexObjectListFiller.WaitIfBusy();
+            if (m_app != null)
+            {
+                m_app.TerminateApp();
+                lock (m_appLocker)
+                {
+                    m_app = null;
+                    m_sysInfo = null;
+                }
+            }
+            m_cssCache = new CDalvidexCssObjectCache();
+
+            var replicator = GetReplicator();
+            if (replicator != null)
+            {
+                replicator.Runtime = null;
+                replicator.IsDbFree = true;
+                replicator.KeepConnection = true;
+                replicator.Resume();
+            }
+            
+            while (CurrentPage != null)
+            {
+                PopScreen();
+            }
+            ResetAutorotationSettings();
+            Windows.ApplicationModel.Core.CoreApplication.Exit();
+            return;
+        }
+
+        /// <summary>
+        /// The logon page is popped, and the splash too when it lies directly below.
+        /// </summary>
+        protected virtual void LogonDismissed()
+        {
+            DestroyGpio();
+            //
+            // Client choose NOT to authenticate (and launch the application)
+            // Exit app right away!
+            //
+            m_app.TerminateApp();
+            lock (m_appLocker)
+            {
+                m_app = null;
+            }
+            var replicator = GetReplicator();
+            if (replicator != null) replicator.Runtime=null;
+            PopScreen();
+            if (CurrentPage != null)
+            {
+                if (CurrentPage is CDalvidexSplashScreen) PopScreen();
+            }
+        }
+
+        /// <summary>
+        /// Returns one of four results. It is null when sMethod is not a call with exactly one
+        /// argument or when that node is missing. It is an empty list when the node's refresh
+        /// attribute is false (the default is true). It is ["##ALL##"] when refresh is on but no
+        /// field list is given. Otherwise it holds the comma-separated fields as written, spaces
+        /// kept. Example: for "Save(Order)", nArgStart is 4 and Substring(5, 11 - 4 - 2 = 5) gives
+        /// "Order".
+        /// </summary>
+        protected List<String> GetNodeRefreshProps(String sMethod, CDalvidexDataObject Host)
+        {
+            var refreshProps = (List<String>)null;
+            var nArgStart = sMethod.IndexOf("(",StringComparison.Ordinal);
+            if (nArgStart == -1) return refreshProps;
+
+            var sMethod1 = sMethod.Trim();
+            if (!sMethod1.EndsWith(")", StringComparison.Ordinal)) return refreshProps;
+
+            var sParams=sMethod.Substring(nArgStart+1, sMethod.Length - nArgStart - 2).Trim();
+            var paramlist = Host.GetMethodParams(sParams);
+            if (paramlist.Count != 1) return refreshProps;
+
+            var Node = Host.GetNode(paramlist[0]);
+            if (Node == null) return refreshProps;
+
+            if (!CStringUtils.ParseBoolValue(Node.getAttrValue(DalvidexUtils.Utils.PROP_ATTR_REFRESH), true)) return new List<string>();
+            refreshProps = new List<string>();
+            var fieldNames = "";
+            
+            
+            if (CStringUtils.IsEmptyString(fieldNames = Node.getAttrValue(DalvidexUtils.Utils.PROP_ATTR_REFRESH_PROP)))
+                refreshProps.Add("##ALL##");
+            else
+            {
+                refreshProps = fieldNames.Split(',').ToList<String>();
+            }
+            return refreshProps;
+        }
+
+        /// <summary>
+        /// This is async void and nothing awaits it. Every failure is therefore caught here and
+        /// shown as a message box after the progress and wait UI are hidden.
+        /// </summary>
+        protected async void SafeExecuteNode(CDalvidexDataObject Host, String NodeName)
+        {
+            try
+            {
+                if (IsEmptyString(NodeName)) return;
+
+                // Removing the old result first lets callers detect a finished run when NodeName +
+                // "RESULT" reappears.
+                Host.RemoveValue(NodeName + "RESULT");
+                
+
+                // A name with an argument list is run as a single method call, without the
+                // progress UI or CheckPostResults.
+                if (NodeName.Contains("("))
+                {
+                    await Host.ExecuteSingleMethodAsync(NodeName);
+                    if (!Host.HasVariable(NodeName + "RESULT")) Host.AddRuntimeObject(NodeName + "RESULT",1);
+                    if (NodeName.Contains("##DEF_EXIT##")) ExitApplication();
+                    return;
+                }
+
+                var refreshProps = (List<String>)null;
+                //
+                //	Need to run this here because NodeName does NOT contain the trigger argument
+                //	and we need this to determine the list of fields with Refresh set to TRUE
+                //
+                refreshProps = GetNodeRefreshProps(NodeName, Host);
+                if (refreshProps != null)
+                {
+                    if (refreshProps.Count == 0) return;
+                }
+
+                var Node = Host.GetNode(NodeName);
+                if (Node == null)
+                {
+                    // A missing node leaves "##EXECUTION_FAILED##" as the result instead of 1.
+                    Host.AddRuntimeObject(NodeName + "RESULT", "##EXECUTION_FAILED##");
+                    LogWrite(LoggingLevel.Warning, LOCALIZE("##DALVIDEX_LOCALIZE_ERRORMSG_NODENAME1##"), NodeName);
+                    return;
+                }
+
+                // The default progress is shown unless the node sets this attribute to false.
+                var showDefaultProc = CStringUtils.ParseBoolValue(Node.getAttrValue(PROP_ATTR_SHOW_DEFAULT_PROGRESS), true);
+                if (showDefaultProc)
+                    await ShowProgress();
+                await Host.ExecuteNodeAsync(NodeName);
+                if (showDefaultProc)
+                    await HideProgress();
+                await CheckPostResults(Host);
+                // 1 is only a default; a result the script set itself is kept.
+                if (!Host.HasVariable(NodeName + "RESULT")) Host.AddRuntimeObject(NodeName + "RESULT", 1);
+                // The marker may appear anywhere in the name, and the exit follows the run.
+                if (NodeName.Contains("##DEF_EXIT##")) ExitApplication();
+
+            }
+            catch (Exception ex)
+            {
+                await HideProgress();
+                await HideWaitUi();
+                await m_stkPage.HideProgress();
+                await m_stkPage.HideWaitUi();
+                LaunchMessageBox1(ex);
+            }
+        }
+
+        protected async void OnClickedLogon(string UserName, string Password, CDalvidexLogonPage page)
+        {
+            try
+            {
+                var validate = await m_app.ValidateLogonAsync(UserName, Password);
+                // 0 and LOGON_VALIDATE_PASSWORD_CHANGE both count as a successful logon; any other
+                // code is handed back to the page.
+                if ((validate != 0) && (validate != LOGON_VALIDATE_PASSWORD_CHANGE))
+                {
+                    page.ResetControls(validate);
+                    return;
+                }
+
+                // The logon page is popped only when it was pushed as a full screen and not marked
+                // NoPop.
+                if ((!page.IsPopup) && (!page.IsNoPop))
+                    PopScreen();
+
+                var Node = m_app.GetAppNode("logon");
+                var OnLogon = Node.getAttr(PROP_ATTR_ONLOGON);
+
+                // "execute" loads the home screen and syncs, and "exit" cancels the logon. Any
+                // other value is run as a node name unless a next screen is already set.
+                if (OnLogon.Equals("execute", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    await ShowProgress();
+                    // Cleared so that only a next screen set while loading the home screen is
+                    // followed below.
+                    ParserLib.CParserUtils.RemoveValue(m_app, PREF_PARAM_NEXT_SCREEN);
+
+                    var replicator = GetReplicator();
+                    if ((replicator != null) && ReplicateOnLogon)
+                    {
+                        // A true result means the replicator has taken over the entry page, so
+                        // this method stops here.
+                        if (await replicator.RefreshEntryPageAsync()) return;
+                    }
+
+                    // When downloads prefer Wi-Fi and none is available, the Wi-Fi page is shown
+                    // instead of the home screen.
+                    if ((m_app.PreferWifiForDownload) && !m_app.HasWifiConnection)
+                    {
+                        m_stkPage.GotoWifiPage();
+                        await HideProgress();
+                        return;
+                    }
+
+                    await m_app.LoadHomeScreenAsync(null);
+                    if (ParserLib.CParserUtils.HasVariableValue((m_app), PREF_PARAM_NEXT_SCREEN))
+                    {
+                        var nodeName = ParserLib.CParserUtils.GetVariableValue(m_app, PREF_PARAM_NEXT_SCREEN).ToString();
+                        SafeExecuteNode(m_app, nodeName);
+                    }
+                    else
+                    {
+                        m_stkPage.GoToEntryScreen();
+                    }
+
+                    // The logon sync runs only online, and only with a replicator that is not
+                    // already running.
+                    if (!m_app.HasConnection) return;
+
+                    if (replicator == null) return;
+
+                    if (replicator.IsRunning) return;
+
+                    replicator.HasConnection = true;
+                    replicator.PingResult = PingResponseResult.Ok;
+                    replicator.LogWrite = (m) =>
+                    {
+                        LogWrite(LoggingLevel.Verbose, m);
+                    };
+
+                    try
+                    {
+                        await ShowProgress(LOCALIZE("##DALVIDEX_UI_LOCALIZE_SYNC_MESSAGE##"));
+                        replicator.OnProgress = ShowSyncProgress;
+                        await replicator.ReplicateOnLogon();
+                        if (!m_app.IsExitPending())
+                        {
+                            // The entry screen is reopened after the sync only when no exit is
+                            // pending and entrypage has an afteredit attribute.
+                            var node = m_app.GetAppNode("entrypage");
+                            var afteredit = node.getAttrValue(PROP_ATTR_AFTEREDIT);
+                            if (!IsEmptyString(afteredit))
+                            {
+                                m_stkPage.GoToEntryScreen();
+                            }
+                        }
+                        await HideProgress();
+                    }
+                    catch (Exception ex)
+                    {
+                        // Sync failures only hide the progress, and the screen already shown
+                        // stays.
+                        await HideProgress();
+                    }
+                    return;
+                }
+                else
+                {
+                    if (OnLogon.Equals("exit", StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        OnClickedLogonCancel(null);
+                        return;
+                    }
+                    if (!ParserLib.CParserUtils.HasVariableValue(m_app, PREF_PARAM_NEXT_SCREEN))
+                        SafeExecuteNode(m_app, OnLogon);
+                }
+            }
+            catch (Exception ex)
+            {
+                LaunchMessageBox1(ex);
+            }
+            return;
+        }
+
+        /// <summary>
+        /// Item.Run() is called on the loop thread before the job is queued. The job swallows its
+        /// exceptions and always ends by resetting Ticks and IsRunning, so a failing action is
+        /// still rescheduled. The loop skips the item while IsRunning is set.
+        /// </summary>
+        protected void ExecuteMaintenance(CDalvidexMaintenanceItem Item)
+        {
+            Item.Run(); 
+            Task.Run(async () => {
+                try
+                {
+                    LogWrite(LoggingLevel.Verbose, LOCALIZE("##DALVIDEX_UI_LOCALIZE_REPLICATION_STARTED##"), Item.Name);
+                    var node = Item.Action as XmlNode;
+                    String ActionName = "", ActionType = "";
+                    if (node != null)
+                    {
+                        ActionName = CStringUtils.ConvertToUpper(node.getAttrValue(PROP_ATTR_NAME));
+                        ActionType = CStringUtils.ConvertToUpper(node.getAttrValue(DalvidexUtils.Utils.PROP_ATTR_TYPE));
+                    }
+
+                    // A name or type of "LocationTracker", in any case, takes a position fix
+                    // instead of a replicator call. The result is stored in the runtime objects
+                    // below, which are created on the first run and updated afterwards.
+                    if (
+                         (ActionName.Equals("LocationTracker", StringComparison.CurrentCultureIgnoreCase)) ||
+                         (ActionType.Equals("LocationTracker", StringComparison.CurrentCultureIgnoreCase))
+                        )
+                    {
+                        var tracker = Locator.GetDefault();
+                        var pos = await tracker.GetGeopositionAsync();
+                        var runtime = m_app.FindRuntimeObject("LocationTracker");
+                        if (runtime == null)
+                        {
+                            m_app.AddRuntimeObject("LocationTracker", pos.ToString());
+                        }
+                        else
+                        {
+                            runtime.SetRuntimeValue(pos.ToString());
+                        }
+                        runtime = m_app.FindRuntimeObject("LocationTracker.Time");
+                        if (runtime == null)
+                        {
+                            m_app.AddRuntimeObject("LocationTracker.Time", pos.ToString());
+                        }
+                        else
+                        {
+                            runtime.SetRuntimeValue(pos.ToString());
+                        }
+                    }
+                    else {
+                        var replicator = GetReplicator();
+                        if (replicator != null)
+                        {
+                            replicator.LogWrite = (m) =>
+                            {
+                                LogWrite(LoggingLevel.Verbose, m);
+                            };
+
+                            replicator.PingResult = PingResponseResult.Ok;
+                            // ##REF_RESOURCES## refreshes resources; any other action node is
+                            // handed to the replicator as is. Without a replicator the job does
+                            // nothing.
+                            switch (ActionName)
+                            {
+                                case "##REF_RESOURCES##":
+                                    {
+                                        await replicator.RefreshResourcesAsync();
+                                        break;
+                                    }
+                                default:
+                                    {
+                                        await replicator.ExecuteMethodAsync(Item.Action as XmlNode);
+                                        break;
+                                    }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex) { 
+                }
+                // Reached on success and on failure alike.
+                LogWrite(LoggingLevel.Verbose, LOCALIZE("##DALVIDEX_UI_LOCALIZE_REPLICATION_COMPLETED##"),Item.Name);
+                Item.Ticks = 0;
+                Item.IsRunning = false;
+            });
+        }
+
+        /// <summary>
+        /// Runs on its own long-running thread. Each pass gives 1000 to Tick for every idle item,
+        /// matching the one-second wait below. Time spent in the pass itself is not counted.
+        /// </summary>
+        protected void MaintenanceTask()
+        {
+            while (!m_bStopMaintenance) {
+                try {
+                    foreach (var item in m_lstMaintenances)
+                    {
+                        if (item.IsRunning) continue;
+
+                        if (item.Tick(1000))
+                        {
+                            ExecuteMaintenance(item);
+                        }
+                    }
+                }
+                catch
+                {
+                    // An exception during the pass adds a further one-second wait, and the next
+                    // pass starts over. One such exception is the list being changed by
+                    // AddMaintenanceTask while it is enumerated.
+                    m_evMaintenance.WaitOne(1000);
+                }
+                m_evMaintenance.WaitOne(1000);
+            }
+            // Clearing these two fields is what StopMaintenanceProcess waits for. Resetting the
+            // flag also lets the loop be started again.
+            m_tskMaintenance = null;
+            m_bStopMaintenance = false;
+        }
+
+        protected void AddMaintenanceTask(XmlNode ActionNode)
+        {
+            if (m_lstMaintenances == null)
+                m_lstMaintenances = new List<CDalvidexMaintenanceItem>();
+
+            // There is no duplicate check, and the list is created on first use.
+            var item = new CDalvidexMaintenanceItem(ActionNode);
+            m_lstMaintenances.Add(item);
+
+        }
+
+        /// <summary>
+        /// Runs in the background and returns at once. Actions of type "replica" are left out; the
+        /// match is exact and case-sensitive. The loop is started only if none is running and a
+        /// list exists. Calling this again while it runs appends the actions a second time.
+        /// </summary>
+        protected void LoadMaintenanceNodes()
+        {
+            Task.Run(     () => {
+                if (m_app == null) return;
+                if (m_app.CurrentCompany == null) return;
+
+                var List = m_app.CurrentCompany.OwnerCollection.GetNode("maintenance");
+                if (List == null) return;
+
+                var nodelist = List.SelectNodes("action",new XmlNodeList());
+                foreach(XmlNode node in nodelist)
+                {
+                    var type = node.getAttrValue(DalvidexUtils.Utils.PROP_ATTR_TYPE);
+                    if (!type.Equals("replica",StringComparison.Ordinal))
+                        AddMaintenanceTask(node);
+                }
+
+                if ((m_tskMaintenance == null) && (m_lstMaintenances != null))
+                {
+                    // A new event is created for each loop start. StopMaintenanceProcess signals
+                    // it to end the wait early.
+                    m_evMaintenance = new AutoResetEvent(false);
+                    m_tskMaintenance = Task.Factory.StartNew(() =>
+                    {
+                        MaintenanceTask();
+                    }, TaskCreationOptions.LongRunning);
+                }
+            });
+
+        }
+
+        /// <summary>
+        /// Maintenance is stopped before the frame leaves for the wizard, blocking until its loop
+        /// ends.
+        /// </summary>
+        public async void ShowAppwizard()
+        {
+            var frame = Window.Current.Content as Frame;
+            StopMaintenanceProcess();
+            try
+            {
+                
+                frame.Navigate(typeof(CAppWizardHomePage), this);
+            }
+            catch (Exception ex)
+            {
+                LogWrite(LoggingLevel.Error, LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERRORMSG_FAILTOAPPWIZ##"), ex.Message);
+            }
+        }
+
+        protected void OnStandardMenuAppbarButton(string ButtonName)
+        {
+            if (ButtonName.Equals("##EXIT##", StringComparison.Ordinal))
+                ExitApplication();
+            else if (ButtonName.Equals("##BACK##", StringComparison.Ordinal))
+            {
+                PopScreen();
+            }
+        }
+        
+        /// <summary>
+        /// Returns true when the revealed edit page ran posted actions. Queued refreshes are
+        /// flushed through ScriptCompleted only when none ran.
+        /// </summary>
+        protected virtual bool ExitCurrentEditWindow()
+        {
+            PopScreen();
+            var status = true;
+
+            if (CurrentPage != null)
+            {
+                if (CurrentPage is IDalvidexEditViewPage)
+                {
+                    var curediPage = CurrentPage as CDalvidexEditPage;
+                    if (curediPage.ExecutePostedActions()) status = false;
+                }
+
+                if (status)
+                {
+                    ScriptCompleted(0);
+                }
+               
+            }
+            return !status;
+        }
+
+        /// <summary>
+        /// A null page is ignored, with an assert in debug builds. The first push navigates the
+        /// frame to a StackPage and creates the sound manager from it. m_dispatcher is taken from
+        /// that page once and later used by ScriptCompleted and CreateEditPage.
+        /// </summary>
+        public virtual void PushScreen(Page NewPage)
+        {
+            if (NewPage == null)
+            {
+                Debug.Assert(false);
+                return;
+            }
+            var OldPage = CurrentPage;
+            if (OldPage != null)
+            {
+                // The covered edit page loses focus before the new page is shown.
+                if (OldPage is CDalvidexEditPage)
+                {
+                    (OldPage as CDalvidexEditPage).KillFocus();
+                }
+                HideWaitUi();
+            }
+
+            m_pages.Push(NewPage);
+
+            if (OnPagePushed != null) OnPagePushed(NewPage);
+
+            if (Window.Current != null)
+            {
+                var frame = Window.Current.Content as Frame;
+
+                
+                if (!frame.Content.Equals(m_stkPage))
+                {
+                    frame.Navigate(typeof(StackPage));
+                    m_stkPage = frame.Content as StackPage;
+                    m_stkPage.UiApp = this;
+                    m_soundmanager = m_stkPage.CreateSoundManager(this);
+                    
+                }
+            }
+            if (m_dispatcher == null) m_dispatcher = m_stkPage.Dispatcher;
+            m_stkPage.Push(NewPage);
+            // "View" and "CurrentView" always name the top page; a page that is not an
+            // IRuntimeObject is stored as null.
+            if (m_app != null) {
+                m_app.AddGlobalRuntimeObject("View",NewPage as IRuntimeObject);
+                m_app.AddGlobalRuntimeObject("CurrentView", NewPage as IRuntimeObject);
+            }
+        }
+
+        public virtual void PopScreen()
+        {
+            try
+            {
+                if (m_pages.Count == 0) return;
+
+                StopSound();
+                var oldpage = m_pages.Pop();
+                if (OnPagePopped != null) OnPagePopped(oldpage);
+                if (oldpage is CDalvidexEditPage)
+                    (oldpage as CDalvidexEditPage).Unload();
+                else if (oldpage is CDalvidexLogonPage)
+                    (oldpage as CDalvidexLogonPage).Unload();
+
+                if (m_app != null) {
+                    m_app.AddGlobalRuntimeObject("View", null);
+                    m_app.AddGlobalRuntimeObject("CurrentView", null);
+                }
+                
+                m_stkPage.Pop(oldpage);
+                oldpage = null;
+                var page = CurrentPage;
+                if (page != null)
+                {
+                    // The revealed page is announced through OnPagePushed so listeners treat it as
+                    // shown again.
+                    if (OnPagePushed != null) OnPagePushed(page);
+                    if (m_app != null) {
+                        m_app.AddGlobalRuntimeObject("View", page as IRuntimeObject);
+                        m_app.AddGlobalRuntimeObject("CurrentView", page as IRuntimeObject);
+                    }
+                        
+                } else {
+                    // Popping the last page leaves the StackPage and disposes it along with the
+                    // sound manager; the next PushScreen creates both again.
+                    var frame = Window.Current.Content as Frame;
+                    frame.GoBack();
+                    if (m_soundmanager != null)
+                    {
+                        m_soundmanager.Dispose();
+                        m_soundmanager = null;
+                    }
+
+                    if (m_stkPage != null)
+                    {
+                        m_stkPage.Dispose();
+                        m_stkPage = null;
+                    }
+                }
+
+                // A relayout deferred while the page was covered is applied now, and menus are
+                // rebuilt when a menu becomes visible again.
+                if (page is CDalvidexEditPage)
+                {
+                    var editPage = page as CDalvidexEditPage;
+                    if (editPage.RelayoutPending) editPage.Relayout();
+                    editPage.RelayoutPending = false;
+                }
+                else if (page is CDalvidexStandardMenuBase)
+                {
+                    var menu = page as CDalvidexStandardMenuBase;
+                    menu.RefreshMenus();
+                }
+                
+                
+                if (Window.Current != null)
+                    Window.Current.Activate();
+            }
+            catch (Exception ex)
+            {
+                LoggerManager.DebugLog(ex);
+            }
+        }
+
+        public virtual void StopSound()
+        {
+            if (m_soundmanager != null)
+                m_soundmanager.StopSound();
+        }
+
+        /// <summary>
+        /// "##DEFAULT##" plays the bundled error beep. Nothing plays without a sound manager.
+        /// </summary>
+        public virtual void PlaySound(string FileName, bool Vibrate, int RepeatCount, bool ContinuePlaying)
+        {
+            if (m_soundmanager != null)
+            {
+                if (!FileName.Equals("##DEFAULT##", StringComparison.Ordinal))
+                    m_soundmanager.PlaySound(FileName, RepeatCount, ContinuePlaying);
+                else
+                    m_soundmanager.PlaySound("ms-appx:///Dalvidex.Ui.Common/Sounds/errorbeeps1.wav", RepeatCount, ContinuePlaying);
+            }
+        }
+
+        /// <summary>
+        /// -1 stands for no resolution set, and values not above zero leave it at -1.
+        /// </summary>
+        protected void CalculateScreenFactors()
+        {
+            m_dResolutionHeight = m_dResolutionWidth = -1;
+            var val = "";
+            if (!IsEmptyString(val = m_app.GetAppProperty(APPNODE_ATTR_RESOLUTION_WIDTH)))
+            {
+                var i = CNumberUtils.SafeToDouble(val);
+                if (i > 0) m_dResolutionWidth = i;
+            }
+            if (!IsEmptyString(val = m_app.GetAppProperty(APPNODE_ATTR_RESOLUTION_HEIGHT)))
+            {
+                var i = CNumberUtils.SafeToDouble(val);
+                if (i > 0) m_dResolutionHeight = i;
+            }
+                
+        }
+
+        /// <summary>
+        /// Value is matched case-insensitively after trimming. Only the portrait case re-reads the
+        /// orientation, so true is returned only when that request changed it. "both" and unknown
+        /// values clear the fixed flag, and "both" excludes the flipped orientations.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        protected bool SetFixedOrientation(String Value)
+        {
+            var newvalue = Value.ToLower().Trim();
+            var bChanged = false;
+            var CurrentOrientation = DisplayInformation.GetForCurrentView().CurrentOrientation;
+
+            var newOrientation = CurrentOrientation;
+            m_bFixedOrientation = false;
+            switch (newvalue)
+            {
+                case "portrait":
+                    
+                    DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;
+                    newOrientation = DisplayInformation.GetForCurrentView().CurrentOrientation;
+                    m_bFixedOrientation = true;
+                    break;
+                case "landscape":
+                    DisplayInformation.AutoRotationPreferences = DisplayOrientations.Landscape;
+                    m_bFixedOrientation = true;
+                    break;
+                case "both":
+                    DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait | DisplayOrientations.Landscape;
+                    break;
+            }
+            if (CurrentOrientation != newOrientation) bChanged = true;
+            return bChanged;
+        }
+
+        public virtual async void VisualConditionsChanged()
+        {
+            //
+            //	The client changed from portrait to landscape and back or simply 
+            //	changed the screen resolution. Recalculate everything.
+            //
+            ResetImageCache();
+        }
+
+        protected void PickWindowDismissed(string ActionName, CDalvidexEditPage OwnerPage)
+        {
+            if (ActionName.Equals("##BACK##",StringComparison.Ordinal))
+            {
+                PopScreen();
+                var page = CurrentPage as CDalvidexEditPage;
+                if (page != null)
+                {
+                    ShowWaitUi();
+                    page.RefreshControlsAsync(null);
+                    HideWaitUi();
+                }
+                    
+            }
+        }
+
+        /// <summary>
+        /// The current page must be an edit page. The postonchange value is matched by prefix in
+        /// any case, and values starting with none of the three keywords are ignored.
+        /// </summary>
+        public void CheckPostOnchanges(CDalvidexUiXamlControl Control, bool UseCurrentPage = true)
+        {
+            var page = CurrentPage as IDalvidexEditViewPage;
+            var onchange=string.Empty;
+
+            if (UseCurrentPage)
+                onchange = page.EditObject.FieldPropertyValue(Control.PropName, DalvidexUtils.Utils.PROP_ATTR_POSTONCHANGE);
+            else
+            {
+                onchange = Control.Host.FieldPropertyValue(Control.PropName, DalvidexUtils.Utils.PROP_ATTR_POSTONCHANGE);
+            }
+                
+            if (IsEmptyString(onchange)) return;
+
+            CDalvidexUiAction action = null;
+            var actioncheck = onchange.ToLower();
+            if (actioncheck.StartsWith("executemethod", StringComparison.Ordinal))
+                action = new CDalvidexExecuteMethodAction(page.EditObject, onchange,this);
+            else if (actioncheck.StartsWith("refresh", StringComparison.Ordinal))
+                action = new CDalvidexRefreshAction(page.EditObject, onchange,this);
+            else if (actioncheck.StartsWith("executenode", StringComparison.Ordinal))
+                action = new CDalvidexExecuteNodeAction(page.EditObject, onchange, this);
+
+            if (action != null)
+            {
+                action.SourceControl = Control;
+                (page as CDalvidexEditPage).PostAction(onchange,action);
+            }
+        }
+
+        /// <summary>
+        /// Splits Source into "##...##" tokens plus one trailing entry holding the remaining text.
+        /// Example: "##SAVE## ##BACK## done" gives ["##SAVE##", "##BACK##", "done"]. Replace
+        /// removes every copy of a token, so a repeated token appears only once. An unpaired "##"
+        /// ends the scan and stays in the trailing entry.
+        /// </summary>
+        protected String[] ExtractActions(String Source)
+        {
+            var list = new List<String>();
+            var nStart = Source.IndexOf("##",StringComparison.Ordinal);
+            while (nStart != -1)
+            {
+                var stop = 0;
+                for (; ; )
+                {
+                    var nEnd = Source.IndexOf("##",nStart+1,StringComparison.Ordinal);
+                    if (nEnd == -1)
+                    {
+                        stop = 1;
+                        break;
+                    } else
+                    {
+                        var s = Source.Substring(nStart, nEnd - nStart + 2);
+                        list.Add(s);
+                        Source=Source.Replace(s, "");
+                    }
+                    break;
+                }
+                if (stop == 1) break;
+                nStart = Source.IndexOf("##", StringComparison.Ordinal);
+            }
+            
+            Source = Source.Trim();
+            if (!IsEmptyString(Source)) list.Add(Source);
+            return list.ToArray();
+        }
+
+        public virtual void EnsureVisible(string ElementName, string ElementType)
+        {
+            if (CurrentPage is CDalvidexEditPage)
+            {
+                (CurrentPage as CDalvidexEditPage).EnsureVisible(ElementName, ElementType);
+            }
+        }
+
+        public virtual void RefreshControls(List<string> FieldList)
+        {
+            var editpage = CurrentPage as CDalvidexEditPage;
+            if (editpage != null)
+                editpage.RefreshControlsAsync(FieldList);
+        }
+
+        /// <summary>
+        /// Nothing happens while StillRunning is non-zero. Otherwise the queued refreshes are
+        /// drained on the UI thread, oldest first, and marshalled at low priority when called from
+        /// another thread. Each refresh is started without being awaited. m_dispatcher must already
+        /// have been set by PushScreen.
+        /// </summary>
+        public async void ScriptCompleted(int StillRunning)
+        {
+            if (!m_dispatcher.HasThreadAccess)
+            {
+                await m_dispatcher.RunAsync(CoreDispatcherPriority.Low, () => {
+                    do
+                    {
+                        if ((StillRunning == 0) && (m_lstRefreshData.Count != 0))
+                        {
+                            PostRefreshData refreshdata = null;
+                            lock (m_lstRefreshData)
+                            {
+                                refreshdata = m_lstRefreshData[0];
+                                m_lstRefreshData.RemoveAt(0);
+                            }
+                            (refreshdata.page as CDalvidexEditPage).RefreshControlsAsync(refreshdata.fields);
+                        }
+                    } while ((StillRunning == 0) && (m_lstRefreshData.Count != 0));
+                });
+                return;
+            }
+            do
+            {
+                if ((StillRunning == 0) && (m_lstRefreshData.Count != 0))
+                {
+                    PostRefreshData refreshdata = null;
+                    lock (m_lstRefreshData)
+                    {
+                        refreshdata = m_lstRefreshData[0];
+                        m_lstRefreshData.RemoveAt(0);
+                    }
+                    (refreshdata.page as CDalvidexEditPage).RefreshControlsAsync(refreshdata.fields);
+                }
+            } while ((StillRunning == 0) && (m_lstRefreshData.Count != 0));
+        }
+
+        /// <summary>
+        /// Keeps at most one pending entry per page. A null FieldList replaces the pending list
+        /// with null, and a pending null takes the new list. Otherwise missing names are appended:
+        /// pending [A, B] plus [B, C] gives [A, B, C]. The first list passed in is stored and
+        /// extended in place, not copied.
+        /// </summary>
+        public void PostRefresh(CDalvidexEditPage EditPage, List<String> FieldList)
+        {
+            PostRefreshData refreshata = null;
+            lock (m_lstRefreshData)
+            {
+                if ((refreshata = m_lstRefreshData.Find(p => { return p.page.Equals(EditPage);})) == null)
+                {
+                    refreshata = new PostRefreshData
+                    {
+                        page = EditPage,
+                        fields=FieldList
+                    };
+                    m_lstRefreshData.Add(refreshata);
+                } else
+                {
+                    if (FieldList == null) refreshata.fields = null;
+                    else
+                    {
+                        if (refreshata.fields == null) refreshata.fields = FieldList;
+                        else
+                        {
+                            foreach (var item in FieldList)
+                            {
+                                if (!refreshata.fields.Contains(item)) refreshata.fields.Add(item);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        public virtual CDalvidexEditPage CreateEditPage(CDalvidexDataCollection TargetColl,
+            CDalvidexDataObject EditObject, Boolean CreateNew)
+        {
+            return CreateEditPage((XmlNode)null, TargetColl, EditObject, CreateNew);
+        }
+
+        /// <summary>
+        /// Pages are created on the UI thread. From any other thread this call blocks until the
+        /// dispatcher has run CreateEditPage.
+        /// </summary>
+        protected virtual CDalvidexEditPage CreateEditPage(XmlNode Node, CDalvidexDataCollection TargetColl,
+            CDalvidexDataObject EditObject,Boolean CreateNew)
+        {
+            CDalvidexEditPage page = null;
+            if (m_dispatcher.HasThreadAccess)
+            {
+                page = CreateEditPage();
+            }
+            else
+            {
+                Task.Run(async () => {
+                    await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => {
+                        page = CreateEditPage();
+                    });
+                })
+                    .Wait();
+            }
+                
+            try
+            {
+                if (Node != null)
+                {
+                    page.LoadContents(Node);
+                    // With a node, the collection comes from the page, and a null collection
+                    // returns null. navigationbutton set to true forces editing the current item
+                    // instead of a new one.
+                    if ((TargetColl = page.Collection) == null)
+                        return null;
+                    if (CStringUtils.ParseBoolValue(TargetColl.CollPropertyValue("navigationbutton"),false))
+                        CreateNew = false;
+                } else
+                {
+                    page.LoadContents(TargetColl, DalvidexUtils.Utils.MENU_MASK_FULLMASK);
+                }
+                
+                // Without an object, and unless CreateNew is set, the collection's current item is
+                // looked up by id. If there is none, a new object is created, added to the
+                // collection and marked with NEW = 1.
+                if (EditObject == null)
+                {
+                    if (!CreateNew)
+                    {
+                        TargetColl.StartBrowse();
+                        if (TargetColl.CurrentItem != null)
+                        {
+                            var id = TargetColl.CurrentItem.GetObjectIdString();
+                            TargetColl.EndBrowse();
+                            EditObject = TargetColl[id];
+                        }
+                    }
+                    if (EditObject == null)
+                    {
+                        EditObject = TargetColl.CreateObject();
+                        TargetColl.AddItem(EditObject);
+                        EditObject.Variables[("NEW")] = 1;
+                    }
+
+                }
+            }
+            catch (Exception ex)
+            {
+                DebugLog(GetType(), "DalvidexWrtApplication::CreateEditPage failed: {0}", ex.Message);
+                throw;
+            }
+
+            var errorinfo = String.Empty;
+            var errorcode = 0;
+            // Setting EditObject runs the pre-edit commands. A CDalvidexFailException is recorded
+            // and reported after the try. Any other exception is reported on the UI thread with
+            // the app's and the page's last errors; the page's code is -1 when it has none.
+            try
+            {
+                //
+                //	Execute pre-edit commands
+                //
+                (page as IDalvidexEditViewPage).EditObject=EditObject;
+            }
+            catch (CDalvidexFailException ex)
+            {
+                errorinfo = ex.Message;
+                errorcode = ex.Code;
+            }
+            catch (Exception)
+            {
+                try
+                {
+                    Task.Run(async () => {
+                        await m_dispatcher.RunAsync(CoreDispatcherPriority.Low, () =>
+                        {
+                            ProcessExecutionResults(null, m_app.LastError.Code, m_app.LastError.Message,
+                                page.LastError != null ? page.LastError.Code : -1,
+                                (page.LastError != null) ? page.LastError.Message : null,
+                                page);
+                        });
+                    }).Wait();
+                } catch (Exception ex)
+                {
+                    //
+                    //	we simply have to abort here; there's a critical node in the screen
+                    //	that we didn't have the chance to execute
+                    //
+                    LaunchMessageBox(ex.Message, m_strName);
+                    m_app.ClearError();
+                    return null;
+                }
+                
+            }
+            if (errorcode != 0) ProcessExecutionResults((CDalvidexUiXamlControl)null, errorcode, errorinfo, page);
+
+            try
+            {
+                (page as IDalvidexEditViewPage).ExecuteAfterEdit();
+            }
+            catch (CDalvidexFailException ex)
+            {
+                errorinfo = ex.Message;
+                errorcode = ex.Code;
+            }
+            catch (Exception ex)
+            {
+                LaunchMessageBox(ex.Message, m_strName);
+                m_app.ClearError();
+                return null;
+            }
+            // A page is returned only while m_app exists. It is wired to the app-bar handler and
+            // queued for a full refresh (null field list), which ScriptCompleted later runs.
+            if (m_app != null)
+            {
+                page.OnButtonPressed = this.OnEditPageAppBarButtonClick;
+                PostRefresh(page, null);
+                return page;
+            }
+            return null;
+        }
+
+        public void ShowSignatureUi(CDalvidexImageControl SourceControl)
+        {
+            var page = new CDalvidexSignPage(this, SourceControl);
+            page.CreateControls(null, null);
+            PushScreen(page);
+        }
+
+        public void ShowSignatureUi(CDalvidexSignControl SourceControl)
+        {
+            var page = new CDalvidexSignPage(this, SourceControl);
+            page.CreateControls(null, null);
+            PushScreen(page);
+        }
+    }
+}

@@ -1,0 +1,651 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Windows.ApplicationModel.Resources;
+using Windows.Devices.Geolocation;
+using Windows.Graphics.Display;
+using Windows.Graphics.Imaging;
+using Windows.Storage;
+using Windows.Storage.Streams;
+using Windows.UI.Core;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Media;
+using Dalvidex.Css;
+using Dalvidex.Interfaces;
+using Dalvidex.Runtime.Core;
+using Dalvidex.Ui.Base;
+using Dalvidex.DalvidexUtils;
+using ParserLib;
+using ParserLib.Interfaces;
+
+namespace Dalvidex.Ui.Common
+{
+	public delegate void OnPageActivated(CDalvidexApplication Application, Page ViewPage);
+
+	public abstract partial class CDalvidexWrtAppBase : IDalvidexLocationSource, IDalvidexAppController, IDalvidexFileUtils, IDalvidexObjectFactory, IScriptCompletionObserver, IDisposable
+	{
+		protected CDalvidexWrtFrameworkBase m_framework;
+		protected CDalvidexSoundManager m_soundmanager;
+		protected CDalvidexIniFileHandler m_config;
+		protected CDalvidexIniFileHandler m_appConfig;
+		protected StorageFolder m_files;
+		protected StorageFolder m_icons;
+		protected string m_strName;
+		protected string m_strAppFolder;
+		protected string m_strRootPath;
+		protected string m_strAppPath;
+		protected string m_strAppIconPath;
+		protected string m_strFilesPath;
+		protected string m_strFontsPath;
+		protected string m_strIcon;
+		protected string m_strLicense;
+		protected string m_strDatabase;
+		protected Stack<Page> m_pages;
+		protected string m_strXmlFileEncoding;
+		protected CDalvidexApplication m_app;
+		protected object m_appLocker;
+		protected Page m_root;
+		protected int m_nChangeDepth;
+		protected Brush m_ccBackground;
+		protected Brush m_ccBackground50;
+		protected Brush m_ccForeground;
+		protected List<CDalvidexMaintenanceItem> m_lstMaintenances;
+		protected Task m_tskMaintenance;
+		protected bool m_bStopMaintenance;
+		protected bool m_bMaintenanceRunning;
+		protected AutoResetEvent m_evMaintenance;
+		protected Queue<CDalvidexFailException> m_lstPostedMsgs;
+		protected bool m_bShowing;
+		protected bool m_bCanRun;
+		protected bool m_bDatabasePresent;
+		protected DisplayOrientations m_currentOrientation;
+		protected Geolocator m_geolocator;
+		protected DateTime m_lastPositionTime;
+		protected Geoposition m_lastPosition;
+		protected PositionStatus m_lastStatus;
+		protected CDalvidexCssObjectCache m_cssCache;
+		protected string m_strUpdatePrompt;
+		protected ConcurrentBag<string> m_lstFileNotFoundList;
+		protected CoreDispatcher m_dispatcher;
+		protected ConcurrentDictionary<string, string> m_lstFullFilenames;
+		protected string m_strInstalledPath;
+		protected string m_strAppWritePath;
+		protected ImageFirstLoadPlace m_lastTried;
+		protected StackPage m_stkPage;
+		protected List<PostRefreshData> m_lstRefreshData;
+		protected string m_strTranslationPath;
+		protected Dictionary<string, string> m_lstAbsolutePaths;
+		protected Dictionary<string, string> m_lstIconPaths;
+		protected bool m_bExecutingNodes;
+		protected bool m_bAppStarting;
+		protected object m_locker;
+		protected int m_nNodesRunning;
+		protected bool m_bWaitForOrientationChange;
+		protected ResourceLoader m_rsc;
+		protected CDalvidexRaspiGpio m_gpio;
+		protected CDalvidexRaspiI2cController m_i2c;
+		protected double m_dScreenRatio;
+		protected bool m_bFixedOrientation;
+		protected double m_dScreenWidth;
+		protected double m_dScreenHeight;
+		protected string m_strAppDescription;
+		protected CDalvidexSystemInfo m_sysInfo;
+		protected CoreCursor m_cursor;
+		protected CDalvidexImageUrlTrader m_imageCache;
+
+		public abstract Task CaptureCanvasImage(Canvas Image, Brush DrawColor, CDalvidexDataObject Host, string PropName);
+		public abstract Task<StorageFile> CapturePhotoUsingDeviceCameraAsync();
+		public abstract StorageFolder RenderPdfAsImage(StorageFile File);
+		public abstract CDalvidexMultipleItemViewPage CreateContentsPage(string PageClassName, IDalvidexDataHolder Host, CDalvidexPropData PropData);
+		public abstract Windows.Foundation.IAsyncOperation<bool> LaunchUriWrapperAsync(Uri u);
+		public abstract void SetEncoderPixelData(BitmapEncoder Encoder, BitmapPixelFormat PixelFormat, BitmapAlphaMode AlphaMode, uint PixelWidth, uint PixelHeight, double ResWidth, double ResHeight, IBuffer PixelBuffer);
+		protected abstract CDalvidexEditPage CreateEditPage();
+		protected abstract IRuntimeObject CreateUserInterface(CDalvidexApplication DalvidexApplication);
+		protected abstract IRuntimeObject CreateReplica(CDalvidexApplication DalvidexApplication);
+		protected abstract CDalvidexStandardMenuBase CreateStandardMenu();
+		protected abstract CDalvidexEditPage CreateCalendarViewPage(Dalvidex.Xml.XmlNode Item, CDalvidexDataCollection TargetCollection, int Mask);
+		protected abstract CDalvidexEditPage CreateListViewPage(CDalvidexLinkResolverItem Item);
+		protected abstract CDalvidexEditPage CreateListViewPage();
+		public abstract void EndUpdateCycle(string StatusMessage);
+
+		protected double m_dResolutionWidth = -1d;
+		protected double m_dResolutionHeight = -1d;
+		protected double m_dDisplayWidth = -1d;
+		protected double m_dDisplayHeight = -1d;
+		private ContentDialog messageBoxResult = null;
+
+		/// <summary>
+		/// Framework must be non-null; a null config still builds the object but leaves it not
+		/// runnable.
+		/// </summary>
+		public CDalvidexWrtAppBase(string AppPath, CDalvidexWrtFrameworkBase Framework, CDalvidexIniFileHandler ConfigFile)
+		{
+			if ((m_framework = Framework) == null)
+				throw new ArgumentException("Runtime Error. Cannot create application without containing framework.");
+			m_lstRefreshData = new List<PostRefreshData>();
+			m_lstAbsolutePaths = new Dictionary<string, string>();
+			m_lstIconPaths = new Dictionary<string, string>();
+			m_config = ConfigFile;
+			m_strXmlFileEncoding = "iso-8859-1";
+			m_bCanRun = true;
+			m_strAppPath = AppPath;
+			m_strAppIconPath = Path.Combine(m_strAppPath, "icons");
+			m_strFilesPath = Path.Combine(m_strAppPath, "files");
+			m_strFontsPath = Path.Combine(m_strAppPath, "fonts");
+			m_pages = new Stack<Page>();
+			if (m_config != null)
+			{
+				string encoding = m_config.GetValue("XmlEncoding");
+				if (!CStringUtils.IsEmptyString(encoding))
+					m_strXmlFileEncoding = encoding;
+				m_strLicense = m_config.GetValue("License");
+				if (CStringUtils.IsEmptyString(m_strDatabase = m_config.GetValue("Database")))
+					m_strDatabase = m_strLicense.Substring(0, 8);
+				m_lstPostedMsgs = new Queue<CDalvidexFailException>();
+				m_currentOrientation = DisplayInformation.GetForCurrentView().CurrentOrientation;
+			}
+			else
+				m_bCanRun = false;
+			m_appLocker = new object();
+			m_cssCache = new CDalvidexCssObjectCache();
+			m_lstFileNotFoundList = new ConcurrentBag<string>();
+			m_lstFullFilenames = new ConcurrentDictionary<string, string>();
+			m_lastTried = ImageFirstLoadPlace.IconFolder;
+			// Reset before GetTranslationPath so that call starts from an empty translation
+			// folder; it also needs m_strAppPath set above.
+			m_strTranslationPath = string.Empty;
+			GetTranslationPath();
+			m_locker = new object();
+			CoreWindow coreWindow = CoreWindow.GetForCurrentThread();
+			// CoreWindow is null when built off a UI thread; dispatcher and resource loader then
+			// stay null.
+			if (coreWindow != null)
+			{
+				m_dispatcher = coreWindow.Dispatcher;
+				m_rsc = ResourceLoader.GetForCurrentView("PriraDex/Resources");
+			}
+			if (Window.Current != null)
+			{
+				m_dScreenWidth = Window.Current.Bounds.Width;
+				m_dScreenHeight = Window.Current.Bounds.Height;
+			}
+		}
+
+		public string Name
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strName; }
+		}
+
+		public string Description
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strAppDescription; }
+		}
+
+		public CDalvidexWrtFrameworkBase Framework
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_framework; }
+		}
+
+		public string Database
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strDatabase; }
+		}
+
+		public string AppPath
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strAppPath; }
+		}
+
+		public string Folder
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strAppFolder; }
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			set { m_strAppFolder = value; }
+		}
+
+		public CDalvidexApplication DalvidexApp
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_app; }
+		}
+
+		public CDalvidexIniFileHandler Config
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_config; }
+		}
+
+		public string IconPath
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strAppIconPath; }
+			set
+			{
+				if (!CStringUtils.IsEmptyString(value))
+				{
+					// A relative value is taken as relative to the app path; an empty value makes
+					// the app folder itself the icon folder.
+					m_strAppIconPath = value;
+					if (!Path.IsPathRooted(m_strAppIconPath))
+						m_strAppIconPath = Path.Combine(m_strAppPath, value);
+				}
+				else
+					m_strAppIconPath = m_strAppPath;
+			}
+		}
+
+		public string FilesPath
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strFilesPath; }
+			set
+			{
+				if (!CStringUtils.IsEmptyString(value))
+				{
+					m_strFilesPath = value;
+					if (!Path.IsPathRooted(m_strFilesPath))
+						m_strFilesPath = Path.Combine(m_strAppPath, value);
+				}
+				else
+					m_strFilesPath = Path.Combine(m_strAppPath, "files");
+			}
+		}
+
+		public string Icon
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_strIcon; }
+		}
+
+		public Page CurrentPage
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get
+			{
+				// The top of the page stack is the current page; an empty stack gives null.
+				if (m_pages.Count == 0)
+					return null;
+				return m_pages.Peek();
+			}
+		}
+
+		public Brush CompanyBakColor
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_ccBackground; }
+		}
+
+		public Brush CompanyBakColor50
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_ccBackground50; }
+		}
+
+		public Brush CompanyForeColor
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_ccForeground; }
+		}
+
+		public bool IsRunnable
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_bCanRun; }
+		}
+
+		public double ResolutionWidth
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get
+			{
+				double width = m_dResolutionWidth;
+				// Values that are unset (-1), NaN or under a fixed orientation come back raw.
+				// Otherwise the sides are swapped to match the orientation: stored 1280x800 gives
+				// width 1280 in landscape and 800 in portrait.
+				if (width > 0d && !double.IsNaN(width) && !m_bFixedOrientation)
+				{
+					if (m_currentOrientation == DisplayOrientations.Landscape || m_currentOrientation == DisplayOrientations.LandscapeFlipped)
+						width = Math.Max(m_dResolutionWidth, m_dResolutionHeight);
+					else
+						width = Math.Min(m_dResolutionWidth, m_dResolutionHeight);
+				}
+				return width;
+			}
+		}
+
+		public double ResolutionHeight
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get
+			{
+				double height = m_dResolutionHeight;
+				// Mirror of ResolutionWidth: stored 1280x800 gives height 800 in landscape and
+				// 1280 in portrait.
+				if (height > 0d && !double.IsNaN(height) && !m_bFixedOrientation)
+				{
+					if (m_currentOrientation == DisplayOrientations.Landscape || m_currentOrientation == DisplayOrientations.LandscapeFlipped)
+						height = Math.Min(m_dResolutionWidth, m_dResolutionHeight);
+					else
+						height = Math.Max(m_dResolutionWidth, m_dResolutionHeight);
+				}
+				return height;
+			}
+		}
+
+		public DisplayOrientations DisplayOrientation
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_currentOrientation; }
+		}
+
+		public string InstalledPath
+		{
+			get { return m_strInstalledPath; }
+			// Value must not be null. A package install path (ms-appx:) is read-only, so writes go
+			// to the local app data folder; any other path leaves the write path unchanged.
+			set
+			{
+				m_strInstalledPath = value;
+				if (m_strInstalledPath.StartsWith("ms-appx:", StringComparison.Ordinal))
+					m_strAppWritePath = ApplicationData.Current.LocalFolder.Path;
+			}
+		}
+
+		public CDalvidexSoundManager SoundManager
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_soundmanager; }
+		}
+
+		public int NodesRunning
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_nNodesRunning; }
+		}
+
+		public int PendingRefreshes
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return m_lstRefreshData.Count; }
+		}
+
+		public double ScreenWidth
+		{
+			get { return m_dScreenWidth; }
+		}
+
+		public double ScreenHeight
+		{
+			get { return m_dScreenHeight; }
+		}
+
+		public double ScreenRatio
+		{
+			get { return m_dScreenRatio; }
+			set
+			{
+				m_dScreenRatio = value;
+				// A ratio set while no application exists is not published as a macro here.
+				if (m_app != null)
+					m_app.SetGlobalMacro("##SCREEN_RATIO##", CStringUtils.SafeToString(value));
+			}
+		}
+
+		public string License { get; set; }
+
+		public CoreDispatcher AppDispatcher { get; set; }
+
+		public OnPageActivated OnPagePushed { get; set; }
+
+		public OnPageActivated OnPagePopped { get; set; }
+
+		public ProgressRing Progress { get; set; }
+
+		public bool IsInputPaneOpen { get; set; }
+
+		public CoreCursor Cursor
+		{
+			get { return m_cursor; }
+		}
+
+		public CDalvidexCssBaseObject BuildCssObj(IDalvidexDataHolder SourceObject, CDalvidexPropData PropData, string PropName, int Mask, Type type)
+		{
+			CDalvidexCssBaseObject cssObject = m_cssCache.BuildCssObject(SourceObject, PropData, PropName, Mask, type);
+			// Copies the raw stored resolution, not the orientation-adjusted values from the
+			// properties.
+			cssObject.ResolutionWidth = m_dResolutionWidth;
+			cssObject.ResolutionHeight = m_dResolutionHeight;
+			return cssObject;
+		}
+
+		public string GetConfigValue(string Key)
+		{
+			return m_config.GetValue(Key);
+		}
+
+		public void SetConfigValue(string Key, string Value)
+		{
+			m_config.SetValue(Key, Value);
+		}
+
+		/// <summary>
+		/// ReportInterval is in seconds: 10 becomes 10000 ms. Values above 4294967 overflow the
+		/// uint multiply. The geolocator is made only once, so later calls ignore the interval.
+		/// </summary>
+		public virtual bool StartGPS(uint ReportInterval = 10u)
+		{
+			if (m_geolocator == null)
+			{
+				m_geolocator = new Geolocator();
+				m_geolocator.DesiredAccuracy = PositionAccuracy.Default;
+				m_geolocator.ReportInterval = ReportInterval * 1000u;
+				m_geolocator.StatusChanged += m_geolocator_StatusChanged;
+				m_geolocator.PositionChanged += m_geolocator_PositionChanged;
+				m_lastStatus = m_geolocator.LocationStatus;
+			}
+			// Polls every 10 ms for up to about 1000 ms until the status settles. The result is
+			// true whether or not it settled.
+			int remaining = 1000;
+			do
+			{
+				if (m_lastStatus == PositionStatus.Disabled || m_lastStatus == PositionStatus.NotAvailable || m_lastStatus == PositionStatus.Ready)
+					return true;
+				CDalvidexThreadingUtils.Wait(10);
+				remaining -= 10;
+			} while (remaining > 0);
+			return true;
+		}
+
+		public virtual int CheckGPSStatus()
+		{
+			// Returns 3 with no geolocator or when not initialized, 4 when ready, and -1 for any
+			// other status.
+			if (m_geolocator == null)
+				return 3;
+			switch (m_geolocator.LocationStatus)
+			{
+				case PositionStatus.NotInitialized:
+					return 3;
+				case PositionStatus.Ready:
+					return 4;
+			}
+			return -1;
+		}
+
+		protected virtual void m_geolocator_StatusChanged(Geolocator sender, StatusChangedEventArgs args)
+		{
+			m_lastStatus = args.Status;
+		}
+
+		protected virtual void m_geolocator_PositionChanged(Geolocator sender, PositionChangedEventArgs args)
+		{
+			// Position and time are two separate writes, so a reader can briefly see a new
+			// position with the old time.
+			m_lastPosition = args.Position;
+			m_lastPositionTime = DateTime.Now;
+		}
+
+		public virtual void Stop()
+		{
+			StopGPS();
+			StopSound();
+			// Nulled after disposal so a second Stop does not dispose it again.
+			if (m_gpio != null)
+			{
+				m_gpio.Dispose();
+				m_gpio = null;
+			}
+		}
+
+		public string GetAbsolutePath(string FileName, bool Translation = true)
+		{
+			// ms- URIs such as ms-appx or ms-appdata are passed through unchanged.
+			if (FileName.StartsWith("ms-", StringComparison.Ordinal))
+				return FileName;
+			// Normalised before the rooted check and cache lookup so "a/b.png" and "a\b.png" share
+			// one entry.
+			string fileName = FileName.Replace("/", "\\");
+			if (Path.IsPathRooted(fileName))
+				return fileName;
+			// The cache key ignores Translation, so the first call for a name decides the result
+			// for all later calls.
+			if (m_lstAbsolutePaths.ContainsKey(fileName))
+				return m_lstAbsolutePaths[fileName];
+			string result;
+			if (!CStringUtils.IsEmptyString(m_strTranslationPath) & Translation)
+			{
+				string translationFolder = Path.Combine(m_strAppPath, m_strTranslationPath);
+				string translatedPath = Path.Combine(translationFolder, fileName);
+				if (FileExists(translatedPath))
+				{
+					m_lstAbsolutePaths[fileName] = result = translatedPath;
+					return result;
+				}
+			}
+			// The untranslated app path is cached even when the file does not exist there.
+			m_lstAbsolutePaths[fileName] = result = Path.Combine(m_strAppPath, fileName);
+			return result;
+		}
+
+		public string GetAbsoluteIconPath(string FileName)
+		{
+			string fileName = FileName.Replace("/", "\\");
+			if (Path.IsPathRooted(fileName))
+				return fileName;
+			if (m_lstIconPaths.ContainsKey(fileName))
+				return m_lstIconPaths[fileName];
+			string result;
+			// When icons live in the app folder itself, resolution and caching go through
+			// GetAbsolutePath.
+			if (CStringUtils.IsEmptyString(m_strAppIconPath) || m_strAppPath.Equals(m_strAppIconPath, StringComparison.OrdinalIgnoreCase))
+				result = GetAbsolutePath(FileName, true);
+			else if (CStringUtils.IsEmptyString(m_strTranslationPath))
+				result = Path.Combine(m_strAppIconPath, fileName);
+			else
+			{
+				// The translated icon folder reuses the icon folder's last segment: icon path
+				// C:\app\icons with translation "en" gives C:\app\en\icons\x.png.
+				string iconFolderName = Path.GetFileName(m_strAppIconPath);
+				string translatedPath = Path.Combine(m_strAppPath, m_strTranslationPath);
+				translatedPath = Path.Combine(translatedPath, iconFolderName);
+				translatedPath = Path.Combine(translatedPath, fileName);
+				if (FileExists(translatedPath))
+					result = translatedPath;
+				else
+					result = Path.Combine(m_strAppIconPath, fileName);
+			}
+			m_lstIconPaths[fileName] = result;
+			return result;
+		}
+
+		public string GetAbsoluteFilesPath(string FileName)
+		{
+			string fileName = FileName.Replace("/", "\\");
+			if (Path.IsPathRooted(fileName))
+				return fileName;
+			if (CStringUtils.IsEmptyString(m_strFilesPath))
+				return Path.Combine(m_strAppPath, fileName);
+			// Not cached, so every call probes storage. A name missing from the files folder falls
+			// back to the icon folder.
+			string filesPath = Path.Combine(m_strFilesPath, fileName);
+			if (FileExists(filesPath))
+				return filesPath;
+			return Path.Combine(m_strAppIconPath, fileName);
+		}
+
+		/// <summary>
+		/// Checks nothing on disk, so it can name a file that is yet to be created.
+		/// </summary>
+		public string CreateAbsoluteFilesPath(string FileName)
+		{
+			string fileName = FileName.Replace("/", "\\");
+			if (Path.IsPathRooted(fileName))
+				return fileName;
+			if (CStringUtils.IsEmptyString(m_strFilesPath))
+				return Path.Combine(m_strAppPath, fileName);
+			return Path.Combine(m_strFilesPath, fileName);
+		}
+
+		public string GetAbsoluteFontsPath(string FileName)
+		{
+			string fontPath = m_strInstalledPath + m_strAppFolder + "/fonts/" + FileName;
+			return fontPath;
+		}
+
+		public string GetFontDescription(string FontName)
+		{
+			return FontName;
+		}
+
+		public bool FileExists(string FileName)
+		{
+			string absolutePath = GetAbsolutePath(FileName, true);
+			try
+			{
+				Task<StorageFile> fileTask;
+				// ms- names are opened as package or app-data URIs; everything else is opened as a
+				// file system path.
+				if (FileName.StartsWith("ms-", StringComparison.Ordinal))
+					fileTask = StorageFile.GetFileFromApplicationUriAsync(new Uri(FileName)).AsTask();
+				else
+					fileTask = StorageFile.GetFileFromPathAsync(FileName).AsTask();
+				while (!fileTask.IsCompleted && !fileTask.IsFaulted && fileTask.IsCanceled)
+					CDalvidexThreadingUtils.Wait(5);
+				if (fileTask.IsFaulted)
+					return false;
+				return fileTask.Result != null;
+			}
+			catch (Exception)
+			{
+				// Any failure, such as a missing file, denied access or a malformed URI, counts as
+				// not existing.
+				return false;
+			}
+		}
+
+		public Task<Uri> GetImageUriAsync(string FileName)
+		{
+			return GetImageUriAsync(FileName, -1);
+		}
+
+		private Uri ProcessOnlineUrl(string fileName, int timeout)
+		{
+			// Without an image cache the name must already be an absolute URI, or the Uri
+			// constructor throws.
+			if (m_imageCache == null)
+				return new Uri(fileName, UriKind.Absolute);
+			return m_imageCache.GetImageUrl(fileName, timeout);
+		}
+	}
+}

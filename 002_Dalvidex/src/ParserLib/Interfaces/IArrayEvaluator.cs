@@ -1,0 +1,14 @@
+using UwpUtils;
+
+namespace ParserLib.Interfaces
+{
+	public interface IArrayEvaluator
+	{
+		object Value { get; }
+
+		/// <summary>
+		/// Takes no index; its element is fixed when the evaluator is obtained.
+		/// </summary>
+		void AssignValue(object Value);
+	}
+}
