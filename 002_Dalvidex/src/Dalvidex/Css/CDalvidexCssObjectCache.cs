@@ -1,6 +1,5 @@
 using System;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Common;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Css

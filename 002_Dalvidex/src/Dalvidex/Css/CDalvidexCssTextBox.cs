@@ -10,7 +10,6 @@ using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Shapes;
 
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Drawing;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core;
 

@@ -1,4 +1,3 @@
-using DalvidexCommon.Interfaces;
 
 namespace Dalvidex.Interfaces
 {

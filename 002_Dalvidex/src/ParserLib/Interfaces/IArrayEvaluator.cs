@@ -1,4 +1,3 @@
-using UwpUtils;
 
 namespace ParserLib.Interfaces
 {

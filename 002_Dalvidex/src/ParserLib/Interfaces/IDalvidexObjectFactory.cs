@@ -1,6 +1,4 @@
 using System;
-using Cloud.Shared;
-using DalvidexRenvifenWam;
 
 namespace ParserLib.Interfaces
 {

@@ -3,20 +3,11 @@ using System.IO;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
 using Windows.Storage;
-using Dalvidex.Cryptography;
-using Dalvidex.IO;
 using ParserLib;
-using Dalvidex.Networking;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.DalvidexConnectorInterface;
 using Dalvidex.Interfaces;
 using WeldaNex;
 using System.Security.Cryptography;
-using Dalvidex.Facades;
-using Dalvidex.Xtra.ServiceModel;
-using RestService.Library.Responses;
-using RestService.Library.Requests;
-using RestService.BusinessModel.KLv1;
 using DalvidexMobResourcesStrings = DalvidexUwpLibResourcesStrings;
 
 namespace Dalvidex.Replicator.Win8Client {

@@ -14,8 +14,6 @@ using WeldaNex;
 using Windows.Web.Http;
 using Dalvidex.Interfaces;
 using Dalvidex.Tasks.Core;
-using Dalvidex.DalvidexUtils.DTYPES;
-using Dalvidex.Dynamap;
 using Windows.Networking.Connectivity;
 
 namespace Dalvidex.Replicator.Win8Client

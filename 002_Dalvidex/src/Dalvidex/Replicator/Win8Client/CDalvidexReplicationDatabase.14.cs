@@ -27,23 +27,14 @@ using System.Net.Sockets;
 using ParserLib;
 
 using MySqlConnector;
-using ReplicatorService;
 using Dalvidex.Interfaces;
 
-using Dalvidex.FTP;
-using Dalvidex.M2MP;
-using Dalvidex.DalvidexDebugger;
 using Dalvidex.DalvidexUtils;
 
-using Dalvidex.DBAdapter;
-using Dalvidex.DBDataReaders;
 
 using Dalvidex.Crypto;
-using Dalvidex.Resources;
 using Dalvidex.DB;
-using Dalvidex.Crypto.Asymmetric.Certificates.Revocation;
 using Dalvidex.Crypto.Asymmetric.Certificates;
-using Dalvidex.Crypto.Hashers;
 
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Math;
@@ -51,11 +42,9 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Asn1.X509;
-using Dalvidex.FL;
 
 using ExceptionManager = Dalvidex.DB.Exceptions.ExceptionManager;
 using Certificate = Dalvidex.Crypto.Asymmetric.Certificates.Certificate;
-using Dalvidex.Crypto.Certificates;
 
 #endregion
 

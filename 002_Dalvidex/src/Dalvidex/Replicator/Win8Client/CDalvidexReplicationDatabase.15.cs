@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Windows.Storage;
 
 using Dalvidex.Interfaces;
-using Dalvidex.RuntimeStarters;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Tasks.Core;

@@ -12,7 +12,6 @@ using Dalvidex.DbTools.Win8;
 
 using ParserLib;
 using Dalvidex.Tasks.Core;
-using Dalvidex.Core;
 using Dalvidex.DalvidexUtils;
 
 

@@ -3,14 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Dalvidex;
-using Dalvidex.Data;
-using Dalvidex.Data.Mysql;
-using Dalvidex.DataConnector;
 using Dalvidex.Interfaces;
 using Dalvidex.Replicator;
-using Dalvidex.Replicator.TaskAdapters;
 using Dalvidex.SqlManage;
-using Dalvidex.Win8;
 using Dalvidex.DalvidexUtils;
 using WeldaNex;
 

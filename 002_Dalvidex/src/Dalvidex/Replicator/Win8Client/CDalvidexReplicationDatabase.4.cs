@@ -11,17 +11,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Windows.Storage;
 using Dalvidex.Interfaces;
-using Dalvidex.Misc;
-using Dalvidex.Misc.Replication;
-using Dalvidex.Net;
-using Dalvidex.Net.Upload;
 using Dalvidex.Replication;
 using Dalvidex.SqlManage;
 using Dalvidex.Tasks.Core;
-using Dalvidex.DalvidexConsolidation;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
-using Dalvidex.Service;
 using WeldaNex;
 
 namespace Dalvidex.Replicator.Win8Client

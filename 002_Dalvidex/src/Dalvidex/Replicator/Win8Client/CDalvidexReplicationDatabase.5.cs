@@ -16,7 +16,6 @@ using Dalvidex.Tasks.Core;
 using Dalvidex.Tasks;
 using Dalvidex.SqlManage;
 using WeldaNex;
-using Dalvidex.DbConnector.OleDb;
 
 namespace Dalvidex.Replicator.Win8Client
 {

@@ -9,15 +9,9 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using MySqlConnector;
 
-using Quarevia.Dalvidex.SupportConstants;
-using Quarevia.Dalvidex.SupportClasses;
-using Dalvidex.Configuration;
-using Dalvidex.Data;
 using Dalvidex.Interfaces;
 using Dalvidex.Tasks.Core;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.DalvidexUtils.MD5;
-using Dalvidex.Data.Settings;
 using WeldaNex;
 
 namespace Dalvidex.Replicator.Win8Client

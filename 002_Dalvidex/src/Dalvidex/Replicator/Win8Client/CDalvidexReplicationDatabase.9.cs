@@ -5,7 +5,6 @@ using ParserLib;
 using Dalvidex;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Interfaces;
-using Dalvidex.LatchRpl;
 using System.Threading.Tasks;
 using Windows.Storage;
 using DbBulkCopy = Dalvidex.DbBulkCopy;

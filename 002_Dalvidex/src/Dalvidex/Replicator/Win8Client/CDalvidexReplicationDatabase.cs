@@ -18,12 +18,8 @@ using WeldaNex;
 using Dalvidex.Interfaces;
 using Dalvidex.Replicator;
 using Dalvidex.Tasks.Core;
-using Dalvidex.Tasks.IO;
-using Dalvidex.Verticals;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.DalvidexUtils.ClientMessages;
 using ParserLib;
-using Dalvidex.RunTime;
 
 namespace Dalvidex.Replicator.Win8Client
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using Dalvidex.Properties;
 using Dalvidex.DalvidexUtils;
 using System.Threading.Tasks;
 using Windows.Security.Cryptography;

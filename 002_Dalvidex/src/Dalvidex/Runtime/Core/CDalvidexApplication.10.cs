@@ -1,9 +1,7 @@
 using Jint;
 using Jint.Native;
-using Dalvidex.Models.App;
 using Dalvidex.Ui.Core;
 
-using Dalvidex.DalvidexScript.Runtime;
 using Dalvidex.DalvidexUtils;
 using Windows.Graphics.Capture;
 

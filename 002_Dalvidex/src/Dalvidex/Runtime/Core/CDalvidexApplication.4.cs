@@ -10,18 +10,12 @@ using System.Text;
 namespace Dalvidex.Runtime.Core
 {
 	using Dalvidex.DalvidexUtils;
-	using Dalvidex.DalvidexFrm;
-	using Dalvidex.Resources;
 	using Dalvidex.Runtime.Scripting;
 	using Dalvidex.Interfaces;
 	using ParserLib;
 	using ParserLib.Interfaces;
-	using Dalvidex.DalvidexScripting;
 	using WeldaNex;
 	using Dalvidex.Xml;
-	using DalvidexFilters;
-	using DalvidexViews;
-	using DalvidexProjectsDesign;
 
 	//
 	// Esta clase es una instancia de la aplicación. Conlleva a todos los demás

@@ -13,15 +13,7 @@ using Jint.Runtime;
 using ParserLib;
 using ParserLib.Interfaces;
 using Dalvidex.Interfaces;
-using Dalvidex.Runtime.Caching;
-using Dalvidex.Runtime.Communications;
-using Dalvidex.Runtime.Communications.Arguments;
-using Dalvidex.Runtime.Communications.Messages;
 using Dalvidex.Runtime.Scripting;
-using Dalvidex.Runtime.Tasks;
-using Dalvidex.Runtime.Tracing;
-using Dalvidex.UI;
-using Dalvidex.Widgets;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 

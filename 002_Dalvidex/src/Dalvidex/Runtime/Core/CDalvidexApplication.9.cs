@@ -18,8 +18,6 @@ using ParserLib.Interfaces;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Dalvidex.Interfaces;
-using Dalvidex.Logging;
-using Dalvidex.OOP;
 using Dalvidex.Xml;
 using File = System.IO.File;
 using Path = System.IO.Path;

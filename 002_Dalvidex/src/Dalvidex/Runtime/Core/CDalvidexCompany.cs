@@ -14,9 +14,7 @@ using System.ServiceModel.Channels;
 
 
 using Dalvidex.Ui.Core;
-using Dalvidex.Models.App;
 
-using Dalvidex.DalvidexScript.Runtime;
 using Dalvidex.DalvidexUtils;
 using Windows.Graphics.Capture;
 using Windows.ApplicationModel.Calls;

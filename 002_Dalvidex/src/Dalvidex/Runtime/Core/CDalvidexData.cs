@@ -1,20 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Dalvidex.Data;
-using Dalvidex.ActionEngine;
 using Dalvidex.DalvidexUtils;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
 namespace Dalvidex.Runtime.Core
 {
-    public enum FieldSortType 
-    {
-        SortNone,
-        SortAscend,
-        SortDescend
-    }
-
     public class CDalvidexPropData
     {
         object m_locker;

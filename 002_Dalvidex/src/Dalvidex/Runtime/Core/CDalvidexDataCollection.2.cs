@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 using Dalvidex.Db;
-using Dalvidex.DbApp;
-using Dalvidex.JS;
 using Dalvidex.Xml;
 
 using static Dalvidex.Db.CDalvidexDb;
@@ -16,7 +14,6 @@ using Dalvidex.SqlManage;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
 
-using Dalvidex.Resources;
 using Esprima.Ast;
 
 namespace Dalvidex.Runtime.Core

@@ -10,7 +10,6 @@ using Dalvidex.Runtime.Core.Connectors;
 using Dalvidex.Xml;
 using Windows.Foundation;
 using Windows.Foundation.Metadata;
-using Dalvidex.Runtime.Css;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Runtime.Core

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using WeldaNex;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Runtime.Css;
 using ParserLib;
 using System.Threading;
 using System.Linq;

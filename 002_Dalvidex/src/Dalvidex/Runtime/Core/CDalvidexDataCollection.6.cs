@@ -2,11 +2,8 @@ using System.Data;
 using System;
 using System.Collections.Generic;
 using ParserLib;
-using Dalvidex.Preprocessing;
-using Dalvidex.Runtime.Core.Attributes;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.SqlManage;
-using Dalvidex.Working;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 using static Dalvidex.DalvidexUtils.Utils;
@@ -16,9 +13,6 @@ using System.Threading;
 using System.Text;
 using System.Threading.Tasks;
 using WeldaNex = DalvidexData.DalvidexDataClient;
-using Dalvidex.Helpers;
-using DalvidexDataEngine;
-using DalvidexDataBaseLib;
 
 namespace Dalvidex.Runtime.Core
 {

@@ -6,10 +6,8 @@ using System.Data;
 using Dalvidex.Runtime.Core;
 
 using Dalvidex.Xml;
-using Dalvidex.Printer;
 using ParserLib;
 
-using Dalvidex.CertUtils;
 using Dalvidex.DalvidexUtils;
 using WeldaNex;
 

@@ -10,10 +10,8 @@ using System.Collections.Concurrent;
 using Microsoft.Data.Sqlite;
 
 using Dalvidex.Xml;
-using Dalvidex.Xml.XPath;
 using Dalvidex.Interfaces;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Json;
 
 using WeldaNex;
 

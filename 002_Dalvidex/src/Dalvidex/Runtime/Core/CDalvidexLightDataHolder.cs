@@ -1,5 +1,4 @@
 using Dalvidex.Interfaces;
-using Dalvidex.Resources;
 using Dalvidex.DalvidexUtils;
 using System;
 using System.Collections.Concurrent;

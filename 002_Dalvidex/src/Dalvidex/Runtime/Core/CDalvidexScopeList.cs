@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Xdx;
 using Dalvidex.Interfaces;
 using Dalvidex.Crypto;
 

@@ -10,7 +10,6 @@ using Windows.UI.Xaml.Documents;
 
 using Dalvidex.Interfaces;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Xdx;
 
 using ParserLib;
 

@@ -8,7 +8,6 @@ using Windows.UI.Xaml.Documents;
 using Windows.UI.Xaml.Media;
 
 using Dalvidex.Interfaces;
-using Dalvidex.Xdx;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Runtime.Core

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Dalvidex.Interfaces;
-using Dalvidex.Xdx;
 using Dalvidex.DalvidexUtils;
 
 using Windows.UI.Xaml;

@@ -1,4 +1,3 @@
-using Dalvidex.Xdx;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Runtime.Core

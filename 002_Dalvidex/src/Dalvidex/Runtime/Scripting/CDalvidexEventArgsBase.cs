@@ -5,7 +5,6 @@ using ParserLib;
 
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Localization;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Runtime.Scripting

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Dalvidex.Localization;
 using Dalvidex.DalvidexUtils;
 using Jint.Native;
 

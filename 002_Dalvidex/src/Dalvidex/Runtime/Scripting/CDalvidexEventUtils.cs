@@ -1,5 +1,4 @@
 using System;
-using Dalvidex.Localization;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.DalvidexUtils;
 

@@ -1,4 +1,3 @@
-using Dalvidex.Localization;
 using Dalvidex.DalvidexUtils;
 
 using Esprima;

@@ -1,6 +1,5 @@
 using System;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Runtime.Resources;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.PlatformUtils;
 

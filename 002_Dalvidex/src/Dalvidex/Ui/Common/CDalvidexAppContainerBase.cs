@@ -14,7 +14,6 @@ using Dalvidex.Interfaces;
 using Windows.UI.Notifications;
 using Dalvidex.Replicator.Win8Client;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Ui.Controls;
 using Dalvidex.Css;
 using Windows.UI;
 using Windows.UI.Core;
@@ -36,10 +35,8 @@ using Windows.Storage.Pickers.Provider;
 using System.IO;
 using Windows.ApplicationModel.DataTransfer;
 using System.Linq;
-using Dalvidex.Runtime.Interfaces;
 using Windows.ApplicationModel.Contacts;
 using Windows.Devices.Input;
-using Dalvidex.Runtime.Enumerations;
 
 namespace Dalvidex.Ui.Common
 {

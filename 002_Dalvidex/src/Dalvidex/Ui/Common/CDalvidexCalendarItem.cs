@@ -11,7 +11,6 @@ using Windows.UI.Xaml.Controls;
 using Dalvidex.Runtime.Core;
 
 using Dalvidex.Css;
-using Dalvidex.Src;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.PlatformUtils;
 

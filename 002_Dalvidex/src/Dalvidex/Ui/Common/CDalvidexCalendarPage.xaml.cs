@@ -18,7 +18,6 @@ using Windows.Storage.Streams;
 using Windows.ApplicationModel.Resources;
 using Windows.Globalization.DateTimeFormatting;
 using Dalvidex.PlatformUtils;
-using Dalvidex.Fx;
 using Windows.UI.Core;
 using System.Threading.Tasks;
 using Dalvidex.Xml;

@@ -15,11 +15,9 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI;
 using Dalvidex.Css;
 using Dalvidex.Interfaces;
-using Dalvidex.Utils;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Runtime.Interfaces;
 
 namespace Dalvidex.Ui.Common
 {

@@ -15,8 +15,6 @@ using Windows.UI.Notifications;
 using Windows.UI.Xaml.Controls;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Runtime.Scripting;
-using Dalvidex.Ui.Common.Enums;
-using Dalvidex.Wpos.Ui.Common.Service;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Common

@@ -32,13 +32,10 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.Storage.Pickers;
 using Windows.UI.Notifications.Management;
 
-using Dalvidex.Data;
 using Dalvidex.Ui;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.Runtime.Core;
-using DalvidexDataSet;
-using DalvidexDataSet.Controls;
 using Dalvidex.Ui.Common;
 
 namespace Dalvidex.Ui.Common

@@ -22,8 +22,6 @@ namespace Dalvidex.Ui.Common
     using Windows.Graphics.Imaging;
     using ParserLib;
     using Dalvidex.Runtime.Core;
-    using Dalvidex.Runtime.CDalvidex;
-    using Dalvidex.Runtime.Data;
     using Dalvidex.DalvidexUtils;
 
     public abstract partial class CDalvidexUiBase : IRuntimeObject, IDisposable

@@ -18,8 +18,6 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Shapes;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Common.Controls;
-using Dalvidex.Ui.Common.Forms;
-using Dalvidex.Ui.Common.Media;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Common {

@@ -11,17 +11,11 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Shapes;
 using Windows.Storage;
 
-using Dalvidex.Css.Expressions;
 
 using Dalvidex.Runtime.Core;
-using Dalvidex.Runtime.WRT;
-using Dalvidex.Components.Interfaces;
-using Dalvidex.Components.Controls;
 using Dalvidex.Css;
 using Dalvidex.DalvidexUtils;
 
-using Dalvidex.Actions;
-using Dalvidex.Expressions;
 using Dalvidex.Ui.Common.Controls;
 using Jint;
 using ParserLib;

@@ -5,7 +5,6 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Media;
 
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Expressions;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.Css;

@@ -19,12 +19,10 @@ using Windows.UI.ViewManagement;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Dalvidex.Css;
-using Dalvidex.Gpio;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Base;
 using Dalvidex.Ui.Common.Controls;
-using Dalvidex.Ui.Common.Utils;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 using static Dalvidex.DalvidexUtils.CStringUtils;
@@ -33,7 +31,6 @@ using static Dalvidex.DalvidexUtils.LoggerManager;
 using static Dalvidex.DalvidexUtils.CThreadingUtils;
 using static Dalvidex.Replicator.Win8Client.CDalvidexUwpReplicator;
 using Dalvidex.Replicator.Win8Client;
-using Dalvidex.Ui.Tools.RecordBrowser;
 
 namespace Dalvidex.Ui.Common
 {

@@ -21,24 +21,17 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Animation;
 using Windows.UI.Xaml.Media.Imaging;
-using Dalvidex.Ui.Common.Contents;
 
-using Dalvidex.Cryptography;
 using Dalvidex.Interfaces;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.Ui.Common.Pages;
-using Dalvidex.Ui.Common.ValueConverters;
 using Dalvidex.Xml;
-using Dalvidex.Utils;
 using ParserLib;
 using ParserLib.Interfaces;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Resources;
-using Dalvidex.Ui.Common.Pages.Signature;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Replicator.Win8Client;
 using Windows.UI.Xaml.Input;
-using Dalvidex.Ui.Common.Pages.TextEditor;
 using Windows.Foundation.Collections;
 
 namespace Dalvidex.Ui.Common

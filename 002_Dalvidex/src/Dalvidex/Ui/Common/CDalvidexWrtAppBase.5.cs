@@ -29,14 +29,9 @@ using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Media.Imaging;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core;
-using Dalvidex.System;
 using Dalvidex.Ui.Base;
-using Dalvidex.Ui.Web;
-using Dalvidex.Util;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.DalvidexUtils.Base;
-using Dalvidex.DalvidexUtils.Extensions;
 
 namespace Dalvidex.Ui.Common
 {

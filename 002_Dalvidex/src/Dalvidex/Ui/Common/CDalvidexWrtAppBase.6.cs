@@ -10,16 +10,9 @@ using Windows.UI.Popups;
 using Windows.UI.StartScreen;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Dalvidex.DbUtils;
-using Dalvidex.Diagnostics;
 using Dalvidex.Interfaces;
-using Dalvidex.Print;
-using Dalvidex.Runtime.Authentication;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Runtime.Core.RefreshPolicy;
-using Dalvidex.Sql;
 using Dalvidex.Ui.Common.Controls;
-using Dalvidex.Ui.Common.EventArgs;
 using Dalvidex.DalvidexUtils;
 using ParserLib.Interfaces;
 

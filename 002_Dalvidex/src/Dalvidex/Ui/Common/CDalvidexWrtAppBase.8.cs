@@ -11,11 +11,8 @@ using Windows.Media;
 using Windows.Graphics.Display;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Messages;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Parser;
-using Dalvidex.Ui.Common.Interfaces;
 using Dalvidex.Ui.Common.Controls;
 
 namespace Dalvidex.Ui.Common

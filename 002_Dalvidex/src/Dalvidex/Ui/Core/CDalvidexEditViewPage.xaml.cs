@@ -7,12 +7,7 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using Dalvidex.Db;
-using Dalvidex.Sql;
-using Dalvidex.Stm;
-using Dalvidex.Sync;
 using Dalvidex.Ui.Common;
-using Dalvidex.Utils;
-using Dalvidex.Wln;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Core

@@ -6,9 +6,7 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Media.Animation;
 using Dalvidex.Db;
-using Dalvidex.Sql;
 using Dalvidex.Ui.Common;
-using Dalvidex.Utils;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Core

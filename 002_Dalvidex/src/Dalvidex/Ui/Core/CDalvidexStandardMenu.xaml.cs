@@ -1,4 +1,3 @@
-using Dalvidex.DalvidexWeb.Controls;
 using WinRTXamlToolkit.Controls.Extensions;
 using Newtonsoft.Json.Linq;
 using Windows.ApplicationModel.Resources;

@@ -19,10 +19,7 @@ using Windows.UI.Xaml.Media.Imaging;
 using Dalvidex.Ui.Common;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Xml;
-using Dalvidex.Xml.Forms;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Data.SchemaModel;
-using Dalvidex.App.Properties;
 
 namespace Dalvidex.Ui.Core
 {

@@ -9,7 +9,6 @@ using Dalvidex.Css;
 using Dalvidex.Ui.Common;
 using Dalvidex.Update.Common;
 using Dalvidex.Update.Core;
-using Dalvidex.Xaml;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Core

@@ -5,7 +5,6 @@ using Windows.Storage;
 using Windows.UI.Xaml.Controls;
 using Dalvidex.Ui.Common;
 using Dalvidex.Update.Common;
-using Dalvidex.Xaml;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Core

@@ -12,7 +12,6 @@ using Dalvidex.Ui.Common;
 using Dalvidex.Interfaces;
 using Dalvidex.DalvidexUtils;
 using System.Collections.Generic;
-using Dalvidex.Serializables.DalvidexWin;
 
 namespace Dalvidex.Ui.Core
 {

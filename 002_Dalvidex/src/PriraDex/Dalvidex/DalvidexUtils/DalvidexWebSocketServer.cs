@@ -6,7 +6,6 @@ using IotWeb.Server;
 using Newtonsoft.Json.Linq;
 using Windows.Storage;
 using Dalvidex.CommonUtils;
-using Dalvidex.IO;
 using Dalvidex.Ui.Common;
 using Dalvidex.DalvidexUtils;
 

@@ -5,7 +5,6 @@ using Windows.UI.Core;
 using WeldaNex;
 using Dalvidex.SqlManage;
 using Dalvidex.Interfaces;
-using Dalvidex.Logging;
 using Dalvidex.Ui.Core;
 using Dalvidex.DalvidexUtils;
 

@@ -9,7 +9,6 @@ using Windows.UI.Xaml.Media.Imaging;
 using Dalvidex.Css;
 using Dalvidex.PlatformUtils;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Ui.Framework;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 using Windows.UI;

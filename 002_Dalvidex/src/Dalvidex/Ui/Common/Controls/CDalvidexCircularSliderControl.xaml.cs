@@ -11,7 +11,6 @@ using Windows.UI.Xaml.Shapes;
 using Windows.UI;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Css;
-using Dalvidex.Runtime.Data;
 using Dalvidex.Runtime.Core;
 
 namespace Dalvidex.Ui.Common.Controls

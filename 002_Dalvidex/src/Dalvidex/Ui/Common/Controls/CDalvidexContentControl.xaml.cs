@@ -4,7 +4,6 @@ namespace Dalvidex.Ui.Common.Controls
     using WinRTXamlToolkit.IO.Extensions;
     using Dalvidex.Css;
     using Dalvidex.Runtime.Core;
-    using Dalvidex.Ui.Chart;
     using Dalvidex.DalvidexUtils;
 
     public sealed partial class CDalvidexContentControl : CDalvidexUiXamlControl, IDalvidexContentControl, IBinderContentControl

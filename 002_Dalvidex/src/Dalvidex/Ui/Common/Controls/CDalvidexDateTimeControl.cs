@@ -16,7 +16,6 @@ using Dalvidex.Css;
 using Dalvidex.Interfaces;
 using Dalvidex.PlatformUtils;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Ui.Common.Etc;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 

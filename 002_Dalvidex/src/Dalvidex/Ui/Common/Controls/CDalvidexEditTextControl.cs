@@ -15,8 +15,6 @@ using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Navigation;
 using Dalvidex.Css;
-using Dalvidex.Resource;
-using Dalvidex.Resource.UI;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.DalvidexUtils;

@@ -12,7 +12,6 @@ using Dalvidex.PlatformUtils;
 using Dalvidex.Runtime.Core;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Xml;
-using Dalvidex.Xsl;
 
 namespace Dalvidex.Ui.Common.Controls
 {

@@ -13,10 +13,8 @@ using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Navigation;
 using Dalvidex.Css;
 using Dalvidex.Runtime.Core;
-using Dalvidex.Ui.Common.Logic;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Xov;
 using Dalvidex.Ui.Common;
 
 namespace Dalvidex.Ui.Common.Controls

@@ -3,9 +3,6 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Log;
-using Dalvidex.Acs;
-using Dalvidex.Acs.FeatIds;
 
 namespace Dalvidex.Ui.Common.Controls
 {

@@ -19,8 +19,6 @@ using Dalvidex.Runtime.Scripting;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
-using Dalvidex.Ui.Common.Apps;
-using Dalvidex.Windows.UsansUi.Common;
 
 
 namespace Dalvidex.Ui.Common.Controls

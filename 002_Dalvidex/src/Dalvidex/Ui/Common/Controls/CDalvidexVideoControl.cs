@@ -25,10 +25,8 @@ using Windows.UI.Xaml.Navigation;
 
 using Dalvidex.Css;
 using Dalvidex.Ui;
-using Dalvidex.Ui.Common.Base;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Xml;
-using Dalvidex.Runtime.Base;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Common.Controls

@@ -3,7 +3,6 @@
 using Windows.Foundation;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Shapes;
-using Dalvidex.UI.ChartControls;
 
 #endregion
 

@@ -7,8 +7,6 @@ using Dalvidex.Css;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Common.Controls;
-using Dalvidex.Ui.Wrt;
-using Dalvidex.Ui.Wrt.DalvidexWrtUtils;
 using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Common.Filter

@@ -15,8 +15,6 @@ using Dalvidex.Ui.Core;
 using PriraDex.Dalvidex.Crypto;
 using Dalvidex.Ui.Common;
 using Dalvidex.DalvidexUtils;
-using Dalvidex.Util;
-using Dalvidex.Http;
 
 namespace PriraDex.Dalvidex.Runtime.Core.Connectors
 {
