@@ -35,6 +35,12 @@ namespace Dalvidex.Xml
         private string m_strDalvidexName;
 
         /// <summary>
+        /// The child reached by GetFirstChild/GetNextSibling. Setting it to null makes the next
+        /// GetNextSibling start again from the first child.
+        /// </summary>
+        public XmlNode m_nodeax;
+
+        /// <summary>
         /// For nodes made by the copying constructor, _node holds only a name and attributes, so
         /// this is empty; the copied text is in getText.
         /// </summary>
@@ -86,6 +92,8 @@ namespace Dalvidex.Xml
                 m_strDalvidexName = _node.Attribute("name").Value;
             else
                 m_strDalvidexName = null;
+            // The element's own text, without the text of its child elements.
+            m_strText = string.Concat(_node.Nodes().OfType<XText>().Select(t => t.Value));
             // The lock object must exist before the background build starts, because BuildChildren
             // locks on it at once.
             m_locker = new object();
@@ -654,6 +662,88 @@ namespace Dalvidex.Xml
         public string getXml()
         {
             return GetXml();
+        }
+
+        public string getValue()
+        {
+            return getText();
+        }
+
+        /// <summary>
+        /// Same as getSafeAttrValue: an absent attribute reads as an empty string.
+        /// </summary>
+        public string GetAttributeString(string AttrName)
+        {
+            return getSafeAttrValue(AttrName);
+        }
+
+        public string getAttr(string AttrName)
+        {
+            return getSafeAttrValue(AttrName);
+        }
+
+        /// <summary>
+        /// The child at Index, or null when there is none.
+        /// </summary>
+        public XmlNode Item(int Index)
+        {
+            return getChildNodes().get(Index);
+        }
+
+        /// <summary>
+        /// The "app" child of a "file" node in the configuration file.
+        /// </summary>
+        public XmlNode GetApp()
+        {
+            return SelectSingleNode("app");
+        }
+
+        public XmlNodeList SelectNodes(string NodeName)
+        {
+            return SelectNodes(NodeName, (XmlNodeList)null);
+        }
+
+        /// <summary>
+        /// Children named NodeName (ignoring case) that carry the attribute AttrName.
+        /// </summary>
+        public List<XmlNode> selectNodesToList(string NodeName, string AttrName)
+        {
+            EnsureBuilt();
+            lock (m_locker)
+            {
+                return m_children.Where(x => x.getName().Equals(NodeName, StringComparison.OrdinalIgnoreCase) && x.attrExists(AttrName)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Starts walking the children: returns the first one (or null) and gives the index of the
+        /// next one in NextSibling, -1 when there is none.
+        /// </summary>
+        public XmlNode GetFirstChild(out int NextSibling)
+        {
+            m_nodeax = null;
+            return GetNextSibling(out NextSibling);
+        }
+
+        public XmlNode getFirstChild(out int NextSibling)
+        {
+            return GetFirstChild(out NextSibling);
+        }
+
+        /// <summary>
+        /// The child after the one GetFirstChild or the last call returned, or null at the end.
+        /// The end clears the cursor, so a further call starts again from the first child.
+        /// </summary>
+        public XmlNode GetNextSibling(out int NextSibling)
+        {
+            var kids = getChildren();
+            int idx = m_nodeax == null ? 0 : kids.IndexOf(m_nodeax) + 1;
+            // A cursor that is no longer a child ends the walk.
+            if (m_nodeax != null && idx == 0)
+                idx = kids.Count;
+            m_nodeax = idx < kids.Count ? kids[idx] : null;
+            NextSibling = idx + 1 < kids.Count ? idx + 1 : -1;
+            return m_nodeax;
         }
 
         /// <summary>

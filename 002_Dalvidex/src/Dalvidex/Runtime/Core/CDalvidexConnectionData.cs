@@ -149,7 +149,7 @@ namespace Dalvidex.Runtime.Core
         xmlNode = this.m_dbms.Data.SelectSingleNode("filter");
         if (xmlNode != null)
         {
-          XmlNodeList xmlNodeList = xmlNode.SelectNodes("oper", Utils.PROP_ATTR_NAME, (object) OperName, new XmlNodeList());
+          XmlNodeList xmlNodeList = xmlNode.SelectNodes("oper", Utils.PROP_ATTR_NAME, OperName, new XmlNodeList());
           foreach (XmlNode xmlNode1 in xmlNodeList)
           {
             if (xmlNode1.getAttrValue("type").Equals("N", StringComparison.OrdinalIgnoreCase))
@@ -181,7 +181,7 @@ namespace Dalvidex.Runtime.Core
       }
       if (xmlNode != null)
       {
-        foreach (XmlNode xmlNode2 in xmlNode.SelectNodes("oper", Utils.PROP_ATTR_NAME, (object) OperName, new XmlNodeList()))
+        foreach (XmlNode xmlNode2 in xmlNode.SelectNodes("oper", Utils.PROP_ATTR_NAME, OperName, new XmlNodeList()))
         {
           if (xmlNode2.getAttrValue("type").Equals("T", StringComparison.OrdinalIgnoreCase))
           {
@@ -580,7 +580,7 @@ namespace Dalvidex.Runtime.Core
         // SetPlatform must be called before this setter, or platform-specific attributes are
         // ignored.
         if (!CStringUtils.IsEmptyString(this.m_strPlatform))
-          this.m_platform = this.m_xmlNodeData.SelectSingleNode("platform", Utils.PROP_ATTR_NAME, (object) this.m_strPlatform);
+          this.m_platform = this.m_xmlNodeData.SelectSingleNode("platform", Utils.PROP_ATTR_NAME, this.m_strPlatform);
         // Values go through the property setters so their modified flags are set. LoadDbms then
         // will not overwrite them.
         string s1 = this.GetNodeValue("prefix");
