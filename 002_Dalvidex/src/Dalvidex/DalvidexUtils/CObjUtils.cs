@@ -10,6 +10,14 @@ namespace Dalvidex.DalvidexUtils
     public class CObjUtils
     {
         /// <summary>
+        /// True for null and DBNull.
+        /// </summary>
+        public static bool IsEmptyObject(Object Value)
+        {
+            return Value == null || Value is DBNull;
+        }
+
+        /// <summary>
         /// Compares two Objects for equality
         /// </summary>
         /// <param name="Object1">Original object</param>

@@ -962,6 +962,38 @@ namespace Dalvidex.DalvidexUtils
             return string.Compare(lSource, lTarget, ComparisonType);
         }
 
+        /// <summary>
+        /// Trims TrimChars (white space when null) from both ends; null gives an empty string.
+        /// </summary>
+        public static string SafeTrim(string Value, char[] TrimChars)
+        {
+            if (Value == null) return string.Empty;
+            return Value.Trim(TrimChars);
+        }
+
+        /// <summary>
+        /// Decodes UTF-8 bytes, dropping a leading byte order mark. Null gives an empty string.
+        /// </summary>
+        public static string Utf8ToUnicode(byte[] Data)
+        {
+            if (Data == null) return string.Empty;
+            int nStart = (Data.Length >= 3 && Data[0] == 0xEF && Data[1] == 0xBB && Data[2] == 0xBF) ? 3 : 0;
+            return Encoding.UTF8.GetString(Data, nStart, Data.Length - nStart);
+        }
+
+        /// <summary>
+        /// Upper case (invariant culture); null gives an empty string.
+        /// </summary>
+        public static string ConvertToUpper(string Value)
+        {
+            return SafeToString(Value).ToUpperInvariant();
+        }
+
+        public static string CreateGuidString()
+        {
+            return Guid.NewGuid().ToString();
+        }
+
 
     }//End of class
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Windows.Foundation.Diagnostics;
 
 namespace Dalvidex.DalvidexUtils
 {
@@ -12,6 +13,15 @@ namespace Dalvidex.DalvidexUtils
         {
             string text = (args == null || args.Length == 0) ? format : string.Format(format, args);
             Debug.WriteLine("[" + (source != null ? source.Name : "Dalvidex") + "] " + text);
+        }
+
+        /// <summary>
+        /// A line for the debug output, prefixed with its level.
+        /// </summary>
+        public static void LogWrite(LoggingLevel Level, string format, params object[] args)
+        {
+            string text = (args == null || args.Length == 0) ? format : string.Format(format, args);
+            Debug.WriteLine("[" + Level + "] " + text);
         }
 
         public static void DebugLog(Exception ex)

@@ -118,6 +118,7 @@ namespace Dalvidex.DalvidexUtils
         public static string COLL_FILE = "file";                                         //file collection
         public static string COLL_BUTTON = "button";                                     //button collection
         public static string COLL_LOGIN_COLL = "login-coll";                             //login collection used to identify application user
+        public static string CONN_CONN = "conn";                                         //connection node inside <connections> of the dbms file
         public static string COLL_LOGOF_COLL = "logoff-coll";                            //logoff collection (for clearing authentication token)
         public static string COLL_CELL_BORDER_COLOR = "cell-border-color";               //default grid style colors
         public static string COLL_CELL_BORDER_WIDTH = "cell-border-width";               //default grid style size
@@ -242,6 +243,8 @@ namespace Dalvidex.DalvidexUtils
 
         //Node tag attributes
         public static string NODE_ATTR_SHOW_WAIT_DIALOG = "show-wait-dialog";//Force app wait dialog even in web browser
+        public static string NODE_ATTR_REFRESH = "refresh";                  //older flag: refresh the page after the action
+        public static string NODE_ATTR_REFRESH_PROPS = "refresh-props";      //app variables copied to the page before its refresh
 
         public static string PROP_ATTR_LABEL_LEFT = "label-left";           //Defines the left position of the property label text inside the label control
         public static string PROP_ATTR_LABEL_TOP = "label-top";             //Defines the top position of the property label text inside the label control
@@ -447,6 +450,7 @@ namespace Dalvidex.DalvidexUtils
         public static string PROP_ATTR_BLEND_BGCOLOR = "blend-bgcolor-with-image";
 
         public static string PROP_ATTR_CLASSID = "classid";
+        public static string PROP_ATTR_CLASS = "class";                     //class that implements the collection's page (logon UI)
 
         public static string PROP_ATTR_DAY_INDEX = "day-index";
         public static string PROP_ATTR_YEAR_VIEWMODE = "year-viewmode";
@@ -665,6 +669,8 @@ namespace Dalvidex.DalvidexUtils
         /// 'vbscript'. Both spellings are listed so that either one can be matched exactly.
         /// </summary>
         public static string LANGUAGE_VBSCRIPT_CASED = "VBScript";
+
+        public static int DALVIDEX_ERROR_NONE = 0;                                       //no error
 
         //Extension execution and return value treatment
         public static int ERROR_HANDLING_MODE_EXCEPTION = 1;

@@ -217,7 +217,7 @@ namespace Dalvidex.Runtime.Core
                             }
                             catch (Exception e)
                             {
-                                DebugLogger.Log(GetType(), e.Message);
+                                Dalvidex.DalvidexUtils.LoggerManager.DebugLog(GetType(), e.Message);
                                 break; //finish logger
                             }
                         }

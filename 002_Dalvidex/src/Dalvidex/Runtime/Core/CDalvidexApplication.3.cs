@@ -676,7 +676,7 @@ namespace Dalvidex.Runtime.Core
 			}
 			else
 			{
-				dbms = Utils.AppNodeAttribute?.getAttrValue("dbms");
+				dbms = appNode?.getAttrValue("dbms");
 				if (dbms == null)
 				{
 					strConnString = appNode.getAttrValue("connstring");
@@ -1462,8 +1462,8 @@ namespace Dalvidex.Runtime.Core
 					encoding = UseEncoding;
 				else
 				{
-					if (!CObjectUtils.IsEmptyObject(AppNodeAttribute))
-						encoding = AppNodeAttribute.getAttrValue("encoding");
+					if (!CObjUtils.IsEmptyObject(AppNode))
+						encoding = AppNode.getAttrValue("encoding");
 					else
 						encoding = string.Empty;
 

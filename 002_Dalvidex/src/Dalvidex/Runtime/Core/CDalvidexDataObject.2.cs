@@ -13,7 +13,6 @@ using Dalvidex.Xml;
 using WeldaNex;
 using static Dalvidex.DalvidexUtils.CStringUtils;
 using static Dalvidex.DalvidexUtils.CNumberUtils;
-using static Dalvidex.DalvidexUtils.CDateTimeUtils;
 using static Dalvidex.DalvidexUtils.CDalvidexStringExtensions;
 using Dalvidex.DalvidexUtils;
 

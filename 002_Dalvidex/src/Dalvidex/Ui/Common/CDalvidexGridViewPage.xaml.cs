@@ -8,7 +8,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.Graphics.Display;
 using Windows.UI.Xaml.Input;
 using Microsoft.Toolkit.Uwp.UI.Controls;
-using Uri = Dalvidex.DalvidexUtils.CExUri;
 using Windows.UI.Core;
 using System.Threading.Tasks;
 using Windows.UI.Xaml.Media;
