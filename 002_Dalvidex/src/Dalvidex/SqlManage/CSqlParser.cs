@@ -362,7 +362,7 @@ namespace Dalvidex.SqlManage
         }
 
         /// <summary>
-        /// Returns null for SQLTYPE_UNKNOWN and whenever the generator for the type has nothing to
+        /// Returns null for SQLTYPE_UNKNOWN or SQLTYPE_ERROR and whenever the generator for the type has nothing to
         /// write. PutFieldsInOrder matters only for INSERT and UPDATE.
         /// </summary>
         public string RegenerateSql(bool PutFieldsInOrder)
@@ -607,7 +607,7 @@ namespace Dalvidex.SqlManage
 
             m_status = ParserStatus.PARSER_KEYWORD;
             // The keyword picks the parser, and any other token, including a space after "(",
-            // gives SQLTYPE_UNKNOWN. INSERT, UPDATE and DELETE continue from the current position,
+            // gives SQLTYPE_ERROR. INSERT, UPDATE and DELETE continue from the current position,
             // while the SELECT parser restarts at index 0.
             switch (strFieldToken.ToLower())
             {
@@ -624,19 +624,19 @@ namespace Dalvidex.SqlManage
                     bRet = ParseSelectStatement();
                     break;
                 default:
-                    return (m_sqlType = SqlType.SQLTYPE_UNKNOWN);
+                    return (m_sqlType = SqlType.SQLTYPE_ERROR);
             }
 
             // Si no se pudo parsear la sentencia salga...
             if (!bRet) 
-                return (m_sqlType = SqlType.SQLTYPE_UNKNOWN);
+                return (m_sqlType = SqlType.SQLTYPE_ERROR);
 
             // El numero de parentesis restantes debe ser igual al de parentesis al principio
             if (parenthesisCount > 0)
             {
                 // Each leading "(" must be matched by a ")" token read right after the statement.
                 // The first other token stops the matching, and any unmatched count makes the
-                // result SQLTYPE_UNKNOWN.
+                // result SQLTYPE_ERROR.
                 do
                 {
                     bIsToken = false;
@@ -651,7 +651,7 @@ namespace Dalvidex.SqlManage
                 while (bIsToken);
 
                 if (parenthesisCount > 0)
-                    return (m_sqlType = SqlType.SQLTYPE_UNKNOWN);
+                    return (m_sqlType = SqlType.SQLTYPE_ERROR);
             }
 
             return m_sqlType;

@@ -23,7 +23,7 @@ namespace Dalvidex.Runtime.Core
     {
         protected object m_locker = new object();
         protected string m_strRplFilename;          // Contiene la ruta completa al fichero de configuracion de la replica "rpldefs.xml"
-        protected WeldaNex.CDalvidexConnection m_Conn;   // Conexion explicita hasta el servidor, creada en el constructor
+        protected WeldaNex.CDalvidexSqliteConnection m_Conn;   // Conexion explicita hasta el servidor, creada en el constructor
         protected long m_nSessionIdCounter = 0;
         protected bool m_bSessionIdChecked = false;
         protected bool m_bHasSessionId = false;
@@ -82,7 +82,7 @@ namespace Dalvidex.Runtime.Core
                         // GetNewConnection calls CheckSessionId again while the flag is false.
                         // Setting it afterwards would recurse.
                         m_bSessionIdChecked = true;
-                        using (var conn = m_Conn = (WeldaNex.CDalvidexConnection)GetNewConnection())
+                        using (var conn = (WeldaNex.CDalvidexSqliteConnection)GetNewConnection())
                         {
                             // This only tests whether the SESSIONID column exists. If the query
                             // fails, the catch leaves m_bHasSessionId false. Whether any rows come
@@ -179,7 +179,7 @@ namespace Dalvidex.Runtime.Core
 
         public override WeldaNex.DbConnection GetNewConnection()
         {
-            var NewConnection = new WeldaNex.CDalvidexConnection();
+            var NewConnection = new WeldaNex.CDalvidexSqliteConnection();
             // A failed connection yields null, and callers treat null as "no connection".
             if (NewConnection == null)
                 return null;
@@ -622,10 +622,10 @@ namespace Dalvidex.Runtime.Core
             {
                 if (!String.IsNullOrEmpty(m_strConnString))
                 {
-                    m_Conn = new WeldaNex.CDalvidexConnection(m_strConnString);
+                    m_Conn = new WeldaNex.CDalvidexSqliteConnection(m_strConnString);
                 }
                 else
-                    m_Conn = new WeldaNex.CDalvidexConnection();
+                    m_Conn = new WeldaNex.CDalvidexSqliteConnection();
             }
             else
                 return;
