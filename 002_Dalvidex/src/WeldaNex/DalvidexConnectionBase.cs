@@ -72,14 +72,11 @@ namespace WeldaNex
         }
 
         /// <summary>
-        /// Parses the text and runs it through Execute(CSqlParser).
+        /// A read-only connection (the Remote one hands its parsed sentences here) runs no statements.
         /// </summary>
         public override bool Execute(string Sentence)
         {
-            CSqlParser parser = new CSqlParser("ROWID");
-            if (parser.ParseSqlString(Sentence) == SqlType.SQLTYPE_ERROR)
-                throw new DbException(1, "Syntax error. The sentence cannot be parsed.");
-            return Execute(parser);
+            throw new NotSupportedException(GetType().Name + " does not execute statements.");
         }
 
         public override DbDataReader CreateDataReader(CSqlParser Sentence) => CreateDataReader(Sentence.RegenerateSql(), -1, false);

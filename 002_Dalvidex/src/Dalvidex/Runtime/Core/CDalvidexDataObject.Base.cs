@@ -506,7 +506,7 @@ namespace Dalvidex.Runtime.Core
                                     {
                                         try
                                         {
-                                            lId = connData.RetrieveNumericKey(FixedObjectName, fldName, m_owner.RowIdFieldName, strFieldValue);
+                                            lId = connData.RetrieveNumericKey(FixedUpdateObjectName, fldName, m_owner.RowIdFieldName, strFieldValue);
                                         }
                                         catch (Exception ex)
                                         {

@@ -198,6 +198,11 @@ namespace Dalvidex.Runtime.Core
             NewConnection.SqlFieldName = m_strSqlFieldName;
             NewConnection.Encoding = m_encoding;
 
+            // A replicating datasource finds its replication file first (IsReplicating is set
+            // after NodeData, so this runs on a later connection than the first).
+            if (m_bIsReplicating && CStringUtils.IsEmptyString(m_strRplFilename))
+                Initialize();
+
             // m_bDbmsChecked is set before LoadDbms, so the dbms is loaded at most once, even if
             // the load yields nothing. The second argument is true when no replication file name
             // is set.

@@ -158,11 +158,13 @@ namespace Dalvidex.Runtime.Core.Connectors
             CDalvidexJsonDataReader Reader = null;
             try
             {
+                // In OData mode the sentence must parse; it is sent as the parser writes it.
                 if ((m_nFlags & FLAG_XONEJSONODATA) != 0)
                 {
                     Dalvidex.SqlManage.CSqlParser Parser = new Dalvidex.SqlManage.CSqlParser("ROWID");
-                    Parser.ParseSqlString(Sentence);
-                    return this.CreateDataReader(Parser);
+                    if (Parser.ParseSqlString(Sentence) == Dalvidex.SqlManage.SqlType.SQLTYPE_ERROR)
+                        throw new Exception("DalvidexJsonConnection::CreateDataReader failed. Invalid sentence.");
+                    Sentence = Parser.RegenerateSql();
                 }
 
                 JObject TempData = GetResponseObject(Sentence, MaxRows);
@@ -249,11 +251,12 @@ namespace Dalvidex.Runtime.Core.Connectors
 
         private byte[] SendGetRequest(string Data)
         {
+            // The data starts the query string, or is added to one the URL already has.
             string strRequestUrl = m_strUrl;
-            if (!strRequestUrl.EndsWith("?", StringComparison.Ordinal))
-                strRequestUrl += "&";
-            else
+            if (!strRequestUrl.Contains("?"))
                 strRequestUrl += "?";
+            else if (!strRequestUrl.EndsWith("?", StringComparison.Ordinal))
+                strRequestUrl += "&";
 
             strRequestUrl += Data;
 

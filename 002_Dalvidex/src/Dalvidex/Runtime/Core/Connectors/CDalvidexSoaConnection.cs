@@ -138,6 +138,13 @@ namespace Dalvidex.Runtime.Core.Connectors
     
         string soapMessage = GenerateSoapMessage(Data);
         var content = new StringContent(soapMessage, Encoding.UTF8, "application/soap+xml");
+        // SOAP 1.2 carries the action in the content type; the service credentials go as basic
+        // authentication.
+        if (!CStringUtils.IsEmptyString(m_strSoapAction))
+          content.Headers.ContentType.Parameters.Add(new System.Net.Http.Headers.NameValueHeaderValue("action", "\"" + m_strSoapAction + "\""));
+        if (!CStringUtils.IsEmptyString(m_strSoapUser))
+          httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(m_strSoapUser + ":" + m_strSoapPass)));
         var postTask = httpClient.PostAsync(strUrl, content);
   
         // Blocks the calling thread in 1 ms steps until the post completes, instead of awaiting.
@@ -335,26 +342,25 @@ namespace Dalvidex.Runtime.Core.Connectors
       CDalvidexSoaDataReader dr = null;
       try
       {
+        // In OData mode the sentence must parse; it is sent as the parser writes it.
         if ((m_nFlags & FLAG_XONEJSONODATA) != 0)
         {
           var sql = new CSqlParser("ROWID");
-          sql.ParseSqlString(Sentence);
-          return CreateDataReader(sql);
+          if (SqlType.SQLTYPE_ERROR == sql.ParseSqlString(Sentence))
+            throw new Exception("Sentence syntax error.");
+          Sentence = sql.RegenerateSql();
         }
-        else
-        {
-          // Each call sends its own request; the reply must be XML that the reader can split into
-          // rows.
-          string responseContent = GetResponse(Sentence, MaxRows);
-          XmlDocument xml = new XmlDocument();
-          if (!xml.LoadXml(responseContent)) throw new Exception("Invalid SOAP result.");
-          
-          dr = new CDalvidexSoaDataReader();
-          dr.Connection = this;
-          dr.LoadData(xml);
+        // Each call sends its own request; the reply must be XML that the reader can split into
+        // rows.
+        string responseContent = GetResponse(Sentence, MaxRows);
+        XmlDocument xml = new XmlDocument();
+        if (!xml.LoadXml(responseContent)) throw new Exception("Invalid SOAP result.");
+        
+        dr = new CDalvidexSoaDataReader();
+        dr.Connection = this;
+        dr.LoadData(xml);
 
-          return dr;
-        }
+        return dr;
 
       }
       catch (Exception)

@@ -295,17 +295,22 @@ namespace Dalvidex.Runtime.Core.Connectors
     #region private class methods
 
     /// <summary>
-    /// The root must have exactly one child, the body. Otherwise nothing is loaded, and Read throws
-    /// "Resultset is not open".
+    /// The rows are read from the envelope's Body, which may follow a Header, or from the root's
+    /// only child. Without either nothing is loaded, and Read throws "Resultset is not open".
     /// </summary>
     internal void LoadData(XmlDocument SourceData)
     {
       var root = SourceData.getRootNode();
       if (null == root) return;
 
-      if (root.ChildNodes.Count != 1) return;
+      XmlNode body = null;
+      foreach (XmlNode child in root.ChildNodes)
+        if (child.Name == "Body")
+          body = child;
+      if (null == body && root.ChildNodes.Count == 1)
+        body = root.ChildNodes[0];
+      if (null == body) return;
 
-      var body = root.ChildNodes[0];
       LoadData(body);
     }
 

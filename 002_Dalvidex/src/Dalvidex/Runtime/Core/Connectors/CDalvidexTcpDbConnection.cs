@@ -28,6 +28,7 @@ namespace Dalvidex.Runtime.Core.Connectors {
         protected uint m_nNode;
         protected bool m_bCompress;
         protected Windows.Networking.Sockets.StreamSocket m_sck;
+        protected bool m_bDisposed;
 
         public override string ConnectionString {
             get {
@@ -145,7 +146,7 @@ namespace Dalvidex.Runtime.Core.Connectors {
             }
             finally {
                 m_strOpenToken = null;
-                if(null == Pool)
+                if(null == Pool || m_bDisposed)
                     m_state = ConnectionState.Closed;
                 else
                     Pool.PoolConnection(this);
@@ -263,6 +264,7 @@ namespace Dalvidex.Runtime.Core.Connectors {
         }
 
         protected override void Dispose(bool disposing) {
+            m_bDisposed = true;
             if(disposing) {
                 if(null != m_sck)
                     m_sck.Dispose();
@@ -272,11 +274,28 @@ namespace Dalvidex.Runtime.Core.Connectors {
         }
 
         internal object ExecuteReplicatedSentence(CSqlParser Sentence) {
+            return ExecuteSentence(Sentence.RegenerateSql(), true);
+        }
+
+        /// <summary>
+        /// A plain sentence runs on the server without replication.
+        /// </summary>
+        public override bool Execute(string Sentence) {
+            try {
+                ExecuteSentence(Sentence, false);
+                return true;
+            }
+            catch {
+                return false;
+            }
+        }
+
+        internal object ExecuteSentence(string Sentence, bool Replicate) {
             JObject request = new JObject();
             request["Command"] = "Execute";
             request["Database"] = m_strDbId;
-            request["Sentence"] = Sentence.RegenerateSql();
-            request["Replicate"] = true; 
+            request["Sentence"] = Sentence;
+            request["Replicate"] = Replicate;
             if(!CStringUtils.IsEmptyString(m_strOpenToken))
                 request["Connection"] = m_strOpenToken;
 
@@ -552,15 +571,14 @@ namespace Dalvidex.Runtime.Core.Connectors {
                         throw new Exception("Error opening temporal connection.");
                 }
 
-                if(!Replicate)
-                    return ExecuteSqlString(conn, Sentence.RegenerateSql(), Replicate);
-
                 CDalvidexTcpDbConnection c = conn as CDalvidexTcpDbConnection;
                 if(null == c)
                     throw new Exception("Invalid connection type.");
 
+                // Replicated or not, the server's answer gives the affected count and insert id
+                // that Save and RetrieveNumericKey read.
                 m_strLastInsertedTable.Value = Sentence.TableName;
-                JObject answer = c.ExecuteReplicatedSentence(Sentence) as JObject;
+                JObject answer = c.ExecuteSentence(Sentence.RegenerateSql(), Replicate) as JObject;
                 int rows_affectted = 0;
                 try {
                     rows_affectted = answer["RowsAffected"].Value<int>();
@@ -650,7 +668,7 @@ namespace Dalvidex.Runtime.Core.Connectors {
         }
 
         public override long LastAffectedRecords(string TableName) {
-            if(TableName.Equals(m_strLastInsertedTable.Value, StringComparison.InvariantCultureIgnoreCase) && 0 < m_nLastInsertedId.Value) {
+            if(TableName.Equals(m_strLastInsertedTable.Value, StringComparison.InvariantCultureIgnoreCase)) {
                 return m_nLastRecordsAffected.Value;
             }
 
