@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using Dalvidex.DalvidexUtils;
 using Jint.Native;
+using Dalvidex.Runtime.Core;
 
 namespace Dalvidex.Runtime.Scripting
 {

@@ -1,6 +1,7 @@
 using System;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.DalvidexUtils;
+using Dalvidex.Runtime.Core;
 
 namespace Dalvidex.Runtime.Scripting
 {

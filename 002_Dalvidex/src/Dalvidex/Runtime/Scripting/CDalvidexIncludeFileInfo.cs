@@ -3,6 +3,7 @@ using Dalvidex.DalvidexUtils;
 using Esprima;
 using Esprima.Ast;
 using ParserLib;
+using Dalvidex.Runtime.Core;
 
 namespace Dalvidex.Runtime.Scripting
 {

@@ -2223,6 +2223,7 @@ namespace Dalvidex.Runtime.Scripting
             "cint",
             "cstr",
             "cdbl",
+            "csng",
             "cdate",
             "instr",
             "mid",
