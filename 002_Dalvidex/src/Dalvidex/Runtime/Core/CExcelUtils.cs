@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using Jint;
 using ParserLib;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Runtime.Scripting;
@@ -33,7 +34,7 @@ namespace Dalvidex.Runtime.Core
         private DalvidexLanguageType m_lang;
 
         private System.Text.StringBuilder m_includes;
-        private List<Esprima.Ast.Program> m_lstJsIncludedScripts;
+        private List<Acornima.Ast.Program> m_lstJsIncludedScripts;
 
 
         #region Constructors
@@ -46,7 +47,7 @@ namespace Dalvidex.Runtime.Core
             {
                 m_javascript = new Jint.Engine(cfg => cfg.AllowClr());
                 m_lang = DalvidexLanguageType.Javascript;
-                m_lstJsIncludedScripts = new List<Esprima.Ast.Program>();
+                m_lstJsIncludedScripts = new List<Acornima.Ast.Program>();
             }
             else if (m_strLanguage.Equals(Utils.LANGUAGE_VBSCRIPT, StringComparison.Ordinal))
             {
@@ -150,7 +151,7 @@ namespace Dalvidex.Runtime.Core
             m_lstVbsIncludedScripts.Add(Script);
         }
 
-        public IncludeFileData AddIncludedScript(string Filename, Esprima.Ast.Program Script)
+        public IncludeFileData AddIncludedScript(string Filename, Acornima.Ast.Program Script)
         {
             m_lstJsIncludedScripts.Add(Script);
             string strName = string.Empty;
@@ -212,14 +213,15 @@ namespace Dalvidex.Runtime.Core
                 if (CStringUtils.IsEmptyString(ScriptText.Trim())) return null;
                 else
                 {
-                    var parser = new Esprima.JavaScriptParser(ScriptText);
-                    Esprima.Ast.Program program = parser.ParseProgram();
+                    Acornima.Ast.Program program = ParseProgram(ScriptText, ScriptName);
 
+                    // The functions the include files declare are declared in this engine too.
                     foreach (var includedProgram in m_lstJsIncludedScripts)
                     {
-                        foreach (var function in includedProgram.HoistingScope.FunctionDeclarations)
+                        foreach (var statement in includedProgram.Body)
                         {
-                            program.HoistingScope.FunctionDeclarations.Add(function);
+                            if (statement is Acornima.Ast.FunctionDeclaration)
+                                m_javascript.Execute(SourceOf(includedProgram, statement), includedProgram.Location.SourceFile);
                         }
                     }
                     return RunScript(program);
@@ -228,22 +230,37 @@ namespace Dalvidex.Runtime.Core
             else throw new CDalvidexFailException(-19, "Unknown language' " + m_strLanguage +"'");
         }
 
-        public object RunScript(Esprima.Ast.Program program)
+        /// <summary>
+        /// Parses a JavaScript program (a syntax error throws Acornima.ParseErrorException). The
+        /// program keeps its source text, which Jint 4 executes: it runs no tree built outside it.
+        /// </summary>
+        public static Acornima.Ast.Program ParseProgram(string Source, string SourceName = null)
+        {
+            Acornima.Ast.Program program = new Acornima.Parser().ParseScript(Source, SourceName);
+            program.UserData = Source;
+            return program;
+        }
+
+        private static string SourceOf(Acornima.Ast.Program Program, Acornima.Ast.Node Node = null)
+        {
+            string source = (string)Program.UserData;
+            return Node == null ? source : source.Substring(Node.Start, Node.End - Node.Start);
+        }
+
+        public object RunScript(Acornima.Ast.Program program)
         {
             object result = null;
             try
             {
-                Esprima.JavaScriptParser parserEvents = new Esprima.JavaScriptParser("function createObject(input){ return appData.createObject(input);}");
-                Esprima.Ast.Program programEvents = parserEvents.ParseProgram();
-                foreach (var function in programEvents.HoistingScope.FunctionDeclarations)
-                    program.HoistingScope.FunctionDeclarations.Add(function);
+                m_javascript.Execute("function createObject(input){ return appData.createObject(input);}");
 
                 if (program == null) return result;
-                else result = m_javascript.Execute(program);
+                else result = m_javascript.Execute(SourceOf(program), program.Location.SourceFile);
             }
             catch (Exception e)
             {
                 LoggerManager.DebugLog(this.GetType(), string.Format("DalvidexScriptingContext::RunScript(JS) failed: {0}", e.Message));
+                throw;
             }
             return result;
         }
