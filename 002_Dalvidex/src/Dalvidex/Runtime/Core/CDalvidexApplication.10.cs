@@ -24,10 +24,6 @@ using System.ServiceModel.Channels;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NotificationsExtensions;
-using NotificationsExtensions.Badges;
-using NotificationsExtensions.Tiles;
-using NotificationsExtensions.Toasts;
 
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Resources.Core;
@@ -55,19 +51,16 @@ using Windows.Security.Authentication.OnlineId;
 
 namespace Dalvidex.Runtime.Core
 {
-	[Guid("8C7BB0D2-DEF7-4a7f-8355-916E66198366")]
-
 	public partial class CDalvidexApplication : Dalvidex.Interfaces.IDalvidexApp, ParserLib.IScriptRuntime, ParserLib.IRuntimeObject,
 		ICASDataApp, ParserLib.Interfaces.IDebugger, Dalvidex.Interfaces.IDalvidexFileUtils, IDisposable,
 		ParserLib.Interfaces.IDebuggingProcess, Dalvidex.Interfaces.IScriptLineCacheHolder
 	{
-		public delegate void CodeLineChanged(int NewLine);
 		protected delegate object DalvidexAppMethodCaller(CDalvidexApplication Appl,string FunctionName,
 			ParserLib.InvokeType FunctionType,object[] FunctionParams);
 
 		/// <summary>
-		/// Each file helper returns null when no file utility object is set, so callers must handle
-		/// a null result.
+		/// The file helpers go to the file utility object; without one, the image helpers return
+		/// null and the stream helpers open the file at its write path.
 		/// </summary>
 		public async Task<Uri> GetFileUriAsync(string FileName,int timeout)
 		{
@@ -92,7 +85,7 @@ namespace Dalvidex.Runtime.Core
 			if(m_fileUtils!=null)
 				return await m_fileUtils.OpenStreamAsync(FileName);
 
-			return null;
+			return File.OpenRead(GetAbsoluteWritePath(FileName));
 		}
 
 		public async Task<Stream>
@@ -101,7 +94,23 @@ namespace Dalvidex.Runtime.Core
 			if(m_fileUtils!=null)
 				return await m_fileUtils.OpenStreamForWriteAsync(FileName);
 
-			return null;
+			// Without file utilities the file is created here, with any missing directories;
+			// FileMode.Create truncates an existing file, and a failure gives null.
+			try
+			{
+				var fileName = GetAbsoluteWritePath(FileName);
+				var dir = Path.GetDirectoryName(fileName);
+
+				if (!Directory.Exists(dir))
+					Directory.CreateDirectory(dir);
+
+				return File.Open(fileName, FileMode.Create);
+			}
+			catch (Exception e)
+			{
+				System.Diagnostics.Debug.WriteLine(e);
+				return null;
+			}
 		}
 
 		/// <summary>

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ParserLib;
-using ParserLib.Debugging;
 using ParserLib.Interfaces;
 using Windows.Foundation.Collections;
 using Windows.Storage;
@@ -17,9 +16,7 @@ using Windows.System;
 using Windows.UI.Core;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core.Connectors;
-using Dalvidex.Runtime.Core.Tools;
 using Dalvidex.Runtime.Scripting;
-using FileInfo = Dalvidex.Runtime.Core.Tools.FileInfo;
 
 namespace Dalvidex.Runtime.Core
 {
@@ -997,7 +994,7 @@ namespace Dalvidex.Runtime.Core
         public virtual async Task<CDalvidexDataCollection> GetSysCollectionAsync(string CollName)
         {
             var strSysCollectionName = GetSysCollName(CollName);
-            return GetCollection(strSysCollectionName);
+            return await GetCollectionAsync(strSysCollectionName);
         }
         /// <summary>
         ///     Generates an unique function name for the node prefixed by an @. The nodes are processed

@@ -19,7 +19,6 @@ using Dalvidex.Xml;
 using ParserLib;
 using Dalvidex.DalvidexUtils;
 using WeldaNex;
-using Esprima;
 using System.Windows;
 using Windows.System.Diagnostics;
 using Windows.ApplicationModel.Core;
@@ -1195,9 +1194,16 @@ namespace Dalvidex.Runtime.Core
 			return collToReturn;
 		}
 
-		async Task<CDalvidexDataCollection> LoadCollectionAsync(string CollName)
+		/// <summary>
+		/// Asynchronous collection loading function used to load a collection afterwards. A
+		/// collection already in m_lstCollections is returned without reloading.
+		/// </summary>
+		public async Task<CDalvidexDataCollection> LoadCollectionAsync(string CollName)
 		{
 			XmlNode collNode = null;
+
+			if (m_lstCollections.TryGetValue(CollName, out CDalvidexDataCollection DataColl))
+				return DataColl;
 
 			if (m_xmlConfigFile == null)
 				return null;
@@ -1249,18 +1255,6 @@ namespace Dalvidex.Runtime.Core
 			m_lstCollections[CollName] = collToReturn;
 
 			return collToReturn;
-		}
-
-		/// <summary>
-		/// Only names recorded by LoadExternalCollectionIndex are loaded; any other name gives
-		/// null.
-		/// </summary>
-		async Task<XmlNode> LoadExternalCollection(string CollName)
-		{
-			if (!m_lstCollectionFileMap.ContainsKey(CollName))
-				return null;
-
-			return await Task.Run(() => LoadExternalCollectionFromIndex(CollName));
 		}
 
 		bool InsertCollNodeIntoStructure(XmlNode Node)
@@ -1445,6 +1439,10 @@ namespace Dalvidex.Runtime.Core
 				if (this is not IDalvidexFileUtils fileUtils)
 					return null;
 
+				// Relative names (collindex.xml, <coll>.xml) are taken from the app folder.
+				if (!Path.IsPathRooted(FileName))
+					FileName = GetAbsolutePath(FileName, true);
+
 				byte[] data;
 				try
 				{
@@ -1462,8 +1460,8 @@ namespace Dalvidex.Runtime.Core
 					encoding = UseEncoding;
 				else
 				{
-					if (!CObjectUtils.IsEmptyObject(AppNodeAttribute))
-						encoding = AppNodeAttribute.getAttrValue("encoding");
+					if (!CObjectUtils.IsEmptyObject(AppNode))
+						encoding = AppNode.getAttrValue("encoding");
 					else
 						encoding = string.Empty;
 

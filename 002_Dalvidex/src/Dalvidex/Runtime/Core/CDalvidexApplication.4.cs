@@ -25,8 +25,6 @@ namespace Dalvidex.Runtime.Core
 	//
 	public partial class CDalvidexApplication : IDalvidexApp, IScriptRuntime, IRuntimeObject, ICASDataApp, IDebugger, IDalvidexFileUtils, IDisposable, IDebuggingProcess, IScriptLineCacheHolder
 	{
-		public delegate void CodeLineChanged(int newLineNumber);
-
 		/// <summary>
 		/// Runs an included JavaScript program in a fresh context. It copies each top-level var
 		/// into the shared JavaScript globals under its name, so later contexts can see it. Then it

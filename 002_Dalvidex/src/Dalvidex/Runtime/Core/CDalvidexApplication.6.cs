@@ -858,41 +858,6 @@ namespace Dalvidex.Runtime.Core
             return GetImageUriAsync(FileName, -1);
         }
 
-        public async Task<Windows.Storage.Streams.IRandomAccessStream> OpenImageRegularStreamAsync(string FileName)
-        {
-            return null;
-        }
-
-        public async Task<Stream> OpenStreamAsync(string FileName)
-        {
-            var fileName = GetAbsoluteWritePath(FileName);
-            return File.OpenRead(fileName);
-        }
-
-        /// <summary>
-        /// Missing directories are created, including any intermediate ones. FileMode.Create
-        /// truncates an existing file. Any failure returns null instead of throwing, so callers
-        /// must check for null.
-        /// </summary>
-        public async Task<Stream> OpenStreamForWriteAsync(string FileName)
-        {
-            try
-            {
-                var fileName = GetAbsoluteWritePath(FileName);
-                var dir = Path.GetDirectoryName(fileName);
-
-                if (!Directory.Exists(dir))
-                    Directory.CreateDirectory(dir);
-
-                return File.Open(fileName, FileMode.Create);
-            }
-            catch (Exception e)
-            {
-                Debug.WriteLine(e);
-                return null;
-            }
-        }
-
         public string CreateTempFilename(bool IncludePath, string Extension)
         {
             if (m_fileUtils != null)

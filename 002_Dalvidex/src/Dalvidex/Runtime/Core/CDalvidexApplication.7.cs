@@ -4,10 +4,8 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using ParserLib;
-using ParserLib.ExportedInterfaces;
 using ParserLib.Interfaces;
 using Windows.Storage;
-using Dalvidex.Db;
 using Dalvidex.Interfaces;
 using Dalvidex.Ui.Core;
 using Dalvidex.Xml;
@@ -157,22 +155,6 @@ namespace Dalvidex.Runtime.Core
         #endregion
 
         /// <summary>
-        /// Asynchronous collection loading function used to load a collection afterwards
-        /// </summary>
-        /// <param name="CollName">Collection name to load</param>
-        /// <returns>CDalvidexDataCollection object with all required information</returns>
-        public async Task<CDalvidexDataCollection> LoadCollectionAsync(String CollName)
-        {
-            CDalvidexDataCollection DataColl = null;
-
-            // A collection already in m_lstCollections is returned without reloading.
-            if (m_lstCollections.TryGetValue(CollName, out DataColl))
-                return DataColl;
-
-            return await LoadCollectionAsync(CollName);
-        }
-        
-        /// <summary>
         /// Asynchronous app settings loading function used to load the configuration file
         /// </summary>
         /// <remarks>This function needs to be called right after application has been created</remarks>
@@ -205,6 +187,9 @@ namespace Dalvidex.Runtime.Core
             
             // check for consistency
             if (await LoadAppNode() == false)
+                return false;
+            // app.xml (name, log level, version, styles) and the collection index (collindex.xml)
+            if (!await LoadXmlConfigFile() || !await LoadCollectionXmlFile())
                 return false;
             // Start logger if the app was configured        
             if (m_nLogLevel > 0)

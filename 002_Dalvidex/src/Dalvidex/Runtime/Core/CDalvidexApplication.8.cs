@@ -46,12 +46,6 @@ namespace Dalvidex.Runtime.Core
 			return company == null || LoadCompanyData( company );
 		}
 
-		public async Task<CDalvidexDataCollection> GetSysCollectionAsync( string CollName )
-		{
-			string sysCollName = GetSysCollName(CollName);
-			return await GetCollectionAsync(CollName);
-		}
-
 		public async Task<bool> LoadXmlConfigFile()
 		{
 			if (m_xmlConfigFile == null) return false;
@@ -217,68 +211,6 @@ namespace Dalvidex.Runtime.Core
 
 		//Private methods
 		#region Private methods
-		private async Task<CDalvidexDataCollection> LoadCollection(string CollName)
-		{
-			XmlNode tmpNode = null;
-
-			if (m_xmlConfigFile == null) return null;
-
-			XmlNode collPropsNode = m_xmlConfigFile.SelectSingleNode(Utils.COLL_COLLPROPS);
-			if (collPropsNode != null) tmpNode = collPropsNode.SelectSingleNode(Utils.COLL_COLL, Utils.PROP_ATTR_NAME, CollName);
-
-			//if collection is not cached, load it from its external file
-			if (tmpNode == null)
-			{
-				tmpNode = await LoadExternalCollection(CollName);
-				if (tmpNode == null)
-				{
-					// A missing collection is cached as null, recording that it was looked up and
-					// not found.
-					m_lstCollections[CollName] = null;
-					return null;
-				}
-			}
-			else
-			{
-				string strExtFileName = tmpNode.getAttrValue( Utils.COLL_EXT_FILE );
-				if (!CStringUtils.IsEmptyString( strExtFileName ))
-				{
-					string strAbsoluteFilePath = GetAbsolutePath( strExtFileName, true );
-					var    doc                 = await LoadXmlFile(strAbsoluteFilePath);
-					if (doc == null)
-					{
-						string tmp = string.Format("LoadCollection failed. Cannot load file '{0}'", strAbsoluteFilePath);
-						Error.Set( -2, tmp );
-						throw new FileNotFoundException( tmp );
-					}
-
-					//The file must have a root
-					XmlNode fileRoot = doc.getRootNode();
-					if (fileRoot == null) 
-					{
-						doc = null;
-						string tmp = string.Format("LoadCollection failed. File '{0}' has no root node.", strAbsoluteFilePath);
-						Error.Set( -3, tmp );
-						throw new CDalvidexGenericException( -3, tmp );
-					}
-
-					// The external file's root takes the inline node's place in the config tree,
-					// so later lookups of this collection find the expanded definition instead of
-					// reading the file again.
-					collPropsNode.ReplaceChild(tmpNode, fileRoot);
-					tmpNode = fileRoot;
-				}
-			}
-
-			CDalvidexDataCollection tmpColl = new CDalvidexDataCollection( this, tmpNode );
-			if (!tmpColl.Load())
-			{
-				// A collection whose Load fails is not cached, so the next request tries again.
-				return null;
-			}
-			m_lstCollections[CollName] = tmpColl;
-			return tmpColl;
-		} 
 		private async Task<XmlNode> LoadExternalCollection( string CollName )
 		{
 			XmlDocument xmlDoc = null;

@@ -6,12 +6,9 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ADODB;
-using Controls;
 using Esprima;
 using Esprima.Ast;
 using Microsoft.Data.Sqlite;
-using Microsoft.Graphics.Canvas;
 using Newtonsoft.Json;
 using ParserLib;
 using ParserLib.Interfaces;
@@ -23,18 +20,11 @@ using File = System.IO.File;
 using Path = System.IO.Path;
 using CStringUtils = Dalvidex.DalvidexUtils.CStringUtils;
 using CDalvidexThreadingUtils = Dalvidex.DalvidexUtils.CDalvidexThreadingUtils;
-using CThemeEngine = Controls.CThemeEngine;
-using Font = System.Drawing.Font;
 using Utils = Dalvidex.DalvidexUtils.Utils;
-using DalvidexErrorCodes = ADODB.DalvidexErrorCodes;
 using Stream = System.IO.Stream;
 using StreamReader = System.IO.StreamReader;
-using Brush = System.Drawing.Brush;
-using Brushes = System.Drawing.Brushes;
-using Image = System.Drawing.Image;
 using Int32 = System.Int32;
 using Window = Windows.UI.Xaml.Window;
-using _Recordset = DalvidexADO._Recordset;
 
 namespace Dalvidex.Runtime.Core
 {
@@ -82,30 +72,7 @@ namespace Dalvidex.Runtime.Core
       return true;
     }
 
-    public async Task<XmlDocument> LoadXmlFile(string FileName, string UseEncoding)
-    {
-      XmlDocument pObject;
-
-      try
-      {
-        pObject = new XmlDocument();
-        if (CStringUtils.IsEmptyString(UseEncoding))
-          UseEncoding = m_strXmlDefaultEncoding;
-
-        bool blnLoadSuccess = await pObject.Load(GetAbsolutePath(FileName, true), m_fileUtils, UseEncoding);
-        if (!blnLoadSuccess)
-          return null;
-
-        return pObject;
-      }
-      catch (Exception eX)
-      {
-        Error.Set(-3, eX.Message);
-        throw;
-      }
-    }
-
-    public async Task<bool> LoadConfigFile(string FileName, string Encoding, EventWaitHandle WaitHandle)
+    public async Task<bool> LoadIncludeFiles(EventWaitHandle WaitHandle)
     {
       try
       {

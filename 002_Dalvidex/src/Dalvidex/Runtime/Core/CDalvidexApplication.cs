@@ -1,5 +1,3 @@
-using LiveCharts;
-using Microsoft.Graphics.Canvas;
 using Newtonsoft.Json;
 using ParserLib;
 using ParserLib.Interfaces;
@@ -1063,15 +1061,9 @@ namespace Dalvidex.Runtime.Core
 		/// CodeLineChanged -> Delegate used by NewCodeLine below, for debugging and 
 		/// logging scripts
 		/// </summary>
-		/// <param name="Sender">Sender. Must be an instance of IVbsAbstractMemberCollection</param>
-		/// <param name="CodeLine">Bookmark position</param>
-		/// <param name="CollName">Collection name</param>
-		/// <param name="AttrName">Attribute name</param>
-		/// <param name="AttrValue">Attribute value</param>
-		/// <param name="ObjectName">Container class name</param>
-		/// <param name="ObjectMethod">Container method name</param>
+		/// <param name="NewLine">Line of script about to run</param>
 		///
-		public delegate void CodeLineChanged(object Sender, int CodeLine, string CollName, string AttrName, string AttrValue, string ObjectName, string ObjectMethod);
+		public delegate void CodeLineChanged(int NewLine);
 		/// <summary>
 		/// NewCodeLine -> Event fired when a line of script is going to be executed.
 		/// </summary>

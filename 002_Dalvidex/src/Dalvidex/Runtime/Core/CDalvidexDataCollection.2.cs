@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
-using Dalvidex.Db;
 using Dalvidex.Xml;
 
 using static Dalvidex.Db.CDalvidexDb;

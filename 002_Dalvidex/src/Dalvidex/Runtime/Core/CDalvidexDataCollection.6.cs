@@ -12,7 +12,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Text;
 using System.Threading.Tasks;
-using WeldaNex = DalvidexData.DalvidexDataClient;
 
 namespace Dalvidex.Runtime.Core
 {

@@ -217,7 +217,6 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// Propiedad Name, Contenedor del nombre de la colección de Objetos.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string Name { get { return m_strName; } }
 
         public bool Replicate
@@ -230,51 +229,40 @@ namespace Dalvidex.Runtime.Core
             }
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public XmlNode Data { get { return m_xmlNode; } }
 
         /// <summary>
         /// Devuelve la aplicación a la que pertenece la colección
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexApplication OwnerApp { get { return m_owner; } }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool Special { get => m_bIsSpecial; set => m_bIsSpecial = value; }
 
         /// <summary>
         /// Saca o pone el valor de checkOwner de la colección
         /// True, la base de datos guarda los datos por Owner, false, lo contrario.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool CheckOwner { get { return m_bCheckOwner; } }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool Full { get => m_bFull; set => m_bFull = value; }
 
         /// <summary>
         /// Indica que la colección se carga manualmente, a través del Hub, sin cargarse previamente con un Browse
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool ManualLoad { get => m_bManualLoad; set { } }
 
         /// <summary>
         /// Indica que la colección es un índice de una colección principal. 
         /// Los datos de esta colección se cargan por propiedad no manejándose registros, solo los campos necesarios para componer el IDX.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool IsIndexed => m_bisIndexed;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool UseRawSql { get => m_bUseRaw; set => m_bUseRaw = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool SqlParser { get => m_bSqlParser; set => m_bSqlParser = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool StringKey => m_bStringPk;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexDataObject OwnerObject { get => m_pOwnerObject; set => m_pOwnerObject = value; }
 
         /// <summary>
@@ -282,7 +270,6 @@ namespace Dalvidex.Runtime.Core
         /// de sólo lectura que devuelve el objeto actual del Browse.
         /// Puede ser null si al hacer un browse no se ha movido de posición o no tiene datos asociados
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexDataObject CurrentItem
         {
             get
@@ -296,23 +283,19 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// Propiedad que devuelve el valor del bloqueo de la colección
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool IsLocked => m_bLocked;
 
         /// <summary>
         ///  Propiedad que nombre de Id de la colección
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string IdFieldName { get => m_strPk; set => m_strPk = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool Volatile => m_bVolatile;
 
         #endregion
 
         #region Métodos públicos
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public virtual CDalvidexDataObject this[object Key]
         {
             get
@@ -372,10 +355,8 @@ namespace Dalvidex.Runtime.Core
                 return Key.Replace("'", "");
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string Prefix { get => m_strPrefix; set => m_strPrefix = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string ConnectionName
         {
             get => m_strConnectionName;
@@ -391,7 +372,6 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// ammount filter of the collection
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string Filter
         {
             get
@@ -414,7 +394,6 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// ammount filter of the collection
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string LinkFilter
         {
             get
@@ -434,7 +413,6 @@ namespace Dalvidex.Runtime.Core
             }
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexConnectionData Connection
         {
             get
@@ -453,25 +431,18 @@ namespace Dalvidex.Runtime.Core
         ///     3 - Un Select completo con sus datos various, que se insertará en el where (AccessString), para completar con una clausula unir o cualquier otra.
         ///     4 - Por embeder entre el SELECT FROM de opción 1.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string AccessString => m_strAccessString;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool MultipleKey => m_bMultipleKey;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public List<string> KeyFields => m_lstKeyFields;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string ObjectName { get => m_strObjectName; set => m_strObjectName = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string UpdateObjectName { get => m_strUpdateObject; set => m_strUpdateObject = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexDataObject PreviousItem => m_pPreviousItem;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexDataCollection ParentCollection
         {
             get
@@ -493,25 +464,19 @@ namespace Dalvidex.Runtime.Core
             }
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public long BrowseLengthProp => m_nBrowseLength;
 
         /// <summary>
         /// Counts only objects already held in memory, not rows in the database.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public long CountProp => m_lstOrderedList.Count;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool IsDebugging { get => m_bDebug; set => m_bDebug = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool XlatExist { get => m_bXlatExist; set => m_bXlatExist = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool DeferredLoad => m_bDeferredLoad;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string Sort
         {
             // Null and empty both read back as an empty string.
@@ -519,22 +484,16 @@ namespace Dalvidex.Runtime.Core
             set => m_strSort = value;
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexObjectList Variables => m_lstVariables;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexObjectList Macro => m_lstMacros;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string FixedObjectName => Connection.FixObjectName(m_strObjectName);
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string FixedUpdateObjectName => Connection.FixObjectName(m_strUpdateObject);
     
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string RowIdFieldName => Connection.RowIdFieldName;
     
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string UpdateIdFieldName
         {
             get
@@ -551,13 +510,10 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// Indica que los miembros se cargarán seleccionando * en vez de solo las propiedades indicadas en la colección base.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool ObjectLoadAll => m_bObjLoadAll;
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public string MemberProgID { get => m_strProgId; set => m_strProgId = value; }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public int GroupCount
         {
             get
@@ -605,13 +561,11 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// True while a browse reader is open.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool IsBrowsing => m_rs != null;
 
         /// <summary>
         /// Devuelve el recuento de macros en la colección
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public int MacroCount => m_lstMacros.Count;
 
         /// <summary>
@@ -704,7 +658,6 @@ namespace Dalvidex.Runtime.Core
             }
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool HasXlatProperties => m_bHasXlatProps;
 
         public List<string> XlatProperties => m_lstXlatProps;
@@ -712,25 +665,21 @@ namespace Dalvidex.Runtime.Core
         /// <summary>
         /// Acceso a la definición XML Original de la colección de Datos
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public XmlNode Properties => m_xmlNode;
 
         /// <summary>
         /// Acceso al ViewLayoyt de los objetos de la colección.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public CDalvidexViewLayout ViewLayout => m_layout;
 
         /// <summary>
         /// Acceso al listado de fórmulas de la colección por su nombre de campo
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Dictionary<string, CFormulaParser> Formulas => m_formulas;
 
         /// <summary>
         /// Descubre si la colección, en su conjunto, tiene formulas definidas para cálculos de campos
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool HasFormulas
         {
             get
@@ -750,7 +699,6 @@ namespace Dalvidex.Runtime.Core
             }
         }
 
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ObjectLoaded OnObjectLoaded { get => m_objLoaded; set => m_objLoaded = value; }
 
         /// <summary>

@@ -162,6 +162,7 @@ namespace Dalvidex.Runtime.Core
 
                 fileinfo.IsValid        = (strFileHash.Equals(fileinfo.FileHash, StringComparison.Ordinal));
                 fileinfo.IsChecked      = true;
+                m_files[strCheckedPath.Substring(strBasePath.Length)] = fileinfo;
 
                 return fileinfo.IsValid;
             }

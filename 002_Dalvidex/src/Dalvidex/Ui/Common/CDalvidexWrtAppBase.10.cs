@@ -148,7 +148,7 @@ namespace Dalvidex.Ui.Common
                 if (!strConfigFile.EndsWith(DalvidexUtils.Utils.ENC_EXT) && app.SecureApp) strConfigFile = strConfigFile + DalvidexUtils.Utils.ENC_EXT;
             }
 
-            bOk = await app.LoadConfigFile(strConfigFile, m_strXmlFileEncoding);
+            bOk = await app.LoadDalvidexApp(strConfigFile, m_strXmlFileEncoding);
             if (!bOk) throw new CDalvidexGenericException(-2, "Runtime Error. Cannot load mappings.xml");
 
             return app;
