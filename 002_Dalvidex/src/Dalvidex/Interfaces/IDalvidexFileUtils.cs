@@ -34,5 +34,10 @@ namespace Dalvidex.Interfaces
         /// Same call as the other GetImageUriAsync overload, with an extra timeout argument.
         /// </summary>
         Task<Uri> GetImageUriAsync(string FileName, int timeout);
+        /// <summary>
+        /// The whole file as bytes; FileNotFoundException when it does not exist.
+        /// </summary>
+        Task<byte[]> GetFileContents(string FileName);
+        Task CreateDirIfNotExists(string DirName);
     }
 }

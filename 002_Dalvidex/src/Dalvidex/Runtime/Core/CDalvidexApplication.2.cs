@@ -282,6 +282,37 @@ namespace Dalvidex.Runtime.Core
 
 
         /// <summary>
+        ///     Opens (or creates) the day's log file, XRTCW8yyyyMMdd.TXT, in the given folder; with
+        ///     no folder, in the app's local folder. m_logFile stays null if it cannot be opened.
+        /// </summary>
+        private async Task GettimeLogFile(StorageFolder sf)
+        {
+            try
+            {
+                if (sf is null)
+                    sf = m_logFileFolder = ApplicationData.Current.LocalFolder;
+                DateTime dtCurrent = DateTime.Now;
+                string strLogFilename = string.Format("XRTCW8{0:0000}{1:00}{2:00}.TXT",
+                    dtCurrent.Year, dtCurrent.Month, dtCurrent.Day);
+                m_logFile = await sf.CreateFileAsync(strLogFilename, CreationCollisionOption.OpenIfExists);
+            }
+            catch (Exception e)
+            {
+                Dalvidex.DalvidexUtils.LoggerManager.DebugLog(GetType(), "GettimeLogFile error: {0}", e.Message);
+                m_logFile = null;
+            }
+        }
+
+        /// <summary>
+        ///     Keeps a line the log file could not take in the application's console buffer.
+        /// </summary>
+        private void SaveLocalLogLine(string Line)
+        {
+            WriteConsoleString(Line + "\r\n");
+        }
+
+
+        /// <summary>
         ///     Logs a message into the debug output and, depending on expected log level, into the log file
         ///     if logger is enabled.
         ///     Log to file is performed by a background process so it won't degrade app performance.

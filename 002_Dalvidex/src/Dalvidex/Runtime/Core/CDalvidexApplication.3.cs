@@ -919,6 +919,86 @@ namespace Dalvidex.Runtime.Core
 			return true;
 		}
 
+		/// <summary>
+		/// Puts every connection of the app, not only the main one, under replication, with the
+		/// master MID/DBID when InitMasterData gave them before a connection existed.
+		/// </summary>
+		bool ReplicateCollections()
+		{
+			foreach (CDalvidexConnectionData conn in m_lstConnections.Values)
+			{
+				conn.IsReplicating = true;
+				if (m_nMasterMid > 0)
+				{
+					conn.MID = m_nMasterMid;
+					conn.DBID = m_nMasterDbid;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Branches of the app node that LoadAppNode copies into the configuration document, so
+		/// lookups on m_xmlConfigFile find them: append_branch queues a node for the front of the
+		/// root, append_end_branch for its end, and applayBranches copies the queued nodes and
+		/// empties both queues.
+		/// </summary>
+		private List<XmlNode> m_lstBranches = new List<XmlNode>();
+		private List<XmlNode> m_lstEndBranches = new List<XmlNode>();
+
+		void append_branch(XmlNode Node)
+		{
+			m_lstBranches.Add(Node);
+		}
+
+		void append_end_branch(XmlNode Node)
+		{
+			m_lstEndBranches.Add(Node);
+		}
+
+		void applayBranches()
+		{
+			XmlNode root = m_xmlConfigFile?.getRootNode();
+			if (root != null)
+			{
+				List<XmlNode> children = root.getChildren();
+				XmlNode first = children.Count > 0 ? children[0] : null;
+				foreach (XmlNode node in m_lstBranches)
+				{
+					if (first != null)
+						root.InsertBefore(node.Clone(), first);
+					else
+						root.appendChild(node.Clone());
+				}
+				foreach (XmlNode node in m_lstEndBranches)
+					root.appendChild(node.Clone());
+			}
+			m_lstBranches.Clear();
+			m_lstEndBranches.Clear();
+		}
+
+		/// <summary>
+		/// An app option is an attribute of the app node; Default when it is absent.
+		/// </summary>
+		int InternalGetAppOption(string OptionName, int Default)
+		{
+			string strValue = m_xmlAppNode?.getAttrValue(OptionName);
+			if (CStringUtils.IsEmptyString(strValue))
+				return Default;
+			return CNumberUtils.SafeToInt(strValue);
+		}
+
+		/// <summary>
+		/// LoadXmlFile was given no file name: the error is recorded, and the empty document
+		/// returned has no root.
+		/// </summary>
+		void inflate_errors(XmlDocument Doc)
+		{
+			string msg = "LoadXmlFile failed. No file name given.";
+			LoggerManager.DebugLog(GetType(), "DalvidexApplication::LoadXmlFile: {0}", msg);
+			Error.Set(-2, msg);
+		}
+
 		CDalvidexConnectionData CreateConnection(Dalvidex.Xml.XmlNode Node, string ConnString = null)
 		{
 			string connName = null;

@@ -858,6 +858,25 @@ namespace Dalvidex.Runtime.Core
             return GetImageUriAsync(FileName, -1);
         }
 
+        /// <summary>
+        /// The whole file as bytes, read through the file utilities; without them, from the file
+        /// system. A missing file throws FileNotFoundException.
+        /// </summary>
+        public async Task<byte[]> GetFileContents(string FileName)
+        {
+            if (m_fileUtils != null)
+                return await m_fileUtils.GetFileContents(FileName);
+            return await File.ReadAllBytesAsync(FileName);
+        }
+
+        public async Task CreateDirIfNotExists(string DirName)
+        {
+            if (m_fileUtils != null)
+                await m_fileUtils.CreateDirIfNotExists(DirName);
+            else
+                Directory.CreateDirectory(DirName);
+        }
+
         public string CreateTempFilename(bool IncludePath, string Extension)
         {
             if (m_fileUtils != null)
@@ -1228,6 +1247,11 @@ namespace Dalvidex.Runtime.Core
         public async Task<object> login(JsValue parameters)
         {
             var retVal = new CDalvidexPersonDataObject();
+            // The parameters are an object with userName and password, as for
+            // AddEntryPointFromBoot; the logon result goes back to the script.
+            var o = parameters.AsObject();
+            retVal.userName = o.GetProperty("userName").Value.ToString();
+            retVal.loggedOn = LogonUser(retVal.userName, o.GetProperty("password").Value.ToString(), null);
 
             return retVal;
         }
@@ -1251,7 +1275,7 @@ namespace Dalvidex.Runtime.Core
         {
             var engine = m_currentContext.Value.JavascriptEngine;
 
-            DalvidexChannel channel = null;
+            Windows.Networking.PushNotifications.PushNotificationChannel channel = null;
             Task.Run(async () =>
             {
             });

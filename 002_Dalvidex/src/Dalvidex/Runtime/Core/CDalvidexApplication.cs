@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Core;
 using Windows.Devices.Input;
+using Windows.Storage;
 using Windows.UI.Core;
 using Dalvidex.Interfaces;
 using Dalvidex.PlatformUtils;
@@ -126,6 +127,13 @@ namespace Dalvidex.Runtime.Core
 			// once.
 			m_lstReadFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			m_classNames = new ConcurrentDictionary<string, List<string>>();
+			m_btnFormats = new Dictionary<string, XmlNode>();
+			m_hideFields = new Dictionary<string, List<string>>();
+			m_gridFormats = new Dictionary<string, XmlNode>();
+			m_gridItemColors = new Dictionary<string, XmlNode>();
+			m_btnModals = new Dictionary<string, List<XmlNode>>();
+			m_customHistory = new Dictionary<string, bool>();
+			m_keyValues = new Dictionary<string, string>();
 		}
 		#endregion Constructor/Variables
 
@@ -1416,6 +1424,60 @@ namespace Dalvidex.Runtime.Core
 		protected CoreDispatcher m_dispatcher;
 
 		#endregion m_dispatcher
+		#region App node settings
+
+		/// <summary>
+		/// Read from the app node by LoadAppNode: its flags and paths, the &lt;runtime&gt; tables
+		/// (button-replace-formats, field-hide, grid-format, field-format, grid-item-colors,
+		/// button-mode), customhistory options and keyvalues, each keyed by collection or name.
+		/// </summary>
+		protected string m_lstBusinessClasses;
+		protected string m_strApplicationUserName;
+		protected string m_strNoRightsMessage;
+		protected string m_strWebAppPath;
+		protected string m_strReportsLibPath;
+		protected bool m_bMailNotNull;
+		protected bool m_bPwdMD5;
+		protected bool m_bEvaluateAttrs;
+		protected bool m_bCacheEvaluatedAttrs;
+		protected bool m_bIncludeImagesInPrintPreview;
+		protected Dictionary<string, XmlNode> m_btnFormats;
+		protected Dictionary<string, List<string>> m_hideFields;
+		protected Dictionary<string, XmlNode> m_gridFormats;
+		protected XmlNode m_functplistFieldFormat;
+		protected Dictionary<string, XmlNode> m_gridItemColors;
+		protected Dictionary<string, List<XmlNode>> m_btnModals;
+		protected Dictionary<string, bool> m_customHistory;
+		protected Dictionary<string, string> m_keyValues;
+
+		#endregion App node settings
+		#region dbms file settings
+
+		/// <summary>
+		/// Read by LoadDbmsFile: the appclass progid and the default connection alias.
+		/// </summary>
+		protected string m_strProgId;
+		protected string m_strMainConn;
+
+		#endregion dbms file settings
+		#region Log file
+
+		protected StorageFolder m_logFileFolder;
+		protected StorageFile m_logFile;
+		/// <summary>
+		/// Set above 0 once a log write finds the disk full; the logger then stops.
+		/// </summary>
+		protected int m_nDiskFullIndicator;
+
+		#endregion Log file
+		#region m_bChecksum
+
+		/// <summary>
+		/// Result of the last integrity check (InitIntegrityChecking).
+		/// </summary>
+		protected bool m_bChecksum;
+
+		#endregion m_bChecksum
 		#endregion Variables
 
 		#region Misc vars
