@@ -756,17 +756,25 @@ namespace Dalvidex.Runtime.Core
             {
                 // Class names are compared ignoring case. An unknown name falls back to the base
                 // data object.
-                if (0 == string.Compare(className, "xonedataobject", StringComparison.CurrentCultureIgnoreCase))
+                if (0 == string.Compare(className, "CDalvidexDataObject", StringComparison.CurrentCultureIgnoreCase))
                 {
                     item = new CDalvidexDataObject(this);
                 }
-                else if (0 == string.Compare(className, "cxoneuser", StringComparison.CurrentCultureIgnoreCase))
+                else if (0 == string.Compare(className, "CDalvidexUser", StringComparison.CurrentCultureIgnoreCase))
                 {
                     item = new CDalvidexUser(this);
                 }
-                else if (0 == string.Compare(className, "cxonecompany", StringComparison.CurrentCultureIgnoreCase))
+                else if (0 == string.Compare(className, "CDalvidexStrongUser", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    item = new CDalvidexStrongUser(this);
+                }
+                else if (0 == string.Compare(className, "CDalvidexCompany", StringComparison.CurrentCultureIgnoreCase))
                 {
                     item = new CDalvidexCompany(this);
+                }
+                else if (0 == string.Compare(className, "CDalvidexCurrency", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    item = new CDalvidexCurrency(this);
                 }
                 else
                 {

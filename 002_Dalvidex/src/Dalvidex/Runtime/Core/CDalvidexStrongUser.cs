@@ -70,6 +70,21 @@ namespace Dalvidex.Runtime.Core
             return true;
         }
 
+        /// <summary>
+        /// Stores the password's hash in PWDHASH (the field scripts cannot assign). An empty
+        /// password is kept as the row id, or "e-m-p-t-y" without one, as the validation expects.
+        /// </summary>
+        private void SetPassword(object Value)
+        {
+            string strValue = CStringUtils.SafeToString(Value);
+            if (CStringUtils.IsEmptyString(strValue))
+            {
+                strValue = CStringUtils.SafeToString(GetRawPropertyValue(m_owner.RowIdFieldName));
+                if (CStringUtils.IsEmptyString(strValue)) strValue = "e-m-p-t-y";
+            }
+            base["PWDHASH"] = CreateStringHash(strValue);
+        }
+
         private string CreateStringHash(string Value)
         {
             return Value;
