@@ -482,15 +482,19 @@ namespace Dalvidex.Runtime.Core
         /// <returns></returns>
         public Task<bool> InitIntegrityChecking()
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
-                var checker = new CDalvidexIntegrityChecker(this);
                 var bResult = false;
                 try
                 {
-                    bResult = checker.LoadCheckingFile();
-                    if (!bResult) return false;
-                    bResult = checker.CheckIntegryti(this);
+                    // The signed file list, checksum.xml in the app folder; an app that ships none
+                    // is not checked. A list whose signature fails throws from the checker.
+                    var strFile = GetAbsolutePath("checksum.xml", true);
+                    if (!FileExists(strFile)) return bResult = true;
+                    var doc = await LoadXmlFile(strFile);
+                    if (doc == null) return false;
+                    m_checker = new CDalvidexIntegrityChecker(doc);
+                    bResult = m_checker.SignatureChecked;
                     return bResult;
                 }
                 catch (Exception e)
