@@ -675,7 +675,7 @@ namespace Dalvidex.Runtime.Core
 			}
 			else
 			{
-				dbms = Utils.AppNodeAttribute?.getAttrValue("dbms");
+				dbms = appNode?.getAttrValue("dbms");
 				if (dbms == null)
 				{
 					strConnString = appNode.getAttrValue("connstring");
@@ -1540,7 +1540,7 @@ namespace Dalvidex.Runtime.Core
 					encoding = UseEncoding;
 				else
 				{
-					if (!CObjectUtils.IsEmptyObject(AppNode))
+					if (!CObjUtils.IsEmptyObject(AppNode))
 						encoding = AppNode.getAttrValue("encoding");
 					else
 						encoding = string.Empty;
