@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ParserLib;
-using ParserLib.Debugging;
 using ParserLib.Interfaces;
 using Windows.Foundation.Collections;
 using Windows.Storage;
@@ -17,9 +16,7 @@ using Windows.System;
 using Windows.UI.Core;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core.Connectors;
-using Dalvidex.Runtime.Core.Tools;
 using Dalvidex.Runtime.Scripting;
-using FileInfo = Dalvidex.Runtime.Core.Tools.FileInfo;
 
 namespace Dalvidex.Runtime.Core
 {
@@ -285,6 +282,37 @@ namespace Dalvidex.Runtime.Core
 
 
         /// <summary>
+        ///     Opens (or creates) the day's log file, XRTCW8yyyyMMdd.TXT, in the given folder; with
+        ///     no folder, in the app's local folder. m_logFile stays null if it cannot be opened.
+        /// </summary>
+        private async Task GettimeLogFile(StorageFolder sf)
+        {
+            try
+            {
+                if (sf is null)
+                    sf = m_logFileFolder = ApplicationData.Current.LocalFolder;
+                DateTime dtCurrent = DateTime.Now;
+                string strLogFilename = string.Format("XRTCW8{0:0000}{1:00}{2:00}.TXT",
+                    dtCurrent.Year, dtCurrent.Month, dtCurrent.Day);
+                m_logFile = await sf.CreateFileAsync(strLogFilename, CreationCollisionOption.OpenIfExists);
+            }
+            catch (Exception e)
+            {
+                Dalvidex.DalvidexUtils.LoggerManager.DebugLog(GetType(), "GettimeLogFile error: {0}", e.Message);
+                m_logFile = null;
+            }
+        }
+
+        /// <summary>
+        ///     Keeps a line the log file could not take in the application's console buffer.
+        /// </summary>
+        private void SaveLocalLogLine(string Line)
+        {
+            WriteConsoleString(Line + "\r\n");
+        }
+
+
+        /// <summary>
         ///     Logs a message into the debug output and, depending on expected log level, into the log file
         ///     if logger is enabled.
         ///     Log to file is performed by a background process so it won't degrade app performance.
@@ -454,15 +482,19 @@ namespace Dalvidex.Runtime.Core
         /// <returns></returns>
         public Task<bool> InitIntegrityChecking()
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
-                var checker = new CDalvidexIntegrityChecker(this);
                 var bResult = false;
                 try
                 {
-                    bResult = checker.LoadCheckingFile();
-                    if (!bResult) return false;
-                    bResult = checker.CheckIntegryti(this);
+                    // The signed file list, checksum.xml in the app folder; an app that ships none
+                    // is not checked. A list whose signature fails throws from the checker.
+                    var strFile = GetAbsolutePath("checksum.xml", true);
+                    if (!FileExists(strFile)) return bResult = true;
+                    var doc = await LoadXmlFile(strFile);
+                    if (doc == null) return false;
+                    m_checker = new CDalvidexIntegrityChecker(doc);
+                    bResult = m_checker.SignatureChecked;
                     return bResult;
                 }
                 catch (Exception e)
@@ -997,7 +1029,7 @@ namespace Dalvidex.Runtime.Core
         public virtual async Task<CDalvidexDataCollection> GetSysCollectionAsync(string CollName)
         {
             var strSysCollectionName = GetSysCollName(CollName);
-            return GetCollection(strSysCollectionName);
+            return await GetCollectionAsync(strSysCollectionName);
         }
         /// <summary>
         ///     Generates an unique function name for the node prefixed by an @. The nodes are processed

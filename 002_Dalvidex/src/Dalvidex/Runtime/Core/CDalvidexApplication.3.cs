@@ -19,7 +19,6 @@ using Dalvidex.Xml;
 using ParserLib;
 using Dalvidex.DalvidexUtils;
 using WeldaNex;
-using Esprima;
 using System.Windows;
 using Windows.System.Diagnostics;
 using Windows.ApplicationModel.Core;
@@ -920,6 +919,86 @@ namespace Dalvidex.Runtime.Core
 			return true;
 		}
 
+		/// <summary>
+		/// Puts every connection of the app, not only the main one, under replication, with the
+		/// master MID/DBID when InitMasterData gave them before a connection existed.
+		/// </summary>
+		bool ReplicateCollections()
+		{
+			foreach (CDalvidexConnectionData conn in m_lstConnections.Values)
+			{
+				conn.IsReplicating = true;
+				if (m_nMasterMid > 0)
+				{
+					conn.MID = m_nMasterMid;
+					conn.DBID = m_nMasterDbid;
+				}
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Branches of the app node that LoadAppNode copies into the configuration document, so
+		/// lookups on m_xmlConfigFile find them: append_branch queues a node for the front of the
+		/// root, append_end_branch for its end, and applayBranches copies the queued nodes and
+		/// empties both queues.
+		/// </summary>
+		private List<XmlNode> m_lstBranches = new List<XmlNode>();
+		private List<XmlNode> m_lstEndBranches = new List<XmlNode>();
+
+		void append_branch(XmlNode Node)
+		{
+			m_lstBranches.Add(Node);
+		}
+
+		void append_end_branch(XmlNode Node)
+		{
+			m_lstEndBranches.Add(Node);
+		}
+
+		void applayBranches()
+		{
+			XmlNode root = m_xmlConfigFile?.getRootNode();
+			if (root != null)
+			{
+				List<XmlNode> children = root.getChildren();
+				XmlNode first = children.Count > 0 ? children[0] : null;
+				foreach (XmlNode node in m_lstBranches)
+				{
+					if (first != null)
+						root.InsertBefore(node.Clone(), first);
+					else
+						root.appendChild(node.Clone());
+				}
+				foreach (XmlNode node in m_lstEndBranches)
+					root.appendChild(node.Clone());
+			}
+			m_lstBranches.Clear();
+			m_lstEndBranches.Clear();
+		}
+
+		/// <summary>
+		/// An app option is an attribute of the app node; Default when it is absent.
+		/// </summary>
+		int InternalGetAppOption(string OptionName, int Default)
+		{
+			string strValue = m_xmlAppNode?.getAttrValue(OptionName);
+			if (CStringUtils.IsEmptyString(strValue))
+				return Default;
+			return CNumberUtils.SafeToInt(strValue);
+		}
+
+		/// <summary>
+		/// LoadXmlFile was given no file name: the error is recorded, and the empty document
+		/// returned has no root.
+		/// </summary>
+		void inflate_errors(XmlDocument Doc)
+		{
+			string msg = "LoadXmlFile failed. No file name given.";
+			LoggerManager.DebugLog(GetType(), "DalvidexApplication::LoadXmlFile: {0}", msg);
+			Error.Set(-2, msg);
+		}
+
 		CDalvidexConnectionData CreateConnection(Dalvidex.Xml.XmlNode Node, string ConnString = null)
 		{
 			string connName = null;
@@ -1195,9 +1274,16 @@ namespace Dalvidex.Runtime.Core
 			return collToReturn;
 		}
 
-		async Task<CDalvidexDataCollection> LoadCollectionAsync(string CollName)
+		/// <summary>
+		/// Asynchronous collection loading function used to load a collection afterwards. A
+		/// collection already in m_lstCollections is returned without reloading.
+		/// </summary>
+		public async Task<CDalvidexDataCollection> LoadCollectionAsync(string CollName)
 		{
 			XmlNode collNode = null;
+
+			if (m_lstCollections.TryGetValue(CollName, out CDalvidexDataCollection DataColl))
+				return DataColl;
 
 			if (m_xmlConfigFile == null)
 				return null;
@@ -1249,18 +1335,6 @@ namespace Dalvidex.Runtime.Core
 			m_lstCollections[CollName] = collToReturn;
 
 			return collToReturn;
-		}
-
-		/// <summary>
-		/// Only names recorded by LoadExternalCollectionIndex are loaded; any other name gives
-		/// null.
-		/// </summary>
-		async Task<XmlNode> LoadExternalCollection(string CollName)
-		{
-			if (!m_lstCollectionFileMap.ContainsKey(CollName))
-				return null;
-
-			return await Task.Run(() => LoadExternalCollectionFromIndex(CollName));
 		}
 
 		bool InsertCollNodeIntoStructure(XmlNode Node)
@@ -1444,6 +1518,10 @@ namespace Dalvidex.Runtime.Core
 			{
 				if (this is not IDalvidexFileUtils fileUtils)
 					return null;
+
+				// Relative names (collindex.xml, <coll>.xml) are taken from the app folder.
+				if (!Path.IsPathRooted(FileName))
+					FileName = GetAbsolutePath(FileName, true);
 
 				byte[] data;
 				try

@@ -858,39 +858,23 @@ namespace Dalvidex.Runtime.Core
             return GetImageUriAsync(FileName, -1);
         }
 
-        public async Task<Windows.Storage.Streams.IRandomAccessStream> OpenImageRegularStreamAsync(string FileName)
-        {
-            return null;
-        }
-
-        public async Task<Stream> OpenStreamAsync(string FileName)
-        {
-            var fileName = GetAbsoluteWritePath(FileName);
-            return File.OpenRead(fileName);
-        }
-
         /// <summary>
-        /// Missing directories are created, including any intermediate ones. FileMode.Create
-        /// truncates an existing file. Any failure returns null instead of throwing, so callers
-        /// must check for null.
+        /// The whole file as bytes, read through the file utilities; without them, from the file
+        /// system. A missing file throws FileNotFoundException.
         /// </summary>
-        public async Task<Stream> OpenStreamForWriteAsync(string FileName)
+        public async Task<byte[]> GetFileContents(string FileName)
         {
-            try
-            {
-                var fileName = GetAbsoluteWritePath(FileName);
-                var dir = Path.GetDirectoryName(fileName);
+            if (m_fileUtils != null)
+                return await m_fileUtils.GetFileContents(FileName);
+            return await File.ReadAllBytesAsync(FileName);
+        }
 
-                if (!Directory.Exists(dir))
-                    Directory.CreateDirectory(dir);
-
-                return File.Open(fileName, FileMode.Create);
-            }
-            catch (Exception e)
-            {
-                Debug.WriteLine(e);
-                return null;
-            }
+        public async Task CreateDirIfNotExists(string DirName)
+        {
+            if (m_fileUtils != null)
+                await m_fileUtils.CreateDirIfNotExists(DirName);
+            else
+                Directory.CreateDirectory(DirName);
         }
 
         public string CreateTempFilename(bool IncludePath, string Extension)
@@ -1263,6 +1247,11 @@ namespace Dalvidex.Runtime.Core
         public async Task<object> login(JsValue parameters)
         {
             var retVal = new CDalvidexPersonDataObject();
+            // The parameters are an object with userName and password, as for
+            // AddEntryPointFromBoot; the logon result goes back to the script.
+            var o = parameters.AsObject();
+            retVal.userName = o.GetProperty("userName").Value.ToString();
+            retVal.loggedOn = LogonUser(retVal.userName, o.GetProperty("password").Value.ToString(), null);
 
             return retVal;
         }
@@ -1286,7 +1275,7 @@ namespace Dalvidex.Runtime.Core
         {
             var engine = m_currentContext.Value.JavascriptEngine;
 
-            DalvidexChannel channel = null;
+            Windows.Networking.PushNotifications.PushNotificationChannel channel = null;
             Task.Run(async () =>
             {
             });
