@@ -40,6 +40,8 @@ namespace Dalvidex.Tests.Foundation
 			public Task<Uri> GetImageUriAsync(string FileName) { throw new NotSupportedException(); }
 			public string DatabasePath { get { throw new NotSupportedException(); } }
 			public Task<Uri> GetImageUriAsync(string FileName, int timeout) { throw new NotSupportedException(); }
+			public Task<byte[]> GetFileContents(string FileName) { throw new NotSupportedException(); }
+			public Task CreateDirIfNotExists(string DirName) { throw new NotSupportedException(); }
 		}
 
 		private const string DBMS =
