@@ -7,13 +7,11 @@ using System.Threading.Tasks;
 
 using Dalvidex.Xml;
 
-using static Dalvidex.Db.CDalvidexDb;
 
 using Dalvidex.SqlManage;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
 
-using Esprima.Ast;
 
 namespace Dalvidex.Runtime.Core
 {

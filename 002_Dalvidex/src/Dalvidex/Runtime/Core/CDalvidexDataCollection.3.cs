@@ -895,6 +895,16 @@ namespace Dalvidex.Runtime.Core
             return StartBrowse();
         }
 
+        public async Task<bool> MoveNextAsync()
+        {
+            return MoveNext();
+        }
+
+        public async Task<IDalvidexDataHolder> GetCurrentItemAsync()
+        {
+            return CurrentItem;
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public bool StartBrowse()
         {
