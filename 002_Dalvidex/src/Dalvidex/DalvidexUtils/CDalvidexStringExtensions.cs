@@ -10,6 +10,37 @@ namespace Dalvidex.DalvidexUtils
     {
         #region String
 
+        public static bool IsEmptyString(this string Value)
+        {
+            return CStringUtils.IsEmptyString(Value);
+        }
+
+        public static bool ParseBoolValue(this string Value, bool Default)
+        {
+            return CStringUtils.ParseBoolValue(Value, Default);
+        }
+
+        public static int CompareStrings(this string Source, string Target, StringComparison ComparisonType = StringComparison.OrdinalIgnoreCase)
+        {
+            return CStringUtils.CompareStrings(Source, Target, ComparisonType);
+        }
+
+        /// <summary>
+        /// Whether the builder's text holds Value (ordinal).
+        /// </summary>
+        public static bool Contains(this System.Text.StringBuilder Source, string Value)
+        {
+            return Source.ToString().Contains(Value, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// The same comparison as CObjUtils.Equal.
+        /// </summary>
+        public static bool Equal(this object Value, object Other)
+        {
+            return CObjUtils.Equal(Value, Other);
+        }
+
         /// <summary>
         /// The first Length characters, or the whole string when it is shorter. Null gives an
         /// empty string.

@@ -123,11 +123,11 @@ namespace Dalvidex.Runtime.Core
 			{
 				var o = parameters.AsObject();
 
-				string UserName = o.GetProperty("userName").Value.ToString();
-				string Password = o.GetProperty("password").Value.ToString();
-				string EntryPoint = o.GetProperty("entryPoint").Value.ToString();
-				JsValue onLoginSuccessful = o.GetProperty("onLoginSuccessful").Value;
-				JsValue onLoginFailed = o.GetProperty("onLoginFailed").Value;
+				string UserName = o.Get("userName").ToString();
+				string Password = o.Get("password").ToString();
+				string EntryPoint = o.Get("entryPoint").ToString();
+				JsValue onLoginSuccessful = o.Get("onLoginSuccessful");
+				JsValue onLoginFailed = o.Get("onLoginFailed");
 
 				try
 				{
@@ -135,7 +135,7 @@ namespace Dalvidex.Runtime.Core
 					// entry point is looked up and shown.
 					if(LogonUser(UserName,Password,null))
 					{
-						onLoginSuccessful.Invoke();
+						onLoginSuccessful.Call();
 
 						CDalvidexDataCollection coll = GetCollection(EntryPoint);
 
@@ -157,7 +157,7 @@ namespace Dalvidex.Runtime.Core
 						}
 					}
 					else
-						onLoginFailed.Invoke();
+						onLoginFailed.Call();
 				}
 				catch(Exception)
 				{

@@ -454,7 +454,7 @@ namespace Dalvidex.Runtime.Core
                 if (Dalvidex.DalvidexUtils.CStringUtils.IsEmptyString(m_strMainConn))
                     m_strMainConn = CDalvidexConnectionData.MAIN_CONNECTION;
                 var lstConns = conns.SelectNodes(Dalvidex.DalvidexUtils.Utils.CONN_CONN);
-                foreach (var conn in lstConns)
+                foreach (Dalvidex.Xml.XmlNode conn in lstConns)
                 {
                     nodeValue = conn.getAttrValue(Dalvidex.DalvidexUtils.SystemConstants.KXONE_XMLCONNECTION_ALIAS_ATTR);
                     if (Dalvidex.DalvidexUtils.CStringUtils.IsEmptyString(nodeValue))
@@ -558,40 +558,15 @@ namespace Dalvidex.Runtime.Core
 
 
         /// <summary>
-        ///     Logs current Windows user
+        ///     Logs on without credentials (the app node's autologon): StartSession signs in the
+        ///     first user of the system user collection and loads its company.
         /// </summary>
         /// <returns>
         ///     true upon success, false otherwise.
         /// </returns>
         public virtual Task<bool> Autologon()
         {
-            return Task.Run(() =>
-            {
-                var utSysUsers = GetSysCollection("Usuarios");
-                if (utSysUsers == null) return false;
-                var strADLogin = "J.USER";
-                var lstDomainFilters = new Dictionary<string, string>();
-                lstDomainFilters.Add("_IDDOMINIO%", "EJECUTIVO0");
-                utSysUsers.SetExtDomainFilter(lstDomainFilters);
-                var bResult = utSysUsers.Select(new string[] { },
-                    "*ID*",
-                    0);
-                if (bResult == false) return false;
-                if (utSysUsers.Count == 0) return false;
-
-                //if there happen to be more than 1 record for which IDDOMINIO and IDPROGRAMADOR
-                //match, then there is an error in system master data.
-                if (utSysUsers.Count > 1)
-                    LogOperation(3, "WARNING: More than one user found with domain " +
-                                    "/programmer id combination '" + strADLogin + "'. " +
-                                    "Log on might have been done with a wrong user.",
-                        "DalvidexApplication::Autologon");
-                var utLoginSet = utSysUsers.GetSubCollection("LOGIN");
-                var bRet = utLoginSet == null || utLoginSet.Count <= 0;
-                if (bRet == false)
-                    m_user = utSysUsers.GetObject(0);
-                return bRet;
-            });
+            return StartSession();
         }
 
         /// <summary>
@@ -1114,7 +1089,7 @@ namespace Dalvidex.Runtime.Core
             if (lstColls != null)
             {
                 var lstCollNodes = lstColls.SelectNodes(Dalvidex.DalvidexUtils.Utils.COLL_COLL);
-                foreach (var nodeTemp in lstCollNodes)
+                foreach (Dalvidex.Xml.XmlNode nodeTemp in lstCollNodes)
                 {
                     var actions = nodeTemp.SelectSingleNode("onlogon");
                     if (actions != null)

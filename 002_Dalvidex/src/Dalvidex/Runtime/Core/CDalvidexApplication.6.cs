@@ -1249,9 +1249,8 @@ namespace Dalvidex.Runtime.Core
             var retVal = new CDalvidexPersonDataObject();
             // The parameters are an object with userName and password, as for
             // AddEntryPointFromBoot; the logon result goes back to the script.
-            var o = parameters.AsObject();
-            retVal.userName = o.GetProperty("userName").Value.ToString();
-            retVal.loggedOn = LogonUser(retVal.userName, o.GetProperty("password").Value.ToString(), null);
+            retVal.userName = parameters.Get("userName").ToString();
+            retVal.loggedOn = LogonUser(retVal.userName, parameters.Get("password").ToString(), null);
 
             return retVal;
         }

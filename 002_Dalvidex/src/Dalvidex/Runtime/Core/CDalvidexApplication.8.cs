@@ -41,7 +41,7 @@ namespace Dalvidex.Runtime.Core
 			}
 			m_user = user;
 
-			CDalvidexDataObject company = await user.ObjectItemAsync("IDEMPRESA");
+			CDalvidexDataObject company = await user.ObjectItemAsync("IDEMPRESA", null);
 			// A user without a company still counts as a successful start.
 			return company == null || LoadCompanyData( company );
 		}

@@ -16,6 +16,7 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using Dalvidex.Interfaces;
 using Dalvidex.Xml;
+using Dalvidex.Runtime.Scripting;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using CStringUtils = Dalvidex.DalvidexUtils.CStringUtils;
@@ -181,6 +182,18 @@ namespace Dalvidex.Runtime.Core
       m_lstReadFiles.Add(Filename);
 
       return true;
+    }
+
+    /// <summary>
+    /// Reads an include file of the app folder in the given encoding ("UTF8" meaning UTF-8) and
+    /// loads it in the given language; a file that cannot be opened throws.
+    /// </summary>
+    public async Task<CDalvidexIncludeFileInfo> LoadIncludeFile(string Filename, string Language, string Encoding)
+    {
+      StorageFile theFile = await StorageFile.GetFileFromPathAsync(GetAbsolutePath(Filename, true));
+      using (Stream theStream = await theFile.OpenStreamForReadAsync())
+      using (StreamReader sourceReader = new StreamReader(theStream, System.Text.Encoding.GetEncoding(Encoding.ToUpper() == "UTF8" ? "UTF-8" : Encoding)))
+        return await LoadIncludeFile(Filename, sourceReader, Language, Encoding);
     }
 
     public async Task<CDalvidexIncludeFileInfo> LoadIncludeFile(string Filename,

@@ -421,7 +421,7 @@ namespace Dalvidex.Runtime.Core
                     // first one that fails makes Load return false and skips the rest.
                     foreach (XmlNode include in lstInclude)
                     {
-                        Task<bool> task = Task.Run(async () => await m_owner.CollectInclude(this, include));
+                        Task<bool> task = Task.Run(async () => await m_owner.LoadIncludeFile(include));
                         CDalvidexThreadingUtils.WaitForTask(task, -1);
                         if (!task.Result) return false;
                     }

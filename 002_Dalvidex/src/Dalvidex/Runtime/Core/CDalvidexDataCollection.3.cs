@@ -863,8 +863,6 @@ namespace Dalvidex.Runtime.Core
             return result;
         }
 
-        private double GetSubTotal(string FieldName, int Level) { return GetSubTotal(FieldName, Level, null); }
-
         public string MapField(string FieldName)
         {
             return this.MapField(FieldName, false);
@@ -903,6 +901,11 @@ namespace Dalvidex.Runtime.Core
         public async Task<IDalvidexDataHolder> GetCurrentItemAsync()
         {
             return CurrentItem;
+        }
+
+        public async Task<CDalvidexDataObject> FindAsync(string Key)
+        {
+            return this[Key];
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -945,7 +945,7 @@ namespace Dalvidex.Runtime.Core
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         public bool ExecuteAction(string ActionName)
         {
-            return ExecuteCollAction("coll-actions", ActionName);
+            return ExecuteCollAction("coll-actions", ActionName, null);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]

@@ -543,7 +543,7 @@ namespace Dalvidex.Runtime.Core
                             strField = string.Format("COUNT({0})", QualifyField(m_strPk));
                             Parsed.QueryFields.Clear();
                             Parsed.AddField(strField, "N");
-                            strQuery = EmbedFilters(Parsed);
+                            strQuery = EmbedFilters(Parsed, null);
                         }
                         else
                         {
@@ -555,7 +555,7 @@ namespace Dalvidex.Runtime.Core
                                 unionQuery.QueryFields.Clear();
                                 unionQuery.AddField(strField, "N");
                             }
-                            strQuery = EmbedFilters(Parsed);
+                            strQuery = EmbedFilters(Parsed, null);
                         }
                     }
                 }
@@ -680,7 +680,7 @@ namespace Dalvidex.Runtime.Core
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void CopyVariables(CDalvidexDataCollection DestColl)
         {
-            foreach (var varprop in m_lstVariables)
+            foreach (KeyValuePair<string, object> varprop in m_lstVariables)
             {
                 // Keys already in the destination are overwritten. Destination variables with
                 // other keys are kept.

@@ -210,7 +210,7 @@ namespace Dalvidex.Runtime.Core
         {
             // The sentence goes through PrepareSqlString before reaching the connection, so raw
             // text never skips that preparation.
-            string strSentence = PrepareSqlString(sentence);
+            string strSentence = PrepareSqlString(sentence, false, false);
             return Connection.ExecuteSqlString(strSentence);
         }
 
@@ -614,7 +614,7 @@ namespace Dalvidex.Runtime.Core
         {
             // The include file is loaded inside OwnerApp.RunAsync, and its bool result is passed
             // back to the caller.
-            return await OwnerApp.RunAsync(async () => await m_owner.LoadIncludeFile(include));
+            return await m_owner.LoadIncludeFile(include);
         }
 
         protected delegate object DalvidexCollmethodCaller(CDalvidexDataCollection Collection, string FunctionName, InvokeType FunctionType, object[] FunctionParams);

@@ -850,7 +850,7 @@ namespace Dalvidex.Runtime.Core
                         if (!EvaluateNodeRules(ruleOrAction))
                             continue;
 
-                        if (!ExecuteNodeAction(null, ruleOrAction, ActionNodeType.NODETYPE_DELETE))
+                        if (!ExecuteNodeAction(null, ruleOrAction, ActionNodeType.NODETYPE_DELETE, null))
                             return false;
                     }
                     source = source.ParentCollection;
@@ -1086,7 +1086,7 @@ namespace Dalvidex.Runtime.Core
                     if (!EvaluateNodeRules(action))
                         continue;
 
-                    if (!ExecuteNodeAction(action))
+                    if (!ExecuteNodeAction(action, null))
                     {
                         LoggerManager.DebugLog(GetType(), $"DalvidexDataObject::OnLoad({this.ToString()}) exiting: Error executing action. Level={nmLevel}");
                         return false;
@@ -1166,7 +1166,7 @@ namespace Dalvidex.Runtime.Core
                             if (!EvaluateNodeRules(ruleOrAction))
                                 continue;
 
-                            if (!ExecuteNodeAction(ruleOrAction))
+                            if (!ExecuteNodeAction(ruleOrAction, null))
                                 return false;
                         }
                     }

@@ -19,7 +19,7 @@ namespace Dalvidex.Runtime.Core
         /// <returns></returns>
         private object[] GetParams(IRuntimeTypeInfo Info, List<string> ParamList)
         {
-            Dictionary<string, IRuntimeParameterInfo> lstParams = Info.Parameters;
+            CRuntimeParameterList lstParams = Info.Parameters;
             object[] Params = null;
             string FuncName = "CDalvidexDataObject::GetParams";
 
@@ -92,9 +92,8 @@ namespace Dalvidex.Runtime.Core
                 // Info.Parameters. Int and long both become long; other types stay strings.
                 Params = new object[lstParams.Count];
                 int i = 0;
-                foreach (KeyValuePair<string, IRuntimeParameterInfo> oKey in lstParams)
+                foreach (IRuntimeParameterInfo pInfo in lstParams)
                 {
-                    IRuntimeParameterInfo pInfo = oKey.Value;
                     switch (pInfo.Type)
                     {
                         case RuntimeParameterType.RTTI_PARAM_STRING:
@@ -443,7 +442,7 @@ namespace Dalvidex.Runtime.Core
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         protected virtual bool OnSave()
         {
-            return ExecuteActionGroup("insert", "action");
+            return ExecuteActionGroup("insert", "action", null);
         }
         protected virtual bool CanDelete()
         {
@@ -648,7 +647,7 @@ namespace Dalvidex.Runtime.Core
                 case '%':
                     return GetBitmappedProperty(FieldName);
                 case '$':
-                    return GetFormulaProperty(FieldName);
+                    return GetFormulaProperty(FieldName, false);
             }
             string sPropType = m_owner.PropType(FieldName);
             object Value;
@@ -680,7 +679,7 @@ namespace Dalvidex.Runtime.Core
             }
             if (m_owner.IsFormulaProperty(FieldName))
             {
-                return GetFormulaProperty(FieldName);
+                return GetFormulaProperty(FieldName, false);
             }
             else if (m_owner.IsBitProperty(FieldName))
                 return GetBitmappedProperty(FieldName);

@@ -176,7 +176,7 @@ namespace Dalvidex.Runtime.Core {
                         if (bProtect) {
                             String pwSize = this.FieldPropertyValue(FieldName,"size");
                             if (!CStringUtils.IsEmptyString(pwSize)) {
-                                sVal = ProtectString(sVal,id = Convert.ToInt32(pwSize));
+                                Value = sVal = ProtectString(sVal,id = Convert.ToInt32(pwSize));
                             }
                         }
                         if(bValidationPerformed) {
@@ -1030,6 +1030,25 @@ namespace Dalvidex.Runtime.Core {
             } catch(Exception ex) {
                 throw new CDalvidexGenericException(-10131,"CDalvidexDataCollection::CreateObjectData ha fallado. " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// A field with protect="true" is stored protected as the "X" fields are: its text, padded
+        /// to the field's size, as base64 of its single-byte characters. UnprotectString gives the
+        /// text back without the padding.
+        /// </summary>
+        private static string ProtectString(string Value, long Size)
+        {
+            string strValue = (Value ?? string.Empty).PadRight((int)Size);
+            byte[] buffer = new byte[strValue.Length];
+            CStringUtils.CopyAsBytes(strValue, buffer, 0);
+            return Convert.ToBase64String(buffer);
+        }
+
+        internal static string UnprotectString(string Value, string Protect)
+        {
+            if (CStringUtils.IsEmptyString(Value)) return Value;
+            return CStringUtils.ReadFromBytes(Convert.FromBase64String(Value)).TrimEnd(' ');
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Text;
 using Dalvidex.Xml;
 using ParserLib;
 using Dalvidex.DalvidexUtils;
+using Dalvidex.Runtime.Scripting;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
+using Dalvidex.Runtime.Scripting;
 
 namespace Dalvidex.Runtime.Core {
     /// <summary>
