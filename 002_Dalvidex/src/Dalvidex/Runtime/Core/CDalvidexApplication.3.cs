@@ -688,6 +688,7 @@ namespace Dalvidex.Runtime.Core
 					cd = CreateConnection(null, strConnString);
 					if (cd == null)
 						return false;
+					AddConnection(cd);
 				}
 			}
 
@@ -943,8 +944,8 @@ namespace Dalvidex.Runtime.Core
 		/// root, append_end_branch for its end, and applayBranches copies the queued nodes and
 		/// empties both queues.
 		/// </summary>
-		private List<XmlNode> m_lstBranches = new List<XmlNode>();
-		private List<XmlNode> m_lstEndBranches = new List<XmlNode>();
+		private List<XmlNode> m_lstBranches;
+		private List<XmlNode> m_lstEndBranches;
 
 		void append_branch(XmlNode Node)
 		{

@@ -91,6 +91,15 @@ namespace Dalvidex.Runtime.Core
 			// The event starts unsignaled, so a wait on it blocks until Set is called.
 			m_sleepEvent = new AutoResetEvent(false);
 			m_lstVisualCondDescriptors = new Dictionary<string, List<string>>();
+			m_btnFormats = new Dictionary<string, XmlNode>();
+			m_hideFields = new Dictionary<string, List<string>>();
+			m_gridFormats = new Dictionary<string, XmlNode>();
+			m_gridItemColors = new Dictionary<string, XmlNode>();
+			m_btnModals = new Dictionary<string, List<XmlNode>>();
+			m_customHistory = new Dictionary<string, bool>();
+			m_keyValues = new Dictionary<string, string>();
+			m_lstBranches = new List<XmlNode>();
+			m_lstEndBranches = new List<XmlNode>();
 			string m = GetType().AssemblyQualifiedName;
 			Regex r = new Regex("Version=(?<version>[0-9.]*)");
 			Match ma = r.Match(m);
@@ -127,13 +136,6 @@ namespace Dalvidex.Runtime.Core
 			// once.
 			m_lstReadFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			m_classNames = new ConcurrentDictionary<string, List<string>>();
-			m_btnFormats = new Dictionary<string, XmlNode>();
-			m_hideFields = new Dictionary<string, List<string>>();
-			m_gridFormats = new Dictionary<string, XmlNode>();
-			m_gridItemColors = new Dictionary<string, XmlNode>();
-			m_btnModals = new Dictionary<string, List<XmlNode>>();
-			m_customHistory = new Dictionary<string, bool>();
-			m_keyValues = new Dictionary<string, string>();
 		}
 		#endregion Constructor/Variables
 

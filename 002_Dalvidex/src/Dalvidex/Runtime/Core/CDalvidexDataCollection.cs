@@ -119,6 +119,17 @@ namespace Dalvidex.Runtime.Core
         protected IDalvidexLinkedUpCollection m_linkedcoll;                         // Colección con la que está asociada esta en particular.
 
         /// <summary>
+        /// The characters that make a name an expression rather than a field, the sort terms that
+        /// are not columns (%bit, $formula, #macro), and the words of a filter that are not fields.
+        /// </summary>
+        static CDalvidexDataCollection()
+        {
+            s_strInvalid = new char[] { ' ', '(', ')', '.', ',', '+', '-', '*', '/', '\'', '"', '=', '<', '>' };
+            s_cSpecialChars = new char[] { '%', '$', '#' };
+            s_reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "and", "or", "not", "in", "is", "null", "like", "between" };
+        }
+
+        /// <summary>
         /// Only defaults are set here. The name, access string and other definition values are left
         /// unset by this constructor.
         /// </summary>

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Dalvidex.Runtime.Core;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace Dalvidex.Tests.Runtime
+{
+	/// <summary>
+	/// The app definition loaded the way the host loads it (LoadDalvidexApp over the host's file
+	/// utilities), then its collections and objects as the runtime builds them.
+	/// </summary>
+	public class ApplicationLoadTests : IDisposable
+	{
+		private readonly string m_strDir;
+
+		public ApplicationLoadTests()
+		{
+			m_strDir = Path.Combine(Path.GetTempPath(), "dalvidex-app-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(m_strDir);
+		}
+
+		public void Dispose()
+		{
+			SqliteConnection.ClearAllPools();
+			Directory.Delete(m_strDir, true);
+		}
+
+		private void Write(string Name, string Text) { File.WriteAllText(Path.Combine(m_strDir, Name), Text); }
+
+		private CDalvidexApplication Load(string Colls)
+		{
+			Write("mappings.xml",
+				"<xone><collprops>" + Colls + "</collprops>" +
+				"<file><app name='mapped' connstring='app.db'/></file></xone>");
+			Write("app.xml", "<app name='Demo' version='2.5'/>");
+			CDalvidexApplication app = CTestApplication.Create(new CTestFileUtils(m_strDir));
+			Assert.True(app.LoadDalvidexApp("mappings.xml", "utf-8").Result);
+			return app;
+		}
+
+		private CDalvidexUser User(string HashType, string Pwd)
+		{
+			CDalvidexApplication app = Load(
+				"<coll name='Usuarios' sql='SELECT * FROM usuarios' idfieldname='ID' progid='AsGestion.CasUser'>" +
+				"<prop name='LOGIN' type='T'/><prop name='PWD' type='T' hash-type='" + HashType + "'/></coll>");
+			var user = (CDalvidexUser)app.GetSysCollection("Usuarios").CreateObject(false);
+			user["PWD"] = Pwd;
+			return user;
+		}
+
+		[Fact]
+		public void AppDefinitionLoadsWithItsConnectionAndUserCollection()
+		{
+			CDalvidexApplication app = Load(
+				"<coll name='Usuarios' sql='SELECT * FROM usuarios' idfieldname='ID' progid='AsGestion.CasUser'>" +
+				"<prop name='LOGIN' type='T'/></coll>");
+
+			// app.xml, read after the mappings, names the app and its version
+			Assert.Equal("Demo", app.ApplicationName);
+			Assert.Equal("2.5", app.GetGlobalMacro("##VERSION##"));
+			// the app node's connection string is the main connection, on SQLite
+			Assert.Equal("sqlite", app.GetConnection().DbmsTag);
+			// the user collection makes user objects, which validate credentials
+			Assert.IsType<CDalvidexUser>(app.GetSysCollection("Usuarios").CreateObject(false));
+			Assert.Null(app.GetCollection("Missing"));
+		}
+
+		[Fact]
+		public void PlainPasswordsMustMatchExactly()
+		{
+			CDalvidexUser user = User("", "secret");
+			Assert.True(user.ValidateUserCredentials(new object[] { "secret" }));
+			Assert.False(user.ValidateUserCredentials(new object[] { "Secret" }));
+			Assert.False(user.ValidateUserCredentials(new object[] { "" }));
+
+			CDalvidexUser noPwd = User("", "");
+			Assert.True(noPwd.ValidateUserCredentials(new object[] { "" }));
+			Assert.False(noPwd.ValidateUserCredentials(new object[] { "x" }));
+		}
+
+		[Fact]
+		public void BcryptPasswordsAreVerifiedAgainstTheirHash()
+		{
+			CDalvidexUser user = User("bcrypt", BCrypt.Net.BCrypt.HashPassword("secret"));
+			Assert.True(user.ValidateUserCredentials(new object[] { "secret" }));
+			Assert.False(user.ValidateUserCredentials(new object[] { "secreT" }));
+
+			// a stored value that is no hash refuses every password, its own text included
+			CDalvidexUser broken = User("bcrypt", "not a hash");
+			Assert.False(broken.ValidateUserCredentials(new object[] { "not a hash" }));
+		}
+
+		[Fact]
+		public void GroupFormulasFollowTheFieldsTheyRead()
+		{
+			CDalvidexApplication app = Load(
+				"<coll name='Lines' sql='SELECT * FROM lines' idfieldname='ID'>" +
+				"<group id='1' disablevisible='[QTY] &gt; 5 and [PRICE] &lt; 100'>" +
+				"<prop name='QTY' type='N' group='1'/><prop name='PRICE' type='N' group='1'/></group></coll>");
+			CDalvidexDataObject line = app.GetCollection("Lines").CreateObject(false);
+			// the group's formula, registered by the view layout, is evaluated on each object
+			CDalvidexEvalData formula = line.Formulas["[QTY] > 5 and [PRICE] < 100"];
+
+			line["PRICE"] = 20;
+			line["QTY"] = 7;
+			Assert.True(formula.BoolValue);
+			line["PRICE"] = 150;
+			Assert.False(formula.BoolValue);
+			line["PRICE"] = 99;
+			line["QTY"] = 5;
+			Assert.False(formula.BoolValue);
+		}
+
+		private static CDalvidexCssParser Css(string Text)
+		{
+			CDalvidexCssParser parser = new CDalvidexCssParser();
+			Assert.True(parser.LoadFile(new MemoryStream(Encoding.UTF8.GetBytes(Text)), Encoding.UTF8));
+			return parser;
+		}
+
+		[Fact]
+		public void ApplicationFindsRulesByClassThroughExtendsAndVisualConditions()
+		{
+			CDalvidexApplication app = CTestApplication.Create(null);
+			CTestApplication.Field<List<CDalvidexCssParser>>(app, "m_lstCssList").Add(Css(
+				".base { fontsize: 14 } .money { extends: base; align: right } prop.money:N { forecolor: red }"));
+			CTestApplication.Field<Dictionary<string, List<CDalvidexCssParser>>>(app, "m_lstConditionCssList")["tablet"] =
+				new List<CDalvidexCssParser> { Css(".money { align: center }") };
+
+			// the class lacks the attribute: its "extends" names the rule that has it
+			Assert.Equal("14", app.FindStylesheetByClassName(".", "money", string.Empty, "fontsize").GetRuleValue("fontsize"));
+			Assert.Equal("right", app.FindStylesheetByClassName(".money", "align").GetRuleValue("align"));
+			// a class list is tried last class first, with the node prefix and type suffix
+			Assert.Equal("red", app.FindStylesheetByClassName("prop.", "big money", ":N", "forecolor").GetRuleValue("forecolor"));
+			Assert.Null(app.FindStylesheetByClassName(".money", "bgcolor"));
+
+			// under the "tablet" condition its stylesheet wins, and what it lacks comes from the base
+			app.SetVisualConditions("winrt:tablet", true);
+			Assert.Equal("center", app.FindStylesheetByClassName(".money", "align").GetRuleValue("align"));
+			Assert.Equal("14", app.FindStylesheetByClassName(".money", "fontsize").GetRuleValue("fontsize"));
+		}
+	}
+}
