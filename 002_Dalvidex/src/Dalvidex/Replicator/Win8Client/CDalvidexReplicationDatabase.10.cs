@@ -8,7 +8,6 @@ using Dalvidex.DalvidexUtils;
 using Dalvidex.Interfaces;
 using WeldaNex;
 using System.Security.Cryptography;
-using DalvidexMobResourcesStrings = DalvidexUwpLibResourcesStrings;
 
 namespace Dalvidex.Replicator.Win8Client {
     /// <summary>

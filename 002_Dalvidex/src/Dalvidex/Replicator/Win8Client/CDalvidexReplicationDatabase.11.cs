@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Windows.Data.Json;
 using Windows.Storage;
 using Windows.Storage.FileProperties;
-using WinRTXamlToolkit.IO.Serialization;
 using ParserLib;
 using Dalvidex.Interfaces;
 using Dalvidex.DalvidexUtils;

@@ -33,8 +33,6 @@ using Dalvidex.DalvidexUtils;
 
 
 using Dalvidex.Crypto;
-using Dalvidex.DB;
-using Dalvidex.Crypto.Asymmetric.Certificates;
 
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Math;
@@ -43,8 +41,6 @@ using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Asn1.X509;
 
-using ExceptionManager = Dalvidex.DB.Exceptions.ExceptionManager;
-using Certificate = Dalvidex.Crypto.Asymmetric.Certificates.Certificate;
 
 #endregion
 

@@ -16,7 +16,7 @@ using WeldaNex;
 
 namespace Dalvidex.Replicator.Win8Client
 {
-	public partial class CDalvidexReplicationDatabase : Dalvidex.Tasks.Core.CDalvidexRplTaskBase, ParserLib.IRuntimeObject, Dalvidex.Interfaces.IDbConnectionArbiter
+	public partial class CDalvidexReplicationDatabase : CDalvidexRplTaskBase, ParserLib.IRuntimeObject, Dalvidex.Interfaces.IDbConnectionArbiter
 	{
 		#region IRuntimeObject members
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Windows.Networking;
 using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
-using Dalvidex.Db;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.Tasks.Core;

@@ -678,43 +678,6 @@ namespace Dalvidex.Replicator.Win8Client
         }
 
 
-        /// <summary>
-        /// Moves the given files from one to another.
-        /// </summary>
-        /// <param name="FileNameFrom">File name in the source path.</param>
-        /// <param name="FileNameTo">File name in the destination path.</param>
-        /// <returns>true on success, false otherwise.</returns>
-        async private Task<bool> MoveFile(string FileNameFrom, string FileNameTo)
-        {
-            // Folder and file names are split at the last backslash. GetFolderFromPathAsync and
-            // GetFileAsync throw when a path is missing or inaccessible, and CompleteFile catches
-            // that and marks the row FS_FAILED.
-            if (FileNameFrom.Contains(@"\") == true)
-            {
-                string sFilesPath = FileNameFrom.Substring(0, FileNameFrom.LastIndexOf(@"\"));
-                var sourceFolder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(sFilesPath);
-
-                string sOnlyName = FileNameFrom.Substring(FileNameFrom.LastIndexOf(@"\") + 1);
-
-                Windows.Storage.StorageFile sourceFile = await sourceFolder.GetFileAsync(sOnlyName);
-
-                if (FileNameTo.Contains(@"\") == true)
-                {
-                    string sBackupPath = FileNameTo.Substring(0, FileNameTo.LastIndexOf(@"\"));
-                    Windows.Storage.StorageFolder destinationFolder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(sBackupPath);
-
-                    string sBackupOnlyName = FileNameTo.Substring(FileNameTo.LastIndexOf(@"\") + 1);
-                    // ReplaceExisting lets the new file overwrite the stored one that was backed
-                    // up earlier. Without it, the move would throw whenever the target already
-                    // exists.
-                    await sourceFile.MoveAsync(destinationFolder, sBackupOnlyName, Windows.Storage.NameCollisionOption.ReplaceExisting);
-                }
-
-            }
-
-            return true;
-        }
-
     }
         
 }

@@ -7,7 +7,6 @@ using Dalvidex.DalvidexUtils;
 using Dalvidex.Interfaces;
 using System.Threading.Tasks;
 using Windows.Storage;
-using DbBulkCopy = Dalvidex.DbBulkCopy;
 
 namespace Dalvidex.Replicator.Win8Client
 {

@@ -17,6 +17,11 @@ namespace Dalvidex.Replicator.Win8Client
     {
         BHO_COMPRESSION_NONE = -1,
         BHO_COMPRESSION_ZIP = 0,
+        /// <summary>
+        /// The zlib stream the batch carries (RFC 1950 header CM 8, CINFO 7, then RFC 1951 deflate) is
+        /// what compression code 0 means, so this is another name for BHO_COMPRESSION_ZIP.
+        /// </summary>
+        BHO_COMPRESSION_RFC1951_DEFLATE_CM8_CINFO7 = BHO_COMPRESSION_ZIP,
         BHO_COMPRESSION_RESERVED_1 = 1,
         BHO_COMPRESSION_RESERVED_2 = 2,
         BHO_COMPRESSION_RESERVED_3 = 3
@@ -146,6 +151,8 @@ namespace Dalvidex.Replicator.Win8Client
         RPLC_RRS = 0x0009,      // Request for Replication Series
         RPLC_RROK = 0x000A,     // Replication Request OK
         RPLC_RROKEX = 0x000B,   // Same as above with CNodeDef
+        RPLC_RRS_OK = RPLC_RROK,        // Confirm a received operation
+        RPLC_RRS_OKNEXT = RPLC_RROKEX,  // Confirm a received operation and ask for the next one
         RPLC_RHST = 0x000C,     // Send Results of ReplicationTable
         RPLC_TMR = 0x000D,      // Terminate Replication
         RPLC_FHASH = 0x000E,    // Send file hash table
@@ -217,6 +224,9 @@ namespace Dalvidex.Replicator.Win8Client
     public enum ReplicationErrorCodes : int
     {
         RPLR_ACK = 0,       // Acknowldedged, no errors occured
+        RPLR_SUCCESS = RPLR_ACK,
+        RPLR_NO_ERROR = RPLR_ACK,
+        RPLE_NO_ERROR = RPLR_ACK,
         RPLR_RETRY_OPER = 100,    // The BatchCurrentOperation, Try again later
         RPLR_IGNORE_OPERATION = 101,  // The Current operation must be ignored
         RPLR_PROXY_INIT = 180,      // HTTP Module init error
@@ -239,6 +249,7 @@ namespace Dalvidex.Replicator.Win8Client
         RPLR_INPUT_HOLD = 211,      // Replication on hold
         RPLR_COMM_ERROR = 212,      // Contact Error: The server should try another method
         RPLR_LOCK_ERROR = 213,      // End Of Times for replication performed simultaneously
+        RPLR_REP_CANCEL = 214,      // Replication cancelled by the client
         RPLR_NOT_SUPPORTED = 216,      // Feature not implemented or not supported by platform
         RPLR_NO_HISTORY = 219,      // Trying to start the Replication with No History created
         RPLR_DATA_ERROR = 220,      // In xCgiSendCommand or xCgiReceiveCommand: ZLIB error
@@ -302,7 +313,7 @@ namespace Dalvidex.Replicator.Win8Client
     }
 
     /// <summary>
-    /// Values run without gaps from 0 to 6, so a slot array of length 7 covers every key.
+    /// Values run without gaps from 0 to 7, so a slot array of length 8 covers every key.
     /// </summary>
     public enum RplSessionCryptKey:int
     {
@@ -314,6 +325,7 @@ namespace Dalvidex.Replicator.Win8Client
         KEY_DBCERT = 4, // Key for decrypting the data server' certificate
 
         KEY_SHARED = 5, // Replication session encryption key
-        KEY_CLICERT = 6 // Key for encrypting the certificate to be sent 
+        KEY_CLICERT = 6, // Key for encrypting the certificate to be sent 
+        KEY_DBCERT_XCLIENT = 7 // Key exchange answered for the client certificate: its private key
     }
 }
