@@ -27,9 +27,9 @@ namespace Dalvidex.Replicator.Win8Client
 			string v_strMsg;
 			try
 			{
-			CDalvidexReplyPacket rp = this.CreateCommand();
+			CDalvidexRplCommand rp = this.CreateCommand();
 			string v_strSQL = string.Format("SELECT * FROM master_replica_files WHERE ID={0}", FileId);
-			IDataHolder dh = this.CreateDataHolder(v_strSQL, 1);
+			WeldaNex.DbDataReader dh = this.CreateDataHolder(v_strSQL, 1);
 			if (dh == null)
 			{
 				if (this.m_nLogLevel > 0)
@@ -107,8 +107,8 @@ namespace Dalvidex.Replicator.Win8Client
 				// download.
 				if (v_strSignature.Contains("##"))
 				{
-					FileTransferStatus v_ftsResult = this.SendFileHash(v_strOriginalFile, v_strSignature);
-					if (FileTransferStatus.FTS_EQUAL == v_ftsResult)
+					FileExistence v_ftsResult = this.SendFileHash(v_strOriginalFile, v_strSignature);
+					if (FileExistence.FS_EXIST == v_ftsResult)
 					{
 						// Informational messages need a log level above 5, while errors are logged
 						// above 0.
@@ -480,7 +480,7 @@ namespace Dalvidex.Replicator.Win8Client
 					return false;
 				}
 
-				CDalvidexReplyPacketData bin_pkt = rp.GetBinParam("data");
+				CDalvidexRplBinParam bin_pkt = rp.GetBinParam("data");
 				if (bin_pkt == null)
 				{
 					tmpFileOut.Dispose();

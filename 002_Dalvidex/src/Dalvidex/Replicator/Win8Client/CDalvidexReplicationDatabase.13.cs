@@ -254,7 +254,7 @@ namespace Dalvidex.Replicator.Win8Client
                 // This applies only to a compressed send with a separate temporary copy.
                 // Compression is switched off, TMPFILE is pointed at Item.Filename and the
                 // compressed copy is deleted, so the next pass sends uncompressed.
-                if (Item.Compression != CompressType.NONE && (!tmpFilename.Equals(strFilename, StringComparison.OrdinalIgnoreCase)))
+                if (Item.Compression != CompressionMethod.FCT_NONE && (!tmpFilename.Equals(strFilename, StringComparison.OrdinalIgnoreCase)))
                 {
                     // Single quotes are doubled to keep the name inside the SQL literal, and a
                     // null name is stored as an empty string.

@@ -173,8 +173,8 @@ namespace Dalvidex.Replicator.Win8Client
 			string sig;
 			byte[] hashVal;
 
-            CDalvidexCrypto cypher = CDalvidexCrypto.Create(m_strLicense);
-            hashVal = await cypher.CreateFileHashAsync(Filename);
+            string strHash = await GetSignature(Filename);
+            hashVal = strHash.StartsWith("##", StringComparison.Ordinal) ? null : Convert.FromBase64String(strHash);
 
 			if (hashVal == null) 
 				return null;
@@ -201,7 +201,7 @@ namespace Dalvidex.Replicator.Win8Client
 				if (Path.IsPathRooted(Filename))
 					return true;
 
-            StorageFile retVal = await m_core.GetDocumentsFolder().GetFileAsync(Filename);
+            StorageFile retVal = await (await StorageFolder.GetFolderFromPathAsync(m_strDocPath)).GetFileAsync(Filename);
 				return true;
         }
             catch
@@ -534,15 +534,13 @@ namespace Dalvidex.Replicator.Win8Client
 			{
 				// create whole path by using user documents
                 string docPath = Path.Combine(m_strDocPath, Path.GetFileName(FileName));
-				Dalvidex.FileSystem.Win8.CDalvidexFileData fileData = new Dalvidex.FileSystem.Win8.CDalvidexFileData();
-
-				if (await fileData.FileExistsAsync(docPath))
-                    fileData.DeleteFileAsync(docPath);
+				if (await CheckForFileExistance(docPath))
+                    DeleteSocketFileAsync(docPath);
 			} 
 
-			// Rooted names also go to DeleteDataFile unchanged, after the documents-folder copy
-			// with the same file name is checked.
-			m_core.DeleteDataFile(FileName);
+			// Rooted names are also deleted unchanged, after the documents-folder copy with the
+			// same file name is checked; relative names are taken in the documents folder.
+			DeleteSocketFileAsync(Path.IsPathRooted(FileName) ? FileName : Path.Combine(m_strDocPath, FileName));
 		}
 
 

@@ -342,9 +342,9 @@ namespace Dalvidex.Replicator.Win8Client
                     tmp2.SetFieldValue("MAXRETRY", 10);
                     tmp2.SetFieldValue("IDSERVER", CNumberUtils.SafeToInt(FileServerId));
                     tmp2.SetFieldValue("MIDF", tmp1.Midf);
-                    // Column COMPRESS is 0 for CompressionMethod.NONE; any other method is stored
+                    // Column COMPRESS is 0 for CompressionMethod.FCT_NONE; any other method is stored
                     // as its integer value.
-                    if (tmp1.Compression != CompressionMethod.NONE)
+                    if (tmp1.Compression != CompressionMethod.FCT_NONE)
                         tmp2.SetFieldValue("COMPRESS", Convert.ToInt32(tmp1.Compression));
                     else
                         tmp2.SetFieldValue("COMPRESS", 0);
@@ -575,6 +575,7 @@ namespace Dalvidex.Replicator.Win8Client
                         if (m_nLastError == ReplicationErrorCodes.RPLR_ACK)
                         {
                             //la operación ya se ha podido procesar antes, no creemos error
+                            current = Batch.DequeueNext();
                             continue;
                         }
                         //si nos ha pedido reintentarlo, hemos de volver a recibir el lote
@@ -881,7 +882,7 @@ namespace Dalvidex.Replicator.Win8Client
             else
                 strSql = Operation.RegenerateSql();
 
-            cmd = CreateCommand(Dalvidex.Replication.ReplicationCommandCodes.RPLC_RTS);
+            cmd = CreateCommand(ReplicationCommandCodes.RPLC_RTS);
             cmd.SetTextParam("sql", strSql);
             // The CRC covers the exact string sent in "sql", formatted as eight upper-case hex
             // digits; a CRC of 0x1A2B becomes "00001A2B".
@@ -1178,7 +1179,7 @@ namespace Dalvidex.Replicator.Win8Client
                     strRowId = "Syntax Error in operation queue.";
                     ReportError(strRowId, strQuery);
                     strRowId = m_rsc.GetString("QueErrorMsg01");
-                    Operation.SetErrorData(Replication.ReplicationErrorCodes.RPLR_SYNTAX_ERROR, strRowId);
+                    Operation.SetErrorData(ReplicationErrorCodes.RPLR_SYNTAX_ERROR, strRowId);
                     return Operation;
                 }
 
@@ -1192,7 +1193,7 @@ namespace Dalvidex.Replicator.Win8Client
                         case 0:      // continuar proceso
                             break;
                         case 1:      // reintentarlo después 
-                            Operation.SetErrorData(Replication.ReplicationErrorCodes.RPLR_RETRY_OPER, null);
+                            Operation.SetErrorData(ReplicationErrorCodes.RPLR_RETRY_OPER, null);
                             return Operation;
                         case 2:      // cambió la SQL de la operación, analizar de nuevo
                             Operation.ParseSqlString(strQuery);

@@ -194,7 +194,7 @@ namespace Dalvidex.Replicator.Win8Client
                                 // The same command object is reused for every FHOLD sent in a
                                 // pass. The id parameter carries the server-side IDSERVER, not the
                                 // local queue ID.
-                                cmd.Code = ReplicationCodes.ReplicationCommandCodes.RPLC_FHOLD;
+                                cmd.Code = ReplicationCommandCodes.RPLC_FHOLD;
                                 cmd.SetTextParam("id", Convert.ToString(RsReadInt(dr, "IDSERVER")));
                                 cmd.SetTextParam("ts", GetTimestampString());
                                 cmd.SetTextParam("rst", "1");
@@ -448,7 +448,7 @@ namespace Dalvidex.Replicator.Win8Client
                     //
 
                     cmd = CreateCommand();
-                    cmd.Code = ReplicationCodes.ReplicationCommandCodes.RPLC_FHASH;
+                    cmd.Code = ReplicationCommandCodes.RPLC_FHASH;
 
                     string[] abPieces;
                     string sOnlyName;
@@ -499,7 +499,7 @@ namespace Dalvidex.Replicator.Win8Client
                     //
                     // Check the server returned code
                     //
-                    if (cmd.Result != CDalvidexRplCommand.ResultCodes.RESULT_OK)
+                    if (cmd.Result != ReplicationErrorCodes.RPLR_ACK)
                     {
                         if (m_nLogLevel > 0)
                         {

@@ -172,6 +172,11 @@ namespace Dalvidex.Replicator.Win8Client
 
         private string m_strLastOperId;
         private string m_strLastDmOperId;
+
+        // Script runtime: the delegates and type infos are built when Runtime is set
+        private ParserLib.IScriptRuntime m_runtime;
+        private Dictionary<string, RuntimeFunctionCall> m_delegates;
+        private Dictionary<string, ParserLib.IRuntimeTypeInfo> m_types;
         #endregion
         #region Constructors
         public CDalvidexReplicationDatabase(CDalvidexIniFileHandler Config, IDalvidexFileUtils FileUtils, bool CreateDisabled)
@@ -579,7 +584,7 @@ namespace Dalvidex.Replicator.Win8Client
                              int l_nProcessed = 0;
                              string l_strFile = m_config.GetValue("LogFile");
                              string l_strLine;
-                             bool l_bQuit = CheckStop() || Disabled;
+                             bool l_bQuit = m_bStopRequested || Disabled;
                              if(l_strFile.Length > 0)
                              {
                                  StreamWriter l_writer = null;
@@ -587,11 +592,12 @@ namespace Dalvidex.Replicator.Win8Client
                                  {
                                      if(l_writer == null)
                                      {
-                                         l_writer = await m_fileUtils.OpenOutputStream(l_strFile, FileMode.OpenOrCreate, FileAccess.Write);
+                                         Stream l_stream = await m_fileUtils.OpenStreamForWriteAsync(l_strFile);
+                                         l_writer = l_stream == null ? null : new StreamWriter(l_stream);
                                          if(l_writer != null)
                                          {
                                              l_writer.AutoFlush = true;
-                                             // OpenOrCreate does not truncate but starts writing
+                                             // The write stream does not truncate but starts writing
                                              // at offset 0, so the seek is what makes new lines
                                              // append.
                                              l_writer.BaseStream.Seek(0, SeekOrigin.End);
@@ -633,7 +639,7 @@ namespace Dalvidex.Replicator.Win8Client
                                      // The blocking wait runs on the thread pool. Each Wakeup
                                      // releases one wait.
                                      await Task.Run(() => { m_logEvent.WaitOne(); });
-                                     l_bQuit = CheckStop() || Disabled;
+                                     l_bQuit = m_bStopRequested || Disabled;
                                  } while(!l_bQuit);
                              }
                          }

@@ -661,8 +661,8 @@ namespace Dalvidex.Replicator.Win8Client
                 if (fieldFileData.Length > ++nField)
                 {
                     compMethod = (CompressionMethod)CNumberUtils.SafeToInt(fieldFileData[nField]);
-                    // compression is not supported in this client
-                    return false;
+                    // only no compression and zip are supported in this client
+                    if (compMethod != CompressionMethod.FCT_NONE && compMethod != CompressionMethod.FCT_ZIP) return false;
                 }
                 int nCompSize = 0;
                 if (fieldFileData.Length > ++nField)

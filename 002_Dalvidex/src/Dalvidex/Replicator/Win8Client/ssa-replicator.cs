@@ -86,6 +86,7 @@ namespace Dalvidex.Replicator.Win8Client
         FS_PENDING = 200,
         FS_COMPLETE,
         FS_NOTIFIED,
+        FS_DELETE = 203,    // Given up after its retries: the row is to be removed
 
         /// <summary>
         /// Same numbers as the FileExistence error members: 220 to 226, then 229.
@@ -105,6 +106,7 @@ namespace Dalvidex.Replicator.Win8Client
         FS_FAILED_UP = -2,
         FS_STOPPED = -3,
         FS_DELAYED = -4,
+        FS_UNKNOWN = -5,    // Not read yet
         FS_FAILED = -1
     };
 
