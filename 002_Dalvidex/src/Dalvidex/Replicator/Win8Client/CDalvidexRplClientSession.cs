@@ -123,11 +123,12 @@ namespace Dalvidex.Replicator.Win8Client
         }
 
         /// <summary>
-        /// True once both the client and the server keys are set, which the logon does.
+        /// True while the session has its logon key, which Initialize sets: the bodies are AES
+        /// encrypted, with the client and server keys once the logon has set them.
         /// </summary>
         public bool Encrypted
         {
-            get { return m_keys[(int)RplSessionCryptKey.KEY_SESSION] != null && m_keys[(int)RplSessionCryptKey.KEY_SERVER] != null; }
+            get { return m_keys[(int)RplSessionCryptKey.KEY_LOGON] != null; }
         }
 
         public bool HasSharedKey
