@@ -172,6 +172,11 @@ namespace Dalvidex.Replicator.Win8Client
 
         private string m_strLastOperId;
         private string m_strLastDmOperId;
+
+        // Script runtime: the delegates and type infos are built when Runtime is set
+        private ParserLib.IScriptRuntime m_runtime;
+        private Dictionary<string, RuntimeFunctionCall> m_delegates;
+        private Dictionary<string, ParserLib.IRuntimeTypeInfo> m_types;
         #endregion
         #region Constructors
         public CDalvidexReplicationDatabase(CDalvidexIniFileHandler Config, IDalvidexFileUtils FileUtils, bool CreateDisabled)
@@ -253,7 +258,6 @@ namespace Dalvidex.Replicator.Win8Client
         }
         #endregion
         #region Public Properties
-        public ParserLib.IScriptRuntime Runtime { get; set; }
 
         public int LogLevel
         {
@@ -554,153 +558,11 @@ namespace Dalvidex.Replicator.Win8Client
         ///  - Download files to the client from the server, per client request.
         ///  - Notify server on error conditions and quit.
         ///  - Issue confirmations for transaction received per server request.
+        /// Run starts it on a worker thread; the state machine RunTask sets m_bRunning.
         /// </summary>
-        /// <returns></returns>
-        protected override async void MainTask()
+        protected override void MainTask()
         {
-            if(m_mapper == null || !m_mapper.IsReady)
-            {
-                LogOperation("Database Mapper not initialized, stopping replication task", "DalvidexReplicationDatabase::MainTask");
-                State = DalvidexTaskState.InitFailed;
-                return;
-            }
-            try
-            {
-                m_bCycleRunning = false;
-
-                // Reset affected tables list
-                m_lstAffectedTables.Clear();
-
-                while(!CheckStop())
-                {
-                    StartLogger();
-                    // Counts from the previous cycle are folded into the totals and statistics at
-                    // the start of the next loop. On the first pass they are still 0.
-                    if(m_nRecOpers > 0)
-                    {
-                        m_nRecOpersTotal += m_nRecOpers;
-                        m_app.IncreaseStatistic(STAT_BYTES_RECV, m_nRecBytes);
-                    }
-
-                    if(m_nSentOpers > 0)
-                    {
-                        m_app.IncreaseStatistic(STAT_BYTES_SENT, m_nSentBytes);
-                        m_nSentOpersTotal += m_nSentOpers;
-                        // Show toast notification
-                        Windows.Data.Xml.Dom.XmlDocument toastXml;
-                        loadTemplate("gemTile", out toastXml);
-
-                        StringBuilder l_strRepOperation = new StringBuilder();
-                        l_strRepOperation.Append("Replication for ");
-                        l_strRepOperation.Append(m_strLicense);
-                        l_strRepOperation.Append(". Opers Sent: ");
-                        l_strRepOperation.Append(m_nSentOpers);
-                        l_strRepOperation.Append(", Bytes Sent: ");
-                        l_strRepOperation.Append(m_nSentBytes);
-
-                        httmlHelper.setTextValue(toastXml, "toast1-text-1", l_strRepOperation.ToString());
-                        httmlHelper.setTextValue(toastXml, "toast1-text-2", "");
-                        var title = m_app.AppTitle + ":  Details";
-                        httmlHelper.setTextValue(toastXml, "toast1-text-3", title);
-                        sendNotification(toastXml, notificationPriorityEnum.low, DateTime.Now);
-                        LogOperation(l_strRepOperation.ToString(), "DalvidexReplicationDatabase::MainTask");
-                    }
-
-                    // Checked after the counters are reported, so a cycle that ended in a stop
-                    // still has its traffic recorded.
-                    if(State != DalvidexTaskState.Running)
-                        break;
-                    if(!Disabled)
-                    {
-                        // A fresh session is created for every cycle and dropped after it.
-                        m_session = new CDalvidexRplClientSession(this, GetActiveHost(), GetActivePort());
-
-                        m_app.ReplicationCycleStarted();
-                        m_bCycleRunning = true;
-                        await RunCycle();
-                        if(m_nRecOpers > 0)
-                        {
-                            // Table names are compared in lower case, so any casing of m_tickets
-                            // or ws_sysevents raises the event.
-                            int nIndex = m_lstAffectedTables.FindIndex((s) =>
-                            {
-                                return string.Compare(s.ToLower(), "m_tickets") == 0;
-                            });
-                            if(nIndex >= 0)
-                                AppEvents.Event(AppEventsEnum.AE_NEW_TICKETDATA, null);
-                            nIndex = m_lstAffectedTables.FindIndex((s) =>
-                            {
-                                return string.Compare(s.ToLower(), "ws_sysevents") == 0;
-                            });
-                            if(nIndex >= 0)
-                                AppEvents.Event(AppEventsEnum.AE_NEW_XHOSTEVENT, null);
-                        }
-                        m_bCycleRunning = false;
-                        // The callee gets a copy because the shared list is cleared right away for
-                        // the next cycle. The field list passed along is always empty.
-                        List<string> l_lstTables = new List<string>(m_lstAffectedTables);
-                        List<string> l_lstFields = new List<string>();
-                        m_lstAffectedTables.Clear();
-                        m_app.ReplicationCycleEnded(l_lstTables, l_lstFields);
-
-                        if(m_session.Session != Guid.Empty)
-                        { // Only if in a session, this variable assignment must remain OUTSIDE the monitor boundaries
-                            Guid l_sessionToRelease = m_session.Session;
-                            Refs.ReleaseRef(ref l_sessionToRelease);
-                            m_session.Session = l_sessionToRelease;
-                        }
-
-                        m_executingCmds.Clear();
-                        m_session = null;
-
-                        bool l_bComplete = false;
-                        // With External off, the first pass sets l_bComplete. Otherwise a failed
-                        // connect repeats until it succeeds or a stop is requested.
-                        while(!CheckStop() && !l_bComplete)
-                        {
-                            try
-                            {
-                                if(External)
-                                    await (Task)UpdateExternalCounters();
-                                l_bComplete = true;
-                            }
-                            catch(Exception)
-                            {
-                                // Do nothing at this time
-                            }
-                        }
-                    }
-                    // Polls once a second while stopped or disabled. Wakeup then releases both the
-                    // task and the log writer.
-                    while(CheckStop() || Disabled)
-                    {
-                        await Task.Delay(1000);
-                    }
-                    Wakeup();
-                    if(Disabled)
-                        continue;
-                    // A pending batch download skips the timeout so the next cycle starts at once.
-                    // The flag is cleared so the skip happens only once per request.
-                    if(m_bBatchDownloadEnable)
-                    { // The whole cycle must be repeated
-                        m_bBatchDownloadEnable = false;
-                    }
-                    else
-                    {
-                        // Task.Run with an async delegate unwraps the inner task, so this await
-                        // waits the whole ActualTimeout.
-                        await Task.Run(() => Task.Delay(ActualTimeout));
-                    }
-                }
-                m_executingCmds.Clear();
-                m_session = null;
-            }
-            catch(Exception ex)
-            {
-                string l_strError = string.Format("MainTask milestone 2 error:  exception description - {0}", CExceptionUtils.GetExceptionFullText(ex));
-                LoggerManager.DebugLog(GetType(), "Input Thread: {0}", l_strError);
-                this.LogOperation(l_strError, "DalvidexReplicationDatabase::MainTask");
-            }
+            RunTask();
         }
 
         /// <summary>
@@ -722,7 +584,7 @@ namespace Dalvidex.Replicator.Win8Client
                              int l_nProcessed = 0;
                              string l_strFile = m_config.GetValue("LogFile");
                              string l_strLine;
-                             bool l_bQuit = CheckStop() || Disabled;
+                             bool l_bQuit = m_bStopRequested || Disabled;
                              if(l_strFile.Length > 0)
                              {
                                  StreamWriter l_writer = null;
@@ -730,11 +592,12 @@ namespace Dalvidex.Replicator.Win8Client
                                  {
                                      if(l_writer == null)
                                      {
-                                         l_writer = await m_fileUtils.OpenOutputStream(l_strFile, FileMode.OpenOrCreate, FileAccess.Write);
+                                         Stream l_stream = await m_fileUtils.OpenStreamForWriteAsync(l_strFile);
+                                         l_writer = l_stream == null ? null : new StreamWriter(l_stream);
                                          if(l_writer != null)
                                          {
                                              l_writer.AutoFlush = true;
-                                             // OpenOrCreate does not truncate but starts writing
+                                             // The write stream does not truncate but starts writing
                                              // at offset 0, so the seek is what makes new lines
                                              // append.
                                              l_writer.BaseStream.Seek(0, SeekOrigin.End);
@@ -776,7 +639,7 @@ namespace Dalvidex.Replicator.Win8Client
                                      // The blocking wait runs on the thread pool. Each Wakeup
                                      // releases one wait.
                                      await Task.Run(() => { m_logEvent.WaitOne(); });
-                                     l_bQuit = CheckStop() || Disabled;
+                                     l_bQuit = m_bStopRequested || Disabled;
                                  } while(!l_bQuit);
                              }
                          }
@@ -798,21 +661,6 @@ namespace Dalvidex.Replicator.Win8Client
             m_logEvent.Set();
         }
 
-        /// <summary>
-        /// A failed Connect reaches the caller's retry loop. A failed SendCounters is swallowed.
-        /// </summary>
-        private async Task UpdateExternalCounters()
-        {
-            await m_consoleSession.Connect(2);
-            try
-            {
-                await m_consoleSession.SendCounters();
-            }
-            catch(Exception)
-            {
-                // Do nothing at this time
-            }
-        }
 
         /// <summary>
         /// Unknown keys are ignored. Numbers go through SafeToInt.
@@ -857,113 +705,6 @@ namespace Dalvidex.Replicator.Win8Client
             }
         }
 
-        /// <summary>
-        /// A cycle runs passes until one moves no bytes either way or a stop is requested.
-        /// Operation totals are zeroed once per cycle, and the per-pass counters and m_nRetries are
-        /// zeroed on every pass.
-        /// </summary>
-        private async Task RunCycle()
-        {
-            m_nRetrySleep = 100;
-
-            // Reset transferred amounts on each cycle
-            m_nSentOpersTotal = m_nRecOpersTotal = 0;
-            // Runs once per cycle, before any pass, so rows failed earlier can be fetched again in
-            // this cycle.
-            RecycleReceivedFiles();
-            while(!CheckStop())
-            {
-                m_nRecOpers = m_nRecBytes = m_nRecFiles = 0;
-                m_nSentOpers = m_nSentBytes = m_nSentFiles = 0;
-                m_nRetries = 0;
-                m_bFileCompress = false;
-                // Files received in an earlier pass are finished before new traffic is requested.
-                await CheckCompletePendingFiles();
-
-                // Stays true when the dispatcher delivers no CTE_TRY_REPLICATION_CYCLE event, and
-                // the task is then marked Stopped.
-                bool l_bTerminate = true;
-                await m_app.DispatchEventAsync(async (o) =>
-                {
-                    switch(o.Id)
-                    {
-                        case CDalvidexGenericThreadEvent.CTE_TRY_REPLICATION_CYCLE:
-                            l_bTerminate = false;
-                            // each one will manage it own retires, criteria is: while there is error
-                            // There will be complete or assigned errors
-                            // Complete errors will generate a normal abort, rollback included
-                            // Assigned errors will depend on the received error,
-                            // will send an error notification to server and will abort
-                            //
-                            bool l_bReplStart;
-                            // Each try runs StartReplicationCycle on the thread pool. The loop
-                            // ends on success or when MakeRetryDecisions refuses.
-                            while(!(l_bReplStart = await Task.Run(() => StartReplicationCycle())) && MakeRetryDecisions())
-                            {
-                                // Each retry waits between half and one and a half times
-                                // m_nRetrySleep, unless m_nRetryPause is set. For a transient
-                                // error the value is doubled twice per retry: once in
-                                // MakeRetryDecisions before this wait and once right after it.
-                                // Starting from 100, the first wait is 100 to 299 ms with the
-                                // value at 200, and the value is then 400. The second wait is 400
-                                // to 1199 ms with the value at 800, and the value is then 1600.
-                                await Task.Delay(m_nRetryPause > 0 ? m_nRetryPause : (m_nRetrySleep/2 + m_rand.Next(m_nRetrySleep)));
-                                m_nRetrySleep *= 2;
-                            }
-                            // if previous attempts to replicate have faile, there is no need to try
-                            // to replicate, just move forward and finish the whole batch, then retry
-                            // to recycle the batch as a whole
-                            //
-
-                            while(l_bReplStart && !(l_bReplStart = await Replicate()) && MakeRetryDecisions())
-                            {
-                                // The Replicate retries run only if the connection test succeeded.
-                                // They use the same backoff value, which is not reset between the
-                                // two loops.
-                                await Task.Delay(m_nRetryPause > 0 ? m_nRetryPause : (m_nRetrySleep/2 + m_rand.Next(m_nRetrySleep)));
-                                m_nRetrySleep *= 2;
-                            }
-
-                            // Always runs, whether the cycle succeeded or not, so the connection
-                            // is closed and the cycle-end callback fires.
-                            TerminateReplicationCycle();
-
-                            // If the batch was not accomplished as a whole,
-                            // maybe try to split it in two halfs and try again
-                            //
-                            if(m_nLastError == ReplicationErrorCodes.RPLR_DATA_CONFLICT)
-                            {
-                                // Only the post-wait doubling applies to this error, because
-                                // MakeRetryDecisions does not double for it. So 100 first passes
-                                // 1000 after four retries, at 1600. Errors met on earlier retries
-                                // of the same pass can make it pass sooner.
-                                if(m_nRetrySleep >= 1000)
-                                {   // After various retries, force operation error handling
-                                    HandleOperError();
-                                }
-                            }
-                            // In the most restrictive mode, only one operation will be
-                            // allowed per batch.
-                            if((m_nLastError == ReplicationErrorCodes.RPLR_BATCH_ERROR ||
-                                m_nLastError == ReplicationErrorCodes.RPLR_DATA_CONFLICT) &&
-                                    m_currentBatch.Count == 1)
-                            {   // In this circumstance, the operation must be handled as error
-                                // A one-operation batch cannot be reduced any further, so batch
-                                // and conflict errors on it go to operation error handling.
-                                HandleOperError();
-                            }
-                            break;
-                    }
-                }, CDalvidexGenericThreadEvent.CTE_TRY_REPLICATION_CYCLE);
-                if(l_bTerminate)
-                    State = DalvidexTaskState.Stopped;
-                // Continue as far as the amounts are not zero
-                // A hold request can also break the cycle
-                //
-                if(!CheckStop() && m_nRecBytes == 0 && m_nSentBytes == 0)
-                    break;
-            }
-        }
 
         /// <summary>
         /// Sorts the last error into three groups. Network and lock errors double m_nRetrySleep and
@@ -1069,127 +810,10 @@ namespace Dalvidex.Replicator.Win8Client
                 m_app.ReplicationCycleEnded(m_lstAffectedTables);
         }
 
-        /// <summary>
-        /// Replication consists on two different sides, the send side and
-        /// the receive side. This method implements methods and resources
-        /// for the sending and receiving aspects of the replication.
-        /// </summary>
-        protected virtual async Task<bool> Replicate()
-        {
-            bool l_bProceed = StopCondition;
-
-            // Step 1: Process queued operations, each operation dispatched
-            // consists on its queue hierarchy itself and client completes the
-            // process by checking imediate operations
-            //
-
-            // Setup effective recordcount limits based on limits specific to
-            // the transport medium being used.
-
-            int nDbRecordCount = 32, l_nDbBytesCount = m_nDbBytesCount, l_nDbOpersCount = m_nDbOpersCount,
-                    l_nDbFilesCount = m_nDbFilesCount, l_nDbFileChunkSize = m_nDbFileChunkSize;
-            bool l_bRetVal = false;
-
-            try
-            {
-                // First, release any operation not being processed by this session (Relation between
-                // Operation and Session is a possible to expedite operations but not required
-                // The Source of Truth for Operation state always is the queue
-                //
-                await AbortBatchOperations();
-                // Second, grab our own operation to process
-                //
-                if(m_session.LogonRejected)
-                    return(false);
-                // A new batch is fetched only when the session reports no operation attempt. An
-                // empty batch ends Replicate with true, which also ends the retry loop.
-                if((int)m_session.Status(RplSessionStatus.RSTATE_OPERATIONATT) == 0)
-                {
-                    m_currentBatch = await m_app.GetOperationToReplicate();
-                    if(m_currentBatch.Count == 0)
-                        return(true);
-                }
-                else
-                {
-                    m_currentBatch.Clear();
-                }
-                // Third, proceed with the requested file transmission, if supported by client only
-                //
-                if(m_bReplicateFiles)
-                {
-                    await ReceiveFiles();
-                    if(m_nLastError != ReplicationErrorCodes.RPLR_GENERAL_ERROR)
-                    {
-                        // The compressed chunk size replaces the normal one only when chunking is
-                        // on, meaning a size above 0.
-                        if(l_nDbFileChunkSize > 0 && m_bFileCompress)
-                            l_nDbFileChunkSize = m_nSpxFileChunkSize;
-                    }
-                    else
-                        l_bRetVal = false;
-                }
-                else
-                {
-                    // CheckCompletePendingFiles returns a bool, so the count here is only 0 or 1.
-                    // The first test therefore holds whenever m_nDbFilesCount is 0 or less, or is
-                    // 1 and the check succeeded.
-                    int l_nFileCount = await CheckCompletePendingFiles() ? 1 : 0;
-                    if(l_nFileCount >= m_nDbFilesCount || (l_nFileCount > 0 && m_bReplicateFiles))
-                        m_bBatchDownloadEnable = true;
-                    if(l_nFileCount > 0 && m_bReplicateFiles)
-                        m_nLastError = ReplicationErrorCodes.RPLR_NOT_SUPPORTED;
-                }
-
-                // Fourth, check whether any changes has been queued for butch upload
-                //
-                if(m_currentBatch.Count > 0)
-                {
-                    if((l_bProceed = await SendBatchOperations(nDbRecordCount, l_nDbBytesCount, l_nDbOpersCount, l_nDbFilesCount, l_nDbFileChunkSize)) == false)
-                        return(false);
-
-                    // Any error recorded while sending releases the whole batch back to the queue
-                    // before returning.
-                    if(m_nLastError != ReplicationErrorCodes.RPLR_NO_ERROR)
-                    {
-                        await AbortBatchOperations();
-                        return(false);
-                    }
-                }
-                // Also, Increment retries, set up error conditions, etc.
-                m_nRetries++;
-                // Establish basis for verifying the last error variables
-                //
-                m_strLastError = "";
-                m_nLastError = ReplicationErrorCodes.RPLR_NO_ERROR;
-                if(l_bProceed)
-                {
-                    // A pass that neither sent nor received operations returns false with
-                    // RPLR_NO_ERROR. That falls to the default branch of MakeRetryDecisions, so
-                    // Replicate is called again until m_nRetries reaches 3.
-                    if(m_nRecOpers > 0 || m_nSentOpers > 0)
-                        l_bRetVal = l_bProceed;
-                }
-            }
-            catch(Exception ex)
-            {
-                LoggerManager.DebugLog(GetType(), "DalvidexReplicationDatabase::Replicate error: {0}", ex.Message);
-                m_nLastError = ReplicationErrorCodes.RPLR_GENERAL_ERROR;
-                m_strLastError = "Replicate error:  " + ex.Message;
-                l_bRetVal = l_bProceed = false;
-            }
-            // Without a session nothing else gives the batch's operations back, so they are
-            // released here.
-            if(!l_bProceed && m_session == null)
-            { // ABOX-6538, batch loss while processing replication errors, when
-                // session is null, the batch lost
-                await AbortBatchOperations();
-            }
-            return(l_bRetVal);
-        }
 
         /// <summary>
         /// The error fields are cleared first, so after the call they describe only this receive.
-        /// Replicate reads m_nLastError and ignores the return value.
+        /// ProcessIncomingFiles confirms, receives, completes and recycles the queued files.
         /// </summary>
         protected async Task<bool> ReceiveFiles()
         {
@@ -1199,7 +823,7 @@ namespace Dalvidex.Replicator.Win8Client
                 //
                 m_strLastError = "";
                 m_nLastError = ReplicationErrorCodes.RPLR_NO_ERROR;
-                await m_session.ReceiveFiles();
+                return(await ProcessIncomingFiles());
             }
             catch(Exception ex)
             {
@@ -1209,7 +833,6 @@ namespace Dalvidex.Replicator.Win8Client
                 m_strLastError = "ReceiveFiles error:  " + ex.Message;
                 return(false);
             }
-            return(true);
         }
 
         /// <summary>
@@ -1290,476 +913,6 @@ namespace Dalvidex.Replicator.Win8Client
                 }
                 return(false);
             }
-        }
-        /// <summary>
-        /// Check the queue to find whether any file download can be completed
-        /// </summary>
-        private async Task<bool> CheckCompletePendingFiles()
-        {
-            // One query returns both the count and the lowest ID of received register-type files.
-            // The loop stops at the first CompleteFile that returns false. The method returns
-            // false only on an exception, and TxCommit runs either way.
-            int l_nCount = 0, l_nFileId;
-            string l_strSql;
-            bool l_bRetVal = false;
-            try
-            {
-                l_strSql = string.Format("SELECT COUNT(*) AS c, (SELECT ID FROM master_replica_files WHERE STATUS={0} AND MOVE_TYPE={1} ORDER BY ID LIMIT 1) AS ID FROM master_replica_files WHERE STATUS={0} AND MOVE_TYPE={1} ORDER BY ID", Convert.ToInt32(FileStatus.FS_RECEIVED), Convert.ToInt32(FileMoveType.FMOVE_REGISTER));
-                l_nCount = CNumberUtils.SafeToInt(GetValueListOnQuery(l_strSql, "ID", "c"));
-                if(l_nCount > 0)
-                {
-                    l_nFileId = CNumberUtils.SafeToInt(GetValueOnQuery(l_strSql, "ID"));
-                    do
-                    {
-                        if(await CompleteFile(l_nFileId))
-                            l_nCount--;
-                        else
-                            break;
-                    } while(l_nCount > 0);
-                }
-                l_bRetVal = true;
-            }
-            catch(Exception e)
-            {
-                LogOperation(string.Format("CheckCompletePendingFiles error: {0}", e.Message), "DalvidexReplicationDatabase::CheckCompletePendingFiles");
-            }
-            finally
-            {
-                TxCommit();
-            }
-            return(l_bRetVal);
-        }
-        /// <summary>
-        /// Process the transfer file to destination per provisioning
-        /// </summary>
-        /// <param name="FileId">Id on the master_replica_files on queue</param>
-        /// <returns>true upon success, otherwise false</returns>
-        private async Task<bool> CompleteFile(int FileId)
-        {
-            // File Id must be present
-            if(FileId <= 0)
-                return(false);
-            string l_strSql;
-            try
-            {
-                // Resolve actual file path
-                l_strSql = string.Format("SELECT COMPANY_MID, ID, WS_ID, TICKET_ID, QUEUE_ID, TARGET_PATH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, TMPFILE, ACTION_BY, MOVE_TYPE FROM master_replica_files WHERE ID={0} AND STATUS={1}", FileId, Convert.ToInt32(FileStatus.FS_RECEIVED));
-                DbDataReader l_reader = CreateDataHolder(l_strSql, 10);
-                if(l_reader.HasRows)
-                {
-                    string l_strFileName = RsReadString(l_reader, "FILENAME");
-                    string l_strBranchedFilename = l_strFileName;
-                    string l_strTempFile = RsReadString(l_reader, "TMPFILE");
-                    string l_strPath = RsReadString(l_reader, "RELATIVE_PATH");
-                    string l_strTargetPath = RsReadString(l_reader, "TARGET_PATH");
-                    string l_strBackupFile = RsReadString(l_reader, "BACKUP_COPY1");
-                    int l_nMoveType = RsReadInt(l_reader, "MOVE_TYPE");
-
-                    // Row states in this method: FS_RECEIVED becomes FS_ACTION_PENDING, then
-                    // FS_RENAMED on a name clash, then FS_COMPLETED. A missing compressed source
-                    // goes back to FS_PENDING. A failed decompression or any exception goes back
-                    // to FS_RECEIVED. A second exception while recording that marks the row
-                    // FS_FAILED.
-                    l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_ACTION_PENDING), FileId);
-                    ExecuteSql(l_strSql);
-                    // This is committed before any file is touched. From here on the row no longer
-                    // matches the FS_RECEIVED filter used by CheckCompletePendingFiles and by this
-                    // method.
-                    TxCommit();
-
-                    string l_sourcePath, l_backupPath, l_destPath;
-                    CDalvidexFieldList l_lstFields = new CDalvidexFieldList();
-
-                    if(l_nMoveType == Convert.ToInt32(FileMoveType.FMOVE_REGISTER))
-                    {
-                        // CombineWithinBase throws when a stored name resolves outside
-                        // TARGET_PATH. The catch below then sets the row back to FS_RECEIVED.
-                        l_sourcePath = CombineWithinBase(l_strTargetPath, l_strPath);
-                        l_backupPath = CombineWithinBase(l_strTargetPath, l_strBackupFile);
-                        l_destPath = CombineWithinBase(l_strTargetPath, l_strFileName);
-                        l_lstFields.Add(new CDalvidexField("IS_FILE", true));
-                        // The field name is built from the file name. FILENAME "a.pdf" gives a
-                        // field "a.pdf_ID" carrying the queue id.
-                        l_lstFields.Add(new CDalvidexField(String.Format("{0}_ID", l_strFileName), FileId));
-
-                        int l_nNameIsBeingUsedAtTmp = 0;
-                        int l_nNameIsBeingUsed = 0;
-                        // Assert if the requested name is being used by other replications as temporaries
-                        // advice, yes, there can be more than one temporary with the same name
-                        l_strSql = string.Format("SELECT COUNT(*) AS c FROM master_replica_files WHERE TMPFILE='{0}' AND STATUS <> {1} AND STATUS <> {2}", l_strFileName.Replace("'", "''"), Convert.ToInt32(FileStatus.FS_REENTERED), Convert.ToInt32(FileStatus.FS_STAGED));
-                        DbDataReader l_rdr = CreateDataHolder(l_strSql, 1);
-                        if(l_rdr != null)
-                        {
-                            if(l_rdr.HasRows)
-                                l_nNameIsBeingUsedAtTmp = RsReadInt(l_rdr, "c");
-                            l_rdr.Close();
-                        }
-                        if(l_nNameIsBeingUsedAtTmp > 0)
-                        {
-                            // CONCAT, REPLACE and UUID() run on the database server, so the
-                            // provider must support them. The result looks like "A_" plus the UUID
-                            // with hyphens turned into underscores, then "_" and the stored
-                            // FILENAME.
-                            l_strSql = string.Format("SELECT CONCAT('A_',REPLACE(UUID(),'-','_'),'_',FILENAME) AS n FROM master_replica_files WHERE ID={0}", FileId);
-                            l_rdr = CreateDataHolder(l_strSql, 1);
-                            if(l_rdr != null)
-                            {
-                                if(l_rdr.HasRows)
-                                {
-                                    l_strBranchedFilename = RsReadString(l_rdr, "n");
-                                }
-                                l_rdr.Close();
-                            }
-                            l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0}, TMPFILE='{1}', BACKUP_COPY1='' WHERE ID={2}", Convert.ToInt32(FileStatus.FS_RENAMED), l_strBranchedFilename.Replace("'", "''"), FileId);
-                            ExecuteSql(l_strSql);
-                            TxCommit();
-                        }
-                        // If the file has been moved to queue exclusively for registration,
-                        // i.e. the repository file, tmpfile and file backup are the same
-                        // two variables, repository and temporary file refers to the same
-                        // file only changing their path, so, it's the same as moving the
-                        // file instead of copying it, the difference is how we handle the
-                        // repository file instead of the temporary
-                        //
-                        if(l_strFileName.Equals(l_strTempFile))
-                        {
-                            l_strSql = string.Format("SELECT COUNT(*) AS c FROM master_replica_files WHERE BACKUP_COPY1='{0}' AND STATUS <> {1} AND STATUS <> {2}", l_strBackupFile.Replace("'", "''"), Convert.ToInt32(FileStatus.FS_REENTERED), Convert.ToInt32(FileStatus.FS_STAGED));
-                            l_rdr = CreateDataHolder(l_strSql, 1);
-                            if(l_rdr != null)
-                            {
-                                if(l_rdr.HasRows)
-                                    l_nNameIsBeingUsed = RsReadInt(l_rdr, "c");
-                                l_rdr.Close();
-                            }
-                            if(l_nNameIsBeingUsed > 0)
-                            { // If being used, generate an "A_" pseudo-random filename for temporary
-                                // Guid.NewGuid() is formatted with its hyphens here. The same id
-                                // goes into both BACKUP_COPY1 and TMPFILE.
-                                l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0}, BACKUP_COPY1='A_{1}_{2}', TMPFILE='A_{1}_{2}' WHERE ID={3}", Convert.ToInt32(FileStatus.FS_RENAMED), Guid.NewGuid(), l_strFileName.Replace("'", "''"), FileId);
-                                ExecuteSql(l_strSql);
-                                TxCommit();
-                                l_lstFields.Add(new CDalvidexField("BACKUP_COPY1", l_strBranchedFilename));
-                            }
-                            else
-                            { // Use backup filename as filename
-                                // FILENAME=BACKUP_COPY1 reads a column assigned earlier in the
-                                // same statement. MySQL evaluates single-table UPDATE assignments
-                                // left to right, so FILENAME gets the new BACKUP_COPY1 value
-                                // rather than the old one.
-                                l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0}, BACKUP_COPY1='{1}', TMPFILE='{1}', FILENAME=BACKUP_COPY1 WHERE ID={2}", Convert.ToInt32(FileStatus.FS_RENAMED), l_strFileName.Replace("'", "''"), FileId);
-                                ExecuteSql(l_strSql);
-                                TxCommit();
-                                l_lstFields.Add(new CDalvidexField("BACKUP_COPY1", l_strFileName));
-                            }
-                        }
-                        else
-                        {
-                            // If temporary name matches a currently not belonging to pending ops, we need to replace it
-                            // with another name in order to distinguish from incoming temp name
-                            l_strSql = string.Format("SELECT COUNT(*) AS c FROM master_replica_files WHERE TMPFILE='{0}' AND STATUS <> {1} AND STATUS <> {2}", l_strTempFile.Replace("'", "''"), Convert.ToInt32(FileStatus.FS_REENTERED), Convert.ToInt32(FileStatus.FS_STAGED));
-                            l_rdr = CreateDataHolder(l_strSql, 1);
-                            int l_nCollided = 0;
-                            if(l_rdr != null)
-                            {
-                                if(l_rdr.HasRows)
-                                    l_nCollided = RsReadInt(l_rdr, "c");
-                                l_rdr.Close();
-                            }
-                            if(l_nCollided > 0)
-                            {
-                                l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0}, TMPFILE='A_{1}_{2}' WHERE ID={3}", Convert.ToInt32(FileStatus.FS_RENAMED), Guid.NewGuid(), l_strFileName.Replace("'", "''"), FileId);
-                                ExecuteSql(l_strSql);
-                                TxCommit();
-                            }
-                            l_lstFields.Add(new CDalvidexField("BACKUP_COPY1", l_strFileName));
-                        }
-
-                        // When compression is on, the file at RELATIVE_PATH is decompressed in
-                        // place before the move.
-                        if(m_bFileCompress)
-                        {
-                            l_sourcePath = CombineWithinBase(l_strTargetPath, l_strPath);
-                            if(!File.Exists(l_sourcePath))
-                            { // No source file, mark for recycle
-                                l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_PENDING), FileId);
-                                ExecuteSql(l_strSql);
-                                TxCommit();
-                                return(false);
-                            }
-                            // Decompress file
-                            if(!await m_session.FileProcessorTask.Decompress(l_sourcePath))
-                            {
-                                // The row returns to FS_RECEIVED so a later
-                                // CheckCompletePendingFiles picks it up again.
-                                l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_RECEIVED), FileId);
-                                ExecuteSql(l_strSql);
-                                TxCommit();
-                                LogOperation(string.Format("Decompression of file {0} has failed, moving back to receive phase.", l_sourcePath), "DalvidexReplicationDatabase::CompleteFile");
-                                return(false);
-                            }
-                        }
-                        l_backupPath = CombineWithinBase(l_strTargetPath, l_strBackupFile);
-                        // A file already at the backup path is first copied to a numbered backup
-                        // and then moved to the final name. When no file exists there, the row is
-                        // still marked FS_COMPLETED.
-                        if(await m_fileUtils.FileExists(l_backupPath))
-                        {
-                            // Make a backup of existing file
-                            await BackupFile(l_backupPath, FileId);
-                            // rename original to proposed name
-                            await MoveFile(l_backupPath, l_destPath);
-                        }
-                        l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_COMPLETED), FileId);
-                        ExecuteSql(l_strSql);
-                        TxCommit();
-                    }
-                    // update files completed
-                    if(m_nRecFiles == 0)
-                        m_session.AddToCount(RplSessionStatus.RSTATE_FILESCOMPLETED, 0);
-                    m_session.NextOperation(RplSessionStatus.RSTATE_FILESCOMPLETED);
-                    return(true);
-                }
-                // Reached only when no FS_RECEIVED row has this id, for example on a second call
-                // after the status has moved on. The method then returns false.
-                l_reader.Close();
-            }
-            catch(Exception e)
-            {
-                string l_strError = string.Format("DalvidexReplication::CompleteFile recovered error: {0} -- {1}", e.ToString(), e.Message);
-                // if something went wrong, schedule for next attempt
-                try
-                {
-                    l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_RECEIVED), FileId);
-                    ExecuteSql(l_strSql);
-                    TxCommit();
-                }
-                catch(Exception e2)
-                {
-                    // Only the second error's text is logged when both attempts fail.
-                    l_strError = string.Format("DalvidexReplication::CompleteFile recovered error: {0} -- {1}", e2.ToString(), e2.Message);
-                    // if something got wrong again, mark for failed, can you imagine that?
-                    l_strSql = string.Format("UPDATE master_replica_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_FAILED), FileId);
-                    ExecuteSql(l_strSql);
-                    TxCommit();
-                }
-                LogOperation(l_strError, "DalvidexReplicationDatabase::CompleteFile");
-            }
-            return(false);
-        }
-
-        /// <summary>
-        /// Moves a file by copying it and then deleting the source, after creating the destination
-        /// folder. Empty names or a missing source return true with nothing done. A failed copy
-        /// returns false. A failed delete is only logged, so the source may remain next to the
-        /// copy.
-        /// </summary>
-        private async Task<bool> MoveFile(string FileNameFrom, string FileNameTo)
-        {
-            string l_strFrom = FileNameFrom;
-            string l_strTo = FileNameTo;
-            string l_strPathTo = Path.GetDirectoryName(l_strTo);
-
-
-            if(!String.IsNullOrEmpty(l_strFrom) && !String.IsNullOrEmpty(l_strTo) &&
-                    await m_fileUtils.FileExists(l_strFrom))
-            {
-                // Create path to destintion if it does not exist
-                await m_fileUtils.CreatePath(l_strPathTo);
-
-                // Copy and try to set original file's date
-                string l_strError;
-                if(!await m_fileUtils.FileCopy(l_strFrom, l_strTo, out l_strError))
-                {
-                    LogOperation(l_strError, "DalvidexReplicationDatabase::MoveFile");
-                    return(false);
-                }
-                if(!await m_fileUtils.FileDelete(l_strFrom))
-                {
-                    LogOperation(string.Format("Original file {0} could not be deleted", l_strFrom), "DalvidexReplicationDatabase::MoveFile");
-                }
-            }
-            return(true);
-        }
-        private async Task<bool> BackupFile(string Filename, int FileId)
-        {
-            String l_strSql = "";
-            string l_strBackupFilename = "";
-            string l_strError;
-
-            try
-            {
-                if(!String.IsNullOrEmpty(Filename) && (await m_fileUtils.FileExists(Filename)))
-                {
-                    // The history row is inserted before the copy, so it exists even when the copy
-                    // fails.
-                    l_strSql = "INSERT INTO master_replica_history_files (ID, WS_ID, TARGET_PATH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, TMPFILE, REGDATE, HASH, MOVE_TYPE, CODE_PAGE, STATUS) " +
-                        "SELECT A.ID, A.WS_ID, A.TARGET_PATH, A.RELATIVE_PATH, A.BACKUP_COPY1, A.FILENAME, A.TMPFILE, A.REGDATE, A.HASH, A.MOVE_TYPE, '' CODE_PAGE, 0 STATUS " +
-                        "FROM master_replica_files AS A WHERE A.ID=" + Convert.ToString(FileId);
-                    ExecuteSql(l_strSql);
-                    l_strBackupFilename = await GetBackupFilename(Filename);
-
-                    // Copy and try set original file's date
-                    if(!await m_fileUtils.FileCopy(Filename, l_strBackupFilename, out l_strError))
-                    {
-                        LogOperation(string.Format("Backup of ({0}) to ({1}) failed", Filename, l_strBackupFilename), "DalvidexReplicationDatabase::BackupFile");
-                    }
-                    // Only the file name part of the backup path is stored, not its folder.
-                    l_strSql = "update master_replica_history_files A set A.BACKUP_COPY1='" + Path.GetFileName(l_strBackupFilename).Replace("'", "''") + "' " +
-                        "where A.ID = " + Convert.ToString(FileId);
-                    ExecuteSql(l_strSql);
-                    TxCommit();
-                }
-
-                // Returns true if the backup file did not exists, means, without error
-                return(!await m_fileUtils.FileExists(l_strBackupFilename));
-            }
-            catch(Exception e)
-            {
-                LogOperation(string.Format("Error copying file {0} performing backup: {1}", Filename, e.Message), "DalvidexReplicationDatabase::BackupFile");
-                return(false);
-            }
-        }
-
-        /// <summary>
-        /// Candidate names are "&lt;Filename&gt;.1.backup" through "&lt;Filename&gt;.65535.backup".
-        /// For "C:\d\a.pdf" the first candidate is "C:\d\a.pdf.1.backup". The first candidate not
-        /// removed by the history lookup is returned.
-        /// </summary>
-        private async Task<string> GetBackupFilename(string Filename)
-        {
-            List<string> lstAvailableBackupFilenames = new List<string>();
-            for(uint i = 1; i <= 65535; ++i)
-            {
-                lstAvailableBackupFilenames.Add(string.Format("{0}.{1}.backup", Filename, i));
-            }
-
-            string l_strSql = "select BACKUP_COPY1 from master_replica_history_files";
-            string l_strError = "";
-            if(await m_fileUtils.FileExists(Filename))
-            {
-                DbDataReader rs = CreateDataHolder(l_strSql, 65535);
-                if(rs != null && rs.HasRows)
-                {
-                    try
-                    {
-                        string SnapFilenameTemp = rs.GetString(0);
-                        if(!string.IsNullOrEmpty(SnapFilenameTemp))
-                            lstAvailableBackupFilenames.Remove(SnapFilenameTemp);
-                    }
-                    catch(Exception e)
-                    {
-                        l_strError = e.Message;
-                    }
-                    rs.Close();
-                }
-            }
-            else
-            {
-                // This should never happen files to back up should exist, otherwise it does not need to be backed up
-                LoggerManager.DebugLog(GetType(), "The requested file ({0}) to back up does not exists", Filename);
-                LogOperation(string.Format("GetBackupName error: file ({0}) to back up does not exists", Filename), "DalvidexReplicationDatabase::GetBackupFilename");
-            }
-
-            return(lstAvailableBackupFilenames.Count > 0 ? lstAvailableBackupFilenames.ElementAt(0) : (Filename + ".backup"));
-        }
-
-        /// <summary>
-        /// Create a new transfer file on queue using the parameters resolved during the send cycle
-        /// </summary>
-        /// <param name="IdServer">Server id of the files to queue again</param>
-        /// <returns>true when the files have been processed, false if none was found</returns>
-        private async Task<bool> ResetFileTransfer(int IdServer)
-        {
-           // For each queue row with this ID_SERVER, a new master_replica_files row is copied from
-           // master_replica_sessions_files. The Finally block commits and advances after every
-           // row, so one bad row does not stop the rest. It returns false only when nothing
-           // matches.
-           string l_strSql= String.Format("SELECT * FROM master_replica_files WHERE ID_SERVER={0}", IdServer);
-           DbDataReader rs = CreateDataHolder(l_strSql, 1000);
-           if( rs == null || !rs.HasRows )
-               return(false);
-
-           int l_nId = 0;
-           string l_strFilename, l_strTargetPath;
-           FileMoveType l_fileMoveType, l_fileTransferType;
-           bool l_bRhstForcedMove;
-           while( rs.HasRows )
-           {
-               try
-              {
-                 l_nId= RsReadInt(rs, "ID");
-                 l_strFilename = RsReadString(rs, "RELATIVE_PATH");
-                 l_strTargetPath = RsReadString(rs, "TARGET_PATH");
-                 // Enum.Parse accepts a member name or a numeric string. Empty or unknown text
-                 // throws, and the row is then marked FS_FAILED below.
-                 l_fileTransferType = (FileMoveType)Enum.Parse(typeof(FileMoveType), RsReadString(rs, "TRANSFER_TYPE"));
-                 l_fileMoveType = (FileMoveType)Enum.Parse(typeof(FileMoveType), RsReadString(rs, "MOVE_TYPE"));
-                 l_bRhstForcedMove = RsReadInt(rs, "RHST_FORCED_MOVE") > 0;
-                              
-                 string l_strAltPath = CombineWithinBase(l_strTargetPath, l_strFilename);
-                 // FMOVE_NONE, or a file missing from the target, takes this branch even when a
-                 // file exists. A new empty temp file then stands in as the source.
-                 if(!String.IsNullOrEmpty(l_strFilename) && ((l_fileMoveType == FileMoveType.FMOVE_NONE) || !(await m_fileUtils.FileExists(l_strAltPath))))
-                 {
-                    // generate a temp filename to use temporally as reference to move from
-                    //
-                    string l_strTempFile = m_fileUtils.GetTempFileName(".tmp");
-                    // Opening with OpenOrCreate and closing at once creates the empty temp file.
-                    var l_file = await m_fileUtils.OpenFile(l_strTempFile, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                    if(l_file != null)
-                    {
-                        l_file.Close();
-                    }
-
-                    if(l_bRhstForcedMove)
-                        l_fileMoveType = FileMoveType.FMOVE_UPDATE;
-
-                    l_strSql = String.Format("INSERT INTO master_replica_files(ID_SERVER, WS_ID, TARGET_PATH, HASH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, TMPFILE, MOVE_TYPE, STATUS, CODE_PAGE, IDKEEP) SELECT ID, WS_ID, TARGET_PATH, HASH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, '{0}', {1}, 0,'1252',REGDATE FROM master_replica_sessions_files WHERE ID={2}", l_strTempFile.Replace("'", "''"), (int)l_fileTransferType, l_nId);
-
-                    ExecuteSql(l_strSql);
-                 }
-                 else
-                 {
-                    l_strFilename = Path.GetFileName(RsReadString(rs, "FILENAME"));
-                     // The existing target is copied to a temp file so the queued transfer has its
-                     // own source.
-                     string l_strCopyFile = m_fileUtils.GetTempFileName("");
-                     if( ! await m_fileUtils.FileCopy(l_strAltPath, l_strCopyFile) )
-                    {
-                        LoggerManager.DebugLog(GetType(), "DalvidexRplSession::UpdateNewTransferFile error: file {0} copy could not be created at {1}", l_strAltPath, l_strCopyFile);
-                        l_strSql = String.Format("INSERT INTO master_replica_files(ID_SERVER, WS_ID, TARGET_PATH, HASH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, TMPFILE, MOVE_TYPE, STATUS, CODE_PAGE, IDKEEP) SELECT ID, WS_ID, TARGET_PATH, HASH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, '{0}', {1}, 0,'1252',REGDATE FROM master_replica_sessions_files WHERE ID={2}", Path.GetFileName(l_strCopyFile).Replace("'", "''"), (int)l_fileMoveType, l_nId);
-                       ExecuteSql(l_strSql);
-                    }
-                    else
-                    { // This may be a problem, make sure FILENAME is NULL or blank only if there's a temporal tmpfile.
-                        var l_strNewBackupFilename = m_fileUtils.GetCopyFileName(l_strFilename);
-                        // .Result blocks the calling thread on each check. The loop relies on
-                        // GetCopyFileName returning a different name each call.
-                        while(m_fileUtils.FileExists(l_strNewBackupFilename).Result)
-                        {
-                            l_strNewBackupFilename = m_fileUtils.GetCopyFileName(l_strFilename);
-                        } 
-
-                        l_strSql = String.Format("INSERT INTO master_replica_files(ID_SERVER, WS_ID, TARGET_PATH, HASH, RELATIVE_PATH, BACKUP_COPY1, FILENAME, TMPFILE, MOVE_TYPE, STATUS, CODE_PAGE, IDKEEP) SELECT ID, WS_ID, TARGET_PATH, HASH, RELATIVE_PATH, '{0}', FILENAME, '{1}', {2}, 0,'1252',REGDATE FROM master_replica_sessions_files WHERE ID={3}", Path.GetFileName(l_strNewBackupFilename).Replace("'", "''"), Path.GetFileName(l_strCopyFile).Replace("'", "''"), (int)l_fileMoveType, l_nId);
-                         ExecuteSql(l_strSql);
-                    }
-                 }
-              }
-              catch(Exception e)
-              {
-                 LoggerManager.DebugLog(GetType(), "DalvidexReplicationDatabase::ResetFileTransfer file ID {2} error: {0} --- {1}", e.ToString(), e.Message, l_nId);
-                 LogOperation(String.Format("ResetFileTransfer file ID {2} error: {0} --- {1}", e.ToString(), e.Message, l_nId), "DalvidexReplicationDatabase::ResetFileTransfer");
-                 // The failure is recorded on the session row, not on the queue row.
-                 l_strSql = String.Format("UPDATE master_replica_sessions_files SET STATUS={0} WHERE ID={1}", Convert.ToInt32(FileStatus.FS_FAILED), l_nId);
-                 ExecuteSql(l_strSql);
-              }
-              finally
-              {
-                 TxCommit();
-                 RsNext( ref rs );
-              }
-           }
-           return(true);
         }
         #endregion
     }
