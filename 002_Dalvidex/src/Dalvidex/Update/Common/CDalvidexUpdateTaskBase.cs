@@ -301,20 +301,20 @@ namespace Dalvidex.Update.Common
             {
                 int nScale = CNumberUtils.SafeToInt(s);
                 if ((nScale >= 0) && (nScale <= 3)) Scale = (UpdateTimeout)nScale;
-                switch (Scale)
-                {
-                    case UpdateTimeout.Milliseconds:
-                        break;
-                    case UpdateTimeout.Seconds:
-                        uTimeout *= 1000;
-                        break;
-                    case UpdateTimeout.Minutes:
-                        uTimeout *= 60000;
-                        break;
-                    case UpdateTimeout.Hours:
-                        uTimeout *= 3600000;
-                        break;
-                }
+            }
+            switch (Scale)
+            {
+                case UpdateTimeout.Milliseconds:
+                    break;
+                case UpdateTimeout.Seconds:
+                    uTimeout *= 1000;
+                    break;
+                case UpdateTimeout.Minutes:
+                    uTimeout *= 60000;
+                    break;
+                case UpdateTimeout.Hours:
+                    uTimeout *= 3600000;
+                    break;
             }
             if (uTimeout < 60000) uTimeout = 60000;
             m_nTimeout = uTimeout;
@@ -1065,9 +1065,11 @@ namespace Dalvidex.Update.Common
                             Timeout += 1000;
                             Sleep(1000);
                         }
-                        else if (rsFail == AppRestartFailureReason.Other)
+                        else
                         {
-                            (app as CDalvidexWrtAppBase).ExitApplication();
+                            // InvalidUser (or Other) won't change by retrying
+                            if (rsFail == AppRestartFailureReason.Other) (app as CDalvidexWrtAppBase).ExitApplication();
+                            break;
                         }
                     }
                 }

@@ -60,7 +60,7 @@ namespace Dalvidex.Update.Core
             {
                 base.Initialize();
                 // Kept after base.Initialize because getLiveTransport reads the address and token
-                // fields. A ws address gives a null transport but still returns true.
+                // fields.
                 m_service = getLiveTransport();
                 return true;
             }
@@ -80,17 +80,18 @@ namespace Dalvidex.Update.Core
             });
         }
         /// <summary>
-        /// A ws prefix, which also matches wss, yields null. A token endpoint selects REST with the
-        /// token settings, and anything else gets SOAP.
+        /// A token endpoint selects REST with the token settings, and anything else gets SOAP.
         /// </summary>
         public LiveTransport getLiveTransport()
         {
-            // Invalid protocol ? We use the previous wcf or rest
-            if (m_strDefaultAddress.StartsWith("ws"))
-                return null;
-            else if (!String.IsNullOrEmpty(m_strIdsTokenEndpoint))
+            // Invalid protocol ? We use the previous wcf or rest: ws(s):// goes as http(s)://
+            String strAddress = m_strDefaultAddress;
+            if (strAddress.StartsWith("ws", StringComparison.OrdinalIgnoreCase))
+                strAddress = "http" + strAddress.Substring(2);
+
+            if (!String.IsNullOrEmpty(m_strIdsTokenEndpoint))
                 return new RestJsonTransport(
-                            m_strDefaultAddress,
+                            strAddress,
                             m_strIdsTokenEndpoint,
                             m_strIdsClientId,
                             m_strIdsClientSecret,
@@ -99,7 +100,7 @@ namespace Dalvidex.Update.Core
                             false
                             ).start();
             else
-                return new LiveSoapTransport(m_strDefaultAddress).start();
+                return new LiveSoapTransport(strAddress).start();
         }
     };
 }

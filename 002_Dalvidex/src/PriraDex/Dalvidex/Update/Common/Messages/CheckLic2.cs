@@ -12,12 +12,9 @@ namespace PriraDex.Dalvidex.Update.Common.Messages
             this.sDatabaseId = sDatabaseId;
         }
 
-        /// <summary>
-        /// This is not an override of toJsonObject.
-        /// </summary>
-        public JObject toJObject()
+        public override JObject toJsonObject()
         {
-            JObject json = this.toJsonObject();
+            JObject json = base.toJsonObject();
 
             //database name
             put(json, "dbid", this.sDatabaseId);

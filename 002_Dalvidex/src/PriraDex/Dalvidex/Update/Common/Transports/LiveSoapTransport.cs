@@ -291,6 +291,14 @@ namespace PriraDex.Dalvidex.Update.Common.Transports
             return strResult;
         }
 
+        /// <summary>
+        /// The SOAP service has no slot form of MultipleCheckLic: it answers with every licence.
+        /// </summary>
+        public string doMultipleCheckLic2(string sDeviceId, int nSlot)
+        {
+            return doMultipleCheckLic(sDeviceId);
+        }
+
         public bool doSendReportError(string sDeviceId, string sCode, string sDescription,
             string sDatabaseId, string sLicense, string sVersion)
         {
