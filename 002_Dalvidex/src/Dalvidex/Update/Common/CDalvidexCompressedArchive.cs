@@ -84,6 +84,14 @@ namespace Dalvidex.Update.Common
             return await m_header.ReadAsync(Source, null);
         }
 
+        /// <summary>
+        /// Reads only the index from an open archive stream; SourcePath reopens a PK zip.
+        /// </summary>
+        public bool ReadHeader(Stream Source, string SourcePath)
+        {
+            return m_header.Read(Source, SourcePath, null);
+        }
+
         private static byte[] ReadInflated(Stream source, long maxLength)
         {
             using (var output = new MemoryStream())
@@ -120,6 +128,88 @@ namespace Dalvidex.Update.Common
             OutputFileWriteError
         }
 
+        /// <summary>
+        /// Finds SourceName in the open archive stream: an own-container entry comes back inflated
+        /// in Data, a zip entry as Item.
+        /// </summary>
+        public ExtractFileResult ReadEntry(Stream inputStream, string SourceName, out CDalvidexArchiveItem Item, out byte[] Data)
+        {
+            Item = null;
+            Data = null;
+
+            /* Seek for the archived file */
+            inputStream.Seek(m_header.Size, SeekOrigin.Begin);
+
+            /* Start seek*/
+            long startSeek = 0;
+
+            /* Read the archive header */
+            foreach (var item in m_header.Items)
+            {
+                // Names are matched without regard to case, and the first matching entry wins,
+                // so later duplicates are never extracted.
+                if (item.Filename.Equals(SourceName, StringComparison.OrdinalIgnoreCase))
+                {
+                    Item = item;
+                    if (item.IsZip) return ExtractFileResult.Ok;
+
+                    /* Seek for the file */
+                    inputStream.Seek(m_header.Size + startSeek, SeekOrigin.Begin);
+
+                    /*Read compressed data*/
+                    if (item.CompressedSize > inputStream.Length - inputStream.Position)
+                    {
+                        /* Return Invalid data length error */
+                        return ExtractFileResult.InvalidCompressedSize;
+                    }
+
+                    var compressedData = new byte[item.CompressedSize];
+                    int dataLength = inputStream.Read(compressedData, 0, (int)item.CompressedSize);
+                    // A single Read returning fewer bytes is treated as a bad size rather
+                    // than being read again.
+                    if (dataLength != item.CompressedSize)
+                    {
+                        /* Return Invalid data length error */
+                        return ExtractFileResult.InvalidCompressedSize;
+                    }
+
+                    // The first two bytes of each stored entry are skipped and the rest is
+                    // handed to DeflateStream as raw deflate data. An entry shorter than
+                    // two bytes makes this constructor throw, which ExtractFile's catch
+                    // reports as ExceptionOccurred.
+                    MemoryStream asStream = new MemoryStream(compressedData, 2, compressedData.Length - 2);
+                    DeflateStream gZipStrem = new DeflateStream(asStream, CompressionMode.Decompress);
+
+                    /* Extract compressed data */
+                    try
+                    {
+                        Data = ReadInflated(gZipStrem, (long)item.Size);
+                        gZipStrem.Flush();
+                    }
+                    catch
+                    {
+                        /* Return Invalide archive error */
+                        return ExtractFileResult.InflateError;
+                    }
+                    finally
+                    {
+                        gZipStrem.Dispose();
+                        asStream.Dispose();
+                    }
+                    return ExtractFileResult.Ok;
+                }
+
+                // Entries sit back to back after the header in index order, so an entry starts
+                // at header size plus the compressed sizes of all earlier entries. Zip entries
+                // count here too. For example, with a 64-byte header and earlier entries of
+                // 100 and 250 bytes, the next entry starts at 414.
+                startSeek += item.CompressedSize;
+            }
+
+            // Reached only when no index entry has SourceName.
+            return ExtractFileResult.MissingFile;
+        }
+
         public async Task<ExtractFileResult> ExtractFile(string SourceName, string Filename, string SourceZip, StorageFolder Destination)
         {
             try
@@ -127,181 +217,117 @@ namespace Dalvidex.Update.Common
                 var updateFile = await StorageFile.GetFileFromPathAsync(SourceZip);
                 var inputStream = await updateFile.OpenStreamForReadAsync();
 
-                /* Seek for the archived file */
-                inputStream.Seek(m_header.Size, SeekOrigin.Begin);
+                CDalvidexArchiveItem item;
+                byte[] outputBuffer;
+                ExtractFileResult res = ReadEntry(inputStream, SourceName, out item, out outputBuffer);
+                if (res != ExtractFileResult.Ok) return res;
 
-                /* Start seek*/
-                long startSeek = 0;
-
-                /* Read the archive header */
-                foreach (var item in m_header.Items)
+                if (!item.IsZip)
                 {
-                    // Names are matched without regard to case, and the first matching entry wins,
-                    // so later duplicates are never extracted.
-                    if (item.Filename.Equals(SourceName, StringComparison.OrdinalIgnoreCase))
+                    /* Write it to destination folder */
+                    StorageFile outputFile = null;
+                    try
                     {
-                        if (!item.IsZip)
+                        outputFile = await Destination.CreateFileAsync(Filename, CreationCollisionOption.ReplaceExisting);
+                    }
+                    catch(Exception)
+                    {
+                        /* It may happens that the DB file cannot be overwrited because another process/thread is using it.
+                           So.. Here we keep trying to override DB file, waiting 100 ms between failed attempts.
+                        */
+                        if (Filename == "gestion.db")
                         {
-                            /* Seek for the file */
-                            inputStream.Seek(m_header.Size + startSeek, SeekOrigin.Begin);
-
-                            /*Read compressed data*/
-                            if (item.CompressedSize > inputStream.Length - inputStream.Position)
+                            // There is no attempt limit: the call waits until the locked
+                            // database file can be replaced. The name test is an exact,
+                            // case-sensitive match.
+                            while (true)
                             {
-                                /* Return Invalid data length error */
-                                return ExtractFileResult.InvalidCompressedSize;
-                            }
-
-                            var compressedData = new byte[item.CompressedSize];
-                            int dataLength = inputStream.Read(compressedData, 0, (int)item.CompressedSize);
-                            // A single Read returning fewer bytes is treated as a bad size rather
-                            // than being read again.
-                            if (dataLength != item.CompressedSize)
-                            {
-                                /* Return Invalid data length error */
-                                return ExtractFileResult.InvalidCompressedSize;
-                            }
-
-                            // The first two bytes of each stored entry are skipped and the rest is
-                            // handed to DeflateStream as raw deflate data. An entry shorter than
-                            // two bytes makes this constructor throw, which the outer catch
-                            // reports as ExceptionOccurred.
-                            MemoryStream asStream = new MemoryStream(compressedData, 2, compressedData.Length - 2);
-                            DeflateStream gZipStrem = new DeflateStream(asStream, CompressionMode.Decompress);
-
-                            /* Extract compressed data */
-                            byte[] outputBuffer;
-                            try
-                            {
-                                outputBuffer = ReadInflated(gZipStrem, (long)item.Size);
-                                gZipStrem.Flush();
-                            }
-                            catch
-                            {
-                                /* Return Invalide archive error */
-                                return ExtractFileResult.InflateError;
-                            }
-                            finally
-                            {
-                                gZipStrem.Dispose();
-                                asStream.Dispose();
-                            }
-
-                            /* Write it to destination folder */
-                            StorageFile outputFile = null;
-                            try
-                            {
-                                outputFile = await Destination.CreateFileAsync(Filename, CreationCollisionOption.ReplaceExisting);
-                            }
-                            catch(Exception)
-                            {
-                                /* It may happens that the DB file cannot be overwrited because another process/thread is using it.
-                                   So.. Here we keep trying to override DB file, waiting 100 ms between failed attempts.
-                                */
-                                if (Filename == "gestion.db")
+                                try
                                 {
-                                    // There is no attempt limit: the call waits until the locked
-                                    // database file can be replaced. The name test is an exact,
-                                    // case-sensitive match.
-                                    while (true)
-                                    {
-                                        try
-                                        {
-                                            outputFile = await Destination.CreateFileAsync(Filename, CreationCollisionOption.ReplaceExisting);
-                                            break;
-                                        }
-                                        catch(Exception)
-                                        {
-                                            await Task.Delay(TimeSpan.FromMilliseconds(100));
-                                        }
-                                    }
+                                    outputFile = await Destination.CreateFileAsync(Filename, CreationCollisionOption.ReplaceExisting);
+                                    break;
                                 }
-                                else
+                                catch(Exception)
                                 {
-                                    /* Other files no, we cant overwrite it*/
-                                    return ExtractFileResult.OutputFileCreationError;
+                                    await Task.Delay(TimeSpan.FromMilliseconds(100));
                                 }
                             }
-
-
-                            Stream outStream = null;
-                            try
-                            {
-                                outStream = await outputFile.OpenStreamForWriteAsync();
-                            }
-                            catch
-                            {
-                                /* Return output file open error */
-                                return ExtractFileResult.OutputFileOpenError;
-                            }
-
-                            try
-                            {
-                                outStream.Write(outputBuffer, 0, outputBuffer.Length);
-                                // Disposing the stream here flushes the written bytes to the file.
-                                outStream.Dispose();
-                            }
-                            catch
-                            {
-                                /* Return output file write error */
-                                return ExtractFileResult.OutputFileWriteError;
-                            }
-
-                            /* Free resources */
-                            outStream = null;
-                            outputBuffer = null;
-                            gZipStrem = null;
-                            asStream = null;
-                            compressedData = null;
                         }
                         else
                         {
-                            try
-                            {
-                                item.ZipArchiveEntry.Open();
-                                // The path is built from Destination.Path, and an existing file is
-                                // overwritten.
-                                item.ZipArchiveEntry.ExtractToFile(Path.Combine(Destination.Path, Filename), true);
-                            }
-                            catch(Exception)
-                            {
-                                /* 
-                                 * It may happens that the DB file cannot be overwrited because another process/thread is using it.
-                                 * So.. Here we keep trying to override DB file, waiting 100 ms between failed attempts.
-                                */
-                                if (Filename == "gestion.db")
-                                {
-                                    while (true)
-                                    {
-                                        try
-                                        {
-                                            item.ZipArchiveEntry.ExtractToFile(Path.Combine(Destination.Path, Filename), true);
-                                            break;
-                                        }
-                                        catch(Exception)
-                                        {
-                                            await Task.Delay(TimeSpan.FromMilliseconds(100));
-                                        }
-                                    }
-                                }
-                                else
-                                {
-                                    /* Other files no, we cant overwrite it*/
-                                    return ExtractFileResult.OutputFileCreationError;
-                                }
-
-                            }
+                            /* Other files no, we cant overwrite it*/
+                            return ExtractFileResult.OutputFileCreationError;
                         }
-
-                        return ExtractFileResult.Ok;
                     }
 
-                    // Entries sit back to back after the header in index order, so an entry starts
-                    // at header size plus the compressed sizes of all earlier entries. Zip entries
-                    // count here too. For example, with a 64-byte header and earlier entries of
-                    // 100 and 250 bytes, the next entry starts at 414.
-                    startSeek += item.CompressedSize;
+
+                    Stream outStream = null;
+                    try
+                    {
+                        outStream = await outputFile.OpenStreamForWriteAsync();
+                    }
+                    catch
+                    {
+                        /* Return output file open error */
+                        return ExtractFileResult.OutputFileOpenError;
+                    }
+
+                    try
+                    {
+                        outStream.Write(outputBuffer, 0, outputBuffer.Length);
+                        // Disposing the stream here flushes the written bytes to the file.
+                        outStream.Dispose();
+                    }
+                    catch
+                    {
+                        /* Return output file write error */
+                        return ExtractFileResult.OutputFileWriteError;
+                    }
+
+                    /* Free resources */
+                    outStream = null;
+                    outputBuffer = null;
                 }
+                else
+                {
+                    try
+                    {
+                        item.ZipArchiveEntry.Open();
+                        // The path is built from Destination.Path, and an existing file is
+                        // overwritten.
+                        item.ZipArchiveEntry.ExtractToFile(Path.Combine(Destination.Path, Filename), true);
+                    }
+                    catch(Exception)
+                    {
+                        /* 
+                         * It may happens that the DB file cannot be overwrited because another process/thread is using it.
+                         * So.. Here we keep trying to override DB file, waiting 100 ms between failed attempts.
+                        */
+                        if (Filename == "gestion.db")
+                        {
+                            while (true)
+                            {
+                                try
+                                {
+                                    item.ZipArchiveEntry.ExtractToFile(Path.Combine(Destination.Path, Filename), true);
+                                    break;
+                                }
+                                catch(Exception)
+                                {
+                                    await Task.Delay(TimeSpan.FromMilliseconds(100));
+                                }
+                            }
+                        }
+                        else
+                        {
+                            /* Other files no, we cant overwrite it*/
+                            return ExtractFileResult.OutputFileCreationError;
+                        }
+
+                    }
+                }
+
+                return ExtractFileResult.Ok;
             }
             catch (Exception ex)
             {
@@ -310,9 +336,6 @@ namespace Dalvidex.Update.Common
                 // inner blocks.
                 return ExtractFileResult.ExceptionOccurred;
             }
-
-            // Reached only when no index entry has SourceName.
-            return ExtractFileResult.MissingFile;
         }
     }
 }

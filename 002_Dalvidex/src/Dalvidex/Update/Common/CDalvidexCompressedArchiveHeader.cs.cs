@@ -64,8 +64,15 @@ namespace Dalvidex.Update.Common
             }
 
 
-            Stream updateStream = await updateFile.OpenStreamForReadAsync();
+            return Read(await updateFile.OpenStreamForReadAsync(), UpdateFilePath, DestPath);
+        }
 
+        /// <summary>
+        /// Reads the header from an open archive stream (closed on return). A PK zip is reopened
+        /// from UpdateFilePath.
+        /// </summary>
+        public bool Read(Stream updateStream, string UpdateFilePath, string DestPath)
+        {
             BinaryReader updBinReader = new BinaryReader(updateStream);
 
             if (!string.IsNullOrEmpty(DestPath))
