@@ -309,9 +309,6 @@ namespace Dalvidex.PdfLibrary
             // width and height of zero.
             create(path, 0, 0);
         }
-        public void create(String path, double paperWidth, double paperHeight)
-        {
-        }
         public void addText(String txt)
         {
             // A null alignment means the script gave none. WrapAddText reaches this overload for
@@ -329,6 +326,9 @@ namespace Dalvidex.PdfLibrary
         }
         public void delete(String name)
         {
+            if (string.IsNullOrEmpty(name)) return;
+            string path = WritePath(name);
+            if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
         }
         #endregion
 
