@@ -331,7 +331,8 @@ namespace Dalvidex.PdfLibrary
 
         public int newPage()
         {
-            return Run(() => { Gfx.ToString(); StartPage(); });
+            if (m_pdfDocument == null) return Fail("the document is not open");
+            return Run(StartPage);
         }
 
         public int getCurrentPage()
