@@ -30,6 +30,11 @@ namespace Dalvidex.DalvidexUtils
             return Length >= Value.Length ? Value : Value.Substring(Value.Length - Length);
         }
 
+        public static bool IsEmptyString(this string Value)
+        {
+            return CStringUtils.IsEmptyString(Value);
+        }
+
         #endregion String
 
         #region Object

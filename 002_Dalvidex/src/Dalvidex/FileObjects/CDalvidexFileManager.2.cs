@@ -9,6 +9,7 @@ using Windows.Storage;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
+using ParserLib.Interfaces;
 
 namespace Dalvidex.FileObjects
 {

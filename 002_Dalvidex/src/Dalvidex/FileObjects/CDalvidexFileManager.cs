@@ -4,6 +4,7 @@ using System.Linq;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.DalvidexUtils;
+using static Dalvidex.DalvidexUtils.CDalvidexThreadingUtils;
 using ParserLib;
 using ParserLib.Interfaces;
 using System.IO;

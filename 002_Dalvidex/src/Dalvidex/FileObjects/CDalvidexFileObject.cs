@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.DalvidexUtils;
+using static Dalvidex.DalvidexUtils.CDalvidexThreadingUtils;
 
 namespace Dalvidex.FileObjects
 {

@@ -9,6 +9,7 @@ using Windows.UI.Core;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Scripting;
 using Dalvidex.DalvidexUtils;
+using static Dalvidex.DalvidexUtils.CDalvidexThreadingUtils;
 
 namespace Dalvidex.FileObjects
 {
