@@ -13,7 +13,6 @@ namespace Dalvidex.Ui.Common
     using Windows.Foundation;
     using Windows.Graphics.Display;
     using Windows.Graphics.Imaging;
-    using Windows.Phone.UI.Input;
     using Windows.UI.Xaml;
     using Windows.UI.Xaml.Controls;
     using Windows.UI.Xaml.Documents;

@@ -1,7 +1,6 @@
 namespace Dalvidex.Ui.Common.Controls
 {
     using System;
-    using WinRTXamlToolkit.IO.Extensions;
     using Dalvidex.Css;
     using Dalvidex.Runtime.Core;
     using Dalvidex.DalvidexUtils;
