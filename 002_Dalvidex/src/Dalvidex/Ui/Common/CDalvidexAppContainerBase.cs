@@ -830,9 +830,11 @@ namespace Dalvidex.Ui.Common
 						iter.Value.Unregister(true);
 				}
 
+				// The task updates the tiles through this container.
+				DalvidexIconUpdateTask.s_container = this;
 				var builder = new BackgroundTaskBuilder();
 				builder.Name = m_strUpdateIconTask;
-				builder.TaskEntryPoint = "DalvidexBackgroundTasks.DalvidexBackgroundIconTask";
+				builder.TaskEntryPoint = typeof(DalvidexIconUpdateTask).FullName;
 				// Fires every 15 minutes, not once, because oneShot is false. Fifteen minutes is
 				// the shortest interval a TimeTrigger accepts. The entry point string must name
 				// the background task class declared for the app.

@@ -36,7 +36,7 @@ namespace Dalvidex.Ui.Common
         public CDalvidexEditPage(CDalvidexWrtAppBase OwnerApp)
         {
             this.m_uiapp = OwnerApp;
-            this.m_app = OwnerApp.DalvidexApp;
+            this.m_app = OwnerApp?.DalvidexApp;
             m_propManagers = new Dictionary<string, IRuntimePropertyManager>();
             this.m_runtime = m_app;
             m_actions = new Dictionary<string, CDalvidexUiAction>();

@@ -700,7 +700,7 @@ namespace Dalvidex.Ui.Common
                     LoggerManager.DebugLog(GetType(), "EditViewPage waiting for layout...");
                 }
 
-                if (!m_unloaded)
+                if (!m_bUnloaded)
                 {
                     m_bHideCursor = CStringUtils.ParseBoolValue(m_coll.CollPropertyValue("hide-cursor"), false);
                     HandlePointerCursor();

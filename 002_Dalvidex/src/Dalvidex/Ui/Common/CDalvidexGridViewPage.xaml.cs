@@ -8,6 +8,7 @@ using Windows.UI.Xaml.Controls;
 using Windows.Graphics.Display;
 using Windows.UI.Xaml.Input;
 using Microsoft.Toolkit.Uwp.UI.Controls;
+using WinRTXamlToolkit.Controls.Extensions;
 using Uri = Dalvidex.DalvidexUtils.CExUri;
 using Windows.UI.Core;
 using System.Threading.Tasks;

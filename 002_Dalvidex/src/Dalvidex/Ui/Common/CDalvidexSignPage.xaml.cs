@@ -43,6 +43,19 @@ namespace Dalvidex.Ui.Common
             private double      m_dDesiredWidth;
             private double      m_dDesiredHeight;
 
+        /// <summary>
+        /// The page captures a signature for BoundControl, in black strokes, over 90% of the
+        /// window unless a desired size is set.
+        /// </summary>
+        public CDalvidexSignPage(CDalvidexWrtAppBase OwnerApp, CDalvidexUiXamlControl BoundControl)
+            : base(OwnerApp)
+        {
+            this.InitializeComponent();
+            m_boundControl = BoundControl;
+            m_drawColor = new SolidColorBrush(Windows.UI.Colors.Black);
+            m_dDesiredWidth = m_dDesiredHeight = double.NaN;
+            SizeChanged += OnSizeChanged;
+        }
 
         private void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {

@@ -669,18 +669,6 @@ namespace Dalvidex.Ui.Common
 
         #region Legacy Noop Functions
         /// <summary>
-        /// The defaults do nothing. OpenUrl yields null and SendMail ignores its arguments.
-        /// </summary>
-        protected virtual async Task<object> OpenUrl(string Url)
-        {
-            return null;
-        }
-
-        protected virtual void SendMail(string Address, string CcAddress, string Subject, string Body)
-        {
-        }
-
-        /// <summary>
         /// This default only round-trips through the dispatcher and waits for it. Calling it on the
         /// UI thread would block forever, because the queued Set could never run.
         /// </summary>
@@ -926,7 +914,7 @@ namespace Dalvidex.Ui.Common
             if (FunctionParams.Length > 5)
                 Url = CStringUtils.SafeToString(FunctionParams[5]);
 
-            return ShareData(Image, Title, Text, Caption, Description, Url);
+            return ShareData(Text, Caption, Image, Description, string.Empty, Url);
         }
 
         protected object WrapEnsureVisible(string FunctionName, object[] FunctionParams)

@@ -172,22 +172,24 @@ namespace Dalvidex.Ui.Common
         protected async Task<object> ShowGroup(string FunctionName, object[] FunctionParams)
         {
             CheckNullParameters(FunctionName, FunctionParams);
-            // Three to five arguments are accepted.
-            CheckIncorrectParamCount(FunctionName, FunctionParams, 3, 4, 5);
-
+            // GroupId, then the optional in and out animations with their durations, as the type
+            // information declares them.
+            CheckIncorrectParamCount(FunctionName, FunctionParams, 1, 5);
 
             string GroupID          = FunctionParams[0].SafeToString();
-            bool bClose             = FunctionParams[1].SafeToBool();
-            int iTimeOut            = FunctionParams[2].SafeToInt();
-            // Optional items missing from the call are passed on as empty strings.
-            string strReopenItem    = (FunctionParams.Length == 4)? FunctionParams[3].SafeToString(): string.Empty;
-            string strKillItem      = (FunctionParams.Length == 5) ? FunctionParams[4].SafeToString() : string.Empty;
+            string strAnimationIn   = (FunctionParams.Length > 1) ? FunctionParams[1].SafeToString() : string.Empty;
+            int iTimeIn             = (FunctionParams.Length > 2) ? FunctionParams[2].SafeToInt() : 0;
+            string strAnimationOut  = (FunctionParams.Length > 3) ? FunctionParams[3].SafeToString() : string.Empty;
+            int iTimeOut            = (FunctionParams.Length > 4) ? FunctionParams[4].SafeToInt() : 0;
 
             // Group changes touch XAML, so they run on the UI thread, and the script resumes only
             // after they finish.
             await m_dispatcher.RunOnMainUiThreadAsync(() =>
             {
-                m_uiapp.ShowGroup(GroupID, bClose, iTimeOut, strReopenItem, strKillItem);
+                if (FunctionParams.Length == 1)
+                    m_uiapp.ShowGroup(GroupID, m_canvas, m_flyout);
+                else
+                    m_uiapp.ShowGroup(GroupID, strAnimationIn, iTimeIn, strAnimationOut, iTimeOut, m_canvas, m_flyout);
             });
 
             return null;

@@ -65,8 +65,14 @@ namespace Dalvidex.Ui.Common
         }
         public async void SignatureWindowDismissed(String Command, CDalvidexUiXamlControl Control)
         {
-            // "##OK##" stores the captured signature. Any other command clears it.
+            // "##OK##" stores the captured signature. The sign page's own "##ACCEPT##" and
+            // "##CANCEL##" go to SetCaptureSignature. Any other command clears it.
             if ((Control == null) || (Command == null)) return;
+            if (Command.Equals("##ACCEPT##") || Command.Equals("##CANCEL##"))
+            {
+                SetCaptureSignature(Command, Control);
+                return;
+            }
             if (Command.Equals("##OK##"))
             {
                 FileInfo fi = new FileInfo(AppSignature.SignatureFile);

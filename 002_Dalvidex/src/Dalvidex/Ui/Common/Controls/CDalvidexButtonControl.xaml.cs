@@ -23,8 +23,6 @@ using Dalvidex.DalvidexUtils;
 
 namespace Dalvidex.Ui.Common.Controls
 {
-    public delegate void DalvidexButtonClick(CDalvidexUiXamlControl sender);
-
     public sealed partial class CDalvidexButtonControl : CDalvidexUiXamlControl
     {
         long TimeStamp = 0;

@@ -498,6 +498,7 @@ namespace Dalvidex.Ui.Common.Controls
                 else if (strViewMode.Equals("expanview", StringComparison.OrdinalIgnoreCase))
                 {
                     this.m_list = new CDalvidexMultilevelListPage(this.m_uiapp, this.m_propData);
+                    this.m_list.ContentControl = this;
                     // The toolbar starts hidden here, but handlesShowToolbar stays true, so
                     // ShowToolbar can still show it.
                     this.toolbar.Visibility = Windows.UI.Xaml.Visibility.Collapsed;
@@ -511,6 +512,7 @@ namespace Dalvidex.Ui.Common.Controls
                 else if(strViewMode.Equals("mapview", StringComparison.OrdinalIgnoreCase))
                 {
                     this.m_list = this.m_uiapp.CreateContentsPage("CDalvidexMapsPage", this.m_objItem, this.m_propData);
+                    this.m_list.ContentControl = this;
                     this.toolbar.Visibility = Windows.UI.Xaml.Visibility.Collapsed;
                     handlesShowToolbar = false;
                 }

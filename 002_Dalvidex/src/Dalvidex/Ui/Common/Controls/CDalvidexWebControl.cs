@@ -17,7 +17,7 @@ using Windows.UI.Xaml.Controls.Primitives;
 
 namespace Dalvidex.Ui.Common.Controls
 {
-    public sealed partial class CDalvidexWebControl : Dalvidex.Ui.Xaml.CDalvidexUiXamlControl
+    public sealed partial class CDalvidexWebControl : Dalvidex.Ui.Common.Controls.CDalvidexUiXamlControl
     {
         string m_strUrl;
         HttpRequestMessage m_msg;
@@ -61,7 +61,7 @@ namespace Dalvidex.Ui.Common.Controls
         /// <param name="Start"></param>
         /// <param name="End"></param>
         /// <param name="Last"></param>
-        public override void CreateView( Dalvidex.Ui.Xaml.IEditBaseContent Parent, Runtime.Core.CDalvidexDataObject Host, Runtime.Core.CDalvidexDataLayout Layout, bool Start, bool End, bool Last, bool DisableEdit,
+        public override void CreateView( Dalvidex.Ui.Common.IEditBaseContent Parent, Runtime.Core.CDalvidexDataObject Host, Runtime.Core.CDalvidexDataLayout Layout, bool Start, bool End, bool Last, bool DisableEdit,
             double ParentWidth, double ParentHeight, double ScreenWidth, double ScreenHeight, int Factor, string ParentAlign )
         {
             base.CreateView( Parent, Host, Layout, Start, End, Last, DisableEdit, ParentWidth, ParentHeight, ScreenWidth, ScreenHeight, Factor, ParentAlign );
@@ -115,7 +115,7 @@ namespace Dalvidex.Ui.Common.Controls
 
         }
 
-        public override void Refresh( Dalvidex.Ui.Xaml.IEditBaseContent Parent, Dalvidex.Runtime.Core.CDalvidexDataObject Host, Dalvidex.Runtime.Core.CDalvidexDataLayout Layout, bool DisableEdit,
+        public override void Refresh( Dalvidex.Ui.Common.IEditBaseContent Parent, Dalvidex.Runtime.Core.CDalvidexDataObject Host, Dalvidex.Runtime.Core.CDalvidexDataLayout Layout, bool DisableEdit,
             double ParentWidth, double ParentHeight, double ScreenWidth, double ScreenHeight, int Factor, string ParentAlign )
         {
         }
