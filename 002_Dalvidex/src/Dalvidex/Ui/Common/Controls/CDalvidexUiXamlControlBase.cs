@@ -243,11 +243,22 @@ namespace Dalvidex.Ui.Common.Controls
         {
         }
 
-        public abstract void Wire();
+        /// <summary>
+        /// Controls that connect their element events outside the XAML do it here.
+        /// </summary>
+        public virtual void Wire()
+        {
+        }
 
-        public abstract void Refresh(IEditBaseContent Parent, CDalvidexDataObject Host, CDalvidexDataLayout Layout, bool DisableEdit,
+        /// <summary>
+        /// Refresh with a new layout and size. The controls keep the layout they were created with
+        /// and re-read their record in Refresh(), so by default this changes nothing.
+        /// </summary>
+        public virtual void Refresh(IEditBaseContent Parent, CDalvidexDataObject Host, CDalvidexDataLayout Layout, bool DisableEdit,
                                      double ParentWidth, double ParentHeight, double ScreenWidth, double ScreenHeight,
-                                     int Factor, string ParentAlign);
+                                     int Factor, string ParentAlign)
+        {
+        }
 
         public abstract void Refresh();
 
@@ -293,7 +304,14 @@ namespace Dalvidex.Ui.Common.Controls
         { 
         }
 
-        public abstract XmlNode CreateControlTemplate(CDalvidexDataLayout Layout, CDalvidexDataCollection Collection);
+        /// <summary>
+        /// The XAML of the field in a list row. Lookups, contents and web fields have none, as in
+        /// CDalvidexViewTemplateFactory.
+        /// </summary>
+        public virtual XmlNode CreateControlTemplate(CDalvidexDataLayout Layout, CDalvidexDataCollection Collection)
+        {
+            return null;
+        }
 
         public virtual string DefaultMethod
         {
