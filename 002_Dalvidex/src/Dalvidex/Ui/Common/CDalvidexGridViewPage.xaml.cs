@@ -9,7 +9,6 @@ using Windows.Graphics.Display;
 using Windows.UI.Xaml.Input;
 using Microsoft.Toolkit.Uwp.UI.Controls;
 using WinRTXamlToolkit.Controls.Extensions;
-using Uri = Dalvidex.DalvidexUtils.CExUri;
 using Windows.UI.Core;
 using System.Threading.Tasks;
 using Windows.UI.Xaml.Media;
