@@ -37,6 +37,31 @@ namespace Dalvidex.Ui.Common.Controls
 
         private PointerEventHandler m_pointerHandler;
 
+        /// <summary>
+        /// The rings and the grip are built once loaded; moves are followed even when a child
+        /// already handled them, so a drag that leaves the grip keeps going.
+        /// </summary>
+        public RadialControl()
+        {
+            _geometryHelper = new GeometryHelper();
+            _mathHelper = new MathHelper();
+            m_pointerHandler = new PointerEventHandler(OnPointerMoved);
+            Loaded += OnLoaded;
+            AddHandler(PointerMovedEvent, m_pointerHandler, true);
+            PointerReleased += OnPointerReleased;
+        }
+
+        public void Dispose()
+        {
+            Loaded -= OnLoaded;
+            RemoveHandler(PointerMovedEvent, m_pointerHandler);
+            PointerReleased -= OnPointerReleased;
+            if (m_gripControl != null)
+                m_gripControl.PointerPressed -= OnOuterGripPointerPressed;
+            Children.Clear();
+            m_gripControl = null;
+        }
+
         public static readonly DependencyProperty RingRadiusProperty = DependencyProperty.Register(
             nameof(RingRadius), typeof(double), typeof(RadialControl), new PropertyMetadata(100d));
 
