@@ -37,7 +37,7 @@ namespace Dalvidex.Ui.Common
             {
                 if ((m_uiapp.CurrentPage as CDalvidexEditViewPageBase).CurrentPage != null)
                 {
-					var content = ((m_uiapp.CurrentPage as CDalvidexEditViewPageBase).CurrentPage.GetControl(contentName)) as View;
+					var content = ((m_uiapp.CurrentPage as CDalvidexEditViewPageBase).CurrentPage.GetControl(contentName)) as CDalvidexUiXamlControl;
                     if (content != null && content is CDalvidexContentControl)
                     {
 						// Only the refresh is marshalled to the UI thread; the page and control
@@ -66,7 +66,7 @@ namespace Dalvidex.Ui.Common
 				CDalvidexEditViewPageBase editpage = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
 				if (editpage != null)
 				{
-					View view = editpage.CurrentPage.GetControl(cnt);
+					CDalvidexUiXamlControl view = editpage.CurrentPage.GetControl(cnt);
 					if (view is CDalvidexContentControl)
 					{
 						CDalvidexContentControl control = view as CDalvidexContentControl;
@@ -83,7 +83,7 @@ namespace Dalvidex.Ui.Common
                 CDalvidexEditViewPageBase editpage = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
                 if (editpage != null)
                 {
-                    View view = editpage.CurrentPage.GetControl(cnt);
+                    CDalvidexUiXamlControl view = editpage.CurrentPage.GetControl(cnt);
                     if (view is CDalvidexContentControl)
                     {
                         CDalvidexContentControl control = view as CDalvidexContentControl;

@@ -129,6 +129,23 @@ namespace Dalvidex.Ui.Common.Controls
             }
         }
 
+        /// <summary>
+        /// The contents page the control hosts; null until it is built.
+        /// </summary>
+        public Windows.UI.Xaml.UIElement ContentVisualChild
+        {
+            get { return this.m_list; }
+        }
+
+        /// <summary>
+        /// A hosted map draws the route between the two points; other contents ignore it.
+        /// </summary>
+        public async void refreshViewEventData(string latitudTarget, string longitudTarget, string latitudOrigen, string longitudOrigen)
+        {
+            if (this.m_list is CDalvidexMapsPageBase maps)
+                await maps.DrawMapRouteAsync(latitudTarget, longitudTarget, latitudOrigen, longitudOrigen);
+        }
+
         private int m_nEditMask = -1;
         private CDalvidexDataCollection m_coll = null;
 

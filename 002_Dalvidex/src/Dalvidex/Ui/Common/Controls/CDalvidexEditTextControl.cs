@@ -780,7 +780,7 @@ namespace Dalvidex.Ui.Common.Controls
 			if (m_uiapp.CurrentPage is CDalvidexSearchViewPageBase)
 			{
 				CDalvidexSearchViewPageBase ipBase = m_uiapp.CurrentPage as CDalvidexSearchViewPageBase;
-				CDalvidexFormView ipForm = ipBase.GetTargetForm();
+				CDalvidexFramePage ipForm = ipBase.GetTargetForm();
 				if (ipForm != null)
 					await ipForm.Unload();
 			}
