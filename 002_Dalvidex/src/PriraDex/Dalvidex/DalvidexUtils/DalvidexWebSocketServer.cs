@@ -37,7 +37,7 @@ namespace PriraDex.Dalvidex.DalvidexUtils
 
 		public Tuple<string, string> SetCurrentState(string key, string value)
 		{
-			if (String.IsNullOrEmpty(key))
+			if (String.IsNullOrEmpty(key) || key == Utils.DALVIDEX_EMPTY_STRING)
 			{
 				return m_currentTransaction;
 			}
