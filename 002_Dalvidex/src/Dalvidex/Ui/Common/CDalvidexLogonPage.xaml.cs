@@ -70,6 +70,15 @@ namespace Dalvidex.Ui.Common
 
         public CancelStandardLogon OnLogonDismissed { get; set; }
 
+        /// <summary>
+        /// Called when the page leaves the app's screen stack: it drops the app's handlers.
+        /// </summary>
+        public void Unload()
+        {
+            OnClickedLogon = null;
+            OnLogonDismissed = null;
+        }
+
         async private void CmdLogon_Click(object sender, RoutedEventArgs e)
         {
             // Cancel stays enabled, so Escape or Cancel still work while sign-in runs. Only

@@ -21,7 +21,7 @@ namespace Dalvidex.Ui.Common
         /// loads, and the mapping file loads last. Any of these failing throws instead of returning
         /// null.
         /// </summary>
-        public async Task<CDalvidexApplication> InitApplication()
+        public async Task<CDalvidexApplication> CreateDalvidexApplication()
         {
             CDalvidexApplication app = new CDalvidexApplication(this, this);
 

@@ -39,47 +39,6 @@ namespace Dalvidex.Ui.Common
     ///</summary>
     public abstract partial class CDalvidexWrtAppBase : IDalvidexLocationSource,IDalvidexAppController,IDalvidexFileUtils, IDalvidexObjectFactory,IScriptCompletionObserver, IDisposable
     {
-        // children MUST override this method!!! 
-        protected abstract CDalvidexEditPage CreateEditPage();
-
-        /// <summary>
-        /// Copies FileName from Folder into DestFolder. Returns false on failure, and also when a
-        /// non-empty file of that name already exists there, so existing data is never overwritten.
-        /// Errors show a message box instead of throwing.
-        /// </summary>
-        protected async Task<bool> CopyFileToWriteableStorage(string FileName,StorageFolder DestFolder)
-        {
-            try
-            {
-                var writableStorage = await DestFolder.CreateFileAsync(FileName,
-                    Windows.Storage.CreationCollisionOption.OpenIfExists);
-                if (writableStorage == null) return false;
-
-                var localStorage = await StorageFile.GetFileFromPathAsync(Folder + "//" + FileName);
-                if (localStorage == null) return false;
-                
-                if (!writableStorage.IsOfType(Windows.Storage.StorageItemTypes.File))
-                {
-                    LaunchMessageBox(LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERRORMSG_TYPEMISMATCH##"),LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00001##"));
-                }
-
-                if ((writableStorage.DisplayName.Equals(FileName, StringComparison.InvariantCultureIgnoreCase)))
-                {
-                    var attributes = await writableStorage.GetBasicPropertiesAsync();
-                    if (attributes.Size > 0) return false;
-                }
-                    
-
-                await localStorage.CopyAndReplaceAsync(writableStorage);
-                return (writableStorage.Name.Equals(FileName, StringComparison.InvariantCultureIgnoreCase));
-            }
-            catch (Exception ex)
-            {
-                LaunchMessageBox(LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERRORMSG_WRITABLESTORAGE##"),LOCALIZE("##DALVIDEX_UI_LOCALIZE_MESSAGEBOX_TITLE00002##"));
-                return false;
-            }
-        }
-
         /// <summary>
         /// Presence is tested in the roaming folder, while the copies go to the local folder. If
         /// either copy returns false, the method returns before the database and config are read.
@@ -303,39 +262,6 @@ namespace Dalvidex.Ui.Common
             DebugLog(GetType(), "DalvidexWrtAppBase::HideWaitUi()");
             if (m_stkPage != null) return m_stkPage.HideWaitUi();
             return null;
-        }
-
-        /// <summary>
-        /// Earlier progress and wait UI are hidden first so only one indicator shows. A stack page
-        /// is required.
-        /// </summary>
-        public async Task ShowProgress(String message=null)
-        {
-            await HideProgress();
-            await HideWaitUi();
-            await m_stkPage.ShowProgress(message);
-        }
-
-        public async Task HideProgress()
-        {
-            DebugLog(GetType(), "DalvidexWrtAppBase::HideProgress()");
-            await m_stkPage.HideProgress();
-        }
-
-        public async Task SetProgressValue(int value)
-        {
-            
-            await m_stkPage.SetProgressValue(value);
-        }
-
-        public async Task SetProgressMaxValue(int value)
-        {
-            await m_stkPage.SetProgressMaxValue(value);
-        }
-
-        public async Task SetProgressMessage(string message)
-        {
-            await m_stkPage.SetProgressMessage(message);
         }
 
         /// <summary>
@@ -649,93 +575,6 @@ namespace Dalvidex.Ui.Common
                 LaunchMessageBox1(ex);
             }
             return;
-        }
-
-        /// <summary>
-        /// Item.Run() is called on the loop thread before the job is queued. The job swallows its
-        /// exceptions and always ends by resetting Ticks and IsRunning, so a failing action is
-        /// still rescheduled. The loop skips the item while IsRunning is set.
-        /// </summary>
-        protected void ExecuteMaintenance(CDalvidexMaintenanceItem Item)
-        {
-            Item.Run(); 
-            Task.Run(async () => {
-                try
-                {
-                    LogWrite(LoggingLevel.Verbose, LOCALIZE("##DALVIDEX_UI_LOCALIZE_REPLICATION_STARTED##"), Item.Name);
-                    var node = Item.Action as XmlNode;
-                    String ActionName = "", ActionType = "";
-                    if (node != null)
-                    {
-                        ActionName = CStringUtils.ConvertToUpper(node.getAttrValue(PROP_ATTR_NAME));
-                        ActionType = CStringUtils.ConvertToUpper(node.getAttrValue(DalvidexUtils.Utils.PROP_ATTR_TYPE));
-                    }
-
-                    // A name or type of "LocationTracker", in any case, takes a position fix
-                    // instead of a replicator call. The result is stored in the runtime objects
-                    // below, which are created on the first run and updated afterwards.
-                    if (
-                         (ActionName.Equals("LocationTracker", StringComparison.CurrentCultureIgnoreCase)) ||
-                         (ActionType.Equals("LocationTracker", StringComparison.CurrentCultureIgnoreCase))
-                        )
-                    {
-                        var tracker = Locator.GetDefault();
-                        var pos = await tracker.GetGeopositionAsync();
-                        var runtime = m_app.FindRuntimeObject("LocationTracker");
-                        if (runtime == null)
-                        {
-                            m_app.AddRuntimeObject("LocationTracker", pos.ToString());
-                        }
-                        else
-                        {
-                            runtime.SetRuntimeValue(pos.ToString());
-                        }
-                        runtime = m_app.FindRuntimeObject("LocationTracker.Time");
-                        if (runtime == null)
-                        {
-                            m_app.AddRuntimeObject("LocationTracker.Time", pos.ToString());
-                        }
-                        else
-                        {
-                            runtime.SetRuntimeValue(pos.ToString());
-                        }
-                    }
-                    else {
-                        var replicator = GetReplicator();
-                        if (replicator != null)
-                        {
-                            replicator.LogWrite = (m) =>
-                            {
-                                LogWrite(LoggingLevel.Verbose, m);
-                            };
-
-                            replicator.PingResult = PingResponseResult.Ok;
-                            // ##REF_RESOURCES## refreshes resources; any other action node is
-                            // handed to the replicator as is. Without a replicator the job does
-                            // nothing.
-                            switch (ActionName)
-                            {
-                                case "##REF_RESOURCES##":
-                                    {
-                                        await replicator.RefreshResourcesAsync();
-                                        break;
-                                    }
-                                default:
-                                    {
-                                        await replicator.ExecuteMethodAsync(Item.Action as XmlNode);
-                                        break;
-                                    }
-                            }
-                        }
-                    }
-                }
-                catch (Exception ex) { 
-                }
-                // Reached on success and on failure alike.
-                LogWrite(LoggingLevel.Verbose, LOCALIZE("##DALVIDEX_UI_LOCALIZE_REPLICATION_COMPLETED##"),Item.Name);
-                Item.Ticks = 0;
-                Item.IsRunning = false;
-            });
         }
 
         /// <summary>
@@ -1072,15 +911,6 @@ namespace Dalvidex.Ui.Common
             return bChanged;
         }
 
-        public virtual async void VisualConditionsChanged()
-        {
-            //
-            //	The client changed from portrait to landscape and back or simply 
-            //	changed the screen resolution. Recalculate everything.
-            //
-            ResetImageCache();
-        }
-
         protected void PickWindowDismissed(string ActionName, CDalvidexEditPage OwnerPage)
         {
             if (ActionName.Equals("##BACK##",StringComparison.Ordinal))
@@ -1181,48 +1011,6 @@ namespace Dalvidex.Ui.Common
             var editpage = CurrentPage as CDalvidexEditPage;
             if (editpage != null)
                 editpage.RefreshControlsAsync(FieldList);
-        }
-
-        /// <summary>
-        /// Nothing happens while StillRunning is non-zero. Otherwise the queued refreshes are
-        /// drained on the UI thread, oldest first, and marshalled at low priority when called from
-        /// another thread. Each refresh is started without being awaited. m_dispatcher must already
-        /// have been set by PushScreen.
-        /// </summary>
-        public async void ScriptCompleted(int StillRunning)
-        {
-            if (!m_dispatcher.HasThreadAccess)
-            {
-                await m_dispatcher.RunAsync(CoreDispatcherPriority.Low, () => {
-                    do
-                    {
-                        if ((StillRunning == 0) && (m_lstRefreshData.Count != 0))
-                        {
-                            PostRefreshData refreshdata = null;
-                            lock (m_lstRefreshData)
-                            {
-                                refreshdata = m_lstRefreshData[0];
-                                m_lstRefreshData.RemoveAt(0);
-                            }
-                            (refreshdata.page as CDalvidexEditPage).RefreshControlsAsync(refreshdata.fields);
-                        }
-                    } while ((StillRunning == 0) && (m_lstRefreshData.Count != 0));
-                });
-                return;
-            }
-            do
-            {
-                if ((StillRunning == 0) && (m_lstRefreshData.Count != 0))
-                {
-                    PostRefreshData refreshdata = null;
-                    lock (m_lstRefreshData)
-                    {
-                        refreshdata = m_lstRefreshData[0];
-                        m_lstRefreshData.RemoveAt(0);
-                    }
-                    (refreshdata.page as CDalvidexEditPage).RefreshControlsAsync(refreshdata.fields);
-                }
-            } while ((StillRunning == 0) && (m_lstRefreshData.Count != 0));
         }
 
         /// <summary>

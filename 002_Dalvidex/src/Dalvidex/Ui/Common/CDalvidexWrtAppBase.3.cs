@@ -38,12 +38,6 @@ namespace Dalvidex.Ui.Common
 {
     public abstract partial class CDalvidexWrtAppBase : IDalvidexLocationSource, IDalvidexAppController, IDalvidexFileUtils, IDalvidexObjectFactory, IScriptCompletionObserver, IDisposable
     {
-        #region Abstract methods
-
-        protected abstract CDalvidexEditPage CreateListViewPage(CDalvidexLinkResolverItem Item);
-        protected abstract CDalvidexEditPage CreateListViewPage();
-        #endregion
-
         #region IDalvidexAppController
         /// <summary>
         /// Only works on an edit view page with a control of that name in its inner page. The sign
@@ -1014,7 +1008,7 @@ namespace Dalvidex.Ui.Common
             String strClassName = LogonColl.CollPropertyValue(Utils.PROP_ATTR_CLASS);
             // Without a class attribute, the built-in logon page class is used.
             if (String.IsNullOrEmpty(strClassName))
-                strClassName = "Dalvidex.Ui.Common.Pages.CDalvidexLogonPage";
+                strClassName = "Dalvidex.Ui.Common.CDalvidexLogonPage";
 
             Page page = CreateUserPage(strClassName, LogonColl);
             // The page is pushed on the UI thread before the remembered user is placed into the
@@ -1053,8 +1047,8 @@ namespace Dalvidex.Ui.Common
                     });
                 }
             }
-            // This method always returns false.
-            return false;
+            // The logon page is showing.
+            return true;
         }
         protected virtual void ShowEntryPoint()
         {

@@ -63,7 +63,7 @@ namespace Dalvidex.Ui.Common
         /// replaces the text and does not show the indicator. Like the other progress helpers, this
         /// does nothing when m_stkPage is null and logs failures instead of throwing.
         /// </summary>
-        protected async Task ShowProgress(string message)
+        public async Task ShowProgress(string message = null)
         {
             try
             {
@@ -73,7 +73,11 @@ namespace Dalvidex.Ui.Common
                         await m_stkPage.SetProgressMessage(message);
                 }
                 else if (this.m_stkPage != null)
+                {
+                    // Only one indicator shows: the wait UI goes first.
+                    await m_stkPage.HideWaitUi();
                     await m_stkPage.ShowProgress();
+                }
             }
             catch (Exception execption)
             {
@@ -81,7 +85,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task HideProgress()
+        public async Task HideProgress()
         {
             try
             {
@@ -94,7 +98,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task SetProgressValue(int value)
+        public async Task SetProgressValue(int value)
         {
             try
             {
@@ -107,7 +111,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task SetProgressMaxValue(int value)
+        public async Task SetProgressMaxValue(int value)
         {
             try
             {
@@ -120,7 +124,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task SetProgressMessage(string message)
+        public async Task SetProgressMessage(string message)
         {
             try
             {

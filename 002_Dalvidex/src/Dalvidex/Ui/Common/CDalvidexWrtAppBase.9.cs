@@ -38,7 +38,7 @@ namespace Dalvidex.Ui.Common {
             await taskWaitAppRun;
             if (m_app == null) {
                 m_root = ((Windows.UI.Xaml.Controls.ContentControl)rootFrame).Content as Windows.UI.Xaml.Controls.Page;
-                Page vSplashScreen = await CreateSplashScreen();
+                Page vSplashScreen = await CreateSplashScreenAsync();
                 if (vSplashScreen != null) PushScreen(vSplashScreen);
                 string strConnString = null;
                 try {

@@ -25,8 +25,6 @@ using ParserLib.Interfaces;
 
 namespace Dalvidex.Ui.Common
 {
-	public delegate void OnPageActivated(CDalvidexApplication Application, Page ViewPage);
-
 	public abstract partial class CDalvidexWrtAppBase : IDalvidexLocationSource, IDalvidexAppController, IDalvidexFileUtils, IDalvidexObjectFactory, IScriptCompletionObserver, IDisposable
 	{
 		protected CDalvidexWrtFrameworkBase m_framework;
@@ -402,7 +400,11 @@ namespace Dalvidex.Ui.Common
 			}
 		}
 
-		public string License { get; set; }
+		public string License
+		{
+			get { return m_strLicense; }
+			set { m_strLicense = value; }
+		}
 
 		public CoreDispatcher AppDispatcher { get; set; }
 
@@ -619,8 +621,8 @@ namespace Dalvidex.Ui.Common
 				if (FileName.StartsWith("ms-", StringComparison.Ordinal))
 					fileTask = StorageFile.GetFileFromApplicationUriAsync(new Uri(FileName)).AsTask();
 				else
-					fileTask = StorageFile.GetFileFromPathAsync(FileName).AsTask();
-				while (!fileTask.IsCompleted && !fileTask.IsFaulted && fileTask.IsCanceled)
+					fileTask = StorageFile.GetFileFromPathAsync(absolutePath).AsTask();
+				while (!fileTask.IsCompleted && !fileTask.IsFaulted && !fileTask.IsCanceled)
 					CDalvidexThreadingUtils.Wait(5);
 				if (fileTask.IsFaulted)
 					return false;

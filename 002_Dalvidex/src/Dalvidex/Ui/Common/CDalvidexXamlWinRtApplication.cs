@@ -154,7 +154,7 @@ namespace Dalvidex.Ui.Common
 		/// <summary>
 		/// Logs whatever details could be gathered and sets Handled, so the app is not terminated.
 		/// </summary>
-		private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
+		private void OnUnhandledException(object sender, Windows.UI.Xaml.UnhandledExceptionEventArgs e)
 		{
 			StringBuilder xErrMsg = new StringBuilder("DalvidexWinRtApplication failed misserably!!\n\n\nDetails follow:\n");
 			try
