@@ -25,7 +25,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
-using MetroLog.Layouts;
 using System.Net.Http.Headers;
 
 namespace CytaRen
@@ -35,6 +34,8 @@ namespace CytaRen
         private CDalvidexShareData m_lstShareData = null;
 
         private MobileBarcodeScanner m_scanner;
+
+        private DalvidexWebSocketServer m_server;
 
         public int IsPhoneColumnNumber
         {
@@ -111,6 +112,13 @@ namespace CytaRen
                 });
             };
             ipportText.Text = "Dirección IP: " + fw.GetLocalIpAddress() + " Puerto: 7759";
+
+            // The web socket server takes the commands of the pairing tool (see the QR scan).
+            m_server = new DalvidexWebSocketServer(7759);
+            WebSocketHandler handler = new WebSocketHandler(m_server);
+            m_server.AddWebSocketRequestHandler("/", handler.WillAcceptRequest, handler.Connected);
+            m_server.DownloadFiles = TransferCommands.DownloadFilesAsync;
+            m_server.Start();
 
             return fw;
         }

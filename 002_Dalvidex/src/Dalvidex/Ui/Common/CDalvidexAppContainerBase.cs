@@ -315,6 +315,28 @@ namespace Dalvidex.Ui.Common
 				m_strUpdatePrompt = strResource;
 		}
 
+		/// <summary>
+		/// Connects the bars' buttons, the details panel and the app list to their handlers.
+		/// </summary>
+		protected virtual void WireControlEvents()
+		{
+			if (ExitButtonProp != null) ExitButtonProp.Click += ExitButton_Click;
+			if (UpdateButtonProp != null) UpdateButtonProp.Click += Update_Click;
+			if (UpdatePanelProp != null) UpdatePanelProp.Click += Update_Click;
+			if (RplConsoleButtonProp != null) RplConsoleButtonProp.Click += RplConsole_Click;
+			if (RplConsolePanelProp != null) RplConsolePanelProp.Click += RplConsolePanel_Click;
+			if (PinAppButtonProp != null) PinAppButtonProp.Click += PinApplication_Click;
+			if (UnpinAppButtonProp != null) UnpinAppButtonProp.Click += UnPinApplication_Click;
+			if (UninstallButtonProp != null) UninstallButtonProp.Click += Uninstall_Click;
+			if (AppDetailsProp != null) AppDetailsProp.Tapped += AppDetails_Tapped;
+			if (AppDetailTextProp != null) AppDetailTextProp.Tapped += AppDetail01_Tapped;
+
+			ApplicationListProp.Tapped += OnApplicationListTapped;
+			ApplicationListProp.DoubleTapped += ApplicationList_DoubleTapped;
+			MediaElementProp.CurrentStateChanged += MediaElementProp_CurrentStateChanged;
+			MediaElementProp.MediaEnded += mediaelement_MediaEnded;
+		}
+
 		protected virtual void CreateInstallButton()
 		{
 		}
@@ -745,7 +767,8 @@ namespace Dalvidex.Ui.Common
 		{
 			if (AppId.Contains("."))
 			{
-				String strApp = AppId.Right( AppId.Length - 5);
+				// Tile ids are "Dalvidex." (9 characters) plus the license.
+				String strApp = AppId.Right( AppId.Length - 9);
 
 				CDalvidexWrtAppBase ActiveApplication = m_fw.FindApplicationByLicense(strApp);
 
@@ -1033,8 +1056,25 @@ namespace Dalvidex.Ui.Common
 			}
 		}
 
-		private void Uninstall_Click(Object sender, RoutedEventArgs e)
+		/// <summary>
+		/// Removes the selected app: it is stopped, leaves the framework's list and its folder is
+		/// deleted; the list is then built again.
+		/// </summary>
+		private async void Uninstall_Click(Object sender, RoutedEventArgs e)
 		{
+			CDalvidexWrtAppBase Application = GetSelectedApplication();
+			if (Application == null)
+				return;
+
+			try
+			{
+				if (await m_fw.UninstallApplication(Application))
+					OnApplicationListChanged();
+			}
+			catch (Exception ex)
+			{
+				LoggerManager.DebugLog(GetType(), "DalvidexAppContainerBase::Uninstall failed: {0}", ex.Message);
+			}
 		}
 
 		protected virtual void UpdatePinButtons(String AppId)

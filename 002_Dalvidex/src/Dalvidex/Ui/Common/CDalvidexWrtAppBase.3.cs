@@ -6,9 +6,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.Toolkit.Uwp.UI.Controls;
-using NotificationsExtensions.Toasts;
-using Streaming.FFmpeg;
 using Windows.ApplicationModel.Core;
 using Windows.Devices.Geolocation;
 using Windows.ApplicationModel.DataTransfer;
@@ -24,7 +21,6 @@ using Windows.UI.Xaml.Media.Imaging;
 
 using Dalvidex.Interfaces;
 using Dalvidex.Ui.Common.Controls;
-using Dalvidex.Ui.Common.Pages;
 using Dalvidex.Xml;
 using ParserLib;
 using ParserLib.Interfaces;

@@ -5,20 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using ParserLib;
-using ParserLib.Common;
-using ParserLib.CDalvidex;
-using ParserLib.CDalvidex.Common;
-using ParserLib.CDalvidex.Errors;
-using ParserLib.CDalvidex.Executable;
-using ParserLib.CDalvidex.Executable.Common;
-using ParserLib.CDalvidex.Executable.CDalvidexException;
-using ParserLib.CDalvidex.ScriptParser;
-using ParserLib.CDalvidex.ScriptEditors;
-using ParserLib.CDalvidex.ScriptSecurity;
-using ParserLib.CDalvidex.ScriptSecurity.SecurityErrors;
 using ParserLib.Interfaces;
-using ParserLib.Lexer;
-using ParserLib.Parser;
 using Dalvidex.DalvidexUtils;
 using Jint;
 using Jint.Runtime;
@@ -45,7 +32,7 @@ namespace Dalvidex.Ui.Common
 
         #region Directory Management
 
-        protected async Task<IRandomAccessStream> OpenImageRegularStreamAsync(string FullPath)
+        public async Task<IRandomAccessStream> OpenImageRegularStreamAsync(string FullPath)
         {
             return await (await StorageFile.GetFileFromPathAsync(FullPath))
                                                 .OpenReadAsync();
@@ -62,7 +49,7 @@ namespace Dalvidex.Ui.Common
         /// The lookup order is: cached full path first, then a "./" relative name, then each search
         /// place starting with the one that last succeeded. It returns null when nothing opens.
         /// </summary>
-        protected async Task<IRandomAccessStream> OpenImageStreamAsync(string FileName)
+        public async Task<Object> OpenImageStreamAsync(string FileName)
         {
 
             /*

@@ -1,14 +1,9 @@
-using Esprima;
-using Esprima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Native.Function;
 using Jint.Runtime;
-using Microsoft.Toolkit.Uwp.UI.Controls;
 using Newtonsoft.Json.Linq;
-using ParserLib.Commands;
 using ParserLib.Interfaces;
-using ParserLib.Parser;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;

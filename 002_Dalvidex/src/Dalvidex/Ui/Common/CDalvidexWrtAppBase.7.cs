@@ -1,14 +1,8 @@
 using Jint;
-using LiveCharts;
-using Microsoft.Graphics.Canvas.UI.Xaml;
-using Microsoft.Toolkit.Uwp.UI.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using NotificationsExtensions.Toasts;
-using NotificationsExtensions.Tiles;
 using ParserLib.Interfaces;
-using ParserLib.Parser.AST.Statements;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

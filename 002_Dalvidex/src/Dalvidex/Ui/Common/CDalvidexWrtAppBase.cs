@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,6 +21,8 @@ using Dalvidex.Css;
 using Dalvidex.Interfaces;
 using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Base;
+using Dalvidex.Ui.Common.Controls;
+using Dalvidex.Replicator.Win8Client;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
 using ParserLib.Interfaces;
@@ -640,6 +644,605 @@ namespace Dalvidex.Ui.Common
 		{
 			return GetImageUriAsync(FileName, -1);
 		}
+
+		public Task<Uri> GetImageUriAsync(string FileName, int timeout)
+		{
+			// Web addresses go through the image cache, off the calling thread because the
+			// download waits; ms- URIs are kept and any other name is resolved as an app file.
+			if (FileName.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || FileName.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+				return Task.Run(() => ProcessOnlineUrl(FileName, timeout));
+			if (FileName.StartsWith("ms-", StringComparison.Ordinal))
+				return Task.FromResult(new Uri(FileName));
+			return Task.FromResult(new Uri(GetAbsolutePath(FileName, true)));
+		}
+
+		#region IDalvidexFileUtils
+
+		public string AppRootPath
+		{
+			get { return m_strAppPath; }
+		}
+
+		/// <summary>
+		/// The folder the app's writable files, its database among them, live in.
+		/// </summary>
+		public string DatabasePath
+		{
+			get { return CStringUtils.IsEmptyString(m_strAppWritePath) ? m_strAppPath : m_strAppWritePath; }
+		}
+
+		/// <summary>
+		/// A relative name lives under the write path when the app is installed read-only, and in
+		/// the app folder otherwise.
+		/// </summary>
+		public string GetAbsoluteWritePath(string FileName)
+		{
+			string fileName = FileName.Replace("/", "\\");
+			if (Path.IsPathRooted(fileName))
+				return fileName;
+			if (!CStringUtils.IsEmptyString(m_strAppWritePath))
+				return Path.Combine(m_strAppWritePath, fileName);
+			return GetAbsolutePath(fileName, false);
+		}
+
+		public async Task<Stream> OpenStreamAsync(string FileName)
+		{
+			string path = GetAbsolutePath(FileName, true);
+			StorageFile file;
+			if (path.StartsWith("ms-", StringComparison.Ordinal))
+				file = await StorageFile.GetFileFromApplicationUriAsync(new Uri(path));
+			else
+				file = await StorageFile.GetFileFromPathAsync(path);
+			return await file.OpenStreamForReadAsync();
+		}
+
+		public async Task<Stream> OpenStreamForWriteAsync(string FileName)
+		{
+			string path = GetAbsoluteWritePath(FileName);
+			StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(path));
+			StorageFile file = await folder.CreateFileAsync(Path.GetFileName(path), CreationCollisionOption.OpenIfExists);
+			return await file.OpenStreamForWriteAsync();
+		}
+
+		/// <summary>
+		/// A new unique name with the given extension (".jpg"), in the temporary folder when
+		/// IncludePath is set.
+		/// </summary>
+		public string CreateTempFilename(bool IncludePath, string Extension)
+		{
+			string name = Guid.NewGuid().ToString("N") + (Extension ?? string.Empty);
+			if (IncludePath)
+				return Path.Combine(ApplicationData.Current.TemporaryFolder.Path, name);
+			return name;
+		}
+
+		#endregion
+
+		#region IDalvidexAppController
+
+		public bool IsRunning
+		{
+			get { return m_app != null; }
+		}
+
+		public string AppName
+		{
+			get { return m_strName; }
+		}
+
+		/// <summary>
+		/// The absolute path of the app's icon, null when it has none.
+		/// </summary>
+		public string IconFile
+		{
+			get { return m_strIcon; }
+		}
+
+		public bool DatabasePresent
+		{
+			get { return m_bDatabasePresent; }
+		}
+
+		/// <summary>
+		/// Stops the running app so its files can change. False while scripts are running.
+		/// </summary>
+		public async Task<bool> RequestStop()
+		{
+			if (m_app == null)
+				return true;
+			if (m_bExecutingNodes || m_nNodesRunning > 0)
+				return false;
+
+			Stop();
+			StopMaintenanceProcess();
+			lock (m_appLocker)
+			{
+				if (m_app != null)
+					m_app.TerminateApp();
+				m_app = null;
+				m_sysInfo = null;
+			}
+
+			CoreDispatcher dispatcher = m_dispatcher ?? AppDispatcher;
+			if (dispatcher != null)
+			{
+				await dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+				{
+					while (CurrentPage != null)
+						PopScreen();
+				});
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Replication stops while an update changes the app; EndUpdateCycle starts it again.
+		/// </summary>
+		public async Task<bool> StartUpdateCycle()
+		{
+			StopReplicator();
+			return true;
+		}
+
+		public void StartReplicator()
+		{
+			CDalvidexReplicationDatabase replica = GetReplicator();
+			if (replica == null)
+				return;
+			replica.Run();
+			replica.Resume();
+		}
+
+		public void StopReplicator()
+		{
+			GetReplicator()?.Stop();
+		}
+
+		public void ReplicationCycleEnded(List<string> AffectedTables)
+		{
+			if (m_app != null)
+				ExecuteNotificationNodes(AffectedTables);
+		}
+
+		public bool IsReplicating()
+		{
+			CDalvidexReplicationDatabase replica = GetReplicator();
+			return replica != null && replica.State == Dalvidex.Tasks.Core.DalvidexTaskState.Running;
+		}
+
+		#endregion
+
+		#region IDalvidexLocationSource
+
+		bool IDalvidexLocationSource.IsRunning
+		{
+			get { return m_geolocator != null; }
+		}
+
+		public double Latitude
+		{
+			get { return m_lastPosition?.Coordinate.Point.Position.Latitude ?? 0d; }
+		}
+
+		public double Longitude
+		{
+			get { return m_lastPosition?.Coordinate.Point.Position.Longitude ?? 0d; }
+		}
+
+		public double Altitude
+		{
+			get { return m_lastPosition?.Coordinate.Point.Position.Altitude ?? 0d; }
+		}
+
+		public double Heading
+		{
+			get { return m_lastPosition?.Coordinate.Heading ?? 0d; }
+		}
+
+		public double Speed
+		{
+			get { return m_lastPosition?.Coordinate.Speed ?? 0d; }
+		}
+
+		public double Accuracy
+		{
+			get { return m_lastPosition?.Coordinate.Accuracy ?? 0d; }
+		}
+
+		public bool ValidPosition
+		{
+			get { return m_lastPosition != null; }
+		}
+
+		public DateTime PositionDateTime
+		{
+			get { return m_lastPositionTime; }
+		}
+
+		public virtual bool StopGPS()
+		{
+			if (m_geolocator != null)
+			{
+				m_geolocator.StatusChanged -= m_geolocator_StatusChanged;
+				m_geolocator.PositionChanged -= m_geolocator_PositionChanged;
+				m_geolocator = null;
+			}
+			return true;
+		}
+
+		#endregion
+
+		#region IDalvidexObjectFactory
+
+		/// <summary>
+		/// The device objects scripts create by class id: "RaspiGpio", "RaspiI2cController" (one
+		/// each per app) and "DebugTools".
+		/// </summary>
+		public IRuntimeObject CreateObject(string classid, IScriptRuntime runtime)
+		{
+			IRuntimeObject obj = GetReservedFactoryObject(classid);
+			if (obj != null)
+				return obj;
+
+			switch (CStringUtils.SafeToString(classid).ToLowerInvariant())
+			{
+				case "raspigpio":
+					return m_gpio = new CDalvidexRaspiGpio(runtime, m_dispatcher, classid);
+				case "raspii2ccontroller":
+					return m_i2c = new CDalvidexRaspiI2cController(runtime, m_dispatcher, classid);
+				case "debugtools":
+					return new CDalvidexDebugTools(runtime, m_dispatcher, classid) { DeviceId = GetDeviceID() };
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// The first parameter is the class id.
+		/// </summary>
+		public IRuntimeObject CreateObjectEx(object[] ConstructorParams)
+		{
+			if (ConstructorParams == null || ConstructorParams.Length == 0)
+				return null;
+			return CreateObject(CStringUtils.SafeToString(ConstructorParams[0]), m_app);
+		}
+
+		public IRuntimeObject GetReservedFactoryObject(string ObjectName)
+		{
+			switch (CStringUtils.SafeToString(ObjectName).ToLowerInvariant())
+			{
+				case "raspigpio":
+					return m_gpio;
+				case "raspii2ccontroller":
+					return m_i2c;
+			}
+			return null;
+		}
+
+		public void DestroyGpio()
+		{
+			if (m_gpio != null)
+			{
+				m_gpio.Dispose();
+				m_gpio = null;
+			}
+			if (m_i2c != null)
+			{
+				m_i2c.Dispose();
+				m_i2c = null;
+			}
+		}
+
+		#endregion
+
+		#region Preferences
+
+		/// <summary>
+		/// Name, icon and description come from the app node of app.xml (app.xne when present),
+		/// the app folder naming the app without one; the app's settings are its license.ini.
+		/// </summary>
+		public async Task LoadPreferences(OnApplicationInitialized InitComplete)
+		{
+			m_appConfig = m_config;
+			m_strName = m_strAppFolder;
+
+			try
+			{
+				string fileName = FileExists(GetAbsolutePath("app.xne", true)) ? "app.xne" : "app.xml";
+				Dalvidex.Xml.XmlDocument doc = new Dalvidex.Xml.XmlDocument();
+				if (await doc.Load(GetAbsolutePath(fileName, true), this, m_strXmlFileEncoding))
+				{
+					Dalvidex.Xml.XmlNode appNode = doc.SelectSingleNode("app");
+					if (appNode != null)
+					{
+						string s = appNode.getAttrValue(Utils.PROP_ATTR_NAME);
+						if (!CStringUtils.IsEmptyString(s)) m_strName = s;
+						m_strAppDescription = appNode.getAttrValue("description");
+						s = appNode.getAttrValue(Utils.PROP_ATTR_ICON);
+						if (!CStringUtils.IsEmptyString(s)) m_strIcon = GetAbsoluteIconPath(s);
+					}
+				}
+			}
+			catch (Exception e)
+			{
+				LoggerManager.DebugLog(GetType(), "DalvidexWrtAppBase::LoadPreferences ({0}): {1}", m_strAppFolder, e.Message);
+			}
+
+			CheckDatabasePresent();
+			InitComplete?.Invoke(this);
+		}
+
+		/// <summary>
+		/// The app's files may be translated: a folder named after the user's language (es-ES,
+		/// or es) inside the app folder holds the translated copies.
+		/// </summary>
+		protected void GetTranslationPath()
+		{
+			foreach (string language in Windows.Globalization.ApplicationLanguages.Languages)
+			{
+				string[] candidates = { language, language.Split('-')[0] };
+				foreach (string candidate in candidates)
+				{
+					if (Directory.Exists(Path.Combine(m_strAppPath, candidate)))
+					{
+						m_strTranslationPath = candidate;
+						return;
+					}
+				}
+			}
+		}
+
+		#endregion
+
+		#region Pages and messages
+
+		/// <summary>
+		/// Options are the script MsgBox ones (0 OK, 1 OK/Cancel, 3 Yes/No/Cancel, 4 Yes/No); the
+		/// result is the button pressed (1 OK, 2 Cancel, 6 Yes, 7 No).
+		/// </summary>
+		public async Task<int> LaunchMessageBox(string Message, string Title, int Options = 0)
+		{
+			MessageBoxButton buttons;
+			switch (Options & 0x0F)
+			{
+				case 1: buttons = MessageBoxButton.OKCancel; break;
+				case 3: buttons = MessageBoxButton.YesNoCancel; break;
+				case 4: buttons = MessageBoxButton.YesNo; break;
+				default: buttons = MessageBoxButton.OK; break;
+			}
+			return (int)await MessageBox.ShowAsync(Message, Title, buttons);
+		}
+
+		public async void ShowMessageBox(string Message, string Caption, MessageBoxButton Buttons, Action<MessageBoxResult> Result)
+		{
+			MessageBoxResult result = MessageBoxResult.None;
+			try
+			{
+				result = await MessageBox.ShowAsync(Message, Caption, Buttons);
+			}
+			finally
+			{
+				Result?.Invoke(result);
+			}
+		}
+
+		/// <summary>
+		/// An error code with its description: the description's actions run ("##...##" commands)
+		/// or show. True when an edit window was left.
+		/// </summary>
+		public bool ProcessExecutionResults(CDalvidexUiXamlControl Control, int ErrorCode, string ErrorDescription, Page SenderPage = null)
+		{
+			if (ErrorCode == 0 || CStringUtils.IsEmptyString(ErrorDescription))
+				return false;
+			return ProcessMacros(ErrorDescription, SenderPage ?? CurrentPage);
+		}
+
+		public bool ProcessExecutionResults(int ErrorCode, string ErrorDescription, Page SenderPage)
+		{
+			return ProcessExecutionResults(null, ErrorCode, ErrorDescription, SenderPage);
+		}
+
+		/// <summary>
+		/// Runs the object's node; a script failure goes through ProcessExecutionResults.
+		/// </summary>
+		public bool ExecuteNodeForObject(CDalvidexDataObject Host, string NodeName, object[] Arguments = null, Page SenderPage = null)
+		{
+			if (Host == null || CStringUtils.IsEmptyString(NodeName))
+				return false;
+
+			Interlocked.Increment(ref m_nNodesRunning);
+			try
+			{
+				return Host.ExecuteNode(NodeName, Arguments);
+			}
+			catch (CDalvidexFailException e)
+			{
+				ProcessExecutionResults(null, e.Code, e.Message, SenderPage);
+				m_app?.ClearError();
+				return false;
+			}
+			finally
+			{
+				Interlocked.Decrement(ref m_nNodesRunning);
+			}
+		}
+
+		/// <summary>
+		/// The logon page when ClassName names it; otherwise a page class of this library built
+		/// for this app.
+		/// </summary>
+		protected virtual Page CreateUserPage(string ClassName, CDalvidexDataCollection Coll)
+		{
+			Type type = typeof(CDalvidexWrtAppBase).Assembly.GetType(ClassName, true);
+			if (type == typeof(CDalvidexLogonPage))
+				return new CDalvidexLogonPage(GetLastUserForLicense(m_strLicense)) { OnClickedLogon = OnClickedLogon, OnLogonDismissed = LogonDismissed };
+			if (typeof(CDalvidexEditPage).IsAssignableFrom(type) && Coll != null)
+				return CreateEditPage(Coll, null, true);
+			return (Page)Activator.CreateInstance(type, this);
+		}
+
+		/// <summary>
+		/// A list row was picked: its object opens in an edit page.
+		/// </summary>
+		protected virtual void EditItem(IDalvidexDataHolderCollection Collection, Object IndexOrKey)
+		{
+			IDalvidexDataHolder item = (IndexOrKey is int) ? Collection[(int)IndexOrKey] : Collection[CStringUtils.SafeToString(IndexOrKey)];
+			CDalvidexDataObject obj = item as CDalvidexDataObject;
+			if (obj == null)
+				return;
+
+			CDalvidexEditPage page = CreateEditPage(obj.OwnerCollection, obj, false);
+			if (page != null)
+			{
+				PushScreen(page);
+				page.CreateControls(null, null);
+			}
+		}
+
+		protected virtual void OnHardwareButtonsBackPressed(object sender, Windows.Phone.UI.Input.BackPressedEventArgs e)
+		{
+			e.Handled = ExitCurrentEditWindow();
+		}
+
+		public CDalvidexEditViewPageBase GetViewPageForObject(CDalvidexDataObject Object)
+		{
+			return GetEditWindows(Object).FirstOrDefault() as CDalvidexEditViewPageBase;
+		}
+
+		public object GetEditWindow(CDalvidexDataObject Object)
+		{
+			return GetEditWindows(Object).FirstOrDefault();
+		}
+
+		/// <summary>
+		/// The app's pages that edit Object, the top one first.
+		/// </summary>
+		public object[] GetEditWindows(CDalvidexDataObject Object)
+		{
+			return m_pages.OfType<IDalvidexEditViewPage>().Where(p => p.EditObject == Object).Cast<object>().ToArray();
+		}
+
+		public Task RefreshContentRow(string ContentName, int Index)
+		{
+			return m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+			{
+				CDalvidexEditViewPageBase page = CurrentPage as CDalvidexEditViewPageBase;
+				CDalvidexContentControl content = page?.CurrentPage?.GetControl(ContentName) as CDalvidexContentControl;
+				content?.refreshContentRow(Index);
+			}).AsTask();
+		}
+
+		public Task RefreshContentSelectedRow(string ContentName)
+		{
+			return RefreshContentRow(ContentName, -1);
+		}
+
+		public async Task DrawMapRoute(string ContentName, double LatitudeTarget, double LongitudeTarget, double LatitudeOrigin, double LongitudeOrigin)
+		{
+			CultureInfo inv = CultureInfo.InvariantCulture;
+			await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
+			{
+				CDalvidexEditViewPageBase page = CurrentPage as CDalvidexEditViewPageBase;
+				CDalvidexContentControl content = page?.CurrentPage?.GetControl(ContentName) as CDalvidexContentControl;
+				CDalvidexMapsPageBase map = content?.ContentVisualChild as CDalvidexMapsPageBase;
+				if (map != null)
+					await map.DrawMapRouteAsync(LatitudeTarget.ToString(inv), LongitudeTarget.ToString(inv), LatitudeOrigin.ToString(inv), LongitudeOrigin.ToString(inv));
+			});
+		}
+
+		public async void MakePhoneCall(string Number)
+		{
+			await Windows.System.Launcher.LaunchUriAsync(new Uri("tel:" + Number));
+		}
+
+		#endregion
+
+		#region Wait dialog, sound and share
+
+		public Task ShowWaitDialog(string Message = null)
+		{
+			return ShowProgress(Message);
+		}
+
+		public Task HideWaitDialog()
+		{
+			return HideProgress();
+		}
+
+		public async Task UpdateWaitDialogMessage(string Message, int Value)
+		{
+			await SetProgressMessage(Message);
+			await SetProgressValue(Value);
+		}
+
+		/// <summary>
+		/// Plays a sound file of the app, vibrating when asked.
+		/// </summary>
+		public void Speak(string FileName, bool Vibrate, int RepeatCount, bool ContinuePlaying)
+		{
+			PlaySound(FileName, Vibrate, RepeatCount, ContinuePlaying);
+		}
+
+		/// <summary>
+		/// Percent 0-100 of full volume.
+		/// </summary>
+		public Task PlaySoundVolumen(int Percent)
+		{
+			return m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+			{
+				if (m_soundmanager != null)
+					m_soundmanager.Volume = Percent / 100.0;
+			}).AsTask();
+		}
+
+		/// <summary>
+		/// What the next share carries, read by the share request handler.
+		/// </summary>
+		public Dictionary<string, object> ShareOps { get; } = new Dictionary<string, object>();
+
+		public string ShareCaption { get; set; }
+
+		/// <summary>
+		/// Fills the share data (empty values are left out) and opens the system share UI.
+		/// </summary>
+		public void ShareData(string Caption, string Image, string Text, string Description, string Format, string Url)
+		{
+			ShareOps.Clear();
+			AddShareOp("Caption", Caption);
+			AddShareOp("Image", Image == null ? null : GetAbsoluteFilesPath(Image));
+			AddShareOp("Texto", Text);
+			AddShareOp("Description", Description);
+			AddShareOp("Format", Format);
+			AddShareOp("Url", Url);
+			ShareCaption = Caption;
+			Windows.ApplicationModel.DataTransfer.DataTransferManager.ShowShareUI();
+		}
+
+		private void AddShareOp(string Key, string Value)
+		{
+			if (!CStringUtils.IsEmptyString(Value))
+				ShareOps[Key] = Value;
+		}
+
+		#endregion
+
+		#region IDisposable
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				Stop();
+				DestroyGpio();
+			}
+		}
+
+		#endregion
 
 		private Uri ProcessOnlineUrl(string fileName, int timeout)
 		{

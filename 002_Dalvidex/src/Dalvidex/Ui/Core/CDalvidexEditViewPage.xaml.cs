@@ -14,6 +14,14 @@ namespace Dalvidex.Ui.Core
 {
     public sealed partial class CDalvidexEditViewPage : CDalvidexEditViewPageBase
     {
+        public CDalvidexEditViewPage(CDalvidexWrtAppBase OwnerApp) : base(OwnerApp)
+        {
+            // As in CDalvidexListViewPage: the labels and the remap read the x:Name fields that
+            // InitializeComponent assigns.
+            this.InitializeComponent();
+            LoadResources();
+            RemapProperties();
+        }
 
         /// <summary>
         /// Hands the named XAML elements to the base class properties. The fields are set only once

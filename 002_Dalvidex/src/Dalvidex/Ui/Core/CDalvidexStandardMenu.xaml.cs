@@ -45,9 +45,5 @@ namespace Dalvidex.Ui.Core
 			sLabel= res.GetString("ExitButton");
 			if (!CStringUtils.IsEmptyString(sLabel)) UiUtils.SetAppBarButtonLabel(Exit, sLabel);
 		}
-		private void OnBackButton(object sender, RoutedEventArgs e)
-		{}
-		private void Exit_Click(object sender, RoutedEventArgs e)
-		{}
 	}
 }

@@ -93,6 +93,8 @@ namespace Dalvidex.Ui.Core
                 {
                     LoggerManager.DebugLog(GetType(), "Application license.ini lacks 'Database'");
                     strDbLicense = "00000000";
+                    // The app reads its database licence from the file's settings.
+                    cIni.SetValue("Database", strDbLicense);
                 }
 
                 CDalvidexWrtApplication app = new CDalvidexWrtApplication(sdf.Path, this, cIni);

@@ -6,7 +6,7 @@ using Dalvidex.Ui.Common;
 namespace Dalvidex.Ui.Core
 {
     /// <inheritdoc cref="CDalvidexAppContainerBase" />
-    public sealed partial class RegularMainWindow
+    public partial class RegularMainWindow
     {
         public RegularMainWindow()
         {

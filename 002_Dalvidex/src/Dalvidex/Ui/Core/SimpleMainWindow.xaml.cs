@@ -37,6 +37,7 @@ namespace Dalvidex.Ui.Core
                 String version = this.GetFrameworkVersion();
                 this.m_displayLocker = new object();
                 m_fw.FrameworkVersion = version;
+                InitProg(stackpanel);
             }
             catch (Exception ex)
             {
@@ -59,7 +60,7 @@ namespace Dalvidex.Ui.Core
                 Foreground = new SolidColorBrush(Colors.White),
                 Visibility = Visibility.Visible
             };
-            this.m_updateStatus = tb;
+            this.m_updateDeviceID = tb;
             Grid.SetColumn(tb, 0);
 
             Button btnShare = new Button
