@@ -139,17 +139,21 @@ namespace CytaRen
                             await await get.GetAsync(url + "?sid=" + sid + "&pid=" + pid + "&tk=" + token + "&tid=" + transac + "&u=" + user, HttpCompletionOption.ResponseContentRead)
                                 .ContinueWith(async httpResponseMessage =>
                                 {
-                                    if (httpResponseMessage.IsFaulted)
+                                    // A failed request or an error reply is reported and writes
+                                    // nothing into the file.
+                                    if (httpResponseMessage.IsFaulted || !httpResponseMessage.Result.IsSuccessStatusCode)
                                     {
-                                        string m = await httpResponseMessage.Result.Content.ReadAsStringAsync();
+                                        string m = httpResponseMessage.IsFaulted
+                                            ? httpResponseMessage.Exception.GetBaseException().Message
+                                            : await httpResponseMessage.Result.Content.ReadAsStringAsync();
 
                                         if (sender != null)
                                             TransferCommands.ReplaceStatus(sender, m);
                                         else
                                             await SignalRConnection.Send(new ResultMessage(m).ToJsonString());
+                                        return;
                                     }
 
-                                    // Runs whether or not the GET faulted.
                                     Stream res = await httpResponseMessage.Result.Content.ReadAsStreamAsync();
 
                                     using (Stream fStream = res)
@@ -178,8 +182,16 @@ namespace CytaRen
                 });
 
                 // If any download throws, WaitAll waits for the rest and then raises an
-                // AggregateException. The finally block still runs.
+                // AggregateException, reported below: this method is async void, so nothing
+                // above it could catch it.
                 Task.WaitAll(tasks);
+            }
+            catch (Exception ex)
+            {
+                if (sender != null)
+                    TransferCommands.ReplaceStatus(sender, ex.GetBaseException());
+                else
+                    await SignalRConnection.Send(new ResultMessage(ex.GetBaseException().Message).ToJsonString());
             }
             finally
             {

@@ -14,6 +14,8 @@ using Xunit;
 
 namespace Dalvidex.Tests.Shell
 {
+	// The handler keeps one client for the whole process: the server tests run one at a time.
+	[Collection("WebSocketServer")]
 	public class WebSocketServerTests : IDisposable
 	{
 		// The framework needs a container; none of its calls reach it on these paths.

@@ -29,7 +29,6 @@ using static Dalvidex.DalvidexUtils.CStringUtils;
 using static Dalvidex.DalvidexUtils.Utils;
 using static Dalvidex.DalvidexUtils.LoggerManager;
 using static Dalvidex.DalvidexUtils.CDalvidexThreadingUtils;
-using static Dalvidex.Replicator.Win8Client.CDalvidexUwpReplicator;
 using Dalvidex.Replicator.Win8Client;
 
 namespace Dalvidex.Ui.Common
