@@ -705,6 +705,26 @@ namespace Dalvidex.Ui.Common
 		}
 
 		/// <summary>
+		/// The whole file; FileNotFoundException when it does not exist.
+		/// </summary>
+		public async Task<byte[]> GetFileContents(string FileName)
+		{
+			using (Stream input = await OpenStreamAsync(FileName))
+			using (MemoryStream data = new MemoryStream())
+			{
+				await input.CopyToAsync(data);
+				return data.ToArray();
+			}
+		}
+
+		public async Task CreateDirIfNotExists(string DirName)
+		{
+			string path = GetAbsoluteWritePath(DirName);
+			StorageFolder parent = await StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(path.TrimEnd('\\', '/')));
+			await parent.CreateFolderAsync(Path.GetFileName(path.TrimEnd('\\', '/')), CreationCollisionOption.OpenIfExists);
+		}
+
+		/// <summary>
 		/// A new unique name with the given extension (".jpg"), in the temporary folder when
 		/// IncludePath is set.
 		/// </summary>

@@ -6,7 +6,6 @@ using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
-using Dalvidex.Db;
 using Dalvidex.Ui.Common;
 using Dalvidex.DalvidexUtils;
 

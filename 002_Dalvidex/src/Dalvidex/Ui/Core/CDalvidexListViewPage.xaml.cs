@@ -5,7 +5,6 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Media.Animation;
-using Dalvidex.Db;
 using Dalvidex.Ui.Common;
 using Dalvidex.DalvidexUtils;
 

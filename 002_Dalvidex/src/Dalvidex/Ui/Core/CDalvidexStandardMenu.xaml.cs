@@ -1,4 +1,3 @@
-using WinRTXamlToolkit.Controls.Extensions;
 using Newtonsoft.Json.Linq;
 using Windows.ApplicationModel.Resources;
 using Windows.Storage;
