@@ -28,6 +28,12 @@ namespace Dalvidex.DalvidexUtils
 
         #endregion Fields
 
+        /// <summary>
+        /// The file helper of the app whose settings these are: a handler made without a folder
+        /// saves through it, into the app's writable storage.
+        /// </summary>
+        public Dalvidex.Interfaces.IDalvidexFileUtils FileUtils { get; set; }
+
         public CDalvidexIniFileHandler(StorageFolder Folder = null)
         {
             m_folder = Folder;
@@ -82,6 +88,17 @@ namespace Dalvidex.DalvidexUtils
         /// </summary>
         public async Task SaveFile()
         {
+            if (m_folder == null && FileUtils != null)
+            {
+                using (Stream output = await FileUtils.OpenStreamForWriteAsync(m_strFileName))
+                using (StreamWriter writer = new StreamWriter(output))
+                {
+                    output.SetLength(0);
+                    await writer.WriteAsync(GetText());
+                }
+                return;
+            }
+
             StorageFolder folder = m_folder ?? Package.Current.InstalledLocation;
             StorageFile file = await folder.CreateFileAsync(m_strFileName, CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(file, GetText());
