@@ -1,14 +1,9 @@
-using Esprima;
-using Esprima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Native.Function;
 using Jint.Runtime;
-using Microsoft.Toolkit.Uwp.UI.Controls;
 using Newtonsoft.Json.Linq;
-using ParserLib.Commands;
 using ParserLib.Interfaces;
-using ParserLib.Parser;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -63,7 +58,7 @@ namespace Dalvidex.Ui.Common
         /// replaces the text and does not show the indicator. Like the other progress helpers, this
         /// does nothing when m_stkPage is null and logs failures instead of throwing.
         /// </summary>
-        protected async Task ShowProgress(string message)
+        public async Task ShowProgress(string message = null)
         {
             try
             {
@@ -73,7 +68,11 @@ namespace Dalvidex.Ui.Common
                         await m_stkPage.SetProgressMessage(message);
                 }
                 else if (this.m_stkPage != null)
+                {
+                    // Only one indicator shows: the wait UI goes first.
+                    await m_stkPage.HideWaitUi();
                     await m_stkPage.ShowProgress();
+                }
             }
             catch (Exception execption)
             {
@@ -81,7 +80,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task HideProgress()
+        public async Task HideProgress()
         {
             try
             {
@@ -94,7 +93,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task SetProgressValue(int value)
+        public async Task SetProgressValue(int value)
         {
             try
             {
@@ -107,7 +106,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task SetProgressMaxValue(int value)
+        public async Task SetProgressMaxValue(int value)
         {
             try
             {
@@ -120,7 +119,7 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        protected async Task SetProgressMessage(string message)
+        public async Task SetProgressMessage(string message)
         {
             try
             {

@@ -1,4 +1,3 @@
-using WinRTXamlToolkit.Controls.Extensions;
 using Newtonsoft.Json.Linq;
 using Windows.ApplicationModel.Resources;
 using Windows.Storage;
@@ -45,9 +44,5 @@ namespace Dalvidex.Ui.Core
 			sLabel= res.GetString("ExitButton");
 			if (!CStringUtils.IsEmptyString(sLabel)) UiUtils.SetAppBarButtonLabel(Exit, sLabel);
 		}
-		private void OnBackButton(object sender, RoutedEventArgs e)
-		{}
-		private void Exit_Click(object sender, RoutedEventArgs e)
-		{}
 	}
 }
