@@ -10,11 +10,6 @@ namespace Dalvidex.DalvidexUtils
     {
         #region String
 
-        public static bool IsEmptyString(this string Value)
-        {
-            return CStringUtils.IsEmptyString(Value);
-        }
-
         public static bool ParseBoolValue(this string Value, bool Default)
         {
             return CStringUtils.ParseBoolValue(Value, Default);
