@@ -114,6 +114,27 @@ namespace Dalvidex.Tests.Runtime
 			Assert.False(formula.BoolValue);
 		}
 
+		[Fact]
+		public void ActionScriptsReachTheObjectAndItsCollection()
+		{
+			CDalvidexApplication app = Load(
+				"<coll name='Lines' sql='SELECT * FROM lines' idfieldname='ID'>" +
+				"<prop name='QTY' type='N'/><prop name='TOTAL' type='N'/>" +
+				"<calc><action name='runscript'><script language='VBScript'>" +
+				"This.Item(\"TOTAL\") = This.Item(\"QTY\") * This.OwnerCollection.PropertyCount\n" +
+				"If This.Item(\"TOTAL\") &gt; 10 Then This.Variables(\"size\") = \"big\"" +
+				"</script></action></calc>" +
+				"<wrong><action name='runscript'><script language='VBScript'>This.Nothing = 1</script></action></wrong></coll>");
+			CDalvidexDataObject line = app.GetCollection("Lines").CreateObject(false);
+			line["QTY"] = 7;
+
+			Assert.True(line.ExecuteNode("calc"));
+			Assert.Equal(14L, Convert.ToInt64(line["TOTAL"]));
+			Assert.Equal("big", line.Variables["size"]);
+			// a member the object does not have fails the script
+			Assert.ThrowsAny<Exception>(() => line.ExecuteNode("wrong"));
+		}
+
 		private static CDalvidexCssParser Css(string Text)
 		{
 			CDalvidexCssParser parser = new CDalvidexCssParser();

@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Text;
+using System.Threading;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -11,33 +14,27 @@ namespace Dalvidex.Tests.Runtime
 {
 	/// <summary>
 	/// The application object as the runtime tests need it. Its constructor asks WinRT for the
-	/// mouse and keyboard, which fails here: the object is made without it, InitializeVariables
-	/// runs up to that call, and the containers it sets after it are made here. The host's file
-	/// utilities are a folder of the test.
+	/// mouse and keyboard, which fails here (and a failed WinRT start takes the test process down
+	/// when it is finalized): the object is made without its constructor, with the containers its
+	/// InitializeVariables makes (the lists, dictionaries, sets, the console buffer and the
+	/// per-thread error and script context). The host's file utilities are a folder of the test.
 	/// </summary>
 	internal static class CTestApplication
 	{
-		private static readonly string[] s_afterDeviceMacros =
-		{
-			"m_lstCachedScripts", "m_globalItems", "m_lstEvaluatedAttributes", "m_lstGlobalScriptValues",
-			"m_lstReadFiles", "m_classNames"
-		};
-
 		public static CDalvidexApplication Create(IDalvidexFileUtils FileUtils)
 		{
 			Type t = typeof(CDalvidexApplication);
 			var app = (CDalvidexApplication)RuntimeHelpers.GetUninitializedObject(t);
-			try
+			for (Type type = t; type != typeof(object); type = type.BaseType)
 			{
-				t.GetMethod("InitializeVariables", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
-			}
-			catch (TargetInvocationException e) when (e.InnerException is DllNotFoundException)
-			{
-			}
-			foreach (string name in s_afterDeviceMacros)
-			{
-				FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
-				f.SetValue(app, Activator.CreateInstance(f.FieldType));
+				foreach (FieldInfo f in type.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+				{
+					Type ft = f.FieldType;
+					bool container = (typeof(IEnumerable).IsAssignableFrom(ft) && ft != typeof(string)) || ft == typeof(StringBuilder) ||
+						(ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(ThreadLocal<>));
+					if (container && !ft.IsAbstract && !ft.IsInterface && ft.GetConstructor(Type.EmptyTypes) != null)
+						f.SetValue(app, Activator.CreateInstance(ft));
+				}
 			}
 			t.GetField("m_fileUtils", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, FileUtils);
 			return app;

@@ -713,6 +713,83 @@ namespace Dalvidex.Runtime.Core
             }
         }
 
+        /// <summary>
+        /// The tables Invoke dispatches a script's call through, by lowercased name: the methods
+        /// (their Wrap* form where there is one), and the properties with their getters; filter,
+        /// linkfilter and sort are the ones a script may set.
+        /// </summary>
+        private static void FillScriptTables()
+        {
+            s_wrappers = new Dictionary<string, DalvidexCollmethodCaller>(StringComparer.Ordinal)
+            {
+                { "additem", (c, f, t, p) => c.WrapAddItem(p) },
+                { "browsedeleteall", (c, f, t, p) => c.BrowseDeleteAll() },
+                { "browsedeletewithnorules", (c, f, t, p) => c.BrowseDeleteWithNoRules() },
+                { "clear", (c, f, t, p) => c.Clear() },
+                { "collpropertyvalue", (c, f, t, p) => c.WrapCollPropertyValue(p) },
+                { "createclone", (c, f, t, p) => c.CreateClone() },
+                { "createobject", (c, f, t, p) => c.WrapCreateObject(p) },
+                { "deleteall", (c, f, t, p) => c.DeleteAll() },
+                { "deleteitem", (c, f, t, p) => c.WrapDeleteItem(p) },
+                { "endbrowse", (c, f, t, p) => c.EndBrowse() },
+                { "executesqlstring", (c, f, t, p) => c.WrapExecuteSqlString(p) },
+                { "findobject", (c, f, t, p) => c.WrapFindObject(p) },
+                { "generaterowid", (c, f, t, p) => c.GenerateRowId() },
+                { "group", (c, f, t, p) => c.WrapGroup(p) },
+                { "item", (c, f, t, p) => c.WrapGetItem(p) },
+                { "loadall", (c, f, t, p) => c.LoadAll() },
+                { "lock", (c, f, t, p) => { c.Lock(); return null; } },
+                { "unlock", (c, f, t, p) => { c.Unlock(); return null; } },
+                { "macro", (c, f, t, p) => c.WrapMacro(f, t, p) },
+                { "movefirst", (c, f, t, p) => c.MoveFirst() },
+                { "movelast", (c, f, t, p) => c.MoveLast() },
+                { "movenext", (c, f, t, p) => c.MoveNext() },
+                { "moveprevious", (c, f, t, p) => c.MovePrevious() },
+                { "objectindex", (c, f, t, p) => c.WrapObjectIndex(p) },
+                { "propertygroup", (c, f, t, p) => c.WrapPropertyGroup(p) },
+                { "propertyname", (c, f, t, p) => c.WrapPropertyName(p) },
+                { "propertytitle", (c, f, t, p) => c.WrapPropertyTitle(p) },
+                { "proptype", (c, f, t, p) => c.WrapPropType(p) },
+                { "propvisibility", (c, f, t, p) => c.WrapPropVisibility(p) },
+                { "reload", (c, f, t, p) => c.WrapReload(f, p) },
+                { "removeitem", (c, f, t, p) => c.WrapRemoveItem(p) },
+                { "saveall", (c, f, t, p) => c.SaveAll() },
+                { "setcnnstring", (c, f, t, p) => c.WrapSetCnnString(f, t, p) },
+                { "startbrowse", (c, f, t, p) => c.WrapStartBrowse(p) },
+                { "varianttostring", (c, f, t, p) => c.WrapVariantToString(f, t, p) },
+            };
+            s_propGetters = new Dictionary<string, DalvidexCollmethodCaller>(StringComparer.Ordinal)
+            {
+                { "accessstring", (c, f, t, p) => c.AccessString },
+                { "browselength", (c, f, t, p) => c.BrowseLengthProp },
+                { "count", (c, f, t, p) => c.Count() },
+                { "currentitem", (c, f, t, p) => c.CurrentItem },
+                { "developedaccessstring", (c, f, t, p) => c.DevelopedAccessString },
+                { "developedfilter", (c, f, t, p) => c.DevelopedFilter },
+                { "developedlinkfilter", (c, f, t, p) => c.DevelopedLinkFilter },
+                { "filter", (c, f, t, p) => c.Filter },
+                { "full", (c, f, t, p) => c.Full },
+                { "groupcount", (c, f, t, p) => c.GroupCount },
+                { "idfieldname", (c, f, t, p) => c.IdFieldName },
+                { "isbrowsing", (c, f, t, p) => c.IsBrowsing },
+                { "islocked", (c, f, t, p) => c.IsLocked },
+                { "linkfilter", (c, f, t, p) => c.LinkFilter },
+                { "macrocount", (c, f, t, p) => c.MacroCount },
+                { "multiplekey", (c, f, t, p) => c.MultipleKey },
+                { "name", (c, f, t, p) => c.Name },
+                { "ownerapp", (c, f, t, p) => c.OwnerApp },
+                { "ownerobject", (c, f, t, p) => c.OwnerObject },
+                { "propertycount", (c, f, t, p) => c.PropertyCount },
+                { "sort", (c, f, t, p) => c.Sort },
+                { "stringkey", (c, f, t, p) => c.StringKey },
+                { "updateidfieldname", (c, f, t, p) => c.UpdateIdFieldName },
+                { "variables", (c, f, t, p) => c.Variables },
+            };
+            s_props = new HashSet<string>(s_propGetters.Keys, StringComparer.Ordinal);
+            s_invalidSetters = new HashSet<string>(s_props, StringComparer.Ordinal);
+            s_invalidSetters.ExceptWith(new[] { "filter", "linkfilter", "sort" });
+        }
+
         public object Invoke(string FunctionName, ParserLib.InvokeType FunctionType, object[] FunctionParams)
         {
             // Lookups use the lowercased name, but wrappers receive the name as the script wrote

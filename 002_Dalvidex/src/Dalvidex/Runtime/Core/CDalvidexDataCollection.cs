@@ -127,6 +127,7 @@ namespace Dalvidex.Runtime.Core
             s_strInvalid = new char[] { ' ', '(', ')', '.', ',', '+', '-', '*', '/', '\'', '"', '=', '<', '>' };
             s_cSpecialChars = new char[] { '%', '$', '#' };
             s_reserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "and", "or", "not", "in", "is", "null", "like", "between" };
+            FillScriptTables();
         }
 
         /// <summary>

@@ -598,6 +598,38 @@ namespace Dalvidex.Runtime.Core
 
 #region Wrapper Methods
 
+        /// <summary>
+        /// Fills the tables Invoke dispatches a script's call through, by lowercased name: the
+        /// methods and indexed properties (item, olditem, variables) with their Wrap* forms, and
+        /// the plain properties WrapNormalProperty reads and writes.
+        /// </summary>
+        static CDalvidexDataObject()
+        {
+            s_wrappers = new Dictionary<string, DalvidexObjMethodCaller>( StringComparer.Ordinal )
+            {
+                { "clearallvariables", ( o, f, t, p ) => { o.ClearAllVariables(); return null; } },
+                { "clone", ( o, f, t, p ) => o.WrapClone( p ) },
+                { "contents", ( o, f, t, p ) => o.WrapContents( p ) },
+                { "create", ( o, f, t, p ) => o.Create( p ?? new object[0] ) },
+                { "deleteobject", ( o, f, t, p ) => o.DeleteObject() },
+                { "executenode", ( o, f, t, p ) => o.WrapExecuteNode( p ) },
+                { "fieldpropertyvalue", ( o, f, t, p ) => o.WrapFieldPropertyValue( p, t ) },
+                { "idfieldname", ( o, f, t, p ) => o.IdFieldName },
+                { "invokemethod", ( o, f, t, p ) => o.WrapInvokeMethod( p ) },
+                { "item", ( o, f, t, p ) => o.WrapItem( f, t, p ) },
+                { "olditem", ( o, f, t, p ) => o.WrapItem( f, t, p ) },
+                { "loadall", ( o, f, t, p ) => o.LoadAll() },
+                { "objectitem", ( o, f, t, p ) => o.WrapObjectItem( p ) },
+                { "propertygroup", ( o, f, t, p ) => o.WrapPropertyGroup( p ) },
+                { "propertytitle", ( o, f, t, p ) => o.WrapPropertyTitle( p ) },
+                { "refresh", ( o, f, t, p ) => o.WrapRefresh( p ) },
+                { "save", ( o, f, t, p ) => o.Save() },
+                { "setownercoll", ( o, f, t, p ) => o.WrapSetOwnerColl( p ) },
+                { "variables", ( o, f, t, p ) => o.WrapIndexedProperty( f, t, p ) },
+            };
+            s_props = new HashSet<string>( StringComparer.Ordinal ) { "contentscount", "dirty", "ownerapp", "ownercollection" };
+        }
+
         private void CheckIncorrectParamCount( string FunctionName, object[] FunctionParams, int ExpectedCount )
         {
             // FunctionParams must be non-null, which is why callers run CheckNullParameters first.
