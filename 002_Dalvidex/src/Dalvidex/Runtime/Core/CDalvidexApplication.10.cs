@@ -61,7 +61,6 @@ namespace Dalvidex.Runtime.Core
 		ICASDataApp, ParserLib.Interfaces.IDebugger, Dalvidex.Interfaces.IDalvidexFileUtils, IDisposable,
 		ParserLib.Interfaces.IDebuggingProcess, Dalvidex.Interfaces.IScriptLineCacheHolder
 	{
-		public delegate void CodeLineChanged(int NewLine);
 		protected delegate object DalvidexAppMethodCaller(CDalvidexApplication Appl,string FunctionName,
 			ParserLib.InvokeType FunctionType,object[] FunctionParams);
 

@@ -866,7 +866,9 @@ namespace Dalvidex.Runtime.Core
                     currentCtx = m_currentContext.Value;
                     incCounter = 1;
                     Interlocked.Increment(ref m_nScriptsRunning);
-                    ExecuteScript(ScriptName, ScriptText);
+                    // A VBScript syntax error is a failure, reported like a JavaScript one (-968).
+                    if (!ExecuteScript(ScriptName, ScriptText))
+                        throw new CDalvidexScriptException(currentCtx.ParsedScript.ErrorText, -968, currentCtx.ParsedScript.ErrorLine);
                     currentCtx.Dispose();
 
                     //At this point current thread context can be destroyed. Otherwise we would overwrite the

@@ -19,7 +19,6 @@ using Dalvidex.Xml;
 using ParserLib;
 using Dalvidex.DalvidexUtils;
 using WeldaNex;
-using Esprima;
 using System.Windows;
 using Windows.System.Diagnostics;
 using Windows.ApplicationModel.Core;

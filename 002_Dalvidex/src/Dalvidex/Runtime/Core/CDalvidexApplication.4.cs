@@ -32,12 +32,12 @@ namespace Dalvidex.Runtime.Core
 		/// into the shared JavaScript globals under its name, so later contexts can see it. Then it
 		/// puts back the context that was current on entry.
 		/// </summary>
-		private bool ExecuteIncludedFile(string Filename, Esprima.Ast.Program p, CScriptContext Context = null)
+		private bool ExecuteIncludedFile(string Filename, Acornima.Ast.Program p, CScriptContext Context = null)
 		{
 
 
 			if (Context == null)
-				Context = new CScriptContext();
+				Context = new CScriptContext((CDalvidexDataObject)null);
 			CDalvidexScriptingContext oSc;
 			CDalvidexScriptingContext oScOrig;
 			Dictionary<string, object> lstClassGlobalScriptValues;
@@ -61,15 +61,15 @@ namespace Dalvidex.Runtime.Core
 					return false;
 				oScOrig = m_currentContext.Value;
 				oScOrig.RunScript(p);
-				// Only hoisted var declarations are copied, read after the run, so they hold their
+				// Only top-level var declarations are copied, read after the run, so they hold their
 				// final values. A name declared twice keeps the last value.
-				foreach (Esprima.Ast.VariableDeclaration stVariables in p.HoistingScope.VariableDeclarations)
+				foreach (Acornima.Ast.VariableDeclaration stVariables in p.Body.OfType<Acornima.Ast.VariableDeclaration>())
 				{
-					foreach (Esprima.Ast.VariableDeclarator vDeclarator in stVariables.Declarations)
+					foreach (Acornima.Ast.VariableDeclarator vDeclarator in stVariables.Declarations)
 					{
 						// A declarator whose Id is not a plain identifier fails this cast, and the
 						// call returns false.
-						var szVarName = ((Esprima.Ast.Identifier)vDeclarator.Id).Name;
+						var szVarName = ((Acornima.Ast.Identifier)vDeclarator.Id).Name;
 						object vRes = oScOrig.GetNamedItem(szVarName);
 						lstClassGlobalScriptValues[szVarName] = vRes;
 					}
@@ -609,7 +609,7 @@ namespace Dalvidex.Runtime.Core
 
 			// Class and member names are matched in lower case.
 			string szClassName = ClassName.Trim().ToLower();
-			if (!m_classTypeInfoList.TryGetValue(ClassName.ToLower(), out lstTypeInfos))
+			if (!m_classTypeInfoList.TryGetValue(szClassName, out lstTypeInfos))
 			{
 				lstTypeInfos = new CDalvidexVBSTypeInfoList();
 				m_classTypeInfoList[szClassName] = lstTypeInfos;
@@ -617,8 +617,9 @@ namespace Dalvidex.Runtime.Core
 			var mbr = MemberName.Trim().ToLower();
 			if (lstTypeInfos.TryGetValue(mbr, out IRuntimeTypeInfo typeInfo))
 				return typeInfo;
-			// if not found an external info object, let's create one
-			typeInfo = CreateOwnTypeInfo(szClassName, MemberName);
+			// if not found an external info object, let's create one; the own table knows the
+			// classes under their cxone* names
+			typeInfo = CreateOwnTypeInfo(szClassName.Replace("cdalvidex", "cxone"), MemberName);
 			// if it couldn't be created, then null
 			if (typeInfo == null)
 				return null;

@@ -7,7 +7,7 @@ using System.Text;
 using System.Data.Common;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
-using Esprima;
+using Acornima;
 using Jint.Native;
 using Jint.Runtime;
 using ParserLib;
@@ -129,19 +129,19 @@ namespace Dalvidex.Runtime.Core
                 context.RunScript(ScriptName, ScriptText);
                 return true;
             }
-            catch (ParserException e)
+            catch (ParseErrorException e)
             {
                 var error = e.Message;
-                error += string.Format(" : Location =({0})", e.Source);
+                error += string.Format(" : Location =({0})", e.SourceFile);
 
                 throw new CDalvidexFailException(-968, error);
             }
             catch (JavaScriptException e)
             {
                 var error = e.Message;
-                if (e.Location != null)
+                if (e.Location != default(SourceLocation))
                 {
-                    error += string.Format(" : Location =({0})", e.Location.Source);
+                    error += string.Format(" : Location =({0})", e.Location.SourceFile);
 
                     throw new CDalvidexFailException(-967, error);
                 }
@@ -278,6 +278,57 @@ namespace Dalvidex.Runtime.Core
         #endregion
 
         #region Method Wrappers
+
+        /// <summary>
+        /// Fills the tables AppData.Invoke dispatches through: the methods (their Wrap* form) and
+        /// the properties with their getters and setters; a set on a listed property without a
+        /// setter is refused as read-only.
+        /// </summary>
+        static CDalvidexApplication()
+        {
+            s_wrappers = new Dictionary<string, DalvidexAppMethodCaller>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "CreateCollection", (a, f, t, p) => a.WrapCreateCollection(f, p) },
+                { "DecryptString", (a, f, t, p) => a.WrapDecryptString(p) },
+                { "EncryptString", (a, f, t, p) => a.WrapEncryptString(p) },
+                { "ExecuteSQL", (a, f, t, p) => a.WrapExecuteSql(p) },
+                { "SafeRound", (a, f, t, p) => a.WrapSafeRound(p) },
+                { "GlobalMacro", (a, f, t, p) => a.WrapGlobalMacro(p) },
+                { "PushValue", (a, f, t, p) => a.WrapPushValue(p) },
+                { "PushValueAndExit", (a, f, t, p) => a.WrapPushValueAndExit(p) },
+                { "FailWithMessage", (a, f, t, p) => a.WrapFailWithMessage(p) },
+                { "WriteConsoleString", (a, f, t, p) => a.WrapWriteConsoleString(p) },
+                { "VariantToString", (a, f, t, p) => a.WrapVariantToString(p) },
+                { "CurrentEnterprise", (a, f, t, p) => a.WrapCurrentEnterprise(p) },
+                { "GetCollection", (a, f, t, p) => a.WrapGetCollection(p) },
+            };
+            s_getters = new Dictionary<string, DalvidexAppMethodCaller>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "AppPath", (a, f, t, p) => a.AppPath },
+                { "FilesPath", (a, f, t, p) => a.FilesPath },
+                { "ConsoleOutput", (a, f, t, p) => a.ConsoleOutput },
+                { "DateMask", (a, f, t, p) => a.Datemask },
+                { "Error", (a, f, t, p) => a.Error },
+                { "IsReplicating", (a, f, t, p) => a.IsReplicating },
+                { "ObjectPrefix", (a, f, t, p) => a.ObjectPrefix },
+                { "PopValue", (a, f, t, p) => a.PopValue() },
+                { "SelectiveReplication", (a, f, t, p) => a.SelectiveReplication },
+                { "UserInterface", (a, f, t, p) => a.UserInterface },
+            };
+            s_setters = new Dictionary<string, DalvidexAppMethodCaller>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "AppPath", (a, f, t, p) => a.AppPath = CStringUtils.SafeToString(p[0]) },
+                { "FilesPath", (a, f, t, p) => a.FilesPath = CStringUtils.SafeToString(p[0]) },
+                { "ConsoleOutput", (a, f, t, p) => a.ConsoleOutput = CStringUtils.SafeToString(p[0]) },
+                { "DateMask", (a, f, t, p) => a.Datemask = CStringUtils.SafeToString(p[0]) },
+                { "IsReplicating", (a, f, t, p) => a.IsReplicating = Convert.ToBoolean(p[0]) },
+                { "ObjectPrefix", (a, f, t, p) => a.ObjectPrefix = CStringUtils.SafeToString(p[0]) },
+                { "SelectiveReplication", (a, f, t, p) => a.SelectiveReplication = Convert.ToBoolean(p[0]) },
+                { "UserInterface", (a, f, t, p) => a.UserInterface = p[0] },
+            };
+            s_props = new HashSet<string>(s_getters.Keys, StringComparer.OrdinalIgnoreCase);
+            s_invalidSetters = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Error", "PopValue" };
+        }
 
         /// <summary>
         /// Wrapper para createCollection

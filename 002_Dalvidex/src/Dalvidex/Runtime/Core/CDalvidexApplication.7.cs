@@ -76,17 +76,17 @@ namespace Dalvidex.Runtime.Core
             // The binding data is copied into the arguments before any script sees them.
             Args.Data = Binding.Data;
             var ctx = new CScriptContext(Args.ObjItem);
-            ctx.ExtractArguments(null, new CDalvidexNameValuePair("e", Args));
+            ctx.ExtractArguments(null, new object[] { new CDalvidexNameValuePair("e", Args) });
             bool executed = false;
             //Javascript
             if (Binding.Language == DalvidexLanguageType.Javascript)
             {
                 if (Binding.JsFunctionCaller == null)
                 {
-                    // The text ends in " e", which names the event arguments registered as "e" in
-                    // the context above. The script is run under the name "@" plus the function
+                    // The text calls the bound function with "e", the event arguments registered
+                    // in the context above. The script is run under the name "@" plus the function
                     // name.
-                    String JsScriptText = "\r\n" + Binding.JsScriptText + " e\r\n";
+                    String JsScriptText = "\r\n" + Binding.JsScriptText + "(e)\r\n";
                     executed = RunScript("@" + Binding.FunctionName, Utils.LANGUAGE_JAVASCRIPT, JsScriptText, ctx);
                 }
                 else

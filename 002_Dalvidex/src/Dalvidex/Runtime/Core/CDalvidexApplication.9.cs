@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ADODB;
 using Controls;
-using Esprima;
-using Esprima.Ast;
 using Microsoft.Data.Sqlite;
 using Microsoft.Graphics.Canvas;
 using Newtonsoft.Json;
@@ -116,8 +114,7 @@ namespace Dalvidex.Runtime.Core
           CDalvidexIncludeFileInfo scriptLines = new CDalvidexIncludeFileInfo
           { Language = DalvidexLanguageType.Javascript, Filename = @"@dalvidex.javascript.globals" };
 
-          JavaScriptParser parser = new JavaScriptParser("function createObject(pid){ return vb.createObject (pid); }");
-          Esprima.Ast.Program program = parser.ParseProgram(false);
+          Acornima.Ast.Program program = CDalvidexScriptingContext.ParseProgram("function createObject(pid){ return vb.createObject (pid); }");
           scriptLines.JsScript = program;
 
           Dictionary<string, CDalvidexIncludeFileInfo> current;
@@ -325,8 +322,7 @@ namespace Dalvidex.Runtime.Core
       {
         includeLine.Language = DalvidexLanguageType.Javascript;
 
-        JavaScriptParser parser = new JavaScriptParser(new string(theBuffer));
-        Esprima.Ast.Program program = parser.ParseProgram(false);
+        Acornima.Ast.Program program = CDalvidexScriptingContext.ParseProgram(new string(theBuffer), Filename);
 
         if (!ExecuteIncludedFile(Filename, program, null))
           throw new CDalvidexGenericException(-13555, "DalvidexApplication::LoadIncludeFile failed. Error running included file:" + Filename);

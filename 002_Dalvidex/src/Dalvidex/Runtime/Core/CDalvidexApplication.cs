@@ -1060,19 +1060,6 @@ namespace Dalvidex.Runtime.Core
 		#region NewCodeLine
 
 		/// <summary>
-		/// CodeLineChanged -> Delegate used by NewCodeLine below, for debugging and 
-		/// logging scripts
-		/// </summary>
-		/// <param name="Sender">Sender. Must be an instance of IVbsAbstractMemberCollection</param>
-		/// <param name="CodeLine">Bookmark position</param>
-		/// <param name="CollName">Collection name</param>
-		/// <param name="AttrName">Attribute name</param>
-		/// <param name="AttrValue">Attribute value</param>
-		/// <param name="ObjectName">Container class name</param>
-		/// <param name="ObjectMethod">Container method name</param>
-		///
-		public delegate void CodeLineChanged(object Sender, int CodeLine, string CollName, string AttrName, string AttrValue, string ObjectName, string ObjectMethod);
-		/// <summary>
 		/// NewCodeLine -> Event fired when a line of script is going to be executed.
 		/// </summary>
 		///

@@ -14,7 +14,6 @@ using Dalvidex.SqlManage;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
 
-using Esprima.Ast;
 
 namespace Dalvidex.Runtime.Core
 {

@@ -1,7 +1,6 @@
 using Dalvidex.DalvidexUtils;
 
-using Esprima;
-using Esprima.Ast;
+using Acornima.Ast;
 using ParserLib;
 using Dalvidex.Runtime.Core;
 

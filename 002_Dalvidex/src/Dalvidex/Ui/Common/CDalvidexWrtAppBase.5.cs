@@ -1,5 +1,3 @@
-using Esprima;
-using Esprima.Ast;
 using Jint;
 using Jint.Native;
 using Jint.Native.Function;
