@@ -188,6 +188,18 @@ c = CSng(""2.5"") * 2
 			Assert.Equal(5.0, Convert.ToDouble(rt.Get("c")));
 		}
 
+		[Fact]
+		public void LexerReadsCommentsContinuationsAndLiterals()
+		{
+			var rt = Run("' leading comment\r\ns = \"say \"\"hi\"\"\" & _\r\n    \" there\" ' trailing\r\nREM note\r\nh = &HFF : d = 1.5E1 : n = Null");
+			Assert.Equal("say \"hi\" there", rt.Get("s"));
+			Assert.Equal(255, rt.Get("h"));
+			Assert.Equal(15.0, rt.Get("d"));
+			Assert.Null(rt.Get("n"));
+			Assert.True(CVbsLexAnn.IsReservedWord("Dim"));
+			Assert.False(CVbsLexAnn.IsReservedWord("e"));
+		}
+
 		#endregion
 
 		#region Errors
