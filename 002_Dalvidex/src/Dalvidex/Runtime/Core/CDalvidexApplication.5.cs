@@ -125,7 +125,7 @@ namespace Dalvidex.Runtime.Core
                                 RuntimeTypeInfoType.RTTI_PROPERTY);
                             break;
                         case "getreplicationid":
-                            rttiHolder = new CDalvidexVBSTypeInfoHolder("GetCollectionCount",
+                            rttiHolder = new CDalvidexVBSTypeInfoHolder("GetReplicationId",
                                 RuntimeTypeInfoType.RTTI_FUNCTION);
                             break;
                         case "globalmacro":

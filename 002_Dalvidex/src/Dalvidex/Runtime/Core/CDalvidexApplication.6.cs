@@ -301,6 +301,7 @@ namespace Dalvidex.Runtime.Core
                 { "VariantToString", (a, f, t, p) => a.WrapVariantToString(p) },
                 { "CurrentEnterprise", (a, f, t, p) => a.WrapCurrentEnterprise(p) },
                 { "GetCollection", (a, f, t, p) => a.WrapGetCollection(p) },
+                { "GetReplicationId", (a, f, t, p) => a.getReplicationId() },
             };
             s_getters = new Dictionary<string, DalvidexAppMethodCaller>(StringComparer.OrdinalIgnoreCase)
             {
@@ -314,6 +315,7 @@ namespace Dalvidex.Runtime.Core
                 { "PopValue", (a, f, t, p) => a.PopValue() },
                 { "SelectiveReplication", (a, f, t, p) => a.SelectiveReplication },
                 { "UserInterface", (a, f, t, p) => a.UserInterface },
+                { "GetCollectionCount", (a, f, t, p) => a.getCollectionCount() },
             };
             s_setters = new Dictionary<string, DalvidexAppMethodCaller>(StringComparer.OrdinalIgnoreCase)
             {
@@ -327,7 +329,7 @@ namespace Dalvidex.Runtime.Core
                 { "UserInterface", (a, f, t, p) => a.UserInterface = p[0] },
             };
             s_props = new HashSet<string>(s_getters.Keys, StringComparer.OrdinalIgnoreCase);
-            s_invalidSetters = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Error", "PopValue" };
+            s_invalidSetters = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Error", "PopValue", "GetCollectionCount" };
         }
 
         /// <summary>
