@@ -8,6 +8,7 @@ using Windows.UI.Xaml.Controls;
 using Windows.Graphics.Display;
 using Windows.UI.Xaml.Input;
 using Microsoft.Toolkit.Uwp.UI.Controls;
+using WinRTXamlToolkit.Controls.Extensions;
 using Windows.UI.Core;
 using System.Threading.Tasks;
 using Windows.UI.Xaml.Media;
