@@ -6,8 +6,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Esprima;
-using Esprima.Ast;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using ParserLib;
@@ -83,8 +81,7 @@ namespace Dalvidex.Runtime.Core
           CDalvidexIncludeFileInfo scriptLines = new CDalvidexIncludeFileInfo
           { Language = DalvidexLanguageType.Javascript, Filename = @"@dalvidex.javascript.globals" };
 
-          JavaScriptParser parser = new JavaScriptParser("function createObject(pid){ return vb.createObject (pid); }");
-          Esprima.Ast.Program program = parser.ParseProgram(false);
+          Acornima.Ast.Program program = CDalvidexScriptingContext.ParseProgram("function createObject(pid){ return vb.createObject (pid); }");
           scriptLines.JsScript = program;
 
           Dictionary<string, CDalvidexIncludeFileInfo> current;
@@ -292,8 +289,7 @@ namespace Dalvidex.Runtime.Core
       {
         includeLine.Language = DalvidexLanguageType.Javascript;
 
-        JavaScriptParser parser = new JavaScriptParser(new string(theBuffer));
-        Esprima.Ast.Program program = parser.ParseProgram(false);
+        Acornima.Ast.Program program = CDalvidexScriptingContext.ParseProgram(new string(theBuffer), Filename);
 
         if (!ExecuteIncludedFile(Filename, program, null))
           throw new CDalvidexGenericException(-13555, "DalvidexApplication::LoadIncludeFile failed. Error running included file:" + Filename);
