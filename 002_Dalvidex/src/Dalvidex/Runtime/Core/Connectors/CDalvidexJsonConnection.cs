@@ -35,6 +35,7 @@ namespace Dalvidex.Runtime.Core.Connectors
         protected int m_nTransCounter;
         protected List<string> m_lstStatements;
         protected bool m_bIsLoginCall;
+        protected long m_nLastRowsAffected = -1;
 
         protected string m_strUserName;
         protected string m_strUserPass;
@@ -138,9 +139,12 @@ namespace Dalvidex.Runtime.Core.Connectors
             return this.Execute(Sentence.RegenerateSql());
         }
 
+        /// <summary>
+        /// The "recordsaffected" of the last reply to a statement, or -1.
+        /// </summary>
         public override long LastRowsAffected()
         {
-            return -1;
+            return m_nLastRowsAffected;
         }
 
         public override long LastInsertedRowId()
@@ -195,7 +199,8 @@ namespace Dalvidex.Runtime.Core.Connectors
                 return true;
             try
             {
-                this.DoCommit();
+                m_nLastRowsAffected = -1;
+                m_nLastRowsAffected = CNumberUtils.SafeToLong(this.DoCommit());
                 return true;
             }
             catch (Exception Excp)

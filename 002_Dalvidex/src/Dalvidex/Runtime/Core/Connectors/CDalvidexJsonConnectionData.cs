@@ -13,6 +13,7 @@ namespace Dalvidex.Runtime.Core.Connectors
     public class CDalvidexJsonConnectionData : CDalvidexConnectionData
     {
         protected CoreDispatcher m_dispatcher; 
+        protected long m_nLastAffected = -1;
         public CDalvidexJsonConnectionData(string Name, IDalvidexApp Owner)
             : base(Name, Owner)
         {
@@ -87,8 +88,10 @@ namespace Dalvidex.Runtime.Core.Connectors
             {
                 if (!(TmpConnection is CDalvidexJsonConnection))
                     throw new Exception("Invalid connection type.");
+                m_nLastAffected = -1;
                 if (!((TmpConnection as CDalvidexJsonConnection).Execute(Sentence)))
                     return false;
+                m_nLastAffected = TmpConnection.LastRowsAffected();
                 return true;
             }
             finally
@@ -151,6 +154,14 @@ namespace Dalvidex.Runtime.Core.Connectors
         public override String EscapeString(String Value)
         {
             return CStringUtils.EscapeString(Value);
+        }
+
+        /// <summary>
+        /// The count the server gave for the last statement this connection sent.
+        /// </summary>
+        public override long LastAffectedRecords(string TableName)
+        {
+            return m_nLastAffected;
         }
 
         public override Int64 RetrieveNumericKey(string TableName, string KeyName, string RowIdFieldName, string RowId)

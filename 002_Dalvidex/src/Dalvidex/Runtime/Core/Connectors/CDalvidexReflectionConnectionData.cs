@@ -169,6 +169,34 @@ namespace Dalvidex.Runtime.Core.Connectors {
 			}
 		} // ExecuteSqlString
 
+		public override DbDataReader CreateRecordset(DbConnection Connection, string Sentence, int MaxRows, bool CloseConnection) {
+			DbConnection conn = Connection;
+
+			if (conn == null) {
+				if ((conn = this.GetNewConnection()) == null)
+					throw new Exception("Cannot get new connection to create recordset.");
+			}
+			// A connection made here goes with the reader.
+			return conn.CreateDataReader(Sentence, MaxRows, CloseConnection || Connection == null);
+		} // CreateRecordset
+
+		public override object ExecuteParsedSql(DbConnection Connection, CSqlParser Sentence, bool Replicate) {
+			return ExecuteSqlString(Connection, Sentence.RegenerateSql(), Replicate);
+		} // ExecuteParsedSql
+
+		/// <summary>
+		/// <p>Lee la clave numérica de la fila indicada (RowId llega entre comillas).</p>
+		/// </summary>
+		public override long RetrieveNumericKey(string TableName, string KeyName, string RowIdFieldName, string RowId) {
+			using (DbDataReader rs = CreateRecordset(null, string.Format("SELECT {0} FROM {1} WHERE {2}={3}", KeyName, TableName, RowIdFieldName, RowId), -1, true))
+				return rs.Read() ? CNumberUtils.SafeToLong(rs.GetValue(0)) : -1;
+		} // RetrieveNumericKey
+
+		public override bool IsUniqueRowID(DbConnection conn, string TableName, string RowID) {
+			using (DbDataReader rs = CreateRecordset(conn, string.Format("SELECT {0} FROM {1} WHERE {0}='{2}'", RowIdFieldName, TableName, EscapeString(RowID)), -1, false))
+				return !rs.Read();
+		} // IsUniqueRowID
+
 		public override DbDataReader CreateRecordset(DbConnection conn, Dalvidex.SqlManage.CSqlParser Sentence) {
 			return CreateRecordset(conn, Sentence.RegenerateSql(), -1, false);
 		} // CreateRecordset

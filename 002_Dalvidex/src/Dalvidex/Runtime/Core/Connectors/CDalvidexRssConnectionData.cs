@@ -41,6 +41,15 @@ namespace Dalvidex.Runtime.Core.Connectors
             return CreateRecordset(Connection, Sentence.RegenerateSql(), MaxRows, CloseConnection);
         }
 
+        // The feed provider has no driver on this platform: like the capability properties, every
+        // data operation is refused.
+        public override DbConnection? GetNewConnection()                                               => throw new NotSupportedException();
+        public override object? ExecuteSqlString(DbConnection? Connection, string Sentence, bool Replicate) => throw new NotSupportedException();
+        public override DbDataReader? CreateRecordset(DbConnection? Connection, string Sentence, int MaxRows, bool CloseConnection) => throw new NotSupportedException();
+        public override object? ExecuteParsedSql(DbConnection? Connection, CSqlParser Sentence, bool Replicate) => throw new NotSupportedException();
+        public override long RetrieveNumericKey(string TableName, string KeyName, string RowIdFieldName, string RowId) => throw new NotSupportedException();
+        public override bool IsUniqueRowID(DbConnection? conn, string tableName, string RowID)          => throw new NotSupportedException();
+
         /// <summary>
         /// Holds no resources, so there is nothing to release.
         /// </summary>
