@@ -517,7 +517,7 @@ namespace Dalvidex.Runtime.Core.Connectors
                             sbrField            = new StringBuilder(strField.Substring(nIndex + 1, strField.Length - nIndex - 1));
                         }
                         
-                        if(sbrValue.Length > 0)
+                        if(sbr.Length > 0)
                             sbr.Append('&');
 
                         sbr.Append(sbrField.ToString());
