@@ -297,6 +297,10 @@ namespace Dalvidex.Runtime.Core.Connectors
             // A new client is built for each query, so cookies survive between queries only
             // through the shared container.
             HttpClientHandler handler   = new HttpClientHandler(){ CookieContainer = cookies, UseCookies = true, UseDefaultCredentials = false};
+            // With pinning on, the server's certificate must be one of the loaded ones.
+            if(m_cert != null)
+                handler.ServerCertificateCustomValidationCallback = (msg, srvCert, chain, errors) =>
+                    srvCert != null && m_cert.Exists(c => Org.BouncyCastle.Utilities.Arrays.AreEqual(c.GetEncoded(), srvCert.RawData));
             HttpClient client           = new HttpClient(handler);
             Task<HttpResponseMessage> tClient   = client.GetAsync(strSendUrl + strWhere);
             // Polls until the request finishes. A failed request also counts as completed, and
