@@ -208,6 +208,11 @@ namespace Dalvidex.Runtime.Core.Connectors
                 LoggerManager.DebugLog(this.GetType(), "DalvidexJsonConnection::Execute failed: {0}", Excp.Message);
                 return false;
             }
+            finally
+            {
+                // Sent or failed, the statement is not sent again with the next one.
+                m_lstStatements = null;
+            }
         }
 
         protected virtual object DoCommit()
