@@ -66,6 +66,8 @@ namespace Dalvidex.Runtime.Core.Connectors
 
             CDalvidexJsonConnection Result = new CDalvidexJsonConnection();
             Result.ConnectionData = this;
+            // The remote broker keeps one session per connection name.
+            Result.Name = m_strName;
             Result.ConnectionString = m_strConnString;
             try
             {
