@@ -27,6 +27,7 @@ namespace Dalvidex.Runtime.Core
         protected long m_nSessionIdCounter = 0;
         protected bool m_bSessionIdChecked = false;
         protected bool m_bHasSessionId = false;
+        protected bool m_bReplicationChecked = false;
         protected IDalvidexFileUtils m_fileUtils;
         protected ThreadLocal<long> m_nLastInsertedId;
         protected ThreadLocal<long> m_nLastRecordsAffected;
@@ -198,10 +199,13 @@ namespace Dalvidex.Runtime.Core
             NewConnection.SqlFieldName = m_strSqlFieldName;
             NewConnection.Encoding = m_encoding;
 
-            // A replicating datasource finds its replication file first (IsReplicating is set
+            // A replicating datasource looks for its replication file once (IsReplicating is set
             // after NodeData, so this runs on a later connection than the first).
-            if (m_bIsReplicating && CStringUtils.IsEmptyString(m_strRplFilename))
+            if (m_bIsReplicating && !m_bReplicationChecked)
+            {
+                m_bReplicationChecked = true;
                 Initialize();
+            }
 
             // m_bDbmsChecked is set before LoadDbms, so the dbms is loaded at most once, even if
             // the load yields nothing. The second argument is true when no replication file name
