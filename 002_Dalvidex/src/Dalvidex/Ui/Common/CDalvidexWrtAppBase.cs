@@ -896,7 +896,8 @@ namespace Dalvidex.Ui.Common
 
 		/// <summary>
 		/// The device objects scripts create by class id: "RaspiGpio", "RaspiI2cController" (one
-		/// each per app) and "DebugTools".
+		/// each per app) and "DebugTools"; the file objects "FileManager", "FileSystemObject",
+		/// "FileObject", "ExportManager" and the PDF writer "Pdf".
 		/// </summary>
 		public IRuntimeObject CreateObject(string classid, IScriptRuntime runtime)
 		{
@@ -912,6 +913,16 @@ namespace Dalvidex.Ui.Common
 					return m_i2c = new CDalvidexRaspiI2cController(runtime, m_dispatcher, classid);
 				case "debugtools":
 					return new CDalvidexDebugTools(runtime, m_dispatcher, classid) { DeviceId = GetDeviceID() };
+				case "filemanager":
+					return new Dalvidex.FileObjects.CDalvidexFileManager(runtime, m_dispatcher, classid);
+				case "filesystemobject":
+					return new Dalvidex.FileObjects.CDalvidexFileSystemObject(runtime, this, m_dispatcher);
+				case "fileobject":
+					return new Dalvidex.FileObjects.CDalvidexFileObject(runtime, this, m_dispatcher);
+				case "exportmanager":
+					return new Dalvidex.FileObjects.CDalvidexExportManager(runtime, m_dispatcher, classid);
+				case "pdf":
+					return new Dalvidex.PdfLibrary.DalvidexPdf(runtime, m_dispatcher, classid);
 			}
 			return null;
 		}
