@@ -57,6 +57,9 @@ namespace Dalvidex.Tests.Pdf
 			Call(pdf, "AddCellText", "Bilbao");
 			Assert.Equal(0, Call(pdf, "AddTable"));
 			Assert.Equal(0, Call(pdf, "AddImage", image, 1000, 1000));
+			Assert.Equal(0, Call(pdf, "AddTextFieldSetXY", "nombre", 200, 20, 36, 500));
+			Assert.Equal(0, Call(pdf, "AddCheckboxSetXY", "acepto", 36, 540, 12, "check", "true", "false"));
+			Assert.Equal(0, Call(pdf, "AddBarcode", "12345", "3of9", 36, 600, 100, 100));
 			Assert.Equal(0, Call(pdf, "Close"));
 
 			using (PdfDocument doc = PdfReader.Open(file, PdfDocumentOpenMode.Import))
@@ -64,7 +67,9 @@ namespace Dalvidex.Tests.Pdf
 				Assert.Equal("Informe", doc.Info.Title);
 				PdfPage page = doc.Pages[0];
 				var texts = Texts(ContentReader.ReadContent(page)).ToList();
-				Assert.Equal(new[] { "Listado de clientes", "Nombre", "Ciudad", "Ana", "Bilbao" }, texts);
+				Assert.Equal(new[] { "Listado de clientes", "Nombre", "Ciudad", "Ana", "Bilbao", "acepto" }, texts);
+				Assert.IsType<PdfSharp.Pdf.AcroForms.PdfTextField>(doc.AcroForm.Fields["nombre"]);
+				Assert.True(((PdfSharp.Pdf.AcroForms.PdfCheckBoxField)doc.AcroForm.Fields["acepto"]).Checked);
 				var xobjects = page.Resources.Elements.GetDictionary("/XObject");
 				Assert.Contains(xobjects.Elements.Values.Select(v => ((PdfSharp.Pdf.Advanced.PdfReference)v).Value as PdfDictionary),
 					d => d.Elements.GetName("/Subtype") == "/Image" && d.Elements.GetInteger("/Width") == 2);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -749,19 +750,146 @@ namespace Dalvidex.PdfLibrary
         }
 
         /// <summary>
-        /// PDFsharp writes no public-key (certificate) encryption, form fields or barcodes: these
-        /// report the failure.
+        /// PDFsharp writes no public-key (certificate) encryption: this reports the failure.
         /// </summary>
         public int encryptWithCertificate(string srcpath, string destpath, string certPath)
         {
             return Fail("certificate encryption is not supported");
         }
+        #endregion
 
-        public int addTextFieldSetX(string name, int width, int height, int posx) { return Fail("form fields are not supported"); }
-        public int addTextFieldSetXY(string name, int width, int height, int posx, int posy) { return Fail("form fields are not supported"); }
-        public int addCheckboxSetX(string label, int x, int size, string type, bool value, bool readOnly) { return Fail("form fields are not supported"); }
-        public int addCheckboxSetXY(string label, int x, int y, int size, string type, bool value, bool readOnly) { return Fail("form fields are not supported"); }
-        public int addBarCode() { return Fail("AddBarcode passes no data to draw"); }
+        #region Form fields and barcodes
+        /// <summary>
+        /// Adds a form field (merged with its widget) at Rect on the current page and to the
+        /// document's form, whose viewer draws the field's value.
+        /// </summary>
+        private int AddField(string Name, string FieldType, XRect Rect, bool ReadOnly, Action<PdfDictionary> Fill)
+        {
+            if (m_pdfDocument == null) return Fail("the document is not open");
+            return Run(() =>
+            {
+                PdfDictionary catalog = m_pdfDocument.Internals.Catalog;
+                PdfDictionary form = catalog.Elements.GetDictionary("/AcroForm");
+                if (form == null)
+                {
+                    form = new PdfDictionary(m_pdfDocument);
+                    m_pdfDocument.Internals.AddObject(form);
+                    form.Elements["/Fields"] = new PdfArray(m_pdfDocument);
+                    form.Elements.SetBoolean("/NeedAppearances", true);
+                    PdfDictionary helv = new PdfDictionary(m_pdfDocument);
+                    helv.Elements.SetName("/Type", "/Font");
+                    helv.Elements.SetName("/Subtype", "/Type1");
+                    helv.Elements.SetName("/BaseFont", "/Helvetica");
+                    PdfDictionary fonts = new PdfDictionary(m_pdfDocument);
+                    fonts.Elements["/Helv"] = helv;
+                    PdfDictionary resources = new PdfDictionary(m_pdfDocument);
+                    resources.Elements["/Font"] = fonts;
+                    form.Elements["/DR"] = resources;
+                    catalog.Elements.SetReference("/AcroForm", form);
+                }
+                PdfDictionary field = new PdfDictionary(m_pdfDocument);
+                m_pdfDocument.Internals.AddObject(field);
+                field.Elements.SetName("/Type", "/Annot");
+                field.Elements.SetName("/Subtype", "/Widget");
+                field.Elements.SetName("/FT", FieldType);
+                field.Elements.SetString("/T", Name);
+                field.Elements.SetInteger("/F", 4);
+                if (ReadOnly) field.Elements.SetInteger("/Ff", 1);
+                field.Elements["/Rect"] = new PdfRectangle(Gfx.Transformer.WorldToDefaultPage(Rect));
+                field.Elements.SetReference("/P", m_pdfPage);
+                Fill(field);
+                form.Elements.GetArray("/Fields").Elements.Add(field.Reference);
+                PdfArray annots = m_pdfPage.Elements.GetArray("/Annots");
+                if (annots == null)
+                {
+                    annots = new PdfArray(m_pdfDocument);
+                    m_pdfPage.Elements["/Annots"] = annots;
+                }
+                annots.Elements.Add(field.Reference);
+                Gfx.DrawRectangle(XPens.Gray, Rect);
+            });
+        }
+
+        public int addTextFieldSetX(string name, int width, int height, int posx)
+        {
+            if (m_gfx == null) return Fail("the document is not open");
+            Advance(height);
+            int res = addTextFieldSetXY(name, width, height, posx, (int)m_dY);
+            m_dY += height;
+            return res;
+        }
+
+        public int addTextFieldSetXY(string name, int width, int height, int posx, int posy)
+        {
+            return AddField(name, "/Tx", new XRect(posx, posy, width, height), false, field =>
+            {
+                field.Elements.SetString("/V", string.Empty);
+                field.Elements.SetString("/DA", string.Format(System.Globalization.CultureInfo.InvariantCulture, "/Helv {0} Tf 0 g", m_dFontSize));
+            });
+        }
+
+        public int addCheckboxSetX(string label, int x, int size, string type, bool value, bool readOnly)
+        {
+            if (m_gfx == null) return Fail("the document is not open");
+            Advance(Math.Max(size, LineHeight));
+            int res = addCheckboxSetXY(label, x, (int)m_dY, size, type, value, readOnly);
+            m_dY += Math.Max(size, LineHeight);
+            m_dX = MARGIN;
+            return res;
+        }
+
+        /// <summary>
+        /// A check box named by its label, drawn beside it; its "on" look is a cross.
+        /// </summary>
+        public int addCheckboxSetXY(string label, int x, int y, int size, string type, bool value, bool readOnly)
+        {
+            return AddField(label, "/Btn", new XRect(x, y, size, size), readOnly, field =>
+            {
+                string state = value ? "/Yes" : "/Off";
+                field.Elements.SetName("/V", state);
+                field.Elements.SetName("/AS", state);
+                PdfDictionary looks = new PdfDictionary(m_pdfDocument);
+                foreach (string look in new[] { "/Yes", "/Off" })
+                {
+                    string draw = string.Format(System.Globalization.CultureInfo.InvariantCulture, "q 0 G 1 w 0.5 0.5 {0} {0} re S {1}Q",
+                        size - 1, look == "/Yes" ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "2 2 m {0} {0} l S 2 {0} m {0} 2 l S ", size - 2) : string.Empty);
+                    PdfDictionary stream = new PdfDictionary(m_pdfDocument);
+                    stream.Elements.SetName("/Type", "/XObject");
+                    stream.Elements.SetName("/Subtype", "/Form");
+                    stream.Elements["/BBox"] = new PdfRectangle(new XRect(0, 0, size, size));
+                    stream.CreateStream(System.Text.Encoding.ASCII.GetBytes(draw));
+                    m_pdfDocument.Internals.AddObject(stream);
+                    looks.Elements.SetReference(look, stream);
+                }
+                PdfDictionary ap = new PdfDictionary(m_pdfDocument);
+                ap.Elements["/N"] = looks;
+                field.Elements["/AP"] = ap;
+                XFont font = Font;
+                Gfx.DrawString(label, font, new XSolidBrush(m_fontColor), x + size + 4, y, XStringFormats.TopLeft);
+            });
+        }
+
+        /// <summary>
+        /// Draws a barcode: type "2of5" (interleaved), "datamatrix", else Code 3 of 9; the scales
+        /// are percentages of a 200 x 50 point code.
+        /// </summary>
+        public int addBarCode(string data, string type, int x, int y, float scalex, float scaley)
+        {
+            return Run(() =>
+            {
+                XSize size = new XSize(200 * (scalex > 0 ? scalex / 100 : 1), 50 * (scaley > 0 ? scaley / 100 : 1));
+                string t = (type ?? string.Empty).ToLower().Replace(" ", string.Empty);
+                if (t.Contains("matrix"))
+                {
+                    PdfSharp.Drawing.BarCodes.MatrixCode code = new PdfSharp.Drawing.BarCodes.CodeDataMatrix(data, data.Length, new XSize(size.Height, size.Height));
+                    Draw(g => g.DrawMatrixCode(code, new XPoint(x, y)));
+                    return;
+                }
+                PdfSharp.Drawing.BarCodes.BarCode bar = PdfSharp.Drawing.BarCodes.BarCode.FromType(
+                    t.Contains("2of5") ? PdfSharp.Drawing.BarCodes.CodeType.Code2of5Interleaved : PdfSharp.Drawing.BarCodes.CodeType.Code3of9Standard, data, size);
+                Draw(g => g.DrawBarCode(bar, new XPoint(x, y)));
+            });
+        }
         #endregion
     }
 }

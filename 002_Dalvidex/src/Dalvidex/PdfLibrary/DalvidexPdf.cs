@@ -571,7 +571,16 @@ namespace Dalvidex.PdfLibrary
 
         private int WrapAddBarcode(string FunctionName, InvokeType FunctionType, object[] FunctionParams)
         {
-            return addBarCode();
+            CheckNullParameters(FunctionName, FunctionParams);
+            // Takes the six arguments its type info names: data, type, x, y, x scale, y scale.
+            CheckIncorrectParamCount(FunctionName, FunctionParams, 6);
+            string data = CStringUtils.SafeToString(FunctionParams[0]);
+            string type = CStringUtils.SafeToString(FunctionParams[1]);
+            int x = CNumberUtils.SafeToInt(FunctionParams[2]);
+            int y = CNumberUtils.SafeToInt(FunctionParams[3]);
+            float scalex = CNumberUtils.SafeToFloat(FunctionParams[4]);
+            float scaley = CNumberUtils.SafeToFloat(FunctionParams[5]);
+            return addBarCode(data, type, x, y, scalex, scaley);
         }
 
         private int WrapAddSquare(string FunctionName, InvokeType FunctionType, object[] FunctionParams)
