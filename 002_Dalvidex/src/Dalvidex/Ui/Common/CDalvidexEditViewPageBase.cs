@@ -50,7 +50,7 @@ namespace Dalvidex.Ui.Common
         protected FlipView m_groupflip = null;
         protected Dalvidex.Runtime.Core.CDalvidexViewLayout m_layout;
         protected Dictionary<string, Dictionary<string, string>> m_lstCtxFilters;
-        protected Dictionary<string, Dictionary<string, List<Dalvidex.Runtime.Core.CDalvidexEventBinding>>> m_lstEventBindings = new Dictionary<string, Dictionary<string, List<CDalvidexEventBinding>>>(StringComparer.OrdinalIgnoreCase);
+        protected Dictionary<string, Dictionary<string, List<CDalvidexEventBinding>>> m_lstEventBindings = new Dictionary<string, Dictionary<string, List<CDalvidexEventBinding>>>(StringComparer.OrdinalIgnoreCase);
         protected int m_nIdleTimeout;
         protected int m_nIdleTime;
         protected string m_strCurrentGroup;

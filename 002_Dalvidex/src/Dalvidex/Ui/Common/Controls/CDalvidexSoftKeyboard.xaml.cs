@@ -52,6 +52,20 @@ namespace Dalvidex.Ui.Common.Controls
 			set { m_target = value; }
 		}
 
+		/// <summary>
+		/// Lets go of the target and the pop-up, and unhooks the function keys.
+		/// </summary>
+		public void Dispose()
+		{
+			m_btShift.Click -= OnShift;
+			m_space.Click -= OnKeyClick;
+			m_del.Click -= OnDelete;
+			m_close.Click -= OnClose;
+			m_target = null;
+			m_container = null;
+			m_uiapp = null;
+		}
+
 		private void CreateKeys()
 		{
 			CreateKeys( numbers, m_strNumbers );
