@@ -258,8 +258,8 @@ namespace Dalvidex.Ui.Common
                 {
                     m_bFirstTime = false;
                     m_coll.Variables["DATECALENDAR"] = m_model.CurrentDate;
-                    m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONPAGESELECTED, m_model.CurrentDate);
-                    m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, m_model.CurrentDate);
+                    m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONPAGESELECTED, new object[] { m_model.CurrentDate });
+                    m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, new object[] { m_model.CurrentDate });
                 }
             }
 			catch (Exception err)
@@ -339,7 +339,7 @@ namespace Dalvidex.Ui.Common
 				if (!m_bInternalSelect && !m_bSelectionRan)
 				{
 				    m_coll.Variables["DATECALENDAR"] = m_model.CurrentDate;
-				    m_uiapp.ExecuteNodeForCollection(m_coll, "ondateselected", m_model.CurrentDate);
+				    m_uiapp.ExecuteNodeForCollection(m_coll, "ondateselected", new object[] { m_model.CurrentDate });
 				}
 			}
 			catch
@@ -399,7 +399,7 @@ namespace Dalvidex.Ui.Common
 			            () =>
 			            {
 				            m_coll.Variables["DATECALENDAR"] = m_model.CurrentDate;
-				            m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, m_model.CurrentDate);
+				            m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, new object[] { m_model.CurrentDate });
 				        }
                     );
 				}
@@ -415,11 +415,11 @@ namespace Dalvidex.Ui.Common
 				{
 					CreateControls();
 					m_coll.Variables["DATECALENDAR"] = m_model.CurrentDate;
-					m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONPAGESELECTED, m_model.CurrentDate);
+					m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONPAGESELECTED, new object[] { m_model.CurrentDate });
 					// onpageselected always fires, but ondateselected fires only if moving the
 					// month changed the current date.
 					if (currentDate != m_model.CurrentDate)
-						m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, m_model.CurrentDate);
+						m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, new object[] { m_model.CurrentDate });
 				});
 		}
 
@@ -435,9 +435,9 @@ namespace Dalvidex.Ui.Common
 				{
 					CreateControls();
 					m_coll.Variables["DATECALENDAR"] = m_model.CurrentDate;
-					m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONPAGESELECTED, m_model.CurrentDate);
+					m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONPAGESELECTED, new object[] { m_model.CurrentDate });
 					if (m_model.CurrentDate != currentDate)
-						m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, m_model.CurrentDate);
+						m_uiapp.ExecuteNodeForCollection(m_coll, Utils.EVENT_ONDATESELECTED, new object[] { m_model.CurrentDate });
 				});
 		}
 

@@ -126,7 +126,7 @@ namespace Dalvidex.Ui.Common
         {
             var date = m_startDate;
             //desplazamos el comienzo de la fecha
-            date = IsWeek ? date.SubtractWeeks(Items/2) : date.SubtractMonths(Items / 2);
+            date = IsWeek ? CObjUtils.SubtractWeeks(date, Items/2) : CObjUtils.SubtractMonths(date, Items / 2);
 
             //cargamos los primeros meses/semanas (+ / -)
             for (int n = 0; n < Items; ++n)
@@ -259,8 +259,8 @@ namespace Dalvidex.Ui.Common
             DateTime date;
             //calculamos la fecha a generar
             if (Offset == 0) date = BaseDate;
-            else if (Offset > 0) date = IsWeek ? BaseDate.AddWeeks(Offset) : BaseDate.AddMonths(Offset);
-            else date = IsWeek ? BaseDate.SubtractWeeks(Math.Abs(Offset)) : BaseDate.SubtractMonths(Math.Abs(Offset));
+            else if (Offset > 0) date = IsWeek ? CObjUtils.AddWeeks(BaseDate, Offset) : BaseDate.AddMonths(Offset);
+            else date = IsWeek ? CObjUtils.SubtractWeeks(BaseDate, Math.Abs(Offset)) : CObjUtils.SubtractMonths(BaseDate, Math.Abs(Offset));
 
             Border element = new Border
             {

@@ -319,7 +319,7 @@ namespace Dalvidex.Ui.Common
             SetCaption();
             // This stores the model's CurrentDate, not the date of the picked item.
             m_coll.Variables["DATECALENDAR"] = m_model.CurrentDate;
-            m_uiapp.ExecuteNodeForCollection(m_coll, "ondateselected", m_model.CurrentDate);
+            m_uiapp.ExecuteNodeForCollection(m_coll, "ondateselected", new object[] { m_model.CurrentDate });
         }
 
         private async void PopulateDetailsList(CDalvidexCalendarItem Item)

@@ -479,7 +479,7 @@ namespace Dalvidex.Ui.Common {
          } catch ( Exception ex ) {
             LoggerManager.DebugLog( GetType(), "DalvidexContentsPage::Items_Tapped() error. {0}", ex.Message );
             // Failures in the host's selection handler are shown to the user as well as logged.
-            m_app.DoMessageBox( ex.Message, m_app.ApplicationName );
+            m_app.DoMessageBox( ex.Message, m_app.ApplicationName, 0 );
          } finally {
             // The flag is released on a worker thread after the handler finishes, including when
             // it fails.

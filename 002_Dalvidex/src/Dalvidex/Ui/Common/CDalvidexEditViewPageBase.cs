@@ -46,6 +46,7 @@ namespace Dalvidex.Ui.Common
         protected List<string> m_lstCurrentlyRefreshing;
         protected Windows.Foundation.Rect m_keyboardRect;
         protected bool m_bKeyboardShown;
+        protected Exception m_exception;
         protected bool m_bShowBackButton;
         protected FlipView m_groupflip = null;
         protected Dalvidex.Runtime.Core.CDalvidexViewLayout m_layout;
@@ -571,7 +572,7 @@ namespace Dalvidex.Ui.Common
                         }
                         catch (Exception ex)
                         {
-                            m_app.DoMessageBox(ex.Message, m_app.ApplicationName);
+                            m_app.DoMessageBox(ex.Message, m_app.ApplicationName, 0);
                             b = false;
                         }
                     });

@@ -142,6 +142,11 @@ namespace Dalvidex.Ui.Common
         /// </summary>
         public bool Overlapping { get; private set; }
 
+        /// <summary>
+        /// Edit view by default; list cells (a calendar's) make their controls in list mode.
+        /// </summary>
+        public DalvidexControlViewMode ViewMode { get; set; } = DalvidexControlViewMode.ViewModeEditView;
+
         public bool LayoutPending { get; set; }
 
         public bool RefreshPending { get; set; }
@@ -340,6 +345,7 @@ namespace Dalvidex.Ui.Common
             {
                 CDalvidexFramePage frame = new CDalvidexFramePage(m_uiapp, Ly, m_parent, m_obj, W, H, m_nFactor, Align);
                 frame.m_parentFrame = this;
+                frame.ViewMode = ViewMode;
                 frame.ContainerPage = ContainerPage;
                 await frame.ApplyLayout(null, Disabled);
                 m_frames.Add(frame);
@@ -347,7 +353,7 @@ namespace Dalvidex.Ui.Common
             }
 
             string strName = Ly.PropData.PropName;
-            CDalvidexUiXamlControl control = CDalvidexViewFactory.GetViewInstance(m_uiapp, m_obj.OwnerCollection, strName, DalvidexControlViewMode.ViewModeEditView);
+            CDalvidexUiXamlControl control = CDalvidexViewFactory.GetViewInstance(m_uiapp, m_obj.OwnerCollection, strName, ViewMode);
             if (control == null)
                 return null;
 
@@ -452,15 +458,30 @@ namespace Dalvidex.Ui.Common
         }
 
         /// <summary>
-        /// The field controls whose field type is PropType, here and in the nested frames.
+        /// The field controls of the given control class, here and in the nested frames.
         /// </summary>
-        public List<CDalvidexUiXamlControl> GetControlByType(string PropType)
+        public List<FrameworkElement> GetControlByType(Type ControlType)
         {
-            List<CDalvidexUiXamlControl> result = m_controls.Values
-                .Where(c => PropType.Equals(c.PropType, StringComparison.OrdinalIgnoreCase)).ToList();
+            List<FrameworkElement> result = m_controls.Values.Where(c => ControlType.IsInstanceOfType(c)).Cast<FrameworkElement>().ToList();
             foreach (CDalvidexFramePage frame in m_frames)
-                result.AddRange(frame.GetControlByType(PropType));
+                result.AddRange(frame.GetControlByType(ControlType));
             return result;
+        }
+
+        /// <summary>
+        /// The nested frame of that name, at any depth; null when none.
+        /// </summary>
+        public CDalvidexFramePage FindFrameByName(string FrameName)
+        {
+            foreach (CDalvidexFramePage frame in m_frames)
+            {
+                if (frame.Layout.PropData.PropName.Equals(FrameName, StringComparison.OrdinalIgnoreCase))
+                    return frame;
+                CDalvidexFramePage inner = frame.FindFrameByName(FrameName);
+                if (inner != null)
+                    return inner;
+            }
+            return null;
         }
 
         /// <summary>

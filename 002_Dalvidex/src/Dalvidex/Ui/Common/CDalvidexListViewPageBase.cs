@@ -36,6 +36,13 @@ namespace Dalvidex.Ui.Common
     /// </summary>
     public abstract class CDalvidexListViewPageBase : CDalvidexMultipleItemViewPage
     {
+        /// <summary>
+        /// A list of the rows of a collection, with the list mask.
+        /// </summary>
+        public CDalvidexListViewPageBase(CDalvidexWrtAppBase OwnerApp) : base(OwnerApp, Utils.MASK_LIST_VISIBLE)
+        {
+        }
+
         protected abstract void HideAndDisableAppBars();
 
         protected Grid LayoutRootProp

@@ -363,6 +363,54 @@ namespace Dalvidex.Ui.Common
         }
 
         /// <summary>
+        /// A frame's visual attribute for the record, as the page's mask reads it; empty when the
+        /// layout has no such frame.
+        /// </summary>
+        private string FrameAttribute(IDalvidexDataHolder SourceItem, string FrameName, string AttrName)
+        {
+            CDalvidexDataLayout ly = m_layout?.FindFieldLayout(FrameName);
+            return (ly != null) ? ly.PropData.GetVisualAttribute(SourceItem, m_nVisibilityMask, AttrName) : string.Empty;
+        }
+
+        /// <summary>
+        /// An empty, unusable or negative size is NaN, so the frame sizes itself.
+        /// </summary>
+        private double GetFrameWidth(IDalvidexDataHolder SourceItem, string FrameName)
+        {
+            double d = CStringUtils.GetDimesionFromString(FrameAttribute(SourceItem, FrameName, "Width"), m_uiapp.ResolutionWidth, m_dAvailableWidth, Window.Current.Bounds.Width, double.NaN);
+            return (double.IsNaN(d) || d < 0) ? double.NaN : d;
+        }
+
+        private double GetFrameHeight(IDalvidexDataHolder SourceItem, string FrameName)
+        {
+            double d = CStringUtils.GetDimesionFromString(FrameAttribute(SourceItem, FrameName, "Height"), m_uiapp.ResolutionHeight, m_dAvailableHeight, Window.Current.Bounds.Height, double.NaN);
+            return (double.IsNaN(d) || d < 0) ? double.NaN : d;
+        }
+
+        /// <summary>
+        /// The vertical part of the frame's Align ("left|top"); top when it names none.
+        /// </summary>
+        private VerticalAlignment GetFrameVerticalAlignment(IDalvidexDataHolder SourceItem, string FrameName)
+        {
+            string align = CStringUtils.SafeToString(FrameAttribute(SourceItem, FrameName, "Align")).ToLowerInvariant();
+            if (align.Contains(Utils.ALIGN_BOTTOM)) return VerticalAlignment.Bottom;
+            string[] parts = align.Split('|');
+            if (parts.Length > 1 && parts[1].Trim() == Utils.ALIGN_CENTER) return VerticalAlignment.Center;
+            return VerticalAlignment.Top;
+        }
+
+        /// <summary>
+        /// The frame's background colour; transparent when it has none.
+        /// </summary>
+        private Brush GetItemBackground(IDalvidexDataHolder SourceItem, string FrameName)
+        {
+            string color = FrameAttribute(SourceItem, FrameName, "FrameBgColor");
+            if (CStringUtils.IsEmptyString(color))
+                return CDalvidexColorUtils.GetSolidColorBrush(Colors.Transparent);
+            return CDalvidexColorUtils.GetStaticBrush(color, null);
+        }
+
+        /// <summary>
         /// Colour precedence: the selected-border colour (selected item only), then the cell border
         /// colour, then the app's CompanyForeColor.
         /// </summary>

@@ -85,7 +85,7 @@ namespace Dalvidex.Ui.Common
 				strLoadAll = m_xcollPropsNode.getAttrValue(Utils.COLL_LOADALL);
 			if (CStringUtils.IsEmptyString(strLoadAll))
 				strLoadAll = m_coll.CollPropertyValue(Utils.COLL_LOADALL);
-			return CStringUtils.ParseBoolValue(strLoadAll);
+			return CStringUtils.ParseBoolValue(strLoadAll, false);
 		}
 		private void CopyLayout()
 		{
@@ -104,7 +104,7 @@ namespace Dalvidex.Ui.Common
 		}
 		public override void CreateControls(CDalvidexCssContent VisualData = null, Action callback = null)
 		{
-			m_bMousePresent = CStringUtils.ParseBoolValue(m_app.GetGlobalMacro("##MOUSE_PRESENT##"));
+			m_bMousePresent = CStringUtils.ParseBoolValue(m_app.GetGlobalMacro("##MOUSE_PRESENT##"), false);
 
 			while (m_layout == null) CDalvidexThreadingUtils.Wait(1);
 
@@ -205,7 +205,7 @@ namespace Dalvidex.Ui.Common
                 border.CornerRadius = new CornerRadius(2d);
 				border.VerticalAlignment = VerticalAlignment.Center;
 				border.HorizontalAlignment = HorizontalAlignment.Center;
-                if (!CStringUtils.ParseBoolValue(propGroup.PropData.GetVisualAttribute(null, Utils.MASK_LIST_VISIBLE, "Locked")))
+                if (!CStringUtils.ParseBoolValue(propGroup.PropData.GetVisualAttribute(null, Utils.MASK_LIST_VISIBLE, "Locked"), false))
                     border.Tapped += OnCellTapped;
                 if (m_bMousePresent)
 				{

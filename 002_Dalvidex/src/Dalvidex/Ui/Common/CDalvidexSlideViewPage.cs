@@ -39,6 +39,21 @@ namespace Dalvidex.Ui.Common
         private CDalvidexCssContent m_cssObj;
 
         /// <summary>
+        /// A slide show of the contents field PropData of Host; the scroll bars are looked up once
+        /// the page has loaded.
+        /// </summary>
+        public CDalvidexSlideViewPage(CDalvidexWrtAppBase UiApp, IDalvidexDataHolder Host, CDalvidexPropData PropData, bool AllowEdit)
+            : base(UiApp, PropData, Utils.MASK_CONTENT_VISIBLE)
+        {
+            this.InitializeComponent();
+            m_host = Host;
+            m_strPropName = PropData.PropName;
+            m_bAllowEdit = AllowEdit;
+            m_dCellWidth = double.NaN;
+            Loaded += OnPageLoaded;
+        }
+
+        /// <summary>
         /// The ScrollViewer and its horizontal scrollbar exist only once the list template has
         /// loaded. A failure is logged, and m_hScroll may stay null.
         /// </summary>
@@ -217,7 +232,7 @@ namespace Dalvidex.Ui.Common
             // A configured cell width is resolved against the CSS resolution width, the available
             // width and the window width.
             if (!str.IsEmptyString())
-                m_dCellWidth = str.GetDimesionFromString(m_cssObj.ResolutionWidth, m_dAvailableWidth, Window.Current.Bounds.Width, double.NaN);
+                m_dCellWidth = CStringUtils.GetDimesionFromString(str, m_cssObj.ResolutionWidth, m_dAvailableWidth, Window.Current.Bounds.Width, double.NaN);
             AutoResetEvent evt = null;
             // evt is never signalled, so each WaitOne only pauses this thread for 100 ms.
             while (m_layout == null)

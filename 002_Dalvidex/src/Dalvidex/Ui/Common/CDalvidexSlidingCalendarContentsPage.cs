@@ -16,6 +16,7 @@ using Dalvidex.Runtime.Core;
 using Dalvidex.Ui.Common.CalendarModel;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.DalvidexUtils;
+using WinRTXamlToolkit.Controls.Extensions;
 
 namespace Dalvidex.Ui.Common
 {
@@ -60,6 +61,24 @@ namespace Dalvidex.Ui.Common
         /// Таймер
         /// </summary>
         private DispatcherTimer dispatcherTimer;
+
+        /// <summary>
+        /// A calendar of the contents field PropData of Host, by month or, with the view mode
+        /// "week", by week. The scroll bars are looked up once the page has loaded, and the
+        /// selected period is scrolled into view shortly after.
+        /// </summary>
+        public CDalvidexSlidingCalendarContentsPage(CDalvidexWrtAppBase UiApp, IDalvidexDataHolder Host, CDalvidexPropData PropData, string CalendarViewMode)
+            : base(UiApp, PropData, Utils.MASK_CONTENT_VISIBLE)
+        {
+            this.InitializeComponent();
+            m_host = Host;
+            m_strPropName = PropData.PropName;
+            m_strCalendarViewMode = CStringUtils.SafeToString(CalendarViewMode).ToLowerInvariant();
+            m_lstMonthData = new Dictionary<DateTime, CDalvidexCalendarData>();
+            m_collLocker = new object();
+            Loaded += OnPageLoaded;
+            TimerSetup();
+        }
         private ScrollViewer m_lvScrollView;
         private FrameworkElement selectedItem;
 

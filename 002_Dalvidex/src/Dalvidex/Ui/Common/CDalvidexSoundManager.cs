@@ -200,6 +200,19 @@ namespace Dalvidex.Ui.Common
         }
 
         /// <summary>
+        /// Stops the sound and lets go of the player's events; the player itself belongs to the
+        /// page that hosts it.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!disposing || m_core == null)
+                return;
+            m_core.MediaEnded -= OnCoreMediaEnded;
+            m_core.MediaFailed -= OnCoreMediaFailed;
+            StopSound();
+        }
+
+        /// <summary>
         /// Dispose: dispose method
         /// </summary>
         public void Dispose()

@@ -647,7 +647,7 @@ namespace Dalvidex.Ui.Common
             }
             if (ops.ContainsKey("Url"))
             {
-                args.Request.Data.SetWebLink(CStringUtils.SafeToString(ops["Url"]));
+                args.Request.Data.SetWebLink(new Uri(CStringUtils.SafeToString(ops["Url"])));
             }
             if (ops.ContainsKey("Image"))
             {

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Linq;
 using ParserLib.Interfaces;
+using Dalvidex.Runtime.Scripting;
 
 namespace Dalvidex.Ui.Common
 {

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Windows.UI;
 using Windows.UI.Text;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Media;
 using Dalvidex.Css;
+using Dalvidex.PlatformUtils;
 using Dalvidex.Runtime.Core;
 using Dalvidex.DalvidexUtils;
 
@@ -39,20 +41,20 @@ namespace Dalvidex.Ui.Common
                 case "LabelWidth":              return LabelWidth();
                 case "Margin":                  return GetMargin();
                 case "TextPadding":             return GetPadding();
-                case "BorderThickness":         return GetBorderThickness();
-                case "TextBorderColor":         return ColorBrush(CStringUtils.IsEmptyString(m_cssObj.sTextBorderColor) ? m_cssObj.sBorderColor : m_cssObj.sTextBorderColor, Colors.Black);
-                case "TextBackground":          return ColorBrush(IsReadOnly() ? m_cssObj.sTextBGColorDisable : m_cssObj.sTextBGColorEnable, Colors.Transparent);
-                case "TextForeground":          return ColorBrush(IsReadOnly() ? m_cssObj.sTextForecolorDisable : m_cssObj.sTextForecolorEnable, Colors.Black);
-                case "TextAlignment":           return TextAlign(m_cssObj.TextAlign);
+                case "BorderThickness":         return GetBorderThicknessStatic(m_cssObj, m_owner.Owner, m_strFieldName);
+                case "TextBorderColor":         return GetTextBorderColorStatic(m_cssObj, m_owner.Owner, m_strFieldName);
+                case "TextBackground":          return IsReadOnly() ? ColorBrush(m_cssObj.sTextBGColorDisable, Colors.Transparent) : GetTextBackgroundStatic(m_cssObj, m_owner.Owner, m_strFieldName);
+                case "TextForeground":          return IsReadOnly() ? ColorBrush(m_cssObj.sTextForecolorDisable, Colors.Black) : GetTextForegroundStatic(m_cssObj, m_owner.Owner, m_strFieldName);
+                case "TextAlignment":           return GetTextAlignmentStatic(m_cssObj);
                 case "TextVerticalAlignment":   return VerticalAlignment.Center;
                 case "TextWrapping":            return (m_cssObj.lines > 1) ? TextWrapping.Wrap : TextWrapping.NoWrap;
-                case "TextFontFamily":          return Font(m_cssObj.TextFontName);
-                case "TextFontSize":            return CDalvidexCss.CalculateFontSize(m_cssObj.nTextFontSize);
+                case "TextFontFamily":          return FontOf(m_cssObj.TextFontName);
+                case "TextFontSize":            return GetTextFontSizeStatic(m_cssObj, m_owner.Owner, m_strFieldName);
                 case "TextFontStyle":           return m_cssObj.bTextFontItalic ? FontStyle.Italic : FontStyle.Normal;
                 case "TextFontWeight":          return m_cssObj.bTextFontBold ? FontWeights.Bold : FontWeights.Normal;
-                case "LabelBackground":         return ColorBrush(m_cssObj.sLabelBGcolor, Colors.Transparent);
-                case "LabelForeground":         return ColorBrush(m_cssObj.sLabelForecolor, Colors.Black);
-                case "LabelFontFamily":         return Font(m_cssObj.LabelFontName);
+                case "LabelBackground":         return GetLabelBackgroundStatic(m_cssObj);
+                case "LabelForeground":         return GetLabelForegroundStatic(m_cssObj);
+                case "LabelFontFamily":         return FontOf(m_cssObj.LabelFontName);
                 case "LabelFontSize":           return CDalvidexCss.CalculateFontSize(m_cssObj.nLabelFontSize);
                 case "LabelFontStyle":          return m_cssObj.bLabelFontItalic ? FontStyle.Italic : FontStyle.Normal;
                 case "LabelFontWeight":         return m_cssObj.bLabelFontBold ? FontWeights.Bold : FontWeights.Normal;
@@ -171,17 +173,6 @@ namespace Dalvidex.Ui.Common
                 Math.Max(0, CStringUtils.GetMarginFromString(m_cssObj.BottomPadding, m_uiapp.ResolutionHeight, AvailableHeight(), m_uiapp.ScreenHeight, double.NaN)));
         }
 
-        /// <summary>
-        /// One pixel on each side the style draws; none without a text border.
-        /// </summary>
-        protected Thickness GetBorderThickness()
-        {
-            if (!m_cssObj.bTextBorder)
-                return new Thickness(0);
-            return new Thickness(CDalvidexCss.getIntegerFromBool(m_cssObj.bTextBorderLeft), CDalvidexCss.getIntegerFromBool(m_cssObj.bTextBorderTop),
-                CDalvidexCss.getIntegerFromBool(m_cssObj.bTextBorderRight), CDalvidexCss.getIntegerFromBool(m_cssObj.bTextBorderBottom));
-        }
-
         #endregion
 
         #region Colours, fonts and alignment
@@ -204,7 +195,7 @@ namespace Dalvidex.Ui.Common
         /// <summary>
         /// The style's font, or the XAML default font when it names none.
         /// </summary>
-        protected FontFamily Font(string FontName)
+        protected FontFamily FontOf(string FontName)
         {
             return CDalvidexCss.LoadFont(FontName, m_cssObj.FileUtils) ?? new FontFamily("XamlAutoFontFamily");
         }
@@ -227,6 +218,135 @@ namespace Dalvidex.Ui.Common
             }
         }
 
+        #endregion
+
+        #region Element values without a binding
+        private static FontFamily s_fontFamily;
+
+        /// <summary>
+        /// The XAML default font, which list cells use unless their style names another.
+        /// </summary>
+        public static FontFamily s_ff
+        {
+            get { return s_fontFamily ?? (s_fontFamily = new FontFamily("XamlAutoFontFamily")); }
+        }
+
+        /// <summary>
+        /// The record's own colour for the field ("Prop:bgcolor", "Prop:forecolor",
+        /// "Prop:border-color") when it holds a valid one, else the style's.
+        /// </summary>
+        private static string RecordColor(IDalvidexDataHolder Holder, string PropName, string Attr, string Default)
+        {
+            Dictionary<string, string> cache = (Holder != null) ? Holder.GetCache() : null;
+            if (cache != null)
+            {
+                lock (cache)
+                {
+                    string value;
+                    if (cache.TryGetValue(PropName + ":" + Attr, out value) && ColorFromString.IsHexColor(value))
+                        return value;
+                }
+            }
+            return Default;
+        }
+
+        public static Brush GetTextBackgroundStatic(CDalvidexCssTextBox Css, IDalvidexDataHolder Holder, string PropName)
+        {
+            return ColorBrush(RecordColor(Holder, PropName, "bgcolor", Css.sTextBGColorEnable), Colors.Transparent);
+        }
+
+        public static Brush GetTextForegroundStatic(CDalvidexCssTextBox Css, IDalvidexDataHolder Holder, string PropName)
+        {
+            return ColorBrush(RecordColor(Holder, PropName, "forecolor", Css.sTextForecolorEnable), Colors.Black);
+        }
+
+        public static Brush GetTextBorderColorStatic(CDalvidexCssTextBox Css, IDalvidexDataHolder Holder, string PropName)
+        {
+            string border = CStringUtils.IsEmptyString(Css.sTextBorderColor) ? Css.sBorderColor : Css.sTextBorderColor;
+            return ColorBrush(RecordColor(Holder, PropName, "border-color", border), Colors.Black);
+        }
+
+        /// <summary>
+        /// One pixel on each side the style draws; none without a text border.
+        /// </summary>
+        public static Thickness GetBorderThicknessStatic(CDalvidexCssTextBox Css, IDalvidexDataHolder Holder, string PropName)
+        {
+            if (!Css.bTextBorder)
+                return new Thickness(0);
+            return new Thickness(CDalvidexCss.getIntegerFromBool(Css.bTextBorderLeft), CDalvidexCss.getIntegerFromBool(Css.bTextBorderTop),
+                CDalvidexCss.getIntegerFromBool(Css.bTextBorderRight), CDalvidexCss.getIntegerFromBool(Css.bTextBorderBottom));
+        }
+
+        public static double GetTextFontSizeStatic(CDalvidexCssTextBox Css, IDalvidexDataHolder Holder, string PropName)
+        {
+            return CDalvidexCss.CalculateFontSize(Css.nTextFontSize);
+        }
+
+        public static TextAlignment GetTextAlignmentStatic(CDalvidexCssTextBox Css)
+        {
+            return TextAlign(Css.TextAlign);
+        }
+
+        public static Brush GetLabelBackgroundStatic(CDalvidexCssTextBox Css)
+        {
+            return ColorBrush(Css.sLabelBGcolor, Colors.Transparent);
+        }
+
+        public static Brush GetLabelForegroundStatic(CDalvidexCssTextBox Css)
+        {
+            return ColorBrush(Css.sLabelForecolor, Colors.Black);
+        }
+
+        public static Visibility GetVisibilityStatic(CDalvidexDataLayout Layout)
+        {
+            return Layout.IsHidden ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        public static string GetValueStatic(IDalvidexDataHolder Holder, string PropName)
+        {
+            return Holder.GetRawStringField(PropName);
+        }
+
+        /// <summary>
+        /// Sizes without a parent resolve against the screen; a plain number counts in
+        /// characters of the font at the style's size.
+        /// </summary>
+        private static double StaticDimension(string Value, double Resolution, double Screen, Font Font, int FontSize)
+        {
+            double dCharWidth = CDalvidexFontUtils.GetFontMetrics(Font, (int)CDalvidexCss.CalculateFontSize(FontSize)).width;
+            return PositiveOrNaN(CStringUtils.GetDimesionFromString(Value, Resolution, double.NaN, Screen, dCharWidth));
+        }
+
+        public static double GetWidthStatic(CDalvidexCssTextBox Css, Font Font, IDalvidexDataHolder Holder, string PropName)
+        {
+            return StaticDimension(Css.sWidth, Css.ResolutionWidth, Window.Current.Bounds.Width, Font, Css.nTextFontSize);
+        }
+
+        public static double GetHeightStatic(CDalvidexCssTextBox Css, Font Font, IDalvidexDataHolder Holder, string PropName)
+        {
+            return StaticDimension(Css.sHeight, Css.ResolutionHeight, Window.Current.Bounds.Height, Font, Css.nTextFontSize);
+        }
+
+        /// <summary>
+        /// The label is hidden (width 0) when its width is empty or "0".
+        /// </summary>
+        public static double GetLabelWidthStatic(Font Font, CDalvidexCssTextBox Css)
+        {
+            if (CStringUtils.IsEmptyString(Css.sLabelWidth) || Css.sLabelWidth.Equals("0", StringComparison.Ordinal))
+                return 0;
+            double width = StaticDimension(Css.sLabelWidth, Css.ResolutionWidth, Window.Current.Bounds.Width, Font, Css.nLabelFontSize);
+            return double.IsNaN(width) ? 0 : width;
+        }
+
+        public static Thickness GetMarginStatic(CDalvidexCssTextBox Css)
+        {
+            double w = Window.Current.Bounds.Width, h = Window.Current.Bounds.Height;
+            return new Thickness(
+                Math.Max(0, CStringUtils.GetMarginFromString(Css.lMargin, Css.ResolutionWidth, double.NaN, w, double.NaN)),
+                Math.Max(0, CStringUtils.GetMarginFromString(Css.tMargin, Css.ResolutionHeight, double.NaN, h, double.NaN)),
+                Math.Max(0, CStringUtils.GetMarginFromString(Css.rMargin, Css.ResolutionWidth, double.NaN, w, double.NaN)),
+                Math.Max(0, CStringUtils.GetMarginFromString(Css.bMargin, Css.ResolutionHeight, double.NaN, h, double.NaN)));
+        }
         #endregion
 
         /// <summary>

@@ -330,6 +330,20 @@ namespace Dalvidex.Ui.Common
 
         #region IDispose
 
+        /// <summary>
+        /// Unhooks the media events and lets go of the app.
+        /// </summary>
+        private void Dispose(bool disposing)
+        {
+            if (!disposing)
+                return;
+            mediaelement.CurrentStateChanged -= mediaelement_CurrentStateChanged;
+            if (m_systemControls != null)
+                m_systemControls.ButtonPressed -= StackPage_ButtonPressed;
+            m_systemControls = null;
+            m_uiapp = null;
+        }
+
         public void Dispose()
         {
             Dispose(true);

@@ -252,7 +252,7 @@ namespace Dalvidex.Ui.Core
 
                 m_chart.Series.Add(serie);
 
-                foreach (XmlNode propItem in m_coll.GetNodeList(Utils.COLL_PROP, "chart-serie-column", Utils.TRUE_VALUE))
+                foreach (XmlNode propItem in m_coll.GetNodeList(Utils.COLL_PROP, "chart-serie-column", Utils.TRUE_VALUE, new XmlNodeList()))
                 {
                     if (!labels.Contains(propItem.getAttrValue(Utils.PROP_ATTR_NAME)))
                         labels.Add(propItem.getAttrValue(Utils.PROP_ATTR_NAME));
@@ -493,7 +493,7 @@ namespace Dalvidex.Ui.Core
                 collection.Add(m_coll[i]);
 
             // Note: for each category.. create a serie of colSeries
-            foreach (XmlNode category in m_coll.GetNodeList(Utils.COLL_PROP, "chart-category", Utils.TRUE_VALUE))
+            foreach (XmlNode category in m_coll.GetNodeList(Utils.COLL_PROP, "chart-category", Utils.TRUE_VALUE, new XmlNodeList()))
             {
                 var series = new ColumnSeries()
                 {

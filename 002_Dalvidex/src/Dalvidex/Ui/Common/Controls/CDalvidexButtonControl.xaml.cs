@@ -16,6 +16,7 @@ using Windows.UI.Xaml.Navigation;
 using Dalvidex.Css;
 using Dalvidex.PlatformUtils;
 using Dalvidex.Runtime.Core;
+using Dalvidex.Runtime.Scripting;
 using Dalvidex.Xml;
 using Dalvidex.DalvidexUtils;
 
@@ -505,6 +506,11 @@ namespace Dalvidex.Ui.Common.Controls
         private void ConnectEvents()
         {
             this.button.Click += button_Click;
+        }
+
+        private void DisconnectEvents()
+        {
+            this.button.Click -= button_Click;
         }
 
         public override async void Refresh()

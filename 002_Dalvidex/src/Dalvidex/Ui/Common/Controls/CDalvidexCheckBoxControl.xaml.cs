@@ -375,17 +375,17 @@ namespace Dalvidex.Ui.Common.Controls
             XmlNode1.setAttrValue("Width", "Auto");
             XmlNode1.setAttrValue("Height", "Auto");
             XmlNode XmlNode2 = new XmlNode("Grid.ColumnDefinitions");
-            XmlNode1.AddChild(XmlNode2, (System.Collections.Generic.Dictionary<string, string>)null, (IParceExpre)null, (string)null);
+            XmlNode1.AddChild(XmlNode2);
             XmlNode XmlNode3 = new XmlNode("ColumnDefinition");
             XmlNode3.setAttrValue("Width", "*");
-            XmlNode2.AddChild(XmlNode3, (System.Collections.Generic.Dictionary<string, string>)null, (IParceExpre)null, (string)null);
+            XmlNode2.AddChild(XmlNode3);
             XmlNode XmlNode4 = new XmlNode("StackPanel");
             XmlNode4.setAttrValue("HorizontalAlignment", "Stretch");
             XmlNode4.setAttrValue("Orientation", "Horizontal");
-            XmlNode1.AddChild(XmlNode4, (System.Collections.Generic.Dictionary<string, string>)null, (IParceExpre)null, (string)null);
+            XmlNode1.AddChild(XmlNode4);
             XmlNode XmlNode5 = new XmlNode("Border");
             XmlNode5.setAttrValue("BorderBrush", "Black");
-            XmlNode4.AddChild(XmlNode5, (System.Collections.Generic.Dictionary<string, string>)null, (IParceExpre)null, (string)null);
+            XmlNode4.AddChild(XmlNode5);
             XmlNode XmlNode6 = new XmlNode("CheckBox");
             XmlNode6.setAttrValue("HorizontalAlignment", "Stretch");
             XmlNode6.setAttrValue("Margin", "0,0,0,0");
@@ -406,7 +406,7 @@ namespace Dalvidex.Ui.Common.Controls
             XmlNode6.setAttrValue("BorderThickness", "0");
             XmlNode6.setAttrValue("Content", "{Binding Path=Binder[" + propName + ".Label]}");
             XmlNode6.setAttrValue("Style", "{StaticResource DalvidexCheckBoxStyle}");
-            XmlNode5.AddChild(XmlNode6, (System.Collections.Generic.Dictionary<string, string>)null, (IParceExpre)null, (string)null);
+            XmlNode5.AddChild(XmlNode6);
             return XmlNode1;
         }
 

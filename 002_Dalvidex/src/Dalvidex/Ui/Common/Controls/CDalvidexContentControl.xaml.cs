@@ -28,6 +28,14 @@ namespace Dalvidex.Ui.Common.Controls
             this.RefreshButton.Click += new Windows.UI.Xaml.RoutedEventHandler(this.RefreshButton_Click);
         }
 
+        private void DisconnectEvents()
+        {
+            this.AddButton.Click -= new Windows.UI.Xaml.RoutedEventHandler(this.AddButton_Click);
+            this.DeleteButton.Click -= new Windows.UI.Xaml.RoutedEventHandler(this.DeleteButton_Click);
+            this.EditButton.Click -= new Windows.UI.Xaml.RoutedEventHandler(this.EditButton_Click);
+            this.RefreshButton.Click -= new Windows.UI.Xaml.RoutedEventHandler(this.RefreshButton_Click);
+        }
+
         private async System.Threading.Tasks.Task CreateItemList(
             double width,
             double height)
@@ -127,14 +135,6 @@ namespace Dalvidex.Ui.Common.Controls
             {
                 this.m_list.refreshItem(idx);
             }
-        }
-
-        /// <summary>
-        /// The contents page the control hosts; null until it is built.
-        /// </summary>
-        public Windows.UI.Xaml.UIElement ContentVisualChild
-        {
-            get { return this.m_list; }
         }
 
         /// <summary>

@@ -16,6 +16,7 @@ using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Navigation;
 using Dalvidex.Css;
 using Dalvidex.Runtime.Core;
+using Dalvidex.Runtime.Scripting;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.DalvidexUtils;
 using Dalvidex.Xml;
@@ -534,7 +535,7 @@ namespace Dalvidex.Ui.Common.Controls
 						else if (m_strPropType.StartsWith("N", StringComparison.OrdinalIgnoreCase))
 						{
 							m_objItem[m_strPropName] = CNumberUtils.SafeToDouble(strNewValue);
-							txtEdit.Text = GetFormattedValue(m_cssObj.PropType);
+							txtEdit.Text = GetFormattedValue(m_cssObj.type);
 						}
 					}
 				}
@@ -622,7 +623,7 @@ namespace Dalvidex.Ui.Common.Controls
 				// m_bDisableEdit is updated with it.
 				txtEdit.IsReadOnly = (m_bDisableEdit = m_layout.IsDisabled || IsOwnerDisabled) || m_bLocked;
 
-				var strNewText = GetFormattedValue(m_cssObj.PropType);
+				var strNewText = GetFormattedValue(m_cssObj.type);
 				var strOldText = string.Empty;
 				strOldText = txtEdit.Text;
 				// Text is replaced only when it differs ignoring case, so an unchanged value does

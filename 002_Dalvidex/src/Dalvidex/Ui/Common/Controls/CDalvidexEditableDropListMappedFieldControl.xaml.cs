@@ -306,27 +306,27 @@ namespace Dalvidex.Ui.Common.Controls
                 // four sides are set, or a per-side thickness from each side flag.
                 if (!bTextBorder)
                 {
-                    list.Background = clrBack.GetSolidColorBrush();
-                    border.Background = Windows.UI.Colors.Transparent.GetSolidColorBrush();
+                    list.Background = CDalvidexColorUtils.GetSolidColorBrush(clrBack);
+                    border.Background = CDalvidexColorUtils.GetSolidColorBrush(Windows.UI.Colors.Transparent);
                     border.BorderThickness = new Windows.UI.Xaml.Thickness(0d);
                     border.BorderBrush = null;
                 }
                 else if (bTextBorderLeft && bTextBorderTop && bTextBorderRight && bTextBorderBottom)
                 {
-                    list.Background = clrBack.GetSolidColorBrush();
-                    border.Background = Windows.UI.Colors.Transparent.GetSolidColorBrush();
-                    border.BorderBrush = clrBorder.GetSolidColorBrush();
+                    list.Background = CDalvidexColorUtils.GetSolidColorBrush(clrBack);
+                    border.Background = CDalvidexColorUtils.GetSolidColorBrush(Windows.UI.Colors.Transparent);
+                    border.BorderBrush = CDalvidexColorUtils.GetSolidColorBrush(clrBorder);
                     border.BorderThickness = new Windows.UI.Xaml.Thickness(1d);
                 }
                 else
                 {
-                    list.Background = clrBack.GetSolidColorBrush();
-                    border.Background = Windows.UI.Colors.Transparent.GetSolidColorBrush();
-                    border.BorderBrush = clrBorder.GetSolidColorBrush();
+                    list.Background = CDalvidexColorUtils.GetSolidColorBrush(clrBack);
+                    border.Background = CDalvidexColorUtils.GetSolidColorBrush(Windows.UI.Colors.Transparent);
+                    border.BorderBrush = CDalvidexColorUtils.GetSolidColorBrush(clrBorder);
                     border.BorderThickness = new Windows.UI.Xaml.Thickness(CDalvidexCss.getIntegerFromBool(bTextBorderLeft), CDalvidexCss.getIntegerFromBool(bTextBorderTop), CDalvidexCss.getIntegerFromBool(bTextBorderRight), CDalvidexCss.getIntegerFromBool(bTextBorderBottom));
                 }
 
-                list.Foreground = clrFore.GetSolidColorBrush();
+                list.Foreground = CDalvidexColorUtils.GetSolidColorBrush(clrFore);
                 // A field size of 0 hides the combo entirely.
                 if (nTextFieldSize == 0)
                     list.Visibility = Visibility.Collapsed;

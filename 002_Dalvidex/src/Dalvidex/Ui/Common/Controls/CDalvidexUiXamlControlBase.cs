@@ -276,7 +276,7 @@ namespace Dalvidex.Ui.Common.Controls
             m_strPropName = m_propData.PropName;
             m_strPropTitle = Host.PropertyTitle(m_strPropName);
             m_strPropType = Host.OwnerCollection.PropType(m_strPropName);
-            m_nFieldSize = Host.FieldPropertyValue(m_strPropName, Utils.PROP_ATTR_FIELDSIZE).SafeToInt(Utils.PROP_DEFAULT_FIELDSIZE);
+            m_nFieldSize = CNumberUtils.SafeToInt(Host.FieldPropertyValue(m_strPropName, Utils.PROP_ATTR_FIELDSIZE), Utils.PROP_DEFAULT_FIELDSIZE);
             // Locked if either the locked or the locking attribute parses as true. Both parses get
             // DisableEdit as their second argument.
             m_bLocked = CStringUtils.ParseBoolValue(Host.FieldPropertyValue(m_strPropName, Utils.PROP_ATTR_LOCKED), DisableEdit) || CStringUtils.ParseBoolValue(Host.FieldPropertyValue(m_strPropName, Utils.PROP_ATTR_LOCKING), DisableEdit);

@@ -160,6 +160,63 @@ namespace Dalvidex.Ui.Common.Controls
             }
         }
 
+        /// <summary>
+        /// Shows the video the field names, between the preview and the buttons: a web address
+        /// in a web view, a file (of the app's files folder unless absolute) in a media element.
+        /// The same source is not loaded twice; an empty field, or an unloaded control, removes
+        /// the player.
+        /// </summary>
+        private void SetSource()
+        {
+            string strSource = (m_objItem != null && m_strPropName != null) ? m_objItem.GetRawStringField(m_strPropName) : null;
+            bool bShown = (m_video != null || m_wv != null);
+            if (string.Equals(strSource, m_strSource, StringComparison.OrdinalIgnoreCase) && (bShown || CStringUtils.IsEmptyString(strSource)))
+                return;
+            m_strSource = strSource;
+
+            if (m_video != null)
+            {
+                m_video.Stop();
+                m_video.MediaEnded -= video_MediaEnded;
+                toolbar.Children.Remove(m_video);
+                m_video = null;
+            }
+            if (m_wv != null)
+            {
+                m_wv.NavigateToString("<html/>");
+                toolbar.Children.Remove(m_wv);
+                m_wv = null;
+            }
+            m_bIsPlaying = false;
+            this.play.Content = '\xE102';
+            if (CStringUtils.IsEmptyString(strSource))
+                return;
+
+            FrameworkElement player;
+            bool bAbsolute = Uri.IsWellFormedUriString(strSource, UriKind.Absolute);
+            if (bAbsolute && strSource.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+            {
+                m_wv = new WebView();
+                m_wv.Navigate(new Uri(strSource));
+                player = m_wv;
+            }
+            else
+            {
+                m_video = new MediaElement() { AutoPlay = m_bAutoPlay, Stretch = Stretch.Uniform };
+                m_video.MediaEnded += video_MediaEnded;
+                m_video.Source = new Uri(bAbsolute ? strSource : m_uiapp.GetAbsoluteFilesPath(strSource), UriKind.Absolute);
+                if (m_bAutoPlay)
+                {
+                    m_bIsPlaying = true;
+                    this.play.Content = '\xE004';
+                }
+                player = m_video;
+            }
+            if (!double.IsNaN(m_dWidth)) player.Width = m_dWidth;
+            if (!double.IsNaN(m_dHeight) && m_dHeight > 0) player.Height = m_dHeight;
+            toolbar.Children.Insert(1, player);
+        }
+
         public override void Wire()
         {
         }

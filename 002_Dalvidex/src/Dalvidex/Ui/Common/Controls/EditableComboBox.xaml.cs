@@ -17,6 +17,16 @@ namespace Dalvidex.Ui.Common.Controls
         }
 
         /// <summary>
+        /// Lets go of the owner's handlers and of the items when the owner unloads.
+        /// </summary>
+        public void Unload()
+        {
+            SelectionChanged = null;
+            TextChanged = null;
+            ItemsSource = null;
+        }
+
+        /// <summary>
         ///     Gets or sets the selected index.
         /// </summary>
         public int SelectedIndex
