@@ -135,6 +135,39 @@ namespace Dalvidex.Tests.Runtime
 			Assert.ThrowsAny<Exception>(() => line.ExecuteNode("wrong"));
 		}
 
+		[Fact]
+		public void CollectionsBrowseTheirRowsIntoObjects()
+		{
+			using (var conn = new SqliteConnection("Data Source=" + Path.Combine(m_strDir, "app.db")))
+			{
+				conn.Open();
+				var cmd = conn.CreateCommand();
+				cmd.CommandText = "CREATE TABLE lines (ID INTEGER PRIMARY KEY, NAME TEXT, QTY INTEGER); " +
+					"INSERT INTO lines (NAME, QTY) VALUES ('bolt', 3), ('nut', 9), ('washer', 5)";
+				cmd.ExecuteNonQuery();
+			}
+			CDalvidexApplication app = Load(
+				"<coll name='Lines' sql='SELECT * FROM lines' idfieldname='ID' sort='QTY DESC'>" +
+				"<prop name='NAME' type='T'/><prop name='QTY' type='N'/></coll>");
+			CDalvidexDataCollection lines = app.GetCollection("Lines");
+
+			// rows come in the collection's sort order, each as a data object
+			Assert.Equal(new[] { "nut", "washer", "bolt" }, Browse(lines));
+			// a filter narrows the browse
+			lines.Filter = "QTY > 4";
+			Assert.Equal(new[] { "nut", "washer" }, Browse(lines));
+		}
+
+		private static List<string> Browse(CDalvidexDataCollection Coll)
+		{
+			var names = new List<string>();
+			Assert.True(Coll.StartBrowse());
+			for (; Coll.CurrentItem != null; Coll.MoveNext())
+				names.Add((string)Coll.CurrentItem["NAME"]);
+			Coll.EndBrowse();
+			return names;
+		}
+
 		private static CDalvidexCssParser Css(string Text)
 		{
 			CDalvidexCssParser parser = new CDalvidexCssParser();
