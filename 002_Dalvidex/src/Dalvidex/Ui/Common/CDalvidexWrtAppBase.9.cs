@@ -56,7 +56,7 @@ namespace Dalvidex.Ui.Common {
                         oEncoding = Encoding.GetEncoding("Windows-1252");
                     }
                     // Controlla i writable item
-                    await CheckWritableItems();
+                    await CopyWritableManifestToStorageAsync();
                     // Istanzia l'applicazione e la ottiene
                     CDalvidexApplication app = await CreateDalvidexApplication();
                     // Publishes the new app only if no other app was set in the meantime. The
