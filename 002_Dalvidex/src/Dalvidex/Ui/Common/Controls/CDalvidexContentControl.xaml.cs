@@ -1,7 +1,6 @@
 namespace Dalvidex.Ui.Common.Controls
 {
     using System;
-    using WinRTXamlToolkit.IO.Extensions;
     using Dalvidex.Css;
     using Dalvidex.Runtime.Core;
     using Dalvidex.DalvidexUtils;
@@ -128,6 +127,23 @@ namespace Dalvidex.Ui.Common.Controls
             {
                 this.m_list.refreshItem(idx);
             }
+        }
+
+        /// <summary>
+        /// The contents page the control hosts; null until it is built.
+        /// </summary>
+        public Windows.UI.Xaml.UIElement ContentVisualChild
+        {
+            get { return this.m_list; }
+        }
+
+        /// <summary>
+        /// A hosted map draws the route between the two points; other contents ignore it.
+        /// </summary>
+        public async void refreshViewEventData(string latitudTarget, string longitudTarget, string latitudOrigen, string longitudOrigen)
+        {
+            if (this.m_list is CDalvidexMapsPageBase maps)
+                await maps.DrawMapRouteAsync(latitudTarget, longitudTarget, latitudOrigen, longitudOrigen);
         }
 
         private int m_nEditMask = -1;
@@ -499,6 +515,7 @@ namespace Dalvidex.Ui.Common.Controls
                 else if (strViewMode.Equals("expanview", StringComparison.OrdinalIgnoreCase))
                 {
                     this.m_list = new CDalvidexMultilevelListPage(this.m_uiapp, this.m_propData);
+                    this.m_list.ContentControl = this;
                     // The toolbar starts hidden here, but handlesShowToolbar stays true, so
                     // ShowToolbar can still show it.
                     this.toolbar.Visibility = Windows.UI.Xaml.Visibility.Collapsed;
@@ -512,6 +529,7 @@ namespace Dalvidex.Ui.Common.Controls
                 else if(strViewMode.Equals("mapview", StringComparison.OrdinalIgnoreCase))
                 {
                     this.m_list = this.m_uiapp.CreateContentsPage("CDalvidexMapsPage", this.m_objItem, this.m_propData);
+                    this.m_list.ContentControl = this;
                     this.toolbar.Visibility = Windows.UI.Xaml.Visibility.Collapsed;
                     handlesShowToolbar = false;
                 }
