@@ -227,189 +227,11 @@ namespace Dalvidex.Ui.Common
         }
 
         /// <summary>
-        /// This is async void and nothing awaits it. Every failure is therefore caught here and
-        /// shown as a message box after the progress and wait UI are hidden.
+        /// The logon page's handler: the logon runs as UserLogon does it.
         /// </summary>
-        protected async void SafeExecuteNode(CDalvidexDataObject Host, String NodeName)
+        protected void OnClickedLogon(string UserName, string Password, CDalvidexLogonPage page)
         {
-            try
-            {
-                if (IsEmptyString(NodeName)) return;
-
-                // Removing the old result first lets callers detect a finished run when NodeName +
-                // "RESULT" reappears.
-                Host.RemoveValue(NodeName + "RESULT");
-                
-
-                // A name with an argument list is run as a single method call, without the
-                // progress UI or CheckPostResults.
-                if (NodeName.Contains("("))
-                {
-                    await Host.ExecuteSingleMethodAsync(NodeName);
-                    if (!Host.HasVariable(NodeName + "RESULT")) Host.AddRuntimeObject(NodeName + "RESULT",1);
-                    if (NodeName.Contains("##DEF_EXIT##")) ExitApplication();
-                    return;
-                }
-
-                var refreshProps = (List<String>)null;
-                //
-                //	Need to run this here because NodeName does NOT contain the trigger argument
-                //	and we need this to determine the list of fields with Refresh set to TRUE
-                //
-                refreshProps = GetNodeRefreshProps(NodeName, Host);
-                if (refreshProps != null)
-                {
-                    if (refreshProps.Count == 0) return;
-                }
-
-                var Node = Host.GetNode(NodeName);
-                if (Node == null)
-                {
-                    // A missing node leaves "##EXECUTION_FAILED##" as the result instead of 1.
-                    Host.AddRuntimeObject(NodeName + "RESULT", "##EXECUTION_FAILED##");
-                    LogWrite(LoggingLevel.Warning, LOCALIZE("##DALVIDEX_LOCALIZE_ERRORMSG_NODENAME1##"), NodeName);
-                    return;
-                }
-
-                // The default progress is shown unless the node sets this attribute to false.
-                var showDefaultProc = CStringUtils.ParseBoolValue(Node.getAttrValue(PROP_ATTR_SHOW_DEFAULT_PROGRESS), true);
-                if (showDefaultProc)
-                    await ShowProgress();
-                await Host.ExecuteNodeAsync(NodeName);
-                if (showDefaultProc)
-                    await HideProgress();
-                await CheckPostResults(Host);
-                // 1 is only a default; a result the script set itself is kept.
-                if (!Host.HasVariable(NodeName + "RESULT")) Host.AddRuntimeObject(NodeName + "RESULT", 1);
-                // The marker may appear anywhere in the name, and the exit follows the run.
-                if (NodeName.Contains("##DEF_EXIT##")) ExitApplication();
-
-            }
-            catch (Exception ex)
-            {
-                await HideProgress();
-                await HideWaitUi();
-                await m_stkPage.HideProgress();
-                await m_stkPage.HideWaitUi();
-                LaunchMessageBox1(ex);
-            }
-        }
-
-        protected async void OnClickedLogon(string UserName, string Password, CDalvidexLogonPage page)
-        {
-            try
-            {
-                var validate = await m_app.ValidateLogonAsync(UserName, Password);
-                // 0 and LOGON_VALIDATE_PASSWORD_CHANGE both count as a successful logon; any other
-                // code is handed back to the page.
-                if ((validate != 0) && (validate != LOGON_VALIDATE_PASSWORD_CHANGE))
-                {
-                    page.ResetControls(validate);
-                    return;
-                }
-
-                // The logon page is popped only when it was pushed as a full screen and not marked
-                // NoPop.
-                if ((!page.IsPopup) && (!page.IsNoPop))
-                    PopScreen();
-
-                var Node = m_app.GetAppNode("logon");
-                var OnLogon = Node.getAttr(PROP_ATTR_ONLOGON);
-
-                // "execute" loads the home screen and syncs, and "exit" cancels the logon. Any
-                // other value is run as a node name unless a next screen is already set.
-                if (OnLogon.Equals("execute", StringComparison.CurrentCultureIgnoreCase))
-                {
-                    await ShowProgress();
-                    // Cleared so that only a next screen set while loading the home screen is
-                    // followed below.
-                    ParserLib.CParserUtils.RemoveValue(m_app, PREF_PARAM_NEXT_SCREEN);
-
-                    var replicator = GetReplicator();
-                    if ((replicator != null) && ReplicateOnLogon)
-                    {
-                        // A true result means the replicator has taken over the entry page, so
-                        // this method stops here.
-                        if (await replicator.RefreshEntryPageAsync()) return;
-                    }
-
-                    // When downloads prefer Wi-Fi and none is available, the Wi-Fi page is shown
-                    // instead of the home screen.
-                    if ((m_app.PreferWifiForDownload) && !m_app.HasWifiConnection)
-                    {
-                        m_stkPage.GotoWifiPage();
-                        await HideProgress();
-                        return;
-                    }
-
-                    await m_app.LoadHomeScreenAsync(null);
-                    if (ParserLib.CParserUtils.HasVariableValue((m_app), PREF_PARAM_NEXT_SCREEN))
-                    {
-                        var nodeName = ParserLib.CParserUtils.GetVariableValue(m_app, PREF_PARAM_NEXT_SCREEN).ToString();
-                        SafeExecuteNode(m_app, nodeName);
-                    }
-                    else
-                    {
-                        m_stkPage.GoToEntryScreen();
-                    }
-
-                    // The logon sync runs only online, and only with a replicator that is not
-                    // already running.
-                    if (!m_app.HasConnection) return;
-
-                    if (replicator == null) return;
-
-                    if (replicator.IsRunning) return;
-
-                    replicator.HasConnection = true;
-                    replicator.PingResult = PingResponseResult.Ok;
-                    replicator.LogWrite = (m) =>
-                    {
-                        LogWrite(LoggingLevel.Verbose, m);
-                    };
-
-                    try
-                    {
-                        await ShowProgress(LOCALIZE("##DALVIDEX_UI_LOCALIZE_SYNC_MESSAGE##"));
-                        replicator.OnProgress = ShowSyncProgress;
-                        await replicator.ReplicateOnLogon();
-                        if (!m_app.IsExitPending())
-                        {
-                            // The entry screen is reopened after the sync only when no exit is
-                            // pending and entrypage has an afteredit attribute.
-                            var node = m_app.GetAppNode("entrypage");
-                            var afteredit = node.getAttrValue(PROP_ATTR_AFTEREDIT);
-                            if (!IsEmptyString(afteredit))
-                            {
-                                m_stkPage.GoToEntryScreen();
-                            }
-                        }
-                        await HideProgress();
-                    }
-                    catch (Exception ex)
-                    {
-                        // Sync failures only hide the progress, and the screen already shown
-                        // stays.
-                        await HideProgress();
-                    }
-                    return;
-                }
-                else
-                {
-                    if (OnLogon.Equals("exit", StringComparison.CurrentCultureIgnoreCase))
-                    {
-                        OnClickedLogonCancel(null);
-                        return;
-                    }
-                    if (!ParserLib.CParserUtils.HasVariableValue(m_app, PREF_PARAM_NEXT_SCREEN))
-                        SafeExecuteNode(m_app, OnLogon);
-                }
-            }
-            catch (Exception ex)
-            {
-                LaunchMessageBox1(ex);
-            }
-            return;
+            UserLogon(page, UserName, Password);
         }
 
         /// <summary>
@@ -493,22 +315,11 @@ namespace Dalvidex.Ui.Common
         }
 
         /// <summary>
-        /// Maintenance is stopped before the frame leaves for the wizard, blocking until its loop
-        /// ends.
+        /// The app wizard: the standard menu that appwizard.xml defines.
         /// </summary>
-        public async void ShowAppwizard()
+        public void ShowAppwizard()
         {
-            var frame = Window.Current.Content as Frame;
-            StopMaintenanceProcess();
-            try
-            {
-                
-                frame.Navigate(typeof(CAppWizardHomePage), this);
-            }
-            catch (Exception ex)
-            {
-                LogWrite(LoggingLevel.Error, LOCALIZE("##DALVIDEX_UI_LOCALIZE_ERRORMSG_FAILTOAPPWIZ##"), ex.Message);
-            }
+            ShowStandardMenu();
         }
 
         protected void OnStandardMenuAppbarButton(string ButtonName)
@@ -964,7 +775,7 @@ namespace Dalvidex.Ui.Common
             var errorcode = 0;
             // Setting EditObject runs the pre-edit commands. A CDalvidexFailException is recorded
             // and reported after the try. Any other exception is reported on the UI thread with
-            // the app's and the page's last errors; the page's code is -1 when it has none.
+            // the app's last error.
             try
             {
                 //
@@ -984,10 +795,7 @@ namespace Dalvidex.Ui.Common
                     Task.Run(async () => {
                         await m_dispatcher.RunAsync(CoreDispatcherPriority.Low, () =>
                         {
-                            ProcessExecutionResults(null, m_app.LastError.Code, m_app.LastError.Message,
-                                page.LastError != null ? page.LastError.Code : -1,
-                                (page.LastError != null) ? page.LastError.Message : null,
-                                page);
+                            ProcessExecutionResults(null, m_app.Error.Number, m_app.Error.Description, page);
                         });
                     }).Wait();
                 } catch (Exception ex)

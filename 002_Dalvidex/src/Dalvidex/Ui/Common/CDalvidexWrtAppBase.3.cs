@@ -560,7 +560,7 @@ namespace Dalvidex.Ui.Common
                     ApplicationDataContainer m_appData = Windows.Storage.ApplicationData.Current.LocalSettings;
                     m_appData.Values[m_strLicense + ".LastUser"] = userid;
                     
-                    SafeExecuteNode(data, "login-ok");
+                    ExecuteThreadedNode(data, "login-ok");
                     // The login screen is popped before the entry point is shown, so the entry
                     // point sits where the login page was.
                     PopScreen();
@@ -568,7 +568,7 @@ namespace Dalvidex.Ui.Common
                 }
                 else
                 {
-                    SafeExecuteNode(data, "login-fail");
+                    ExecuteThreadedNode(data, "login-fail");
                     // After the "login-fail" node runs, the error is cleared so it does not show
                     // up in later results.
                     m_app.ClearError();

@@ -61,7 +61,7 @@ namespace Dalvidex.Ui.Common
           else if (m_dScreenRatio > 1.55 && m_dScreenRatio <= 1.9)
             sOrientation += ":16x9";
 
-          m_app.SetVisualConditions(sOrientation);
+          m_app.SetVisualConditions(sOrientation, false);
 
           if (m_stkPage != null)
           {
@@ -272,7 +272,7 @@ namespace Dalvidex.Ui.Common
                     await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                        {
                          CDalvidexEditPage parentPage = CurrentPage as CDalvidexEditPage;
-                         CDalvidexEditPage editPage = CreateEditPage(Collection, obj, false);
+                         CDalvidexEditPage editPage = CreateEditPage(coll, obj, false);
                          if (editPage == null) return;
 
                          // The edit mask is read from the collection passed in, not from the

@@ -248,18 +248,23 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        public async void ItemPicked(int nCancel)
+        /// <summary>
+        /// A list or drop list picked a value (Pick, null to clear) for the edit page: a pick
+        /// made on a list page closes that page first.
+        /// </summary>
+        public async void ItemPicked(CDalvidexLinkResolverItem LinkResolver)
         {
             int nCode = Utils.DALVIDEX_ERROR_NONE;
             string strCode = string.Empty;
-            // The page is captured before PopupScreen removes the top screen.
             var current = CurrentPage;
-            PopupScreen(null);
-            if (m_PickLinkResolver != null)
+            if (LinkResolver != null)
             {
-                if (nCancel == Utils.ITEMPICKED_PICK)
+                if (LinkResolver.ClosePage)
                 {
-                    CDalvidexLinkResolverItem LinkResolver = m_PickLinkResolver;
+                    PopScreen();
+                    current = CurrentPage;
+                }
+                {
                     object val = null;
                     if (LinkResolver.Pick != null) val = LinkResolver.Pick[LinkResolver.MapField];
                     try
@@ -269,7 +274,7 @@ namespace Dalvidex.Ui.Common
                             evp.EditObject[LinkResolver.LinkedTo] = val;
                             if (evp.EditObject != null)
                             {
-                                string update = evp.EditObject.fieldPropertyValue(LinkResolver.SourceField, attrName: "updates");
+                                string update = evp.EditObject.fieldPropertyValue(LinkResolver.SourceField, "updates");
                                 if (!string.IsNullOrEmpty(update))
                                 {
                                     // The refresh must run on the UI thread. From another thread
@@ -306,10 +311,10 @@ namespace Dalvidex.Ui.Common
                     }
                 }
             }
-            else if (nCancel == Utils.ITEMPICKED_PICK && current is CDalvidexListViewPage)
+            else if (current is CDalvidexListViewPageBase)
             {
-                // Without a pending link resolver, a pick on a list page simply goes back.
-                _ = ((CDalvidexListViewPage)current).GoBack();
+                // Without a link resolver, a pick on a list page simply goes back.
+                PopScreen();
             }
         }
     }

@@ -43,7 +43,7 @@ namespace Dalvidex.Ui.Common
                 {
                     // The method runs on the thread pool so the UI thread can keep showing the
                     // wait UI. Its name comes from the edit object's "methodname" field.
-                    strCode = ExecuteMethodForObject(null, LinkResolver.LinkedTo, evp.EditObject, evp.EditObject["methodname"]);
+                    ExecuteMethodForObject(null, LinkResolver.LinkedTo, evp.EditObject, CStringUtils.SafeToString(evp.EditObject["methodname"]));
                 });
 
                 ProcessExecutionResults(null, nCode, strCode);
@@ -118,40 +118,5 @@ namespace Dalvidex.Ui.Common
         }
         #endregion
 
-        #region processing
-        /// <summary>
-        /// Starts the Dalvidex-UWP application
-        /// </summary>
-        public async Task RunAppAsync()
-        {
-            //start the application
-            try
-            {
-                Frame UiScriptsFrame = Window.Current.Content as Frame;
-
-                page_factory = new CDalvidexUiElementsFactory(true, onPageLoaded: page_factory.OnDalvidexUiElementLoaded);
-                dv_factory = new CDalvidexUiElementsFactory(false, onPageLoaded: dv_factory.OnDalvidexUiElementLoaded);
-                page_data_source = CDalvidexItemContainer.CreateInstance(null, new CDalvidexDataObject(), null, null, dv_factory);
-
-                await ShowWaitUi();
-                // Start-up from Data runs off the UI thread while the wait UI is shown.
-                m_app = await Task.Run(() => CDalvidexApplication.StartDalvidexApplicationFromData(this, Data));
-                while (NodesRunning > 0 && m_app.ScriptsRunning > 0)
-                    CDalvidexThreadingUtils.SpinAndWait(1);
-                await HideWaitUi();
-
-                // A non-null application means start-up succeeded. A null one falls through to the
-                // fatal report.
-                if (null != m_app) return;
-
-                Run(async () => { await ErrorReport(null, "+++Fatal! Couldn't start application! Contact app author!"); });
-            }
-            catch (Exception e)
-            {
-                var app = m_app;
-                Run(() => { app.DoMessageBox(e.Message, app.Name, 0L); app.TerminateApp(); });
-            }
-        }
-        #endregion
     }
 }

@@ -99,6 +99,7 @@ namespace Dalvidex.Ui.Common
 		protected CDalvidexSystemInfo m_sysInfo;
 		protected CoreCursor m_cursor;
 		protected CDalvidexImageUrlTrader m_imageCache;
+		protected string m_strLastUser;
 
 		public abstract Task CaptureCanvasImage(Canvas Image, Brush DrawColor, CDalvidexDataObject Host, string PropName);
 		public abstract Task<StorageFile> CapturePhotoUsingDeviceCameraAsync();
@@ -657,6 +658,14 @@ namespace Dalvidex.Ui.Common
 		}
 
 		#region IDalvidexFileUtils
+
+		/// <summary>
+		/// A plain file name with an extension ("logo.png"), as the file searches need.
+		/// </summary>
+		protected bool IsValidFileName(string FileName)
+		{
+			return !CStringUtils.IsEmptyString(FileName) && FileName.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && FileName.LastIndexOf('.') > 0;
+		}
 
 		public string AppRootPath
 		{
