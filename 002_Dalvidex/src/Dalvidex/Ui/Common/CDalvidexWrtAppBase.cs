@@ -1096,6 +1096,78 @@ namespace Dalvidex.Ui.Common
 		}
 
 		/// <summary>
+		/// Runs the node on the calling thread and waits for it, as ExecuteNodeForObject does.
+		/// </summary>
+		public bool ExecuteNodeForObjectSync(CDalvidexDataObject Host, string NodeName, object[] Arguments = null, Page SenderPage = null)
+		{
+			return ExecuteNodeForObject(Host, NodeName, Arguments, SenderPage);
+		}
+
+		/// <summary>
+		/// A script's delayed action: the node runs on the object it was scheduled for.
+		/// </summary>
+		public void ExecuteActionAfterDelay(CDalvidexDataObject Host, string NodeName)
+		{
+			ExecuteNodeForObject(Host, NodeName);
+		}
+
+		/// <summary>
+		/// Keeps a temporary file (a camera capture) among the app's files, under a new unique
+		/// name; returns that name.
+		/// </summary>
+		public async Task<string> SaveTempFile(StorageFile File)
+		{
+			StorageFolder files = await StorageFolder.GetFolderFromPathAsync(m_strFilesPath);
+			StorageFile saved = await File.CopyAsync(files, File.Name, NameCollisionOption.GenerateUniqueName);
+			return saved.Name;
+		}
+
+		/// <summary>
+		/// A message box defined as a data object: its edit page inside a dialog.
+		/// </summary>
+		protected ContentDialog CreateMessageBoxColl(CDalvidexDataObject MessageObject)
+		{
+			PriraDex.Dalvidex.Ui.Common.CDalvidexContentDialog dialog = new PriraDex.Dalvidex.Ui.Common.CDalvidexContentDialog();
+			CDalvidexEditPage page = CreateEditPage(MessageObject.OwnerCollection, MessageObject, false);
+			if (page != null)
+			{
+				page.CreateControls(null, null);
+				dialog.Content = page;
+			}
+			return dialog;
+		}
+
+		/// <summary>
+		/// Shows the message object's dialog; Result gets the button that closed it (primary OK,
+		/// secondary Cancel).
+		/// </summary>
+		public async void ShowMessageDialog(CDalvidexDataObject MessageObject, Action<MessageResult> Result)
+		{
+			ContentDialog dialog = CreateMessageBoxColl(MessageObject);
+			messageBoxResult = dialog;
+			ContentDialogResult pressed = ContentDialogResult.None;
+			try
+			{
+				pressed = await dialog.ShowAsync();
+			}
+			finally
+			{
+				messageBoxResult = null;
+				MessageResultType button = pressed == ContentDialogResult.Primary ? MessageResultType.OK
+					: pressed == ContentDialogResult.Secondary ? MessageResultType.Cancel : MessageResultType.None;
+				Result?.Invoke(new MessageResult(button));
+			}
+		}
+
+		/// <summary>
+		/// Closes the message dialog that is showing, if any.
+		/// </summary>
+		public void CloseDialog()
+		{
+			messageBoxResult?.Hide();
+		}
+
+		/// <summary>
 		/// The logon page when ClassName names it; otherwise a page class of this library built
 		/// for this app.
 		/// </summary>
