@@ -776,17 +776,18 @@ namespace Dalvidex.Ui.Common
 
             // Marking the page as entry point makes ##EXIT## and ##HOME## close the application
             // instead of going back.
-            CDalvidexEditViewPageBase qpage = CreateListViewPage(null, EntryPoint, 1);
+            CDalvidexEditPage qpage = CreateListViewPage(null, EntryPoint, 1);
 
-            qpage.IsEntryPoint = true;
+            if (qpage is IDalvidexEditViewPage evp)
+                evp.IsEntryPoint = true;
             PushScreen(qpage);
             if (m_dispatcher.HasThreadAccess)
-                qpage.CreateControls();
+                qpage.CreateControls(null, null);
             else
             {
                 await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
                 {
-                    qpage.CreateControls();
+                    qpage.CreateControls(null, null);
                 });
             }
 
@@ -921,67 +922,6 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        public async void PickLinkedElement(String FieldName, String SearchHint)
-        {
-            if (CStringUtils.IsEmptyString(FieldName)) return;
-            if (!(CurrentPage is CDalvidexEditViewPageBase))
-                return;
-            CDalvidexEditViewPageBase page = CurrentPage as CDalvidexEditViewPageBase;
-            CDalvidexUiXamlControl control = page.CurrentPage.GetControl(FieldName);
-            if (control == null)
-                return;
-
-            CDalvidexLinkResolver resolver = control.LinkResolver;
-            if (resolver == null) return;
-
-            // The SQL-style hint is built from the first link item only. Later items are resolved
-            // with the raw SearchHint.
-            String strSearchHint = BuildSearchHint(resolver.Items.LinkItemsCollection.FirstOrDefault(), SearchHint);
-
-            CDalvidexDataObject page0Data = page.EditObject;
-            CDalvidexDataObject linkedData = resolver.Resolve(m_app.Variables, page0Data, CDalvidexLinkResolverItem.SearchMode.SearchModeLinkedSource, strSearchHint);
-
-            String strValue = CStringUtils.SafeToString(linkedData.GetFieldDataForEdit(FieldName));
-
-            List<CDalvidexDataObject> results = new List<CDalvidexDataObject>();
-            if (!CStringUtils.IsEmptyString(strValue))
-            {
-                CDalvidexDataCollection dresults = resolver.Resolve(m_app.Variables, linkedData, CDalvidexLinkResolverItem.SearchMode.SearchModeLinkedSource, strValue).ExecuteQuery();
-                foreach (CDalvidexDataObject k in dresults)
-                {
-                    results.Add(k);
-                }
-            }
-
-            // Column order matches the results: the LinkedTo field first, then each item's linked
-            // field.
-            List<String> columns = new List<String>();
-
-            String strText = CStringUtils.SafeToString(linkedData.GetFieldDataForEdit(resolver.LinkedTo));
-            columns.Add(resolver.LinkedTo);
-
-            foreach (CDalvidexLinkResolverItem item in resolver.Items.LinkItemsCollection)
-            {
-                CDalvidexDataCollection collResults = item.Resolve(m_app.Variables, linkedData, CDalvidexLinkResolverItem.SearchMode.SearchModeLinkedSource, SearchHint);
-
-                foreach (CDalvidexDataObject ro in collResults.ExecuteQuery())
-                {
-                    results.Add(ro);
-                }
-                columns.Add(item.LinkedField);
-            }
-
-            CDalvidexDataObject chosen = await CDalvidexTable.GetTableChoseAsync(results, columns, strText, m_app);
-
-            if (chosen != null)
-            {
-                // The chosen record is imported into the page's edit object before rebinding, so
-                // the control shows the new value and its onchange runs.
-                page0Data.Import(".", chosen);
-                control.BindToSource(true);
-                await control.OnChanged();
-            }
-        }
         private String BuildSearchHint(CDalvidexLinkResolverItem Item, String SearchHint)
         {
             StringBuilder sb = new StringBuilder();
@@ -1166,33 +1106,6 @@ namespace Dalvidex.Ui.Common
             if (!(CurrentPage is IDalvidexEditViewPage)) return;
             IDalvidexEditViewPage current = CurrentPage as IDalvidexEditViewPage;
             current.ShowGroup(GroupId, AnimationIn, TimeIn, AnimationOut, TimeOut, m_canvas, m_flyout);
-        }
-
-        public async void OnContentsCommandClick(String CommandName, IDalvidexContentControl Contents)
-        {
-            if (Contents == null) return;
-            if ((CurrentPage == null) || !(CurrentPage is IDalvidexEditViewPage)) return;
-            CDalvidexDataObject data = Contents.Host;
-            if (data == null) return;
-
-            IDalvidexEditViewPage page = CurrentPage as IDalvidexEditViewPage;
-
-            switch (CommandName)
-            {
-                // Save-as and delete map to commands at index 0 and 1 of the image preview page's
-                // command list. Other page types ignore them.
-                case CDalvidexGenericMediaPropertiesDialog.DETAIL_SAVEAS:
-                    CDalvidexImagePreviewPage pppage = (page as CDalvidexImagePreviewPage);
-                    if (pppage != null)
-                        pppage.OnCommandListClick(data, await pppage.GroupCommands.GetItemAtIndex(0) as CDalvidexUiCommandListItem);
-                    break;
-                case CDalvidexGenericMediaPropertiesDialog.DETAIL_DELETE:
-                    CDalvidexImagePreviewPage pppage2 = (page as CDalvidexImagePreviewPage);
-                    if (pppage2 != null)
-                        pppage2.OnCommandListClick(data, await pppage2.GroupCommands.GetItemAtIndex(1) as CDalvidexUiCommandListItem);
-                    break;
-            }
-
         }
 
         public void ExecuteNodeForCollection(CDalvidexDataCollection Collection, String ActionName, Object[] Arguments)

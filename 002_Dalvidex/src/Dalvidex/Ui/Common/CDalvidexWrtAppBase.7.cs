@@ -48,7 +48,7 @@ namespace Dalvidex.Ui.Common
         /// collection and a map field. The collection, map field, filter and sort are all read from
         /// the linked-to field, not from FieldName.
         /// </summary>
-        private async void PickLinkElement(string FieldName, string SearchHint)
+        public async void PickLinkedElement(string FieldName, string SearchHint)
         {
             try
             {
@@ -188,7 +188,7 @@ namespace Dalvidex.Ui.Common
             PushScreen(LogonPg);
             return true;
         }
-        private async void OnCustomMenuCommandPressed(string CommandName, IDalvidexContentControl Contents)
+        public async void OnContentsCommandClick(string CommandName, IDalvidexContentControl Contents)
         {
             switch (CommandName)
             {
