@@ -6,8 +6,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Esprima;
-using Esprima.Ast;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using ParserLib;
@@ -16,6 +14,7 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using Dalvidex.Interfaces;
 using Dalvidex.Xml;
+using Dalvidex.Runtime.Scripting;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using CStringUtils = Dalvidex.DalvidexUtils.CStringUtils;
@@ -83,8 +82,7 @@ namespace Dalvidex.Runtime.Core
           CDalvidexIncludeFileInfo scriptLines = new CDalvidexIncludeFileInfo
           { Language = DalvidexLanguageType.Javascript, Filename = @"@dalvidex.javascript.globals" };
 
-          JavaScriptParser parser = new JavaScriptParser("function createObject(pid){ return vb.createObject (pid); }");
-          Esprima.Ast.Program program = parser.ParseProgram(false);
+          Acornima.Ast.Program program = CDalvidexScriptingContext.ParseProgram("function createObject(pid){ return vb.createObject (pid); }");
           scriptLines.JsScript = program;
 
           Dictionary<string, CDalvidexIncludeFileInfo> current;
@@ -181,6 +179,18 @@ namespace Dalvidex.Runtime.Core
       m_lstReadFiles.Add(Filename);
 
       return true;
+    }
+
+    /// <summary>
+    /// Reads an include file of the app folder in the given encoding ("UTF8" meaning UTF-8) and
+    /// loads it in the given language; a file that cannot be opened throws.
+    /// </summary>
+    public async Task<CDalvidexIncludeFileInfo> LoadIncludeFile(string Filename, string Language, string Encoding)
+    {
+      StorageFile theFile = await StorageFile.GetFileFromPathAsync(GetAbsolutePath(Filename, true));
+      using (Stream theStream = await theFile.OpenStreamForReadAsync())
+      using (StreamReader sourceReader = new StreamReader(theStream, System.Text.Encoding.GetEncoding(Encoding.ToUpper() == "UTF8" ? "UTF-8" : Encoding)))
+        return await LoadIncludeFile(Filename, sourceReader, Language, Encoding);
     }
 
     public async Task<CDalvidexIncludeFileInfo> LoadIncludeFile(string Filename,
@@ -292,8 +302,7 @@ namespace Dalvidex.Runtime.Core
       {
         includeLine.Language = DalvidexLanguageType.Javascript;
 
-        JavaScriptParser parser = new JavaScriptParser(new string(theBuffer));
-        Esprima.Ast.Program program = parser.ParseProgram(false);
+        Acornima.Ast.Program program = CDalvidexScriptingContext.ParseProgram(new string(theBuffer), Filename);
 
         if (!ExecuteIncludedFile(Filename, program, null))
           throw new CDalvidexGenericException(-13555, "DalvidexApplication::LoadIncludeFile failed. Error running included file:" + Filename);

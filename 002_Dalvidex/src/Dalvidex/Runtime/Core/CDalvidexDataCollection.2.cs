@@ -7,13 +7,11 @@ using System.Threading.Tasks;
 
 using Dalvidex.Xml;
 
-using static Dalvidex.Db.CDalvidexDb;
 
 using Dalvidex.SqlManage;
 using Dalvidex.DalvidexUtils;
 using ParserLib;
 
-using Esprima.Ast;
 
 namespace Dalvidex.Runtime.Core
 {
@@ -423,7 +421,7 @@ namespace Dalvidex.Runtime.Core
                     // first one that fails makes Load return false and skips the rest.
                     foreach (XmlNode include in lstInclude)
                     {
-                        Task<bool> task = Task.Run(async () => await m_owner.CollectInclude(this, include));
+                        Task<bool> task = Task.Run(async () => await m_owner.LoadIncludeFile(include));
                         CDalvidexThreadingUtils.WaitForTask(task, -1);
                         if (!task.Result) return false;
                     }
