@@ -113,7 +113,7 @@ namespace Dalvidex.Ui.Common
         /// Called when all scripts are completed
         /// </summary>
         /// <param name="StillRunning">Number of scripts still running</param>
-        public async void ScriptCompleted(int StillRunning)
+        public async void ScriptCompleted(int StillRunning = 0)
         {
             // Refreshing starts only when the reported count, the app's script count and the
             // running node count are all zero.
