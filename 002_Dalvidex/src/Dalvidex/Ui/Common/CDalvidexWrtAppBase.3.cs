@@ -53,100 +53,12 @@ namespace Dalvidex.Ui.Common
             sign.CreateControls(null, null);
             PushScreen(sign);
         }
-        public async void SignatureWindowDismissed(String Command, CDalvidexUiXamlControl Control)
+        public void SignatureWindowDismissed(String Command, CDalvidexUiXamlControl Control)
         {
-            // "##OK##" stores the captured signature. The sign page's own "##ACCEPT##" and
-            // "##CANCEL##" go to SetCaptureSignature. Any other command clears it.
+            // The sign page's "##ACCEPT##" keeps the captured signature and "##CANCEL##" clears
+            // it; the sign page closes either way.
             if ((Control == null) || (Command == null)) return;
-            if (Command.Equals("##ACCEPT##") || Command.Equals("##CANCEL##"))
-            {
-                SetCaptureSignature(Command, Control);
-                return;
-            }
-            if (Command.Equals("##OK##"))
-            {
-                FileInfo fi = new FileInfo(AppSignature.SignatureFile);
-                if (fi.Exists)
-                {
-                    CDalvidexImageContent icon = await Control.GetContentForEdit(this) as CDalvidexImageContent;
-                    if (icon == null) return;
-                    StorageFolder Folder = Control.OwnerApplication.GetStorageFolder(false);
-                    if (Folder == null) return;
-                    StorageFile sf = await StorageFile.GetFileFromPathAsync(fi.FullName);
-                    if (sf == null) return;
-
-                    byte[] arr = await FileIO.ReadBufferAsync(sf);
-
-                    // Both orientations run the filter twice, with different parameters for
-                    // landscape and for all other values.
-                    if (Control.Orientation == "landscape")
-                    {
-                        byte[] arrF1 = PowersetFilter.PowersetFilterImpl(arr, 0.1183f, 0.3255f, 0.4512f);
-                        arr = PowersetFilter.PowersetFilterImpl(arrF1, 0.7843f, 0.3255f, 0.43367f);
-                    }
-                    else
-                    {
-                        byte[] arrF1 = PowersetFilter.PowersetFilterImpl(arr, 0.01414f, 0.3255f, 0.10361f);
-                        arr = PowersetFilter.PowersetFilterImpl(arrF1, 0.6462f, 0.3255f, 0.10361f);
-                    }
-
-                    CDalvidexDataObject data = await icon.AsObject(CDalvidexApplication.FIELD_ATTR_CLOUD_VARIABLE);
-                    // A random GUID name, plus GenerateUniqueName, keeps each signature in its own
-                    // file. Backslashes become '/' before the path is imported.
-                    String filename = Guid.NewGuid().ToString() + ".bmp";
-                    StorageFile sf2 = await Folder.CreateFileAsync(filename, CreationCollisionOption.GenerateUniqueName);
-                    await FileIO.WriteBytesAsync(sf2, arr);
-
-                    data.Import("filename", sf2.Path.Replace('\\', '/'));
-                    // Rebinding here makes the field value read below reflect the new file.
-                    Control.BindToSource(true);
-
-                    data = Control.Host;
-                    String temp = data.GetFieldValueAsString(Control.PropName);
-                    if (String.IsNullOrEmpty(temp)) return;
-
-                    String mtype = CStringUtils.CreateGuidString();
-                    if (String.IsNullOrEmpty(mtype)) return;
-
-
-                    // A files record keyed by this value is created only when none exists, so
-                    // repeated signatures do not duplicate it.
-                    CDalvidexDataCollection files = App.DalvidexAppData.Find(CDalvidexAppData.DD_COLL_FILES, "mediaType").FirstOrDefault((a) =>
-                    {
-                        return a.GetFieldValueAsString("mediaType").Equals(temp);
-                    });
-
-                    if (files == null)
-                    {
-                        files = App.DalvidexAppData.Create(CDalvidexAppData.DD_COLL_FILES);
-                        CDalvidexDataObject objFile = files.Create("");
-                        objFile.Import("fullpath", temp);
-                        objFile.Import("name", temp);
-                        objFile.ReplaceAttribute(CStringUtils.QuickEncode("type"), CStringUtils.QuickEncode(Control.ContentType));
-                        objFile.ReplaceAttribute(CStringUtils.QuickEncode("filename"), CStringUtils.QuickEncode(temp));
-
-                        objFile.Save();
-                    }
-
-                    CDalvidexDataObject obj = App.DalvidexAppData.Create(CDalvidexAppData.DD_COLL_MEDIAOBJECT);
-                    obj.Import("filename", temp);
-                    // Each media object gets a fresh GUID string as media type.
-                    obj.Import("mediatype", mtype);
-                    obj.Save();
-
-                    Control.BindToSource(true);
-
-                    await Control.OnChanged();
-                    
-                }
-            }
-            else
-            {
-                AppSignature.Clear();
-            }
-            // The early returns in the OK branch return before this line, so the sign page is not
-            // popped on those paths.
-            PopScreen();
+            SetCaptureSignature(Command, Control);
         }
         
         /// <summary>
