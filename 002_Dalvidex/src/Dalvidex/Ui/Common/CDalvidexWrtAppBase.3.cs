@@ -53,100 +53,12 @@ namespace Dalvidex.Ui.Common
             sign.CreateControls(null, null);
             PushScreen(sign);
         }
-        public async void SignatureWindowDismissed(String Command, CDalvidexUiXamlControl Control)
+        public void SignatureWindowDismissed(String Command, CDalvidexUiXamlControl Control)
         {
-            // "##OK##" stores the captured signature. The sign page's own "##ACCEPT##" and
-            // "##CANCEL##" go to SetCaptureSignature. Any other command clears it.
+            // The sign page's "##ACCEPT##" keeps the captured signature and "##CANCEL##" clears
+            // it; the sign page closes either way.
             if ((Control == null) || (Command == null)) return;
-            if (Command.Equals("##ACCEPT##") || Command.Equals("##CANCEL##"))
-            {
-                SetCaptureSignature(Command, Control);
-                return;
-            }
-            if (Command.Equals("##OK##"))
-            {
-                FileInfo fi = new FileInfo(AppSignature.SignatureFile);
-                if (fi.Exists)
-                {
-                    CDalvidexImageContent icon = await Control.GetContentForEdit(this) as CDalvidexImageContent;
-                    if (icon == null) return;
-                    StorageFolder Folder = Control.OwnerApplication.GetStorageFolder(false);
-                    if (Folder == null) return;
-                    StorageFile sf = await StorageFile.GetFileFromPathAsync(fi.FullName);
-                    if (sf == null) return;
-
-                    byte[] arr = await FileIO.ReadBufferAsync(sf);
-
-                    // Both orientations run the filter twice, with different parameters for
-                    // landscape and for all other values.
-                    if (Control.Orientation == "landscape")
-                    {
-                        byte[] arrF1 = PowersetFilter.PowersetFilterImpl(arr, 0.1183f, 0.3255f, 0.4512f);
-                        arr = PowersetFilter.PowersetFilterImpl(arrF1, 0.7843f, 0.3255f, 0.43367f);
-                    }
-                    else
-                    {
-                        byte[] arrF1 = PowersetFilter.PowersetFilterImpl(arr, 0.01414f, 0.3255f, 0.10361f);
-                        arr = PowersetFilter.PowersetFilterImpl(arrF1, 0.6462f, 0.3255f, 0.10361f);
-                    }
-
-                    CDalvidexDataObject data = await icon.AsObject(CDalvidexApplication.FIELD_ATTR_CLOUD_VARIABLE);
-                    // A random GUID name, plus GenerateUniqueName, keeps each signature in its own
-                    // file. Backslashes become '/' before the path is imported.
-                    String filename = Guid.NewGuid().ToString() + ".bmp";
-                    StorageFile sf2 = await Folder.CreateFileAsync(filename, CreationCollisionOption.GenerateUniqueName);
-                    await FileIO.WriteBytesAsync(sf2, arr);
-
-                    data.Import("filename", sf2.Path.Replace('\\', '/'));
-                    // Rebinding here makes the field value read below reflect the new file.
-                    Control.BindToSource(true);
-
-                    data = Control.Host;
-                    String temp = data.GetFieldValueAsString(Control.PropName);
-                    if (String.IsNullOrEmpty(temp)) return;
-
-                    String mtype = CStringUtils.CreateGuidString();
-                    if (String.IsNullOrEmpty(mtype)) return;
-
-
-                    // A files record keyed by this value is created only when none exists, so
-                    // repeated signatures do not duplicate it.
-                    CDalvidexDataCollection files = App.DalvidexAppData.Find(CDalvidexAppData.DD_COLL_FILES, "mediaType").FirstOrDefault((a) =>
-                    {
-                        return a.GetFieldValueAsString("mediaType").Equals(temp);
-                    });
-
-                    if (files == null)
-                    {
-                        files = App.DalvidexAppData.Create(CDalvidexAppData.DD_COLL_FILES);
-                        CDalvidexDataObject objFile = files.Create("");
-                        objFile.Import("fullpath", temp);
-                        objFile.Import("name", temp);
-                        objFile.ReplaceAttribute(CStringUtils.QuickEncode("type"), CStringUtils.QuickEncode(Control.ContentType));
-                        objFile.ReplaceAttribute(CStringUtils.QuickEncode("filename"), CStringUtils.QuickEncode(temp));
-
-                        objFile.Save();
-                    }
-
-                    CDalvidexDataObject obj = App.DalvidexAppData.Create(CDalvidexAppData.DD_COLL_MEDIAOBJECT);
-                    obj.Import("filename", temp);
-                    // Each media object gets a fresh GUID string as media type.
-                    obj.Import("mediatype", mtype);
-                    obj.Save();
-
-                    Control.BindToSource(true);
-
-                    await Control.OnChanged();
-                    
-                }
-            }
-            else
-            {
-                AppSignature.Clear();
-            }
-            // The early returns in the OK branch return before this line, so the sign page is not
-            // popped on those paths.
-            PopScreen();
+            SetCaptureSignature(Command, Control);
         }
         
         /// <summary>
@@ -560,7 +472,7 @@ namespace Dalvidex.Ui.Common
                     ApplicationDataContainer m_appData = Windows.Storage.ApplicationData.Current.LocalSettings;
                     m_appData.Values[m_strLicense + ".LastUser"] = userid;
                     
-                    SafeExecuteNode(data, "login-ok");
+                    ExecuteThreadedNode(data, "login-ok");
                     // The login screen is popped before the entry point is shown, so the entry
                     // point sits where the login page was.
                     PopScreen();
@@ -568,7 +480,7 @@ namespace Dalvidex.Ui.Common
                 }
                 else
                 {
-                    SafeExecuteNode(data, "login-fail");
+                    ExecuteThreadedNode(data, "login-fail");
                     // After the "login-fail" node runs, the error is cleared so it does not show
                     // up in later results.
                     m_app.ClearError();
@@ -776,17 +688,18 @@ namespace Dalvidex.Ui.Common
 
             // Marking the page as entry point makes ##EXIT## and ##HOME## close the application
             // instead of going back.
-            CDalvidexEditViewPageBase qpage = CreateListViewPage(null, EntryPoint, 1);
+            CDalvidexEditPage qpage = CreateListViewPage(null, EntryPoint, 1);
 
-            qpage.IsEntryPoint = true;
+            if (qpage is IDalvidexEditViewPage evp)
+                evp.IsEntryPoint = true;
             PushScreen(qpage);
             if (m_dispatcher.HasThreadAccess)
-                qpage.CreateControls();
+                qpage.CreateControls(null, null);
             else
             {
                 await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
                 {
-                    qpage.CreateControls();
+                    qpage.CreateControls(null, null);
                 });
             }
 
@@ -921,67 +834,6 @@ namespace Dalvidex.Ui.Common
             }
         }
 
-        public async void PickLinkedElement(String FieldName, String SearchHint)
-        {
-            if (CStringUtils.IsEmptyString(FieldName)) return;
-            if (!(CurrentPage is CDalvidexEditViewPageBase))
-                return;
-            CDalvidexEditViewPageBase page = CurrentPage as CDalvidexEditViewPageBase;
-            CDalvidexUiXamlControl control = page.CurrentPage.GetControl(FieldName);
-            if (control == null)
-                return;
-
-            CDalvidexLinkResolver resolver = control.LinkResolver;
-            if (resolver == null) return;
-
-            // The SQL-style hint is built from the first link item only. Later items are resolved
-            // with the raw SearchHint.
-            String strSearchHint = BuildSearchHint(resolver.Items.LinkItemsCollection.FirstOrDefault(), SearchHint);
-
-            CDalvidexDataObject page0Data = page.EditObject;
-            CDalvidexDataObject linkedData = resolver.Resolve(m_app.Variables, page0Data, CDalvidexLinkResolverItem.SearchMode.SearchModeLinkedSource, strSearchHint);
-
-            String strValue = CStringUtils.SafeToString(linkedData.GetFieldDataForEdit(FieldName));
-
-            List<CDalvidexDataObject> results = new List<CDalvidexDataObject>();
-            if (!CStringUtils.IsEmptyString(strValue))
-            {
-                CDalvidexDataCollection dresults = resolver.Resolve(m_app.Variables, linkedData, CDalvidexLinkResolverItem.SearchMode.SearchModeLinkedSource, strValue).ExecuteQuery();
-                foreach (CDalvidexDataObject k in dresults)
-                {
-                    results.Add(k);
-                }
-            }
-
-            // Column order matches the results: the LinkedTo field first, then each item's linked
-            // field.
-            List<String> columns = new List<String>();
-
-            String strText = CStringUtils.SafeToString(linkedData.GetFieldDataForEdit(resolver.LinkedTo));
-            columns.Add(resolver.LinkedTo);
-
-            foreach (CDalvidexLinkResolverItem item in resolver.Items.LinkItemsCollection)
-            {
-                CDalvidexDataCollection collResults = item.Resolve(m_app.Variables, linkedData, CDalvidexLinkResolverItem.SearchMode.SearchModeLinkedSource, SearchHint);
-
-                foreach (CDalvidexDataObject ro in collResults.ExecuteQuery())
-                {
-                    results.Add(ro);
-                }
-                columns.Add(item.LinkedField);
-            }
-
-            CDalvidexDataObject chosen = await CDalvidexTable.GetTableChoseAsync(results, columns, strText, m_app);
-
-            if (chosen != null)
-            {
-                // The chosen record is imported into the page's edit object before rebinding, so
-                // the control shows the new value and its onchange runs.
-                page0Data.Import(".", chosen);
-                control.BindToSource(true);
-                await control.OnChanged();
-            }
-        }
         private String BuildSearchHint(CDalvidexLinkResolverItem Item, String SearchHint)
         {
             StringBuilder sb = new StringBuilder();
@@ -1166,33 +1018,6 @@ namespace Dalvidex.Ui.Common
             if (!(CurrentPage is IDalvidexEditViewPage)) return;
             IDalvidexEditViewPage current = CurrentPage as IDalvidexEditViewPage;
             current.ShowGroup(GroupId, AnimationIn, TimeIn, AnimationOut, TimeOut, m_canvas, m_flyout);
-        }
-
-        public async void OnContentsCommandClick(String CommandName, IDalvidexContentControl Contents)
-        {
-            if (Contents == null) return;
-            if ((CurrentPage == null) || !(CurrentPage is IDalvidexEditViewPage)) return;
-            CDalvidexDataObject data = Contents.Host;
-            if (data == null) return;
-
-            IDalvidexEditViewPage page = CurrentPage as IDalvidexEditViewPage;
-
-            switch (CommandName)
-            {
-                // Save-as and delete map to commands at index 0 and 1 of the image preview page's
-                // command list. Other page types ignore them.
-                case CDalvidexGenericMediaPropertiesDialog.DETAIL_SAVEAS:
-                    CDalvidexImagePreviewPage pppage = (page as CDalvidexImagePreviewPage);
-                    if (pppage != null)
-                        pppage.OnCommandListClick(data, await pppage.GroupCommands.GetItemAtIndex(0) as CDalvidexUiCommandListItem);
-                    break;
-                case CDalvidexGenericMediaPropertiesDialog.DETAIL_DELETE:
-                    CDalvidexImagePreviewPage pppage2 = (page as CDalvidexImagePreviewPage);
-                    if (pppage2 != null)
-                        pppage2.OnCommandListClick(data, await pppage2.GroupCommands.GetItemAtIndex(1) as CDalvidexUiCommandListItem);
-                    break;
-            }
-
         }
 
         public void ExecuteNodeForCollection(CDalvidexDataCollection Collection, String ActionName, Object[] Arguments)
