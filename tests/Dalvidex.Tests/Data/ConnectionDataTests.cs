@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using Dalvidex.Interfaces;
+using Dalvidex.Runtime.Core;
+using Dalvidex.Runtime.Core.Connectors;
+using Dalvidex.SqlManage;
+using WeldaNex;
+using Xunit;
+
+namespace Dalvidex.Tests.Data
+{
+	/// <summary>
+	/// The SQLite and MySQL connection data classes over the drivers, as the application makes them
+	/// from a connection string (the application object itself cannot be built here).
+	/// </summary>
+	public class ConnectionDataTests : IDisposable
+	{
+		private class App : IDalvidexApp
+		{
+			public string AppPath { get; set; }
+			public string ApplicationName { get; set; }
+			public object Company => null;
+			public object Currency => null;
+			public object User => null;
+			public string EntIdColl => null;
+			public string EntIdLevel => null;
+			public string EntIdOwner => null;
+			public string UserIdColl => null;
+			public IDalvidexLocationSource LocationSource { get; set; }
+			public string CompeteFilename(string Filename) => Filename;
+			public object GetDbmsNode(string DbmsName) => null;
+			public string DevelopObjectValue(object Value, string Datemask) => Convert.ToString(Value);
+			public IDalvidexFileUtils FileUtils => null;
+		}
+
+		private readonly string m_strFile = Path.Combine(Path.GetTempPath(), "dalvidex-" + Guid.NewGuid().ToString("N") + ".db");
+		public void Dispose() { Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools(); File.Delete(m_strFile); }
+
+		[Fact]
+		public void SqliteConnectionDataSavesAndReads()
+		{
+			using (var cd = new CDalvidexDbConnectionData(null, new App()))
+			{
+				cd.ConnString = "Data Source=" + m_strFile + ";Top Allowed=false";
+				Assert.Equal(true, cd.ExecuteSqlString("CREATE TABLE clients (ID INTEGER PRIMARY KEY AUTOINCREMENT, ROWID TEXT, NAME TEXT)"));
+				var p = new CSqlParser("ROWID");
+				p.ParseSqlString("INSERT INTO clients (ROWID, NAME) VALUES ('r1', 'Ana')");
+				Assert.NotNull(cd.ExecuteParsedSql(p));
+				Assert.Equal(1, cd.LastAffectedRecords("clients"));
+				Assert.Equal(1, cd.RetrieveNumericKey("clients", "ID", "ROWID", "'r1'"));
+				using (DbDataReader rs = cd.CreateRecordset("SELECT NAME FROM clients"))
+				{
+					Assert.True(rs.Read());
+					Assert.Equal("Ana", rs.GetString(0));
+				}
+				using (DbDataReader rs = cd.CreateRecordset(null, "SELECT NAME FROM clients", 1, false))
+				{
+					Assert.IsType<CDalvidexDisconnectedDataReader>(rs);
+					Assert.True(rs.Read());
+				}
+				Assert.False(cd.IsUniqueRowID(null, "clients", "r1"));
+				Assert.True(cd.IsUniqueRowID(null, "clients", "r2"));
+				Assert.ThrowsAny<Exception>(() => cd.ExecuteSqlString("INSERT INTO nowhere VALUES (1)"));
+			}
+		}
+
+		[Fact]
+		public void MySqlConnectionDataSavesAndReads()
+		{
+			string t = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
+			using (var cd = new CDalvidexMysqlConnectionData(null, new App()))
+			{
+				cd.ConnString = "Provider=MySql.Data.MySqlClient;Server=127.0.0.1;Database=dalvidex_test;Uid=dalvidex;Pwd=dalvidex";
+				cd.ExecuteSqlString("CREATE TABLE " + t + " (ID INT AUTO_INCREMENT PRIMARY KEY, ROWID VARCHAR(40), NAME VARCHAR(40))");
+				try
+				{
+					var p = new CSqlParser("ROWID");
+					p.ParseSqlString("INSERT INTO " + t + " (ROWID, NAME) VALUES ('r1', 'Ana')");
+					Assert.NotNull(cd.ExecuteParsedSql(p));
+					Assert.Equal(1, cd.LastAffectedRecords(t));
+					Assert.Equal(1, cd.RetrieveNumericKey(t, "ID", "ROWID", "'r1'"));
+					// Without the cached insert the key is read back by its (quoted) row id.
+					Assert.Equal(1, cd.RetrieveNumericKey(t, "ID", "ROWID", "'r1'"));
+					using (DbDataReader rs = cd.CreateRecordset("SELECT NAME FROM " + t))
+					{
+						Assert.True(rs.Read());
+						Assert.Equal("Ana", rs.GetString(0));
+					}
+				}
+				finally { cd.ExecuteSqlString("DROP TABLE " + t); }
+			}
+		}
+	}
+}
