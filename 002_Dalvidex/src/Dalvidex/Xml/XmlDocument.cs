@@ -114,6 +114,14 @@ namespace Dalvidex.Xml
             m_root = Node;
         }
 
+        /// <summary>
+        /// The document's text: its root element and everything under it; empty without a root.
+        /// </summary>
+        public string GetXml()
+        {
+            return (m_root != null) ? m_root.GetXml() : string.Empty;
+        }
+
         #endregion Root
 
         #region Selection

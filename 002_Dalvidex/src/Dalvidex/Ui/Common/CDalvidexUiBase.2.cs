@@ -81,8 +81,8 @@ namespace Dalvidex.Ui.Common
                                   {"startwifi", (FunctionName, FunctionParams) => WifiOn()},
                                   {"stopwifi", (FunctionName, FunctionParams) => WifiOff()},
 
-                                  {"startscanner", WrapStartScanner},
-                                  {"signdataobject", WrapSignDataObject},
+                                  {"startscanner", WrapperNotImplemented},
+                                  {"signdataobject", WrapperNotImplemented},
                                   {"openmenu", OpenMenu},
 
                                   //NATIVOS     
@@ -99,10 +99,10 @@ namespace Dalvidex.Ui.Common
                                   {"printline", PrintLine},
                                   {"printcommand", PrintCommand},
                                   {"linefeed", LineFeed},
-                                  {"printbarcode", PrintBarcode},
-                                  {"printbidi", PrintBIDI},
-                                  {"printimage", PrintImage},
-                                  {"printpdf", PrintPDF},
+                                  {"printbarcode", WrapperNotImplemented},
+                                  {"printbidi", WrapperNotImplemented},
+                                  {"printimage", WrapperNotImplemented},
+                                  {"printpdf", WrapperNotImplemented},
                                   {"executeactionafterdelay", WrapExecuteActionAfterDelay},
                                   {"sharedata", WrapShareData},
                                   {"startcamera", WrapStartCamera},
@@ -961,6 +961,69 @@ namespace Dalvidex.Ui.Common
         protected object StartPrint(string FunctionName, object[] FunctionParams)
         {
             return null;
+        }
+
+        /// <summary>
+        /// MakePhoneCall(phone): the app dials the number.
+        /// </summary>
+        protected object CreatePhoneCall(string FunctionName, object[] FunctionParams)
+        {
+            CheckNullParameters(FunctionName, FunctionParams);
+            CheckIncorrectParamCount(FunctionName, FunctionParams, 1);
+            m_uiapp.MakePhoneCall(CStringUtils.SafeToString(FunctionParams[0]));
+            return null;
+        }
+
+        /// <summary>
+        /// The sound volume as the percentage PlaySoundVolumen sets (0 to 100).
+        /// </summary>
+        protected object GetPlaySoundVolumen(string FunctionName, object[] FunctionParams)
+        {
+            if (m_uiapp.SoundManager == null)
+                return 0;
+            return (int)Math.Round(m_uiapp.SoundManager.Volume * 100.0);
+        }
+
+        protected object GetMaxPlaySoundVolumen(string FunctionName, object[] FunctionParams)
+        {
+            return 100;
+        }
+
+        /// <summary>
+        /// Turns the device's Wi-Fi radio on or off; false when the app may not, or the device
+        /// has none.
+        /// </summary>
+        protected bool WifiOn()
+        {
+            return SetWifiState(Windows.Devices.Radios.RadioState.On);
+        }
+
+        protected bool WifiOff()
+        {
+            return SetWifiState(Windows.Devices.Radios.RadioState.Off);
+        }
+
+        private bool SetWifiState(Windows.Devices.Radios.RadioState State)
+        {
+            try
+            {
+                return Task.Run(async () =>
+                {
+                    if (await Windows.Devices.Radios.Radio.RequestAccessAsync() != Windows.Devices.Radios.RadioAccessStatus.Allowed)
+                        return false;
+                    foreach (Windows.Devices.Radios.Radio radio in await Windows.Devices.Radios.Radio.GetRadiosAsync())
+                    {
+                        if (radio.Kind == Windows.Devices.Radios.RadioKind.WiFi)
+                            return await radio.SetStateAsync(State) == Windows.Devices.Radios.RadioAccessStatus.Allowed;
+                    }
+                    return false;
+                }).Result;
+            }
+            catch (Exception ex)
+            {
+                LoggerManager.DebugLog(GetType(), "DalvidexUserInterface::SetWifiState failed: {0}", ex.Message);
+                return false;
+            }
         }
 
         protected object WrapSendMail(string FunctionName, object[] FunctionParams)

@@ -326,7 +326,7 @@ namespace Dalvidex.Ui.Common
                     if ((m_uiapp.CurrentPage) is CDalvidexEditViewPageBase)
                     {
                         CDalvidexEditViewPageBase editpage = (m_uiapp.CurrentPage) as CDalvidexEditViewPageBase;
-                        editpage.HandleEvent(propName, "onclick", new CDalvidexEventArgsBase(m_uiapp.DalvidexApp, m_uiapp.AppDispatcher)
+                        editpage.HandleEvent(propName, "onclick", new CDalvidexEventArgsBase(m_uiapp.DalvidexApp, m_uiapp.AppDispatcher, "e")
                         {
                             ObjItem = m_owner.Owner as CDalvidexDataObject,
                             Target = propName,
