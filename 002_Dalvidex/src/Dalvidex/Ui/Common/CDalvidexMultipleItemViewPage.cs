@@ -75,22 +75,6 @@ namespace Dalvidex.Ui.Common
     {
     }
 
-    /// <summary>
-    /// Deletes the selected record from the collection and its store; false when nothing is
-    /// selected or the delete is refused.
-    /// </summary>
-    public bool RemoveSelectedItems()
-    {
-      string strKey = !Dalvidex.DalvidexUtils.CStringUtils.IsEmptyString(m_strSelectedKey) ? m_strSelectedKey : m_objSelected?.Key;
-      if (m_coll == null || Dalvidex.DalvidexUtils.CStringUtils.IsEmptyString(strKey))
-        return false;
-      if (!m_coll.DeleteItem(strKey))
-        return false;
-      m_objSelected = null;
-      m_strSelectedKey = null;
-      return true;
-    }
-
     public static void ClearTemplateCache()
     {
       lock (m_cacheLocker)
