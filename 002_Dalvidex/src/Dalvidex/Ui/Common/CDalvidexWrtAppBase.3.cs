@@ -6,9 +6,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.Toolkit.Uwp.UI.Controls;
-using NotificationsExtensions.Toasts;
-using Streaming.FFmpeg;
 using Windows.ApplicationModel.Core;
 using Windows.Devices.Geolocation;
 using Windows.ApplicationModel.DataTransfer;
@@ -24,7 +21,6 @@ using Windows.UI.Xaml.Media.Imaging;
 
 using Dalvidex.Interfaces;
 using Dalvidex.Ui.Common.Controls;
-using Dalvidex.Ui.Common.Pages;
 using Dalvidex.Xml;
 using ParserLib;
 using ParserLib.Interfaces;
@@ -38,12 +34,6 @@ namespace Dalvidex.Ui.Common
 {
     public abstract partial class CDalvidexWrtAppBase : IDalvidexLocationSource, IDalvidexAppController, IDalvidexFileUtils, IDalvidexObjectFactory, IScriptCompletionObserver, IDisposable
     {
-        #region Abstract methods
-
-        protected abstract CDalvidexEditPage CreateListViewPage(CDalvidexLinkResolverItem Item);
-        protected abstract CDalvidexEditPage CreateListViewPage();
-        #endregion
-
         #region IDalvidexAppController
         /// <summary>
         /// Only works on an edit view page with a control of that name in its inner page. The sign
@@ -1020,7 +1010,7 @@ namespace Dalvidex.Ui.Common
             String strClassName = LogonColl.CollPropertyValue(Utils.PROP_ATTR_CLASS);
             // Without a class attribute, the built-in logon page class is used.
             if (String.IsNullOrEmpty(strClassName))
-                strClassName = "Dalvidex.Ui.Common.Pages.CDalvidexLogonPage";
+                strClassName = "Dalvidex.Ui.Common.CDalvidexLogonPage";
 
             Page page = CreateUserPage(strClassName, LogonColl);
             // The page is pushed on the UI thread before the remembered user is placed into the
@@ -1059,8 +1049,8 @@ namespace Dalvidex.Ui.Common
                     });
                 }
             }
-            // This method always returns false.
-            return false;
+            // The logon page is showing.
+            return true;
         }
         protected virtual void ShowEntryPoint()
         {
