@@ -330,10 +330,37 @@ namespace Dalvidex.Ui.Common
 
         #region IDispose
 
+        /// <summary>
+        /// Unhooks the media events and lets go of the app.
+        /// </summary>
+        private void Dispose(bool disposing)
+        {
+            if (!disposing)
+                return;
+            mediaelement.CurrentStateChanged -= mediaelement_CurrentStateChanged;
+            if (m_systemControls != null)
+                m_systemControls.ButtonPressed -= StackPage_ButtonPressed;
+            m_systemControls = null;
+            m_uiapp = null;
+        }
+
         public void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// The page lets go of the media transport controls and of its app.
+        /// </summary>
+        private void Dispose(bool disposing)
+        {
+            if (disposing && m_systemControls != null)
+            {
+                m_systemControls.ButtonPressed -= StackPage_ButtonPressed;
+                m_systemControls = null;
+            }
+            m_uiapp = null;
         }
 
         #endregion
