@@ -628,33 +628,35 @@ namespace Dalvidex.Ui.Common
 
         public virtual async void OpenMenu(String CollName, Int32 Mask, Int32 Mode)
         {
-            // The appwizard entry is matched on the encoded collection name. Only the first match
-            // opens. Mask and Mode are not used here.
-            CDalvidexDataCollection std_menus = App.DalvidexAppData.Find(CDalvidexAppData.DD_COLL_APPWIZARD, CDalvidexDataCollection.C_PROP_ATTR_IDS, CStringUtils.QuickEncode(CollName));
-            // Standard menus
-            if (std_menus != null)
-            {
-                if (std_menus.Count > 0)
-                {
-                    // OnStandardMenuItemClick builds pages, so it runs on the UI thread and is
-                    // marshalled there when needed.
-                    if (m_dispatcher.HasThreadAccess)
-                        OnStandardMenuItemClick(std_menus[0].m_ndata);
-                    else
-                    {
-                        await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
-                        {
-                            OnStandardMenuItemClick(std_menus[0].m_ndata);
-                        });
-                    }
-                }
-            }
+            // The app wizard's entry for the collection opens as a tap on it in the standard menu
+            // does. Mask and Mode are not used here.
+            XmlDocument document = await m_app.LoadXmlFile("appwizard.xml", null);
+            XmlNode item = (document == null) ? null : FindMenuItem(document.getRootNode(), CollName);
+            if (item == null) return;
 
-
-
+            if (m_dispatcher.HasThreadAccess)
+                OnStandardMenuItemClick(item);
+            else
+                await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => OnStandardMenuItemClick(item));
         }
 
-        
+        /// <summary>
+        /// The first menu entry, at any depth, whose collection is named CollName.
+        /// </summary>
+        private XmlNode FindMenuItem(XmlNode Parent, String CollName)
+        {
+            if (Parent == null) return null;
+            foreach (XmlNode child in Parent.ChildNodes)
+            {
+                XmlNode collnode = child.SelectSingleNode(Utils.COLL_COLL);
+                if (collnode != null && String.Equals(collnode.getAttrValue(Utils.PROP_ATTR_NAME), CollName, StringComparison.OrdinalIgnoreCase))
+                    return child;
+                XmlNode found = FindMenuItem(child, CollName);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
         /// <summary>
         /// A null Item loads the list from the collection and mask in place of an XML definition.
         /// </summary>
