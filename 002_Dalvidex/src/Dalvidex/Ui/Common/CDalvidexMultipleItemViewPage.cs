@@ -65,6 +65,20 @@ namespace Dalvidex.Ui.Common
       get { return m_objSelected; }
     }
 
+    /// <summary>
+    /// Deletes the selected item from its collection (an unsaved one by position, a saved one by
+    /// key); false when nothing is selected or the delete fails.
+    /// </summary>
+    public bool RemoveSelectedItems()
+    {
+      CDalvidexDataObject item = m_objSelected;
+      if (item == null || item.OwnerCollection == null) return false;
+      CDalvidexDataCollection coll = item.OwnerCollection;
+      bool bDeleted = item.IsNew ? coll.DeleteItem(coll.ObjectIndex(item)) : coll.DeleteItem(item.Key);
+      if (bDeleted) m_objSelected = null;
+      return bDeleted;
+    }
+
     public IBinderContentControl ContentControl
     {
       get { return m_cntControl; }

@@ -20,6 +20,7 @@ using Windows.UI.Xaml.Media.Animation;
 using Windows.UI.Xaml.Media.Imaging;
 
 using Dalvidex.Interfaces;
+using Dalvidex.Runtime.Scripting;
 using Dalvidex.Ui.Common.Controls;
 using Dalvidex.Xml;
 using ParserLib;
@@ -87,7 +88,8 @@ namespace Dalvidex.Ui.Common
                     if (page != null)
                     {
                         ShowWaitUi();
-                        Host.ExecuteNodeMethodByName(page.Variables, null, Method, null);
+                        // "executenode(name)": the object's node of that name runs.
+                        Host.ExecuteNode(Method.Substring(Utils.METHOD_EXECUTENODE.Length).Trim().Trim('(', ')').Trim(), null);
                     }
                 }).ContinueWith((t) =>
                 {
@@ -133,7 +135,7 @@ namespace Dalvidex.Ui.Common
                     if (page != null)
                     {
                         ShowWaitUi();
-                        Host.ExecuteMethodForObject(Method, page.Variables);
+                        Host.ExecuteMethod(Method, PropName);
                     }
                 }).ContinueWith(async (t) =>
                 {
@@ -868,8 +870,7 @@ namespace Dalvidex.Ui.Common
 
             Page page = CreateUserPage(strClassName, LogonColl);
             // The page is pushed on the UI thread before the remembered user is placed into the
-            // variables object at index 0. If that object does not exist, a new one is created and
-            // saved.
+            // logon collection's variables, as LaunchLogon places it.
             await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
             {
                 PushScreen(page);
@@ -878,16 +879,7 @@ namespace Dalvidex.Ui.Common
             ApplicationDataContainer m_appData = Windows.Storage.ApplicationData.Current.LocalSettings;
             object obj = m_appData.Values[m_strLicense + ".LastUser"];
 
-
-            CDalvidexDataObject valuesObj = CDalvidexDataObject.GetObjectFromIndex(m_app, CDalvidexApplication.VARIABLES_COLL, 0);
-            if (valuesObj != null)
-                valuesObj.Variables[CDalvidexApplication.LOGIN_USERNAME] = obj as String;
-            else
-            {
-                valuesObj = LogonColl.CreateChild(null);
-                valuesObj.Variables[CDalvidexApplication.LOGIN_USERNAME] = obj as String;
-                valuesObj.Save();
-            }
+            LogonColl.Variables["##LOGIN_LASTUSER##"] = obj as String;
 
 
             if (page is CDalvidexEditViewPageBase)
@@ -1027,7 +1019,7 @@ namespace Dalvidex.Ui.Common
             Int32 nCode = 0;
             String strCodes = String.Empty;
             Boolean bRefresh = false;
-            CDalvidexDataNode ndaction = null;
+            XmlNode ndaction = null;
 
             // This catch covers only the synchronous part: node lookup, the wait UI and starting
             // the task. Exceptions thrown inside Task.Run do not reach it.
@@ -1043,7 +1035,8 @@ namespace Dalvidex.Ui.Common
 
                 Task.Run(() =>
                 {
-                    Collection.ExecuteNodeMethod(ndaction, Variables, Arguments);
+                    // The node's first action runs with the arguments.
+                    Collection.ExecuteCollAction(ActionName, Arguments);
                 }).ContinueWith(async (t) =>
                 {
                     if (m_app != null)
@@ -1060,30 +1053,9 @@ namespace Dalvidex.Ui.Common
                         nCode = 0;
                     m_app.ClearError();
 
-                    // A pending exit takes priority over the result. OnProgressExit decides
-                    // whether to exit. Either way, no error display or refresh happens afterwards.
-                    if (ExitAppProgress > 0)
-                    {
-                        bool exit = OnProgressExit(2);
-                        if (exit)
-                        {
-                            if (m_dispatcher.HasThreadAccess)
-                                ExitApplication();
-                            else
-                            {
-                                await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
-                                {
-                                    ExitApplication();
-                                });
-                            }
-                        }
-                        return;
-                    }
-
                     String strRefreshProps = null;
-                    // The refresh attribute is present: an empty value turns refresh off. A value
-                    // such as "a,b" copies app variables a and b into the page variables and runs
-                    // their onchange handlers before the full refresh.
+                    // The refresh attribute is present: an empty value turns refresh off, a value
+                    // such as "a,b" turns it on.
                     if ((strRefreshProps = ndaction.getAttrValue(Utils.NODE_ATTR_REFRESH_PROPS)) != null)
                     {
                         if (String.IsNullOrEmpty(strRefreshProps))
@@ -1128,15 +1100,6 @@ namespace Dalvidex.Ui.Common
                         {
                             if (bRefresh)
                             {
-                                if (!String.IsNullOrEmpty(strRefreshProps))
-                                {
-                                    foreach (String fieldName in strRefreshProps.Split(','))
-                                    {
-                                        object value = Variables[fieldName];
-                                        page.Variables[fieldName] = value;
-                                        page.ExecuteOnChangeForField(fieldName, value);
-                                    }
-                                }
                                 if (m_dispatcher.HasThreadAccess)
                                     page.RefreshControlsAsync(null);
                                 else

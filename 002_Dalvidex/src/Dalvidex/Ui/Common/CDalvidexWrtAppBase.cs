@@ -100,6 +100,7 @@ namespace Dalvidex.Ui.Common
 		protected CoreCursor m_cursor;
 		protected CDalvidexImageUrlTrader m_imageCache;
 		protected string m_strLastUser;
+		protected Flyout m_drawer;
 
 		public abstract Task CaptureCanvasImage(Canvas Image, Brush DrawColor, CDalvidexDataObject Host, string PropName);
 		public abstract Task<StorageFile> CapturePhotoUsingDeviceCameraAsync();
@@ -1115,6 +1116,14 @@ namespace Dalvidex.Ui.Common
 		}
 
 		/// <summary>
+		/// An event bound on a page runs its script in the app's runtime, off the UI thread.
+		/// </summary>
+		public Task ExecuteBinding(Dalvidex.Runtime.Scripting.CDalvidexEventBinding Binding, Dalvidex.Runtime.Scripting.CDalvidexEventArgsBase Args)
+		{
+			return Task.Run(() => m_app?.ExecuteBinding(Binding, Args));
+		}
+
+		/// <summary>
 		/// A script's delayed action: the node runs on the object it was scheduled for.
 		/// </summary>
 		public void ExecuteActionAfterDelay(CDalvidexDataObject Host, string NodeName)
@@ -1168,6 +1177,44 @@ namespace Dalvidex.Ui.Common
 					: pressed == ContentDialogResult.Secondary ? MessageResultType.Cancel : MessageResultType.None;
 				Result?.Invoke(new MessageResult(button));
 			}
+		}
+
+		/// <summary>
+		/// Opens a drawer group of the current edit page in a flyout over Canvas (a new one when
+		/// null); Closed runs when the drawer closes.
+		/// </summary>
+		public void ShowGroupDrawer(Canvas Canvas, string GroupId, Action<MessageResult> Closed)
+		{
+			Flyout flyout = new Flyout();
+			Canvas canvas = Canvas ?? new Canvas();
+			flyout.Content = canvas;
+			flyout.Closed += (s, e) =>
+			{
+				if (m_drawer == flyout) m_drawer = null;
+				Closed?.Invoke(new MessageResult(MessageResultType.None));
+			};
+			m_drawer = flyout;
+			ShowGroup(GroupId, canvas, flyout);
+		}
+
+		/// <summary>
+		/// A drawer group opens, or closes when it is open.
+		/// </summary>
+		public void Toggle(string GroupId)
+		{
+			if (m_drawer != null)
+				m_drawer.Hide();
+			else
+				ShowGroupDrawer(null, GroupId, null);
+		}
+
+		/// <summary>
+		/// Opens one of the app's files with the program the system has for it.
+		/// </summary>
+		public async Task<object> OpenFile(string File)
+		{
+			StorageFile file = await StorageFile.GetFileFromPathAsync(GetAbsoluteFilesPath(File));
+			return await Windows.System.Launcher.LaunchFileAsync(file);
 		}
 
 		/// <summary>

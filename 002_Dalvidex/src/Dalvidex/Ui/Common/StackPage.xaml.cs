@@ -350,19 +350,6 @@ namespace Dalvidex.Ui.Common
             GC.SuppressFinalize(this);
         }
 
-        /// <summary>
-        /// The page lets go of the media transport controls and of its app.
-        /// </summary>
-        private void Dispose(bool disposing)
-        {
-            if (disposing && m_systemControls != null)
-            {
-                m_systemControls.ButtonPressed -= StackPage_ButtonPressed;
-                m_systemControls = null;
-            }
-            m_uiapp = null;
-        }
-
         #endregion
     }
 }
