@@ -64,6 +64,8 @@ namespace WeldaNex
 
         public abstract object GetValue(int ordinal);
 
+        public virtual object GetValue(string name) => GetValue(GetOrdinal(name));
+
         public abstract bool IsDBNull(int ordinal);
 
         public abstract bool NextResult();

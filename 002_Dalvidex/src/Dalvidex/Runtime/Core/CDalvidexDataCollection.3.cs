@@ -863,8 +863,6 @@ namespace Dalvidex.Runtime.Core
             return result;
         }
 
-        private double GetSubTotal(string FieldName, int Level) { return GetSubTotal(FieldName, Level, null); }
-
         public string MapField(string FieldName)
         {
             return this.MapField(FieldName, false);
@@ -893,6 +891,21 @@ namespace Dalvidex.Runtime.Core
         {
             // Runs StartBrowse on the calling thread, so the returned task is already complete.
             return StartBrowse();
+        }
+
+        public async Task<bool> MoveNextAsync()
+        {
+            return MoveNext();
+        }
+
+        public async Task<IDalvidexDataHolder> GetCurrentItemAsync()
+        {
+            return CurrentItem;
+        }
+
+        public async Task<CDalvidexDataObject> FindAsync(string Key)
+        {
+            return this[Key];
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
