@@ -378,9 +378,14 @@ namespace Dalvidex.Ui.Common
 			return ini;
 		}
 
+		/// <summary>
+		/// A database already registered keeps running (Initialize runs again whenever the list
+		/// changes); ApplicationInstalled drops one whose files were renewed.
+		/// </summary>
 		protected void RegisterReplicator(string AppKey, CDalvidexIniFileHandler Config, IDalvidexFileUtils FileUtils)
 		{
-			m_replicator.RemoveDatabase(AppKey);
+			if (m_replicator.GetDatabase(AppKey) != null)
+				return;
 			if (m_replicator.AddDatabase(AppKey, Config, FileUtils, false) != null)
 				m_replicator.StartDatabase(AppKey);
 		}
