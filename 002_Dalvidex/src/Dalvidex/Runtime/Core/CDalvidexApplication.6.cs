@@ -922,6 +922,15 @@ namespace Dalvidex.Runtime.Core
             return await File.ReadAllBytesAsync(FileName);
         }
 
+        /// <summary>
+        /// The file at the absolute path FileName, or null when there is none.
+        /// </summary>
+        public async Task<Windows.Storage.StorageFile> GetFile(string FileName)
+        {
+            Windows.Storage.StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(FileName));
+            return await folder.TryGetItemAsync(Path.GetFileName(FileName)) as Windows.Storage.StorageFile;
+        }
+
         public async Task CreateDirIfNotExists(string DirName)
         {
             if (m_fileUtils != null)

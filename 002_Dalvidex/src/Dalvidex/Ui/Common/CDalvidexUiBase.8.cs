@@ -40,16 +40,16 @@ namespace Dalvidex.Ui.Common
                 {
                     evp = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
 
-                    if (evp.EditObject[PropName, ""] is CDalvidexDataObject)
+                    if (evp.EditObject[PropName] is CDalvidexDataObject)
                     {
-                        eo = evp.EditObject[PropName, ""] as CDalvidexDataObject;
+                        eo = evp.EditObject[PropName] as CDalvidexDataObject;
                     }
                 }
 
-                string strName = m_xframe.GenerateRowId() + "." + GetFilenameExtension(f);
+                string strName = m_uiapp.DalvidexApp.GetConnection().GenerateRowId(string.Empty) + "." + GetFilenameExtension(f);
                 // GenerateUniqueName may change the file name, so newFile.Path can differ from
                 // strName.
-                var newFile = await m_xframe.RoamingFolder.CreateFileAsync(@"Objects\" + strName, CreationCollisionOption.GenerateUniqueName);
+                var newFile = await ApplicationData.Current.RoamingFolder.CreateFileAsync(@"Objects\" + strName, CreationCollisionOption.GenerateUniqueName);
 
                 if (destDoc != null)
                 {
@@ -86,20 +86,16 @@ namespace Dalvidex.Ui.Common
                     if (vp != null)
                     {
                         // UI refresh runs through the view's dispatcher. When no view shows the
-                        // object, the mobile object gets the full path instead.
+                        // object, the object itself gets the full path instead.
                         CDispatchHelper.Invoke(vp, () =>
                         {
-                            vp.UpdateDataBindings(false, eo);
+                            vp.CurrentPage?.UpdateDataBindings(false, eo);
                             vp.UpdateLayout();
                         });
                     }
                     else
                     {
-                        var mobj = m_xframe.GetMobileObject(eo.DataProvider, eo.DocumentType);
-                        if (mobj != null)
-                        {
-                            mobj[PropName] = newFile.Path;
-                        }
+                        eo[PropName] = newFile.Path;
                     }
                 }
                 else if(callback != null)
@@ -108,6 +104,14 @@ namespace Dalvidex.Ui.Common
                 }
             }
             );
+        }
+
+        /// <summary>
+        /// The file's extension without its dot ("jpg" for "a.jpg").
+        /// </summary>
+        protected static string GetFilenameExtension(StorageFile f)
+        {
+            return f.FileType.TrimStart('.');
         }
     }
 }
