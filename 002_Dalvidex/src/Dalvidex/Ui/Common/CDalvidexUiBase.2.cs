@@ -690,16 +690,15 @@ namespace Dalvidex.Ui.Common
 
         protected virtual void SaveImageFile(StorageFile f, string PropName)
         {
-            string strName = null;
-            string dest = null;
-
             if (f != null)
             {
                 LoggerManager.DebugLog(GetType(), "DalvidexUserInterface::StartCamera -> Pic: {0}", f.Path);
 
-                // The save is fire-and-forget. strName is assigned on another thread after this
-                // method has returned.
-                Task.Run(async () => { strName = await m_uiapp.SaveTempFile(f); });
+                // The capture becomes the attachment of the record on the edit page (its field gets
+                // the file name), and the page's field shows it. The save is fire-and-forget.
+                CDalvidexEditViewPageBase evp = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
+                CDalvidexDataDocument doc = (evp == null) ? null : new CDalvidexDataDocument(m_uiapp.DalvidexApp, evp.EditObject, PropName);
+                _ = SaveImageToDocument(PropName, doc, f, (evp == null) ? null : new DispatchedHandler(() => evp.RefreshControlsAsync(new List<string> { PropName })));
             }
         }
 
