@@ -391,8 +391,19 @@ namespace Dalvidex.Ui.Common.Controls
 			Refresh();
 		}
 
-		private void OnAttachClick(object sender, RoutedEventArgs e)
+		/// <summary>
+		/// The picked file is copied into the app's files folder and the field takes its name, the
+		/// form OnLinkClick opens.
+		/// </summary>
+		private async void OnAttachClick(object sender, RoutedEventArgs e)
 		{
+			var picker = new Windows.Storage.Pickers.FileOpenPicker();
+			picker.FileTypeFilter.Add("*");
+			StorageFile file = await picker.PickSingleFileAsync();
+			if (file == null)
+				return;
+			await new CDalvidexDataDocument(m_objItem.OwnerApp, m_objItem, m_strPropName).PutObjectAttachmentFromPath(file.Name, file.Path);
+			Refresh();
 		}
 
 		private async void OnLinkClick(object sender, RoutedEventArgs e)
