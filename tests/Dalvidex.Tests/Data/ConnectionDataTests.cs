@@ -41,7 +41,7 @@ namespace Dalvidex.Tests.Data
 		{
 			using (var cd = new CDalvidexDbConnectionData(null, new App()))
 			{
-				cd.ConnString = "Data Source=" + m_strFile + ";Top Allowed=false";
+				cd.ConnString = "Data Source=" + m_strFile + ";Top Allowed=false;Limit Allowed=true";
 				Assert.Equal(true, cd.ExecuteSqlString("CREATE TABLE clients (ID INTEGER PRIMARY KEY AUTOINCREMENT, ROWID TEXT, NAME TEXT)"));
 				var p = new CSqlParser("ROWID");
 				p.ParseSqlString("INSERT INTO clients (ROWID, NAME) VALUES ('r1', 'Ana')");
@@ -57,6 +57,12 @@ namespace Dalvidex.Tests.Data
 				{
 					Assert.IsType<CDalvidexDisconnectedDataReader>(rs);
 					Assert.True(rs.Read());
+				}
+				// A lookup through the collection's derived table, as FindObject sends it.
+				using (DbDataReader rs = cd.CreateRecordset(cd.InsertTop("SELECT * FROM (SELECT ID, NAME FROM clients) rrss WHERE rrss.ID = 1", 1)))
+				{
+					Assert.True(rs.Read());
+					Assert.Equal("Ana", rs.GetString(1));
 				}
 				Assert.False(cd.IsUniqueRowID(null, "clients", "r1"));
 				Assert.True(cd.IsUniqueRowID(null, "clients", "r2"));

@@ -66,6 +66,8 @@ namespace Dalvidex.Tests.Runtime
 			// the user collection makes user objects, which validate credentials
 			Assert.IsType<CDalvidexUser>(app.GetSysCollection("Usuarios").CreateObject(false));
 			Assert.Null(app.GetCollection("Missing"));
+			// an app folder without its signed file list (checksum.xml) fails the integrity check
+			Assert.False(app.InitIntegrityChecking().Result);
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Dalvidex.Runtime.Core;
 using Dalvidex.Runtime.Scripting;
 using ParserLib;
 using ParserLib.Interfaces;
@@ -9,13 +10,12 @@ namespace Dalvidex.Tests.Scripting
 	/// <summary>
 	/// The part of CDalvidexApplication that the VBScript engine talks to (its constructor needs
 	/// WinRT): the same lookup order (current scope, global scope, then for evaluation the
-	/// built-in functions and the script's own functions), a scope per function call, and the
-	/// error registered through RegisterError.
+	/// built-in functions and the script's own functions), scopes and the current line kept by the
+	/// app's CDalvidexScriptingContext, and the error registered through RegisterError.
 	/// </summary>
 	internal class CTestScriptRuntime : IScriptRuntime
 	{
-		private readonly CDalvidexVBSRuntimeScope m_global = new CDalvidexVBSRuntimeScope(null, true);
-		private readonly Stack<IRuntimeScope> m_scopes = new Stack<IRuntimeScope>();
+		private readonly CDalvidexScriptingContext m_context = new CDalvidexScriptingContext("vbscript");
 		private readonly CDalvidexVBSRuntimeFunction m_functions;
 		private CVbsScript m_script;
 
@@ -27,9 +27,9 @@ namespace Dalvidex.Tests.Scripting
 		public int ErrorNumber { get; private set; }
 		public string ErrorDescription { get; private set; }
 
-		public IRuntimeScope GlobalScope => m_global;
-		public IRuntimeScope CurrentScope => m_scopes.Count > 0 ? m_scopes.Peek() : m_global;
-		public int CurrentCodeLine { get => CurrentScope.CurrentCodeLine; set => CurrentScope.CurrentCodeLine = value; }
+		public IRuntimeScope GlobalScope => m_context.GlobalScope;
+		public IRuntimeScope CurrentScope => m_context.CurrentScope;
+		public int CurrentCodeLine { get => m_context.CurrentCodeLine; set => m_context.CurrentCodeLine = value; }
 		public ParserLib.Interfaces.IDebugger Debugger => null;
 		public IDalvidexObjectFactory ObjectFactory => null;
 
@@ -50,14 +50,14 @@ namespace Dalvidex.Tests.Scripting
 
 		public object Get(string Name)
 		{
-			return ((IVariable)m_global.GetNamedItem(Name, ItemPurpose.ITEM_PURPOSE_EVAL)).Value;
+			return ((IVariable)GlobalScope.GetNamedItem(Name, ItemPurpose.ITEM_PURPOSE_EVAL)).Value;
 		}
 
 		public IRuntimeObject GetNamedItem(string ObjectName, ItemPurpose Purpose)
 		{
 			IRuntimeObject res = CurrentScope.GetNamedItem(ObjectName, Purpose);
 			if (res == null && !CurrentScope.IsGlobal)
-				res = m_global.GetNamedItem(ObjectName, Purpose);
+				res = GlobalScope.GetNamedItem(ObjectName, Purpose);
 			if (res != null || Purpose != ItemPurpose.ITEM_PURPOSE_EVAL)
 				return res;
 			if (m_functions.IsRuntimeFunction(ObjectName))
@@ -68,17 +68,17 @@ namespace Dalvidex.Tests.Scripting
 
 		public void EnterScope(IRuntimeObject ExecutionItem)
 		{
-			m_scopes.Push(new CDalvidexVBSRuntimeScope(ExecutionItem));
+			m_context.EnterScope(ExecutionItem);
 		}
 
 		public void LeaveScope()
 		{
-			((IDisposable)m_scopes.Pop()).Dispose();
+			m_context.LeaveScope();
 		}
 
 		public void SetNamedItem(IRuntimeObject Item)
 		{
-			CurrentScope.SetNamedItem(Item);
+			m_context.SetNamedItem(Item);
 		}
 
 		public void AddVariable(string Name, int[] Dimensions)

@@ -224,6 +224,9 @@ c = CSng(""2.5"") * 2
 			var e = Assert.Throws<CDalvidexScriptException>(() => rt.Run("a = 1\r\nb = Mid()\r\na = 2"));
 			Assert.Equal(2, e.Line);
 			Assert.Equal(1, rt.Get("a"));
+			// after a script function returns, a failure on the caller's line still names it
+			e = Assert.Throws<CDalvidexScriptException>(() => new CTestScriptRuntime().Run("Function F(a)\r\n  F = a\r\nEnd Function\r\ny = F(2) + NoSuch(3)"));
+			Assert.Equal(4, e.Line);
 		}
 
 		[Fact]
@@ -293,10 +296,13 @@ after = True
 			rt.GlobalScope.SetNamedItem("sys", new CDalvidexSystemInfo(rt, null, "sys"));
 			rt.Run(@"
 node.SetAttribute ""code"", 40 + 2
+node.SetAttribute (""na"") & ""me"", ""x""
 back = node.GetAttribute(""code"")
 offset = sys.gmt_offset
 ");
 			Assert.Equal("42", node.getAttrValue("code"));
+			// a bracketed first argument followed by an operator starts that argument's expression
+			Assert.Equal("x", node.getAttrValue("name"));
 			Assert.Equal("42", rt.Get("back"));
 			Assert.Equal(TimeZoneInfo.Local.BaseUtcOffset.Hours, rt.Get("offset"));
 		}

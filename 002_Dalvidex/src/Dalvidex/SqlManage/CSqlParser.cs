@@ -1481,9 +1481,35 @@ namespace Dalvidex.SqlManage
                         {
                             //-------------------------------------------------
                             case 0:
+                                // A derived table, "(SELECT ...)", is kept whole as the table,
+                                // spaces included, as the JOIN sub-state keeps one.
+                                if (nParenthesisCount3 > 0)
+                                {
+                                    strCurrentToken += strFieldToken;
+                                    if (strFieldToken.Equals("(", StringComparison.Ordinal))
+                                        nParenthesisCount3++;
+                                    else if (strFieldToken.Equals(")", StringComparison.Ordinal) && --nParenthesisCount3 == 0)
+                                    {
+                                        strTable = strCurrentToken;
+                                        bTableFlag = true;
+                                        strCurrentToken = String.Empty;
+                                    }
+                                    continue;
+                                }
+
                                 // Ignorar espacios
                                 if (IsSeparator(strFieldToken))
                                     continue;
+
+                                if (!bTableFlag && parenthesisCount > 0 &&
+                                    string.Compare(strFieldToken, "select", StringComparison.OrdinalIgnoreCase) == 0)
+                                {
+                                    // The "(" just read opens the derived table, not a FROM group.
+                                    parenthesisCount--;
+                                    nParenthesisCount3 = 1;
+                                    strCurrentToken = "(" + strFieldToken;
+                                    continue;
+                                }
 
                                 if (strFieldToken.Equals("(", StringComparison.Ordinal))
                                 {

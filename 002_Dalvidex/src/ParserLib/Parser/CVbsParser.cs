@@ -220,7 +220,19 @@ namespace ParserLib.Parser
             if (!AtStatementEnd())
             {
                 var lst = new List<CVbsExpression>();
-                if (args != null)
+                if (args != null && !Cur.Is(",") && args.Count == 1)
+                {
+                    // "Foo (a) & b": the bracket starts the first argument's expression, which
+                    // is parsed again from its "(".
+                    int nDepth = 0;
+                    do
+                    {
+                        m_nPos--;
+                        if (Cur.Is(")")) nDepth++;
+                        else if (Cur.Is("(")) nDepth--;
+                    } while (nDepth > 0);
+                }
+                else if (args != null)
                 {
                     // "Foo (a), b": the parenthesised first argument.
                     if (!Cur.Is(",")) throw Error("Expected end of statement");

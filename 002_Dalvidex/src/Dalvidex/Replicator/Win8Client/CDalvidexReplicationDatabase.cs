@@ -806,8 +806,15 @@ namespace Dalvidex.Replicator.Win8Client
             while(m_connection != null)
                 CloseConnection();
 
+            // The callee gets a copy, as the list is cleared for the next cycle.
+            List<string> lstTables;
+            lock (m_lstAffectedTables)
+            {
+                lstTables = new List<string>(m_lstAffectedTables);
+                m_lstAffectedTables.Clear();
+            }
             if(!m_bDisabled)
-                m_app.ReplicationCycleEnded(m_lstAffectedTables);
+                m_app.ReplicationCycleEnded(lstTables);
         }
 
 

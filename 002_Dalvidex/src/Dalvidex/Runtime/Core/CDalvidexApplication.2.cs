@@ -488,13 +488,14 @@ namespace Dalvidex.Runtime.Core
                 try
                 {
                     // The signed file list, checksum.xml in the app folder; an app that ships none
-                    // is not checked. A list whose signature fails throws from the checker.
+                    // fails the check. A list whose signature fails throws from the checker.
                     var strFile = GetAbsolutePath("checksum.xml", true);
-                    if (!FileExists(strFile)) return bResult = true;
+                    if (!FileExists(strFile)) return false;
                     var doc = await LoadXmlFile(strFile);
                     if (doc == null) return false;
                     m_checker = new CDalvidexIntegrityChecker(doc);
-                    bResult = m_checker.SignatureChecked;
+                    if (!m_checker.SignatureChecked) return false;
+                    bResult = await m_checker.CheckIntegryti(this);
                     return bResult;
                 }
                 catch (Exception e)

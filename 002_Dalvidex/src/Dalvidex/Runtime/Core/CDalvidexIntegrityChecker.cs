@@ -141,6 +141,18 @@ namespace Dalvidex.Runtime.Core
             return (CryptographicEngine.VerifySignature(ckeyKey, bufValue, bufSignValue));
         }
 
+        /// <summary>
+        /// Compares each file the list names, under the app's folder, with its hash.
+        /// </summary>
+        public async Task<bool>     CheckIntegryti(CDalvidexApplication App)
+        {
+            foreach (string strFileName in new List<string>(m_files.Keys))
+            {
+                if (!await CheckFileIntegrity(strFileName, App.AppPath)) return false;
+            }
+            return true;
+        }
+
         public async Task<bool>     CheckFileIntegrity(string FileName, string BasePath)
         {
             //remove the base path from FileName

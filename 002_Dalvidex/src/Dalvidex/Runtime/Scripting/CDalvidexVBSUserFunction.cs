@@ -32,6 +32,8 @@ namespace Dalvidex.Runtime.Scripting
         public object Invoke(string FunctionName, InvokeType FunctionType, object[] FunctionParams)
         {
             CVbsScript script = m_runtime.CurrentScope != null ? m_runtime.CurrentScope.CurrentScript : null;
+            // Leaving the scope clears the line; the caller's line is put back after the call.
+            int nCallerLine = m_runtime.CurrentCodeLine;
             m_runtime.EnterScope(this);
             try
             {
@@ -41,6 +43,7 @@ namespace Dalvidex.Runtime.Scripting
             finally
             {
                 m_runtime.LeaveScope();
+                m_runtime.CurrentCodeLine = nCallerLine;
             }
         }
 

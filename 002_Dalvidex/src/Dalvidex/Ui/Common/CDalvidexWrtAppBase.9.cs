@@ -222,8 +222,9 @@ namespace Dalvidex.Ui.Common {
                         HardwareButtons.BackPressed += OnHardwareButtonsBackPressed;
                     // Visualizza la logon ui
                     CDalvidexDataCollection collLoginCollection = m_app.GetLoginColl(Utils.COLL_LOGIN_COLL, "true");
-                    // If the logon UI cannot be created, the application exits.
-                    if (!(await CreateLogonUi(collLoginCollection)))
+                    // If the logon UI cannot be created, the application exits. Without a login
+                    // collection, LaunchLogon shows the built-in logon page.
+                    if (!(collLoginCollection != null ? await CreateLogonUi(collLoginCollection) : await LaunchLogon(null)))
                         ExitApplication();
                     lock (m_appLocker) m_bAppStarting = false;
                     collLoginCollection = null;

@@ -86,11 +86,6 @@ namespace Dalvidex.Ui.Core
              });
         }
 
-        private void OnHomeButton(object sender, RoutedEventArgs e)
-        {
-
-        }
-
         private void OnLiveUpdateButton(object sender, RoutedEventArgs e)
         {
 			Windows.UI.Notifications.ToastNotifier t = Windows.UI.Notifications.ToastNotificationManager.CreateToastNotifier();
