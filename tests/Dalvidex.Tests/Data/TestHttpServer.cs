@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 namespace Dalvidex.Tests.Data
 {
 	/// <summary>
-	/// A small HTTP server on 127.0.0.1 for the connection tests: each request is recorded and
-	/// answered by the test's handler with a status and a body.
+	/// A small HTTP server on 127.0.0.1 for the connection, licence and download tests: each request
+	/// is recorded and answered by the test's handler with a status and a body.
 	/// </summary>
 	public sealed class TestHttpServer : IDisposable
 	{
@@ -23,14 +23,19 @@ namespace Dalvidex.Tests.Data
 		public string LastContentType { get; private set; }
 		public string LastAuthorization { get; private set; }
 
-		public TestHttpServer(Func<HttpListenerRequest, string, (int, string)> Handler)
+		public static int FreePort()
 		{
-			m_handler = Handler;
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
-			Url = "http://127.0.0.1:" + port + "/data/";
+			return port;
+		}
+
+		public TestHttpServer(Func<HttpListenerRequest, string, (int, string)> Handler, string Path = "data/")
+		{
+			m_handler = Handler;
+			Url = "http://127.0.0.1:" + FreePort() + "/" + Path;
 			m_listener.Prefixes.Add(Url);
 			m_listener.Start();
 			Task.Run(Serve);

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using CytaRen;
 using Newtonsoft.Json.Linq;
@@ -15,82 +11,30 @@ using Xunit;
 namespace Dalvidex.Tests.Shell
 {
 	[Collection("WebSocketServer")]
-	public class DirectDownloadTests : IDisposable
+	public class DirectDownloadTests : WebSocketClientTestBase
 	{
-		private readonly HttpListener m_http = new HttpListener();
-		private readonly DalvidexWebSocketServer m_server;
-		private readonly ClientWebSocket m_client = new ClientWebSocket();
-		private readonly CancellationTokenSource m_timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-		private readonly string m_strBase;
+		private readonly Data.TestHttpServer m_http;
 		private readonly List<string> m_lstRequests = new List<string>();
 		private string m_strListBody;
 
-		private static int FreePort()
-		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			return port;
-		}
-
-		public DirectDownloadTests()
+		public DirectDownloadTests() : base(Server => Server.DownloadFiles = TransferCommands.DownloadFilesAsync)
 		{
 			// The download site: POST /list names the app and its files, GET /file serves one.
-			m_strBase = "http://127.0.0.1:" + FreePort() + "/";
-			m_http.Prefixes.Add(m_strBase);
-			m_http.Start();
-			Task.Run(Serve);
-
-			int port = FreePort();
-			m_server = new DalvidexWebSocketServer(port);
-			WebSocketHandler handler = new WebSocketHandler(m_server);
-			m_server.AddWebSocketRequestHandler("/", handler.WillAcceptRequest, handler.Connected);
-			m_server.DownloadFiles = TransferCommands.DownloadFilesAsync;
-			m_server.Start();
-			m_client.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/"), m_timeout.Token).Wait();
-		}
-
-		private async Task Serve()
-		{
-			while (m_http.IsListening)
+			m_http = new Data.TestHttpServer((rq, body) =>
 			{
-				HttpListenerContext ctx;
-				try { ctx = await m_http.GetContextAsync(); }
-				catch (Exception) { return; }
-
 				lock (m_lstRequests)
-					m_lstRequests.Add(ctx.Request.HttpMethod + " " + ctx.Request.Url.PathAndQuery);
-				string reply = "file body";
-				if (ctx.Request.HttpMethod == "POST")
-				{
-					m_strListBody = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-					reply = "{\"data\":{\"appname\":\"Demo\",\"files\":[{\"filename\":\"a.txt\",\"token\":\"T9\",\"folder\":\"\"}]}}";
-				}
-				byte[] data = Encoding.UTF8.GetBytes(reply);
-				ctx.Response.OutputStream.Write(data, 0, data.Length);
-				ctx.Response.Close();
-			}
+					m_lstRequests.Add(rq.HttpMethod + " " + rq.Url.PathAndQuery);
+				if (rq.HttpMethod != "POST")
+					return (200, "file body");
+				m_strListBody = body;
+				return (200, "{\"data\":{\"appname\":\"Demo\",\"files\":[{\"filename\":\"a.txt\",\"token\":\"T9\",\"folder\":\"\"}]}}");
+			}, "");
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
-			m_client.Dispose();
-			m_server.Stop();
-			m_http.Close();
-		}
-
-		private async Task<JObject> Receive()
-		{
-			byte[] buffer = new byte[8192];
-			StringBuilder text = new StringBuilder();
-			WebSocketReceiveResult result;
-			do
-			{
-				result = await m_client.ReceiveAsync(new ArraySegment<byte>(buffer), m_timeout.Token);
-				text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
-			} while (!result.EndOfMessage);
-			return JObject.Parse(text.ToString());
+			base.Dispose();
+			m_http.Dispose();
 		}
 
 		[Fact]
@@ -101,8 +45,8 @@ namespace Dalvidex.Tests.Shell
 			JObject request = new JObject
 			{
 				["command"] = "directdownload",
-				["url"] = m_strBase + "list",
-				["urlDF"] = m_strBase + "file",
+				["url"] = m_http.Url + "list",
+				["urlDF"] = m_http.Url + "file",
 				["id"] = "S1",
 				["token"] = "T1",
 				["data"] = new JObject { ["pid"] = "P1", ["u"] = "U1" }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -23,11 +22,7 @@ namespace Dalvidex.Tests.Update
 
 		public RefusingLicenceServer()
 		{
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int nPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			BaseUrl = "http://127.0.0.1:" + nPort + "/";
+			BaseUrl = "http://127.0.0.1:" + Data.TestHttpServer.FreePort() + "/";
 			m_listener.Prefixes.Add(BaseUrl);
 			m_listener.Start();
 			Task.Run(Serve);
