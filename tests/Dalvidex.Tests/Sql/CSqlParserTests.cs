@@ -50,6 +50,19 @@ namespace Dalvidex.Tests.Sql
 		}
 
 		[Theory]
+		[InlineData("SELECT * FROM clients ORDER BY NAME")]
+		[InlineData("SELECT ID FROM a UNION SELECT ID FROM b", "SELECT ID FROM a UNION ALL SELECT ID FROM b")]
+		[InlineData("SELECT TOP 5 ID,NAME FROM clients WHERE ID > 0")]
+		[InlineData("UPDATE clients SET CREDIT=CREDIT + 1")]
+		[InlineData("DELETE FROM clients")]
+		public void SentenceRegeneratesWhole(string Sentence, string Expected = null)
+		{
+			var p = new CSqlParser("ROWID");
+			Assert.NotEqual(SqlType.SQLTYPE_ERROR, p.ParseSqlString(Sentence));
+			Assert.Equal(Expected ?? Sentence, Flat(p.RegenerateSql()));
+		}
+
+		[Theory]
 		[InlineData("SELEC * FROM clients")]
 		[InlineData("INSERT INTO clients (A, B VALUES (1, 2)")]
 		[InlineData("UPDATE SET x = 1")]

@@ -1135,7 +1135,7 @@ namespace Dalvidex.SqlManage
                 return null;
 
             // Regenerar la trama
-            strSql = string.Format("UPDATE {0} SET {1} {2}", m_strTable, strFields, m_strWhere.TrimStart());
+            strSql = string.Format("UPDATE {0} SET {1} {2}", m_strTable, strFields, m_strWhere?.TrimStart());
             return strSql;
         }
 
@@ -1146,7 +1146,7 @@ namespace Dalvidex.SqlManage
 
             // m_strWhere carries its own WHERE keyword, as the DELETE parser and Normalize store
             // it. Example: "DELETE FROM t WHERE ROWID='5'" is rebuilt unchanged.
-            string strSql = string.Format("DELETE FROM {0} {1}", m_strTable, m_strWhere.TrimStart());
+            string strSql = string.Format("DELETE FROM {0} {1}", m_strTable, m_strWhere?.TrimStart());
             return strSql;
         }
 
@@ -1338,6 +1338,7 @@ namespace Dalvidex.SqlManage
                             m_strTop += strFieldToken;
                             m_strTop = m_strTop.Trim();
                             m_bTopReceived = true;
+                            strCurrentToken = "";
                             state = ReservedWordSelectStatement.PARSER_SELECT_SELECT;
                         }
                         break;
@@ -1537,7 +1538,9 @@ namespace Dalvidex.SqlManage
                                         string.Compare(strFieldToken, "inner", StringComparison.OrdinalIgnoreCase) == 0 ||
                                         string.Compare(strFieldToken, "where", StringComparison.OrdinalIgnoreCase) == 0 ||
                                          // Sentencia de Agrupacion
-                                        string.Compare(strFieldToken, "group", StringComparison.OrdinalIgnoreCase) == 0)
+                                        string.Compare(strFieldToken, "group", StringComparison.OrdinalIgnoreCase) == 0 ||
+                                        string.Compare(strFieldToken, "order", StringComparison.OrdinalIgnoreCase) == 0 ||
+                                        string.Compare(strFieldToken, "union", StringComparison.OrdinalIgnoreCase) == 0)
                                     {
                                         // A join or clause keyword with no table before it fails.
                                         // The finished table is added with the join type read
@@ -1561,6 +1564,10 @@ namespace Dalvidex.SqlManage
                                         {
                                             state = ReservedWordSelectStatement.PARSER_SELECT_GROUPBY;
                                         }
+                                        else if (strFieldToken.Equals("order", StringComparison.OrdinalIgnoreCase))
+                                            state = ReservedWordSelectStatement.PARSER_SELECT_ORDERBY;
+                                        else if (strFieldToken.Equals("union", StringComparison.OrdinalIgnoreCase))
+                                            state = ReservedWordSelectStatement.PARSER_SELECT_UNION;
                                         else
                                             nSubClausuleIndex = 1;
                                     }
