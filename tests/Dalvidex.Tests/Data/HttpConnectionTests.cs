@@ -9,6 +9,8 @@ namespace Dalvidex.Tests.Data
 	/// <summary>
 	/// The Remote (XML rows over GET) and SOAP connections against a server on 127.0.0.1.
 	/// </summary>
+	// The connections share one process-wide session table: the HTTP connection tests run one at a time.
+	[Collection("HttpSessions")]
 	public class HttpConnectionTests
 	{
 		private const string ROWS = "<rows><r><F N=\"ID\" T=\"N\" V=\"3\"/><F N=\"NAME\" V=\"Ana\"/><F N=\"BIG\" T=\"N\" V=\"10000000000000000\"/></r></rows>";

@@ -8,6 +8,8 @@ namespace Dalvidex.Tests.Data
 	/// <summary>
 	/// The JSON connection against a server on 127.0.0.1.
 	/// </summary>
+	// The connections share one process-wide session table: the HTTP connection tests run one at a time.
+	[Collection("HttpSessions")]
 	public class JsonConnectionTests
 	{
 		private static (int, string) Reply(string Body)
