@@ -71,12 +71,39 @@ namespace Dalvidex.Tests.Data
 		}
 
 		[Fact]
+		public void SessionCheckKeepsCommittedQueueRowsAndDropsUnfinishedOnes()
+		{
+			using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + m_strFile))
+			{
+				db.Open();
+				var cmd = db.CreateCommand();
+				cmd.CommandText = "CREATE TABLE master_replica_queue (ID INTEGER PRIMARY KEY AUTOINCREMENT, OPERID TEXT, SESSIONID INTEGER);" +
+					"INSERT INTO master_replica_queue (OPERID, SESSIONID) VALUES ('committed', NULL), ('unfinished', 7)";
+				cmd.ExecuteNonQuery();
+			}
+			using (var cd = new CDalvidexDbConnectionData(null, new App()))
+			{
+				cd.ConnString = "Data Source=" + m_strFile + ";Limit Allowed=true";
+				// the application hands the connection its node after the connection string
+				cd.NodeData = null;
+				using (DbDataReader rs = cd.CreateRecordset("SELECT OPERID FROM master_replica_queue"))
+				{
+					Assert.True(rs.Read());
+					Assert.Equal("committed", rs.GetString(0));
+					Assert.False(rs.Read());
+				}
+			}
+		}
+
+		[Fact]
 		public void MySqlConnectionDataSavesAndReads()
 		{
 			string t = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
 			using (var cd = new CDalvidexMysqlConnectionData(null, new App()))
 			{
 				cd.ConnString = "Provider=MySql.Data.MySqlClient;Server=127.0.0.1;Database=dalvidex_test;Uid=dalvidex;Pwd=dalvidex";
+				// without an SslMode of its own the connection encrypts where the server can
+				Assert.Contains("SslMode=Preferred", cd.ConnString);
 				cd.ExecuteSqlString("CREATE TABLE " + t + " (ID INT AUTO_INCREMENT PRIMARY KEY, ROWID VARCHAR(40), NAME VARCHAR(40))");
 				try
 				{

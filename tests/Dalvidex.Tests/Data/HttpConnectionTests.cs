@@ -1,5 +1,13 @@
 using System;
+using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
 using Dalvidex.Runtime.Core.Connectors;
 using WeldaNex;
 using Xunit;
@@ -78,6 +86,83 @@ namespace Dalvidex.Tests.Data
 					Assert.True(rs.Read());
 					Assert.Equal("2", rs.GetString(0));
 					Assert.False(rs.Read());
+				}
+				// a value with markup characters stays text of its element
+				conn.CreateDataReader("SELECT * FROM Clients WHERE name = 'Ana & <Luis>'", -1).Dispose();
+				Assert.Contains("Ana &amp; &lt;Luis&gt;", server.LastBody);
+				System.Xml.Linq.XDocument.Parse(server.LastBody);
+			}
+		}
+
+		private static X509Certificate2 SelfSigned()
+		{
+			using (RSA rsa = RSA.Create(2048))
+				return new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+					.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+		}
+
+		// An HTTPS server on 127.0.0.1 with the given certificate, answering every request with Reply.
+		private static TcpListener TlsServer(X509Certificate2 Certificate, string Reply)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Task.Run(async () =>
+			{
+				while (true)
+				{
+					try
+					{
+						using (TcpClient client = await listener.AcceptTcpClientAsync())
+						using (var ssl = new SslStream(client.GetStream()))
+						{
+							await ssl.AuthenticateAsServerAsync(Certificate);
+							var reader = new StreamReader(ssl, Encoding.UTF8);
+							int length = 0;
+							for (string line; !string.IsNullOrEmpty(line = await reader.ReadLineAsync());)
+								if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15).Trim());
+							await reader.ReadAsync(new char[length], 0, length);
+							byte[] body = Encoding.UTF8.GetBytes(Reply);
+							await ssl.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/soap+xml\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n"));
+							await ssl.WriteAsync(body);
+						}
+					}
+					catch (ObjectDisposedException) { return; }
+					catch (Exception) { }
+				}
+			});
+			return listener;
+		}
+
+		[Fact]
+		public void SoapWithPinningReachesOnlyThePinnedServer()
+		{
+			const string reply = "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\"><soap:Body><Client><ID>1</ID></Client></soap:Body></soap:Envelope>";
+			string pinned = Path.GetTempFileName(), other = Path.GetTempFileName();
+			using (X509Certificate2 cert = SelfSigned(), otherCert = SelfSigned())
+			{
+				File.WriteAllBytes(pinned, cert.RawData);
+				File.WriteAllBytes(other, otherCert.RawData);
+				TcpListener server = TlsServer(cert, reply);
+				try
+				{
+					string url = "https://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/data/";
+					using (var conn = new CDalvidexSoaConnection())
+					{
+						conn.Open("Data Source=" + url + ";namespace=urn:clients;enablecertificatepinning=true;localcertificatepath=" + pinned);
+						using (DbDataReader rs = conn.CreateDataReader("SELECT * FROM Client", -1))
+							Assert.True(rs.Read());
+					}
+					using (var conn = new CDalvidexSoaConnection())
+					{
+						conn.Open("Data Source=" + url + ";namespace=urn:clients;enablecertificatepinning=true;localcertificatepath=" + other);
+						Assert.ThrowsAny<Exception>(() => conn.CreateDataReader("SELECT * FROM Client", -1));
+					}
+				}
+				finally
+				{
+					server.Stop();
+					File.Delete(pinned);
+					File.Delete(other);
 				}
 			}
 		}

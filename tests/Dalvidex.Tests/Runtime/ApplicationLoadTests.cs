@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Dalvidex.Runtime.Core;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -203,6 +205,23 @@ namespace Dalvidex.Tests.Runtime
 			app.SetVisualConditions("winrt:tablet", true);
 			Assert.Equal("center", app.FindStylesheetByClassName(".money", "align").GetRuleValue("align"));
 			Assert.Equal("14", app.FindStylesheetByClassName(".money", "fontsize").GetRuleValue("fontsize"));
+		}
+
+		[Fact]
+		public void UsersReportTheirCredentialValidationMember()
+		{
+			CDalvidexApplication app = CTestApplication.Create(null);
+			Assert.Equal("ValidateUserCredentials", app.GetTypeInfo("CDalvidexUser", "validateusercredentials")?.Name);
+			Assert.Null(app.GetTypeInfo("CDalvidexDataObject", "ValidateUserCredentials"));
+		}
+
+		[Fact]
+		public void RunningLoggerStops()
+		{
+			CDalvidexApplication app = CTestApplication.Create(null);
+			typeof(CDalvidexApplication).GetField("m_locker", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, new object());
+			typeof(CDalvidexApplication).GetMethod("StartLogger", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
+			Assert.True(Task.Run(app.StopLogger).Wait(10000));
 		}
 	}
 }

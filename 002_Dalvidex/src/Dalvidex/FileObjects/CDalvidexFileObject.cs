@@ -350,14 +350,15 @@ namespace Dalvidex.FileObjects
                 throw new Exception("Runtime Error. File is not Open.");
 
             BasicProperties props = null;
-            // Returns the file's modification time taken from its basic properties.
+            // The basic properties carry only the modification time; the creation time is the
+            // file's own DateCreated.
             Task<BasicProperties> task   = m_file.GetBasicPropertiesAsync().AsTask();
 
             WaitForTask(task);
 
             props = task.Result;
 
-            DateTime dTime = props.DateModified.DateTime;
+            DateTime dTime = m_file.DateCreated.DateTime;
 
             return dTime;
         }

@@ -336,7 +336,7 @@ namespace Dalvidex.Replicator.Win8Client
 
                     tmp2.SetFieldValue("STATUS", Convert.ToInt32(FileStatus.FS_READY_TO_COME));
                     tmp2.SetFieldStringValue("FILENAME", tmp1.Filename);
-                    tmp2.SetFieldValue("BLOCKS", nblocks);
+                    tmp2.SetFieldValue("BLOCKS", tmp1.Blocks);
                     tmp2.SetFieldValue("BLOCKSIZE", tmp1.BlockSize);
                     tmp2.SetFieldValue("BLOCK", 0);
                     tmp2.SetFieldValue("MAXRETRY", 10);

@@ -343,8 +343,10 @@ namespace Dalvidex.Runtime.Core
                 LogOperation(6, "Stopping Logger.", "StopLogger");
                 m_bStopRequested = true;
                 m_logEvent.Set();
+                // Monitor.Wait lets go of m_locker while waiting, so the logger task can take it
+                // to clear the flag.
                 while (m_bLoggerRunning)
-                    Dalvidex.DalvidexUtils.CDalvidexThreadingUtils.Wait(1);
+                    Monitor.Wait(m_locker, 1);
             }
         }
 

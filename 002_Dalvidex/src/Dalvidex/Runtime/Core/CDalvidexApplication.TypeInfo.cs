@@ -592,7 +592,7 @@ namespace Dalvidex.Runtime.Core
                                 RuntimeTypeInfoType.RTTI_PROPERTY);
                             rttiHolder.AddParam("Key", RuntimeParameterType.RTTI_PARAM_VARIANT, false);
                             break;
-                        case "validateusercredentials" when ClassName.Equals("CDalvidexUser", StringComparison.OrdinalIgnoreCase):
+                        case "validateusercredentials" when ClassName.Equals("cxoneuser", StringComparison.OrdinalIgnoreCase):
                             rttiHolder = new CDalvidexVBSTypeInfoHolder("ValidateUserCredentials",
                                 RuntimeTypeInfoType.RTTI_FUNCTION);
                             rttiHolder.AddParam("Pass", RuntimeParameterType.RTTI_PARAM_STRING, false);

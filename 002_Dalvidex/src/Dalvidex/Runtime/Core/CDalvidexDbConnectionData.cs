@@ -825,7 +825,7 @@ namespace Dalvidex.Runtime.Core
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void RollbackSessionIds()
         {
-            // 0 selects the NULL-or-0 branch of RollbackSessionId.
+            // 0 selects the branch of RollbackSessionId that drops every uncommitted session.
             RollbackSessionId(0);
         }
 
@@ -846,11 +846,11 @@ namespace Dalvidex.Runtime.Core
                 return;
             string strsql;
             // A positive id removes only that operation's queue rows. Any other value selects the
-            // rows whose SESSIONID is NULL or 0.
+            // rows still under a session id: committed rows have SESSIONID NULL and stay queued.
             if (SessionId > 0)
                 strsql = string.Format("DELETE FROM master_replica_queue WHERE SESSIONID={0}", SessionId);
             else
-                strsql = "DELETE FROM master_replica_queue WHERE (SESSIONID IS NULL) OR (SESSIONID=0)";
+                strsql = "DELETE FROM master_replica_queue WHERE (SESSIONID IS NOT NULL) AND (SESSIONID<>0)";
             // Errors from the cleanup statement are swallowed, so the exception that caused the
             // rollback is the one that reaches the caller.
             try

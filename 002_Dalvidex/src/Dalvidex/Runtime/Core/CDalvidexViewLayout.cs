@@ -23,8 +23,6 @@ namespace Dalvidex.Runtime.Core
                     return layoutAux;
 
                 isGroup = true;
-
-                i++;
             }
 
             return (isGroup) ? layout : null;

@@ -174,7 +174,7 @@ namespace Dalvidex.Runtime.Core {
                                     }
                                     m_priority = nStart;
                                 }
-                                if (nLast > FormulaText.Length) return -1;
+                                if (strToken.Length <= 0 && nLast >= FormulaText.Length) return -1;
                             } while (strToken.Length <= 0);
                         }
                         else {

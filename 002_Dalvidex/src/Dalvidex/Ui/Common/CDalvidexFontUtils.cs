@@ -22,11 +22,11 @@ namespace Dalvidex.Ui.Common
     public class CDalvidexFontUtils
     {
         /// <summary>
-        /// Font metrics storage. Its organized into a tree structure indexed by the Font Style, Font Weight
-        /// and Size of the font requested. FontStyle->FontWeight->Size-FontMetrics
+        /// Font metrics storage. Its organized into a tree structure indexed by the Font Family and Style,
+        /// Font Weight and Size of the font requested. Family|FontStyle->FontWeight->Size-FontMetrics
         /// The indexing is a memory saving device so we're not recreating subtree nodes
         /// </summary>
-        private static Dictionary<int, Dictionary<UInt16, Dictionary<int, CDalvidexFontUtils>>> FontMetricList = new Dictionary<int, Dictionary<ushort, Dictionary<int, CDalvidexFontUtils>>>();
+        private static Dictionary<string, Dictionary<UInt16, Dictionary<int, CDalvidexFontUtils>>> FontMetricList = new Dictionary<string, Dictionary<ushort, Dictionary<int, CDalvidexFontUtils>>>();
         //--------------------------------------------------------------------------------
         private Dalvidex.Css.FontMetrics m_metrics;
         //--------------------------------------------------------------------------------
@@ -51,9 +51,9 @@ namespace Dalvidex.Ui.Common
             // threads asking for the same key never build two entries.
             lock (FontMetricList)
             {
-                // The key is style, then weight, then size only, so fonts that differ in any other
-                // Font field share one cached entry.
-                int fs = FontStyleToInt(f.FontStyle);
+                // The key is family and style, then weight, then size, so each Font field picks
+                // its own cached entry.
+                string fs = f.FontFamily?.Source + "|" + FontStyleToInt(f.FontStyle);
                 Dictionary<ushort, Dictionary<int, CDalvidexFontUtils>> wt;
                 // Get the correct font style
                 if (FontMetricList.ContainsKey(fs))

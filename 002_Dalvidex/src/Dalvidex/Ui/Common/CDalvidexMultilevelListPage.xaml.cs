@@ -127,14 +127,16 @@ namespace Dalvidex.Ui.Common
                     else
                     {
                         // Batch mode starts empty and fetches 5 records per round until IsEof. One
-                        // pending event is processed between rounds.
+                        // pending event is processed between rounds when this runs on the UI thread;
+                        // the dispatcher refuses the call from the pool thread LoadContents uses.
                         m_items.Clear();
                         while (!m_items.IsEof)
                         {
                             //載入作業等待完成
                             await m_items.GetMoreData(5);
                             //處理事件迴圈(Message loop)
-                            Dispatcher.ProcessEvents(CoreProcessEventsOption.ProcessOneIfPresent);
+                            if (Dispatcher.HasThreadAccess)
+                                Dispatcher.ProcessEvents(CoreProcessEventsOption.ProcessOneIfPresent);
                         }
                     }
                 }

@@ -134,6 +134,16 @@ namespace Dalvidex.Runtime.Core.Connectors
           UseCookies = true,
           UseDefaultCredentials = false
         };
+        // With pinning on, the server's certificate must equal one of the DER files listed, comma
+        // separated, in localcertificatepath; a file that cannot be read fails the request.
+        if (m_bEnablePinning)
+        {
+          List<byte[]> lstPinned = new List<byte[]>();
+          foreach (string strCertName in m_strLocalCertPath.Split(','))
+            lstPinned.Add(System.IO.File.ReadAllBytes(strCertName));
+          handler.ServerCertificateCustomValidationCallback = (msg, srvCert, chain, errors) =>
+            srvCert != null && lstPinned.Exists(c => Org.BouncyCastle.Utilities.Arrays.AreEqual(c, srvCert.RawData));
+        }
         var httpClient = new HttpClient(handler);
     
         string soapMessage = GenerateSoapMessage(Data);
@@ -200,8 +210,8 @@ namespace Dalvidex.Runtime.Core.Connectors
           throw new Exception("WHERE sentence syntax error.");
 
         // Operator tokens are skipped. For every other token popped, the next two tokens are also
-        // consumed, and the element takes the popped token as its name and the next token as its
-        // text.
+        // consumed, and the element takes the popped token as its name and the next token, escaped
+        // as XML text, as its text.
         while(fp.Stack.Count>0)
         {
           var oper = CStringUtils.SafeToString(fp.Stack.PopToken());
@@ -211,7 +221,7 @@ namespace Dalvidex.Runtime.Core.Connectors
           var second = CStringUtils.SafeToString(fp.Stack.PopToken());
           var first = CStringUtils.SafeToString(fp.Stack.PopToken());
 
-          sb.Append("<ws:").Append(oper).Append(">").Append(second).Append("</ws:").Append(oper).Append(">");
+          sb.Append("<ws:").Append(oper).Append(">").Append(System.Security.SecurityElement.Escape(second)).Append("</ws:").Append(oper).Append(">");
         }
       }
 
