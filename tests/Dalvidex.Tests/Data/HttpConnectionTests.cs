@@ -110,9 +110,12 @@ namespace Dalvidex.Tests.Data
 			{
 				while (true)
 				{
+					TcpClient accepted;
+					try { accepted = await listener.AcceptTcpClientAsync(); }
+					catch (Exception) { return; }
 					try
 					{
-						using (TcpClient client = await listener.AcceptTcpClientAsync())
+						using (TcpClient client = accepted)
 						using (var ssl = new SslStream(client.GetStream()))
 						{
 							await ssl.AuthenticateAsServerAsync(Certificate);
@@ -126,7 +129,6 @@ namespace Dalvidex.Tests.Data
 							await ssl.WriteAsync(body);
 						}
 					}
-					catch (ObjectDisposedException) { return; }
 					catch (Exception) { }
 				}
 			});
