@@ -91,6 +91,14 @@ namespace Dalvidex.Tests.Data
 				conn.CreateDataReader("SELECT * FROM Clients WHERE name = 'Ana & <Luis>'", -1).Dispose();
 				Assert.Contains("Ana &amp; &lt;Luis&gt;", server.LastBody);
 				System.Xml.Linq.XDocument.Parse(server.LastBody);
+
+				// nested transactions send one batch, at the outer commit
+				conn.BeginTrans();
+				conn.BeginTrans();
+				conn.Execute("SELECT * FROM Orders WHERE id = 7");
+				Assert.Null(conn.Commit());
+				conn.Commit();
+				Assert.Contains("<ws:Orders>", server.LastBody);
 			}
 		}
 

@@ -45,6 +45,15 @@ namespace Dalvidex.Tests.Data
 				Assert.False(conn.Execute("BAD"));
 				Assert.Equal(-1, conn.LastRowsAffected());
 				Assert.Throws<Exception>(() => conn.CreateDataReader("BAD", -1));
+
+				// Nested transactions send one batch, at the outer commit.
+				conn.BeginTrans();
+				conn.BeginTrans();
+				conn.Execute("UPDATE clients SET A = 2");
+				Assert.Null(conn.Commit());
+				conn.Execute("UPDATE clients SET A = 3");
+				conn.Commit();
+				Assert.Equal("UPDATE clients SET A = 2\0UPDATE clients SET A = 3\0", server.LastBody);
 			}
 		}
 

@@ -103,10 +103,27 @@ namespace Dalvidex.Tests.Runtime
 			CDalvidexApplication app = Load(
 				"<coll name='Lines' sql='SELECT * FROM lines' idfieldname='ID'>" +
 				"<group id='1' disablevisible='[QTY] &gt; 5 and [PRICE] &lt; 100'>" +
-				"<prop name='QTY' type='N' group='1'/><prop name='PRICE' type='N' group='1'/></group></coll>");
+				"<prop name='QTY' type='N' group='1'/><prop name='PRICE' type='N' group='1'/></group>" +
+				"<group id='2' disablevisible='[QTY] + [PRICE] * 2 &gt; 20'><prop name='NAME' type='T' group='2'/></group>" +
+				"<group id='3' disablevisible=\"[NAME] = 'Ana'\"><prop name='DAY' type='TD' group='3'/></group></coll>");
 			CDalvidexDataObject line = app.GetCollection("Lines").CreateObject(false);
 			// the group's formula, registered by the view layout, is evaluated on each object
 			CDalvidexEvalData formula = line.Formulas["[QTY] > 5 and [PRICE] < 100"];
+			CDalvidexEvalData sum = line.Formulas["[QTY] + [PRICE] * 2 > 20"];
+			CDalvidexEvalData name = line.Formulas["[NAME] = 'Ana'"];
+
+			// multiplication binds first: 10 + 5 * 2 is 20, not 30
+			line["QTY"] = 10;
+			line["PRICE"] = 5;
+			Assert.False(sum.BoolValue);
+			// texts compare whole
+			line["NAME"] = "Eva";
+			Assert.False(name.BoolValue);
+			line["NAME"] = "Ana";
+			Assert.True(name.BoolValue);
+			// a date field is stored as yyyymmdd and reads back as dd/mm/yyyy
+			line["DAY"] = "1/2/2024";
+			Assert.Equal("01/02/2024", line["DAY"]);
 
 			line["PRICE"] = 20;
 			line["QTY"] = 7;

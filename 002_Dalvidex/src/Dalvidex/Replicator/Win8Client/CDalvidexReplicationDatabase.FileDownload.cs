@@ -237,7 +237,7 @@ namespace Dalvidex.Replicator.Win8Client
 			BasicProperties fileProperties = await currentFile.GetBasicPropertiesAsync();
 			// The size on disk overrides the BLOCK column. If BLOCK says 3 with BlockSize 4096
 			// (12288 bytes) but the file holds 10000 bytes, that is 2 full blocks plus 1808 bytes,
-			// so the next block becomes 3. A size of 8192 gives exactly 2.
+			// which count as 3 for the check below. A size of 8192 gives exactly 2.
 			if (((long)fileProperties.Size) != v_nPos)
 			{
 				// Hay diferencia, calcula el número del siguiente bloque
@@ -295,6 +295,14 @@ namespace Dalvidex.Replicator.Win8Client
 				}
 				else
 				{
+					// A partly written block is cut off and asked for again, so the next write
+					// starts at its block boundary: 10000 bytes resume at block 2, from byte 8192.
+					if ((fileProperties.Size % ((ulong)fileRequest.BlockSize)) != 0)
+					{
+						tmpFileOut.SetLength((long)--v_nBlock * fileRequest.BlockSize);
+						tmpFileOut.Seek(0L, SeekOrigin.End);
+					}
+
 					// Si el bloque coincide con la posición del fichero se sigue transfiriendo los datos
 					if (v_nBlock != (fileRequest.Blocks - 1))
 					{

@@ -1196,7 +1196,7 @@ namespace Dalvidex.Replicator.Win8Client
                             Operation.SetErrorData(ReplicationErrorCodes.RPLR_RETRY_OPER, null);
                             return Operation;
                         case 2:      // cambió la SQL de la operación, analizar de nuevo
-                            Operation.ParseSqlString(strQuery);
+                            Operation.ParseSqlString(Operation.RegenerateSql());
                             break;
                         case -1:     // hubo un error
                             return null;

@@ -852,7 +852,7 @@ namespace Dalvidex.Runtime.Core {
                 i2 = Value.IndexOf("/", i1 + 1,StringComparison.Ordinal);
                 Año = Convert.ToInt32(Value.Substring(i2 + 1, len - i2 - 1));
                 Año = (Año < 50) ? Año + 2000 : (Año < 100) ? Año + 1900 : Año;
-                szFecha = String.Format("{0:0000}{1:00}{2:00}", Año, Value.Substring(i1 + 1, i2 - i1 - 1), Value.Substring(0, i1));
+                szFecha = String.Format("{0:0000}{1:00}{2:00}", Año, Convert.ToInt32(Value.Substring(i1 + 1, i2 - i1 - 1)), Convert.ToInt32(Value.Substring(0, i1)));
                 return szFecha;
             }
         }

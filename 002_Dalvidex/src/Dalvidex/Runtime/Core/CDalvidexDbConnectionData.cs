@@ -421,7 +421,9 @@ namespace Dalvidex.Runtime.Core
                 lock (m_locker)
                 {
                     m_strLastInsertedTable.Value = Sentence.TableName;
-                    lconn.Execute(strsql);
+                    // A statement that fails without throwing takes the same rollback path.
+                    if (!lconn.Execute(strsql))
+                        throw new Exception("Error ejecutando la sentencia.");
                     switch (Sentence.SqlType)
                     {
                         case SqlType.SQLTYPE_INSERT:

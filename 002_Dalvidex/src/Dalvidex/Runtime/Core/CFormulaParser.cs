@@ -148,6 +148,11 @@ namespace Dalvidex.Runtime.Core {
             string strToken;
             string strOp = string.Empty;
             bool bOpExec = false;
+            // The operators this call last left at the end of the stack, valid while the stack
+            // still holds nLastOpAt tokens, and those taken off to follow a higher operator.
+            List<string> lstPending = new List<string>();
+            List<string> lstLower = new List<string>();
+            int nLastOpAt = -1;
 
             if (Start == 0) {
                 m_stack.Clear();
@@ -164,6 +169,13 @@ namespace Dalvidex.Runtime.Core {
                     if (IsOperator(strToken)) {
                         nStart = OperatorPriority(strOp = strToken);
                         if (nStart > m_priority || m_priority == 0) {
+                            // Pending operators that bind less than this one are taken off and
+                            // pushed again after it, so "a + b * c" gives a b c * + and not a b + c *.
+                            if (m_stack.Count != nLastOpAt) lstPending.Clear();
+                            int nLower = 0;
+                            while (nLower < lstPending.Count && OperatorPriority(lstPending[lstPending.Count - 1 - nLower]) < nStart) nLower++;
+                            lstLower = lstPending.GetRange(lstPending.Count - nLower, nLower);
+                            m_stack.TokenList.RemoveRange(m_stack.Count - nLower, nLower);
                             do {
                                 strToken = GetNextToken(FormulaText, nLast);
                                 nLast += strToken.Length;
@@ -206,6 +218,13 @@ namespace Dalvidex.Runtime.Core {
 
                 if (!CStringUtils.IsEmptyString(strOp)) {
                     m_stack.PushToken(strOp);
+                    m_stack.TokenList.AddRange(lstLower);
+                    lstPending.Clear();
+                    lstPending.Add(strOp);
+                    lstPending.AddRange(lstLower);
+                    lstLower.Clear();
+                    m_priority = OperatorPriority(lstPending[lstPending.Count - 1]);
+                    nLastOpAt = m_stack.Count;
                 }
 
                 strToken = strOp = string.Empty;
@@ -645,7 +664,7 @@ namespace Dalvidex.Runtime.Core {
         /// <param name="Value">The value.</param>
         /// <returns></returns>
         public static Object EscapeOperator(String Value) {
-            StringBuilder sbReturn = new StringBuilder("");
+            StringBuilder sbReturn = new StringBuilder("\u0001\u0001\u0001");
             sbReturn.Append(Value);
             return sbReturn.ToString();
         }
@@ -658,7 +677,7 @@ namespace Dalvidex.Runtime.Core {
         public static Object UnescapeOperators(Object Value) {
             if (Value is String) {
                 String str = Value as String;
-                if (str.StartsWith("", StringComparison.Ordinal))
+                if (str.StartsWith("\u0001\u0001\u0001", StringComparison.Ordinal))
                     return str.Right(str.Length - 3);
             }
 

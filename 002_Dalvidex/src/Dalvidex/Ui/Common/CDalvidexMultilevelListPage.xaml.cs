@@ -96,8 +96,15 @@ namespace Dalvidex.Ui.Common
                 {
                     LoggerManager.DebugLog(GetType(), e.Message);
                 }
-                m_layout = m_coll.ViewLayout.Clone(Utils.MASK_CONTENT_VISIBLE);
-                m_layoutReady.Set();
+                // Set even when the clone throws, so CreateControls does not wait forever.
+                try
+                {
+                    m_layout = m_coll.ViewLayout.Clone(Utils.MASK_CONTENT_VISIBLE);
+                }
+                finally
+                {
+                    m_layoutReady.Set();
+                }
             });
 
             Task.Run(() =>
@@ -215,6 +222,8 @@ namespace Dalvidex.Ui.Common
                         Dispatcher.ProcessEvents(CoreProcessEventsOption.ProcessOneIfPresent);
                     }
                 }
+                // Called once every card is built.
+                callback?.Invoke();
             });
         }
 

@@ -263,5 +263,17 @@ namespace Dalvidex.Ui.Common
                 return false;
             }
         }
+
+        // The pins are held exclusively, so they are released with this object.
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                foreach (var p in m_lstOpenPins.Values)
+                    p.Dispose();
+                m_lstOpenPins.Clear();
+            }
+            base.Dispose(disposing);
+        }
     }
 }

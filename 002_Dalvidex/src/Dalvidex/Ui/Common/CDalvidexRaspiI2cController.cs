@@ -400,6 +400,18 @@ namespace Dalvidex.Ui.Common
                 return data[reg];
             }
         }
+
+        // The devices are opened exclusively, so they are released with this object.
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                foreach (var dev in m_devices.Values)
+                    dev.Dispose();
+                m_devices.Clear();
+            }
+            base.Dispose(disposing);
+        }
     }
 
 }

@@ -178,46 +178,53 @@ namespace Dalvidex.Ui.Common
         {
             m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () =>
             {
-                if (m_uiapp.CurrentPage is IDalvidexEditViewPage)
+                // The event is set in finally, so a failed render or file write still releases
+                // a waiting caller.
+                try
                 {
-                    var evp = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
-
-                    var f = evp.FindFrameByName(Frame);
-
-                    if (f != null)
+                    if (m_uiapp.CurrentPage is IDalvidexEditViewPage)
                     {
-                        RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap();
+                        var evp = m_uiapp.CurrentPage as CDalvidexEditViewPageBase;
 
-                        await renderTargetBitmap.RenderAsync(f);
+                        var f = evp.FindFrameByName(Frame);
 
-                        var pPixels = await renderTargetBitmap.GetPixelsAsync();
-
-                        var image = m_uiapp.DalvidexApp.FilesPath;
-                        var imgFolder = await StorageFolder.GetFolderFromPathAsync(image);
-                        // The name is a new row id plus ".JPG". CreateFileAsync without an option
-                        // fails if the file already exists.
-                        string strName = evp.EditObject.OwnerCollection.GenerateRowId() + ".JPG";
-                        var imgFile = await imgFolder.CreateFileAsync(strName);
-
-                        using (var stream = await imgFile.OpenAsync(FileAccessMode.ReadWrite))
+                        if (f != null)
                         {
-                            var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream);
+                            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap();
 
-                            // Alpha is ignored because JPEG has no alpha channel. Resolution is 72
-                            // DPI on both axes.
-                            m_uiapp.SetEncoderPixelData(encoder, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)renderTargetBitmap.PixelWidth, (uint)renderTargetBitmap.PixelHeight, 72, 72, pPixels);
-                            await encoder.FlushAsync();
+                            await renderTargetBitmap.RenderAsync(f);
+
+                            var pPixels = await renderTargetBitmap.GetPixelsAsync();
+
+                            var image = m_uiapp.DalvidexApp.FilesPath;
+                            var imgFolder = await StorageFolder.GetFolderFromPathAsync(image);
+                            // The name is a new row id plus ".JPG". CreateFileAsync without an option
+                            // fails if the file already exists.
+                            string strName = evp.EditObject.OwnerCollection.GenerateRowId() + ".JPG";
+                            var imgFile = await imgFolder.CreateFileAsync(strName);
+
+                            using (var stream = await imgFile.OpenAsync(FileAccessMode.ReadWrite))
+                            {
+                                var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream);
+
+                                // Alpha is ignored because JPEG has no alpha channel. Resolution is 72
+                                // DPI on both axes.
+                                m_uiapp.SetEncoderPixelData(encoder, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)renderTargetBitmap.PixelWidth, (uint)renderTargetBitmap.PixelHeight, 72, 72, pPixels);
+                                await encoder.FlushAsync();
+                            }
+
+                            await Task.Run(() =>
+                            {
+                                // Only the file name is stored, not the full path.
+                                evp.EditObject[PropName] = strName;
+                            });
                         }
-
-                        await Task.Run(() =>
-                        {
-                            // Only the file name is stored, not the full path.
-                            evp.EditObject[PropName] = strName;
-                        });
                     }
                 }
-
-                evt.Set();
+                finally
+                {
+                    evt.Set();
+                }
             });
         }
         #endregion

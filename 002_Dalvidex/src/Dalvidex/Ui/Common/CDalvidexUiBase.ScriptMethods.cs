@@ -489,10 +489,10 @@ namespace Dalvidex.Ui.Common
                 }
 
                 ToastNotification toast = new ToastNotification(toastDoc);
-                // The tag is the history count before this toast is shown, so with two toasts
-                // already in history the new one gets tag "2". dismissNotification depends on this
-                // to find a toast by its history position.
-                toast.Tag = ToastNotificationManager.History.GetHistory().Count.ToString();
+                // Each toast gets a tag of its own, so a new one never replaces one in history.
+                // dismissNotification finds a toast by its history position and removes it by
+                // that tag.
+                toast.Tag = Guid.NewGuid().ToString("N");
                 ToastNotificationManager.CreateToastNotifier().Show(toast);
             });
         }

@@ -627,7 +627,9 @@ namespace Dalvidex.Ui.Common
             DataRequestedEventArgs args)
         {
             // Order matters here. The final Title assignment after these blocks replaces any
-            // Caption entry, and the Format text is set after the Texto text.
+            // Caption entry, and the Format text is set after the Texto text. The deferral keeps
+            // the request open while the image loads.
+            DataRequestDeferral deferral = args.Request.GetDeferral();
             var ops = m_uiapp.ShareOps;
             if (ops.ContainsKey("Texto"))
             {
@@ -665,6 +667,7 @@ namespace Dalvidex.Ui.Common
                 }
             }
             args.Request.Data.Properties.Title = m_uiapp.ShareCaption;
+            deferral.Complete();
         }
 
         #region Legacy Noop Functions

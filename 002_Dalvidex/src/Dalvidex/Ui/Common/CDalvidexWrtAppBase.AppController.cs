@@ -372,7 +372,7 @@ namespace Dalvidex.Ui.Common
                                 p.RefreshControlsAsync(lstRefreshProps);
                             else
                             {
-                                Task.Run(() =>
+                                var ignored = m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                                 {
                                     p.RefreshControlsAsync(lstRefreshProps);
                                 });
@@ -408,12 +408,12 @@ namespace Dalvidex.Ui.Common
 
             PushScreen(page);
             // CreateControls runs directly on the UI thread. From any other thread it is queued
-            // with Task.Run.
+            // on the dispatcher.
             if (m_dispatcher.HasThreadAccess)
                 page.CreateControls();
             else
             {
-                Task.Run(() =>
+                var ignored = m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
                 {
                     page.CreateControls();
                 });

@@ -112,8 +112,9 @@ namespace Dalvidex.Ui.Common
         /// <summary>
         /// Stopping is a handshake with MaintenanceTask. The flag ends its loop, Set cuts short its
         /// one-second wait, and this thread polls every 10 ms until the loop clears
-        /// m_tskMaintenance and resets the flag. The caller is blocked until then. Clearing the
-        /// list lets a later LoadMaintenanceNodes rebuild it from scratch.
+        /// m_tskMaintenance and resets the flag. The caller is blocked until then. The flag is
+        /// reset here too, so a stop with no loop running does not end the next loop at once.
+        /// Clearing the list lets a later LoadMaintenanceNodes rebuild it from scratch.
         /// </summary>
         protected void StopMaintenanceProcess()
         {
@@ -121,6 +122,7 @@ namespace Dalvidex.Ui.Common
             if (m_tskMaintenance != null) m_evMaintenance.Set();
 
             while (m_tskMaintenance != null) CDalvidexThreadingUtils.Wait(10);
+            m_bStopMaintenance = false;
             if (m_lstMaintenances != null) m_lstMaintenances.Clear();
         }
 

@@ -101,8 +101,12 @@ namespace Dalvidex.Runtime.Core.Connectors
             }
             finally
             {
-                m_nTransCounter = 0;
-                m_lstStatements = null;
+                // An inner commit keeps the batch for the outer one.
+                if (m_nTransCounter <= 0)
+                {
+                    m_nTransCounter = 0;
+                    m_lstStatements = null;
+                }
             }
         }
 

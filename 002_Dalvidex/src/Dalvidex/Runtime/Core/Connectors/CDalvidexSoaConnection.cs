@@ -81,8 +81,11 @@ namespace Dalvidex.Runtime.Core.Connectors
       }
       finally
       {
-        m_nTransCounter = 0;
-        m_lstStatements = null;
+        if (m_nTransCounter <= 0)
+        {
+          m_nTransCounter = 0;
+          m_lstStatements = null;
+        }
       }
     }
 

@@ -428,8 +428,12 @@ namespace Dalvidex.Runtime.Core.Connectors {
                 throw new Exception("Invalid or missing connection string.");
             CDalvidexTcpDbConnection conn = null;
 
-            if(m_pool.TryDequeue(out conn))
+            // A pooled connection was closed when it was pooled, so an open one is opened again.
+            if(m_pool.TryDequeue(out conn)) {
+                if(Open)
+                    conn.Open();
                 return conn;
+            }
             else {
                 conn = new CDalvidexTcpDbConnection();
                 conn.ConnectionString = m_strConnString;
