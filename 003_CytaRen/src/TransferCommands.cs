@@ -32,12 +32,12 @@ namespace CytaRen
             // continuation has run.
             await await post.PostAsync(json.GetValue("url").ToString(), strContent).ContinueWith(async httpResponseMessage =>
             {
-                // A failed POST ends the method here without sending any status message.
-                if (httpResponseMessage.IsFaulted)
-                    return;
-
                 try
                 {
+                    // A failed POST is reported below, like a timeout or a bad listing.
+                    if (httpResponseMessage.IsFaulted)
+                        throw httpResponseMessage.Exception.GetBaseException();
+
                     if (sender != null)
                         TransferCommands.ReplaceStatus(sender, "Starting file transfer.. ");
                     else
@@ -69,10 +69,17 @@ namespace CytaRen
                 }
                 catch (Exception ex)
                 {
+                    // No download starts, so the end state is sent here.
                     if (sender != null)
+                    {
                         ReplaceStatus(sender, ex);
+                        sender.SetCurrentState(StateKeys.DOWNLOAD_FILES, "end");
+                    }
                     else
+                    {
                         await SignalRConnection.Send(new ResultMessage(ex.Message).ToJsonString());
+                        await SignalRConnection.Send(new StateMessage(new Tuple<string, string>(StateKeys.DOWNLOAD_FILES, "end")).ToJsonString());
+                    }
                 }
             });
         }

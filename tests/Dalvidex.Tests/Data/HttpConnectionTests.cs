@@ -70,7 +70,7 @@ namespace Dalvidex.Tests.Data
 		{
 			const string reply = "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\"><soap:Header/><soap:Body>"
 				+ "<Client><ID>1</ID><NAME>Ana</NAME></Client><Client><ID>2</ID><NAME>Luis</NAME></Client></soap:Body></soap:Envelope>";
-			using (var server = new TestHttpServer((rq, body) => (200, reply)))
+			using (var server = new TestHttpServer((rq, body) => body.Contains("ws:Down") ? (500, "down") : (200, reply)))
 			using (var conn = new CDalvidexSoaConnection())
 			{
 				conn.Open("Data Source=" + server.Url + ";namespace=urn:clients;soapaction=urn:clients/Get;username=u;password=p");
@@ -99,6 +99,9 @@ namespace Dalvidex.Tests.Data
 				Assert.Null(conn.Commit());
 				conn.Commit();
 				Assert.Contains("<ws:Orders>", server.LastBody);
+
+				// A statement the service refuses fails.
+				Assert.False(conn.Execute("SELECT * FROM Down"));
 			}
 		}
 

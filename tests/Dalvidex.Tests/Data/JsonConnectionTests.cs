@@ -18,6 +18,8 @@ namespace Dalvidex.Tests.Data
 				return (200, "[{\"ID\":1,\"NAME\":\"Ana\"},{\"ID\":2,\"NAME\":\"Luis\"}]");
 			if (Body.StartsWith("BAD", StringComparison.Ordinal))
 				return (200, "{\"error\":\"no such table\"}");
+			if (Body.StartsWith("DOWN", StringComparison.Ordinal))
+				return (500, "down");
 			return (200, "{\"recordsaffected\":2}");
 		}
 
@@ -45,6 +47,8 @@ namespace Dalvidex.Tests.Data
 				Assert.False(conn.Execute("BAD"));
 				Assert.Equal(-1, conn.LastRowsAffected());
 				Assert.Throws<Exception>(() => conn.CreateDataReader("BAD", -1));
+				// So does a reply with an error status.
+				Assert.False(conn.Execute("DOWN"));
 
 				// Nested transactions send one batch, at the outer commit.
 				conn.BeginTrans();

@@ -51,18 +51,23 @@ namespace Dalvidex.Tests.Shell
 				["token"] = "T1",
 				["data"] = new JObject { ["pid"] = "P1", ["u"] = "U1" }
 			};
-			await m_client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request.ToString())), WebSocketMessageType.Text, true, m_timeout.Token);
-
 			List<string> statuses = new List<string>();
 			List<string> states = new List<string>();
-			while (!states.Contains("end"))
+			async Task Transfer()
 			{
-				JObject frame = await Receive();
-				if (frame["state"] != null)
-					states.Add((string)frame["state"][StateKeys.DOWNLOAD_FILES]);
-				else
-					statuses.Add((string)frame["status"]);
+				statuses.Clear();
+				states.Clear();
+				await m_client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request.ToString())), WebSocketMessageType.Text, true, m_timeout.Token);
+				while (!states.Contains("end"))
+				{
+					JObject frame = await Receive();
+					if (frame["state"] != null)
+						states.Add((string)frame["state"][StateKeys.DOWNLOAD_FILES]);
+					else
+						statuses.Add((string)frame["status"]);
+				}
 			}
+			await Transfer();
 
 			// The whole request goes to the list address.
 			Assert.True(JToken.DeepEquals(request, JObject.Parse(m_strListBody)));
@@ -76,6 +81,16 @@ namespace Dalvidex.Tests.Shell
 			string failure = statuses[statuses.Count - 2];
 			Assert.False(string.IsNullOrEmpty(failure));
 			Assert.DoesNotContain(failure, new[] { "Starting file transfer.. ", "Downloading files..." });
+			Assert.Single(m_lstRequests);
+
+			// A list address that refuses the connection is reported, and the transfer ends.
+			var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			closed.Start();
+			request["url"] = "http://127.0.0.1:" + ((System.Net.IPEndPoint)closed.LocalEndpoint).Port + "/list";
+			closed.Stop();
+			await Transfer();
+			Assert.Equal(new[] { "start", "end" }, states);
+			Assert.DoesNotContain("Starting file transfer.. ", statuses);
 			Assert.Single(m_lstRequests);
 		}
 	}

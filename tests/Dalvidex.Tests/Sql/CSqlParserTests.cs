@@ -30,6 +30,7 @@ namespace Dalvidex.Tests.Sql
 			Assert.Equal(SqlType.SQLTYPE_INSERT, ins.ParseSqlString("INSERT INTO clients (ID, NAME) VALUES (1, 'O''Hara, Ana')"));
 			Assert.Equal("clients", ins.TableName);
 			Assert.Equal("'O''Hara, Ana'", ins.GetFieldValue("NAME"));
+			Assert.Null(ins.RowId);
 			ins.SetFieldValue("ROWID", "'r-1'");
 			Assert.Equal("INSERT INTO clients (ID,NAME,ROWID) VALUES (1,'O''Hara, Ana','r-1')", ins.RegenerateSql());
 
@@ -90,6 +91,14 @@ namespace Dalvidex.Tests.Sql
 
 			p.ApplyTrafficRules(rules, TrafficRuleDirection.TRD_DOWNLOAD);
 			Assert.Equal("7", p.GetFieldValue("MID"));
+
+			// Fields set one at a time leave their ordered list too.
+			var set = new CSqlParser("ROWID");
+			set.ParseSqlString("INSERT INTO clients (ID) VALUES (1)");
+			set.SetFieldValue("SECRET", "'k'");
+			set.SetFieldValue("OLD", "'v'");
+			set.ApplyTrafficRules(rules, TrafficRuleDirection.TRD_UPLOAD);
+			Assert.Equal("INSERT INTO clients (NEW) VALUES ('v')", set.RegenerateSql(true));
 		}
 	}
 }

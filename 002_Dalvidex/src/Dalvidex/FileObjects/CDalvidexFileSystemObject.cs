@@ -229,7 +229,7 @@ namespace Dalvidex.FileObjects
             string strSource = CheckAndExtractCorrectFilename(FunctionParams[0]);
             string strDestination = CheckAndExtractCorrectFilename(FunctionParams[1]);
 
-            moveFile(strSource, strDestination);
+            moveFile(strSource, strDestination, bForce);
 
             return null;
         }
@@ -256,7 +256,7 @@ namespace Dalvidex.FileObjects
             string strSource = CheckAndExtractCorrectFilename(FunctionParams[0]);
             string strDestination = CheckAndExtractCorrectFilename(FunctionParams[1]);
 
-            copyFile(strSource, strDestination);
+            copyFile(strSource, strDestination, bForce);
 
             return null;
         }
@@ -287,9 +287,9 @@ namespace Dalvidex.FileObjects
 
         /// <summary>
         /// Returns false instead of throwing on any failure, including a missing source folder or
-        /// source file.
+        /// source file, or an existing destination file when Overwrite is false.
         /// </summary>
-        private async Task<bool> MoveFileAsync(string FileNameFrom, string FileNameTo)
+        private async Task<bool> MoveFileAsync(string FileNameFrom, string FileNameTo, bool Overwrite = true)
         {
             try
             {
@@ -338,11 +338,13 @@ namespace Dalvidex.FileObjects
                     // MoveAsync into the folder gives the file the destination name.
                     await SourceFile.MoveAsync(DestFolder, Path.GetFileName(FileNameTo));
                 }
-                else
+                else if (Overwrite)
                 {
                     // An existing destination file is overwritten in place.
                     await SourceFile.MoveAndReplaceAsync(DestFile);
                 }
+                else
+                    return false;
 
                 return true;
             }
@@ -354,10 +356,10 @@ namespace Dalvidex.FileObjects
 
         /// <summary>
         /// Same lookup rules as MoveFileAsync: any failure gives false. An existing destination
-        /// file is replaced. Otherwise the copy is created in the destination folder under the
-        /// destination name.
+        /// file is replaced, or gives false when Overwrite is false. Otherwise the copy is created
+        /// in the destination folder under the destination name.
         /// </summary>
-        internal static async Task<bool> CopyFileAsync(string FileNameFrom, string FileNameTo)
+        internal static async Task<bool> CopyFileAsync(string FileNameFrom, string FileNameTo, bool Overwrite = true)
         {
             try
             {
@@ -403,10 +405,12 @@ namespace Dalvidex.FileObjects
                 {
                     await SourceFile.CopyAsync(DestFolder, Path.GetFileName(FileNameTo));
                 }
-                else
+                else if (Overwrite)
                 {
                     await SourceFile.CopyAndReplaceAsync(DestFile);
                 }
+                else
+                    return false;
 
                 return true;
             }
@@ -416,12 +420,12 @@ namespace Dalvidex.FileObjects
             }
         }
 
-        public void copyFile(string source, string destination)
+        public void copyFile(string source, string destination, bool Overwrite = true)
         {
             // Both paths are resolved before the copy, because the Storage lookups inside
             // CopyFileAsync need absolute paths.
             var CopyFileTask = CopyFileAsync(m_fileUtils.GetAbsolutePath(source, true),
-                m_fileUtils.GetAbsolutePath(destination, true));
+                m_fileUtils.GetAbsolutePath(destination, true), Overwrite);
             WaitForTask(CopyFileTask);
             if (!CopyFileTask.Result)
                 throw new Exception("VBS Runtime Error. Unable to complete 'CopyFile'");
@@ -432,10 +436,10 @@ namespace Dalvidex.FileObjects
             this.copyFile(source, destination);
         }
 
-        public void moveFile(string source, string destination)
+        public void moveFile(string source, string destination, bool Overwrite = true)
         {
             var MoveFileTask = MoveFileAsync(m_fileUtils.GetAbsolutePath(source, true),
-                m_fileUtils.GetAbsolutePath(destination, true));
+                m_fileUtils.GetAbsolutePath(destination, true), Overwrite);
             WaitForTask(MoveFileTask);
             if (!MoveFileTask.Result)
                 throw new Exception("VBS Runtime Error. Unable to complete 'MoveFile'");

@@ -174,11 +174,11 @@ namespace Dalvidex.SqlManage
                     // The WHERE search takes the last case-insensitive occurrence of the field
                     // name and skips the character right after it (normally '='). It returns the
                     // text between the next pair of single quotes. Example: " WHERE ROWID='77'"
-                    // with name ROWID gives 77. If the name or the quotes are not found, the
-                    // result is null and nothing is cached.
+                    // with name ROWID gives 77. If the WHERE text (absent on an INSERT), the name
+                    // or the quotes are not found, the result is null and nothing is cached.
                     int nIdx, nIdx1, nIdx2;
                     // ROWID
-                    nIdx = strValue.LastIndexOf(m_strRowIdFieldName, StringComparison.OrdinalIgnoreCase);
+                    nIdx = strValue?.LastIndexOf(m_strRowIdFieldName, StringComparison.OrdinalIgnoreCase) ?? -1;
                     if (nIdx < 0)
                         return null;
 
@@ -3303,6 +3303,7 @@ namespace Dalvidex.SqlManage
                                 case TrafficRuleAction.TR_REMOVE:
                                     // Debe remover del diccionario de campos el campo pasado como nombre
                                     this.m_lstFields.Remove(data.FieldName);
+                                    this.m_lstFieldsInOrder.Remove(data.FieldName);
                                     break;
 
                                 // Adds the field when it is missing, so it also joins
@@ -3322,6 +3323,7 @@ namespace Dalvidex.SqlManage
                                     if (m_lstFields.TryGetValue(data.FieldName, out strValue))
                                     {
                                         m_lstFields.Remove(data.FieldName);
+                                        m_lstFieldsInOrder.Remove(data.FieldName);
                                         SetFieldValue(data.FieldValue, strValue);
                                     }
                                     break;

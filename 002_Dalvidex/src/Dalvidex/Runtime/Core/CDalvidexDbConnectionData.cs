@@ -355,12 +355,23 @@ namespace Dalvidex.Runtime.Core
                 CSqlParser SentenceClone = new CSqlParser(Sentence);
 
                 strsql = string.Format("SELECT {0} FROM {1} {2}", m_strRowIdFieldName, Sentence.TableName, Sentence.WhereSentence);
-                recordset = CreateRecordset(lconn, strsql, -1, false);
                 List<string> RowIdList = new List<string>();
-                while (recordset.Read())
+                try
                 {
-                    OperId = recordset.GetString(recordset.GetOrdinal(m_strRowIdFieldName));
-                    RowIdList.Add(OperId);
+                    recordset = CreateRecordset(lconn, strsql, -1, false);
+                    while (recordset.Read())
+                    {
+                        OperId = recordset.GetString(recordset.GetOrdinal(m_strRowIdFieldName));
+                        RowIdList.Add(OperId);
+                    }
+                }
+                catch (Exception)
+                {
+                    // A failed read of the row ids releases the reader and the lock.
+                    recordset?.Dispose();
+                    if (m_arbiter != null)
+                        m_arbiter.ExitWriteLock(this);
+                    throw;
                 }
                 recordset.Dispose();
                 recordset = null;
@@ -380,7 +391,8 @@ namespace Dalvidex.Runtime.Core
                             throw new Replication.Common.CReplicationException(Replication.Common.ReplicationErrorCodes.RPLR_DATA_ERROR, "Error insertando la operación en la cola.", "No se ha podido insertar la operación en la cola.");
                         }
                     }
-                    catch (Exception x)
+                    // The failed enqueue above has already released the lock and rolled back.
+                    catch (Exception x) when (!(x is Replication.Common.CReplicationException))
                     {
                         LoggerManager.DebugLog(this.GetType(), "DbConnectionData::ExecuteParsedSql exception: {0}", x.Message);
                         if (m_arbiter != null)
@@ -399,10 +411,12 @@ namespace Dalvidex.Runtime.Core
                     {
                         if (m_arbiter != null)
                             m_arbiter.ExitWriteLock(this);
+                        RollbackSessionId(SessionId);
                         throw new Replication.Common.CReplicationException(Replication.Common.ReplicationErrorCodes.RPLR_DATA_ERROR, "Error insertando la operación en la cola.", "No se ha podido insertar la operación en la cola.");
                     }
                 }
-                catch (Exception x)
+                // The failed enqueue above has already released the lock and rolled back.
+                catch (Exception x) when (!(x is Replication.Common.CReplicationException))
                 {
                     LoggerManager.DebugLog(this.GetType(), "DbConnectionData::ExecuteParsedSql exception: {0}", x.Message);
                     if (m_arbiter != null)
@@ -557,13 +571,13 @@ namespace Dalvidex.Runtime.Core
             {
                 foreach (string istr in m_dbms.InitStrings)
                 {
-                    if (ExecuteSqlString(Connection, istr, false) == null)
+                    if (!Convert.ToBoolean(ExecuteSqlString(Connection, istr, false)))
                         return false;
                 }
             }
             foreach (string istr in m_lstInitStrings)
             {
-                if (ExecuteSqlString(Connection, istr, false) == null)
+                if (!Convert.ToBoolean(ExecuteSqlString(Connection, istr, false)))
                     return false;
             }
             return true;

@@ -103,7 +103,8 @@ namespace Dalvidex.Ui.Common
                 }
                 finally
                 {
-                    m_layoutReady.Set();
+                    // Null once the page is unloaded.
+                    m_layoutReady?.Set();
                 }
             });
 
@@ -154,8 +155,9 @@ namespace Dalvidex.Ui.Common
             }
             finally
             {
-                // Always signalled, whether loading succeeded or failed.
-                m_itemsLoaded.Set();
+                // Always signalled, whether loading succeeded or failed, unless the page was
+                // unloaded meanwhile.
+                m_itemsLoaded?.Set();
             }
 
         }
@@ -206,9 +208,10 @@ namespace Dalvidex.Ui.Common
                 while (!m_itemsLoaded.WaitOne(5)) Windows.UI.Core.CoreWindow.GetForCurrentThread().Dispatcher.ProcessEvents(CoreProcessEventsOption.ProcessOneIfPresent);
                 // Cleared so that a repeated CreateControls does not append duplicate cards.
                 Items.Items.Clear();
-                using (IEnumerator<IDalvidexDataHolder> enumerator = m_items.GetEnumerator())
+                // A failed first load leaves no collection, and the list stays empty.
+                using (IEnumerator<IDalvidexDataHolder> enumerator = m_items?.GetEnumerator())
                 {
-                    while (enumerator.MoveNext())
+                    while (enumerator?.MoveNext() == true)
                     {
                         IDalvidexDataHolder item = enumerator.Current;
                         // Each card is added in its own dispatcher call, with an event processed

@@ -415,12 +415,12 @@ namespace Dalvidex.Ui.Common
                     else
                         upd = Periodic;
 
-                    // A tick that does not re-arm the autoslide timer retries after 2 s through
-                    // SelectFirstItem, which runs this same advance step. This covers an empty
-                    // list, the last slide when not circular, and a delay of 0.
+                    // A tick that moved no slide retries after 2 s through SelectFirstItem, which
+                    // runs this same advance step. This covers an empty list and the last slide
+                    // when not circular. With a delay of 0 a slide that moved stays put.
                     if (upd && !m_bUnloaded && m_nAutoslideDelay > 0)
                         RunAutoslide();
-                    else
+                    else if (!upd)
                         ThreadPoolTimer.CreateTimer((t) => { SelectFirstItem(); }, TimeSpan.FromMilliseconds(2000));
                 }
                 catch (Exception ex)

@@ -47,9 +47,9 @@ namespace Dalvidex.Ui.Common
                     strMailTo += "&body=" + CStringUtils.EscapeString(Body);
 
                 Uri mailto = new Uri(strMailTo);
-                // The mail app is launched from the UI dispatcher.
-                await m_dispatcher.RunAsync(CoreDispatcherPriority.Normal, async () => {
-                    await m_uiapp.LaunchUriWrapperAsync(mailto);
+                // The mail app is launched from the UI dispatcher, and a failure comes back here.
+                await m_dispatcher.RunOnMainUiThreadAsync(async () => {
+                    return await m_uiapp.LaunchUriWrapperAsync(mailto);
                 });
             }
             catch (Exception ex)

@@ -596,11 +596,12 @@ namespace Dalvidex.Ui.Common
         }
         /// <summary>
         /// messageBoxResult marks a dialog as open. A second call while it is set shows nothing,
-        /// and it is reset to null after the ShowAsync call returns.
+        /// and it is reset to null after the dialog closes. The check, the dialog and the reset
+        /// all run on the UI thread.
         /// </summary>
         public void ShowMessageBoxColl(CDalvidexDataObject objPush)
         {
-            Task.Run(async () =>
+            _ = m_dispatcher.RunOnMainUiThreadAsync(async () =>
             {
                 if (messageBoxResult == null)
                 {
@@ -621,6 +622,7 @@ namespace Dalvidex.Ui.Common
 
                     messageBoxResult = null;
                 }
+                return true;
             });
         }
         public ContentDialog GetShowMessageBoxColl()

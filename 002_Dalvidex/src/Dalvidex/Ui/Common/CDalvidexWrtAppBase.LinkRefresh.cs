@@ -92,7 +92,7 @@ namespace Dalvidex.Ui.Common
                 (evp as CDalvidexEditPage).RefreshControlsAsync(events);
 
                 // Wait for all the nodes to finish running and all the JS to finish executing.
-                while (NodesRunning > 0 && m_app.ScriptsRunning > 0)
+                while (NodesRunning > 0 || m_app.ScriptsRunning > 0)
                     CDalvidexThreadingUtils.SpinAndWait(1);
 
                 await HideWaitUi();

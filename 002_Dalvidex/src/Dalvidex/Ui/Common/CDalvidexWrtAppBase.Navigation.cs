@@ -822,6 +822,8 @@ namespace Dalvidex.Ui.Common
             {
                 errorinfo = ex.Message;
                 errorcode = ex.Code;
+                // Reported as a failed pre-edit command is.
+                if (errorcode != 0) ProcessExecutionResults((CDalvidexUiXamlControl)null, errorcode, errorinfo, page);
             }
             catch (Exception ex)
             {

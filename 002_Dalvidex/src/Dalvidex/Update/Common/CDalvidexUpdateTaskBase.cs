@@ -551,16 +551,21 @@ namespace Dalvidex.Update.Common
                             // For Fulltrust
                             ApplicationData.Current.LocalSettings.Values["execPath"] = Path.Combine(Newpath, name);
                             await FullTrustProcessLauncher.LaunchFullTrustProcessForCurrentAppAsync();
+                            // The installer runs on its own; the next instruction follows.
+                            continue;
                         }
                         catch(System.UnauthorizedAccessException acc)
                         {
-
+                            await LogOperation(string.Format("Error executing: {0} ({1})", name, acc.Message));
                         }
                         catch (Exception ex)
                         {
-
+                            await LogOperation(string.Format("Error executing: {0} ({1})", name, ex.Message));
                         }
 
+                        // A launch that failed ends the cycle as a failed copy does.
+                        Application.EndUpdateCycle("Error executing update instruction.");
+                        m_container.EndProgress(false);
                         return UpdateResult.Error;
                     }
 

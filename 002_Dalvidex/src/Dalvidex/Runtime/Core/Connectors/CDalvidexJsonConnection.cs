@@ -229,8 +229,9 @@ namespace Dalvidex.Runtime.Core.Connectors
             }
 
             var dataResp = SendData(StrBuilder.ToString());
+            // Every way of sending returns null when the request fails.
             if (dataResp == null)
-                return 0;
+                throw new Exception("Error executing statement(s)");
 
             var dataJson = JObject.Parse(Encoding.UTF8.GetString(dataResp, 0, dataResp.Length));
             JToken temp = null;

@@ -295,13 +295,14 @@ namespace Dalvidex.Runtime.Core.Connectors
 
 
             // A new client is built for each query, so cookies survive between queries only
-            // through the shared container.
+            // through the shared container. It is released, with its handler and connections,
+            // when the method ends.
             HttpClientHandler handler   = new HttpClientHandler(){ CookieContainer = cookies, UseCookies = true, UseDefaultCredentials = false};
             // With pinning on, the server's certificate must be one of the loaded ones.
             if(m_cert != null)
                 handler.ServerCertificateCustomValidationCallback = (msg, srvCert, chain, errors) =>
                     srvCert != null && m_cert.Exists(c => Org.BouncyCastle.Utilities.Arrays.AreEqual(c.GetEncoded(), srvCert.RawData));
-            HttpClient client           = new HttpClient(handler);
+            using HttpClient client     = new HttpClient(handler);
             Task<HttpResponseMessage> tClient   = client.GetAsync(strSendUrl + strWhere);
             // Polls until the request finishes. A failed request also counts as completed, and
             // reading Result then throws an AggregateException.

@@ -91,7 +91,7 @@ namespace Dalvidex.Runtime.Core.Connectors
 
     /// <summary>
     /// Sends the queued statements as one request, each followed by a '\0' terminator, so "A" and
-    /// "B" become "A\0B\0". Returns 0 whether or not a reply arrives.
+    /// "B" become "A\0B\0". Returns 0 once a reply arrives; a failed send throws.
     /// </summary>
     private object DoCommit()
     {
@@ -103,6 +103,9 @@ namespace Dalvidex.Runtime.Core.Connectors
       }
 
       string responseContent = SendData(sb.ToString());
+      // SendData has logged the failure and returned null.
+      if (responseContent == null)
+        throw new Exception("Error executing statement(s)");
 
       if (CStringUtils.IsEmptyString(responseContent))
         return 0;//if it is empty data, then return 0 rows modified

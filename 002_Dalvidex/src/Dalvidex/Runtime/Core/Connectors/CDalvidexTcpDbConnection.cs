@@ -265,12 +265,17 @@ namespace Dalvidex.Runtime.Core.Connectors {
 
         protected override void Dispose(bool disposing) {
             m_bDisposed = true;
-            if(disposing) {
-                if(null != m_sck)
-                    m_sck.Dispose();
-                m_sck = null;
+            // The close command goes out on the open socket before it is released.
+            try {
+                Close();
             }
-            Close();
+            finally {
+                if(disposing) {
+                    if(null != m_sck)
+                        m_sck.Dispose();
+                    m_sck = null;
+                }
+            }
         }
 
         internal object ExecuteReplicatedSentence(CSqlParser Sentence) {

@@ -80,8 +80,9 @@ namespace Dalvidex.Ui.Common.Controls
 
                 // CSS ===========================================================
                 m_cssObj = m_uiapp.BuildCssObj(m_objItem, m_propData, m_propData.PropName, Utils.MASK_EDIT_VISIBLE, typeof(CDalvidexCssTextBox)) as CDalvidexCssTextBox;
-                // The CSS lock both locks and disables editing. A disabled layout only disables.
-                m_bLocked = m_bDisableEdit = m_cssObj.Locked;
+                // The CSS lock or the caller's DisableEdit both locks and disables editing. A
+                // disabled layout only disables.
+                m_bLocked = m_bDisableEdit = m_cssObj.Locked || DisableEdit;
 
                 if (!m_bDisableEdit)
                     m_bDisableEdit = m_layout.IsDisabled;
