@@ -143,7 +143,8 @@ namespace Dalvidex.Tests.Runtime
 				"<prop name='QTY' type='N'/><prop name='TOTAL' type='N'/>" +
 				"<calc><action name='runscript'><script language='VBScript'>" +
 				"This.Item(\"TOTAL\") = This.Item(\"QTY\") * This.OwnerCollection.PropertyCount\n" +
-				"If This.Item(\"TOTAL\") &gt; 10 Then This.Variables(\"size\") = \"big\"" +
+				"If This.Item(\"TOTAL\") &gt; 10 Then This.Variables(\"size\") = \"big\"\n" +
+				"This.Variables(\"secs\") = Timer" +
 				"</script></action></calc>" +
 				"<wrong><action name='runscript'><script language='VBScript'>This.Nothing = 1</script></action></wrong></coll>");
 			CDalvidexDataObject line = app.GetCollection("Lines").CreateObject(false);
@@ -152,6 +153,8 @@ namespace Dalvidex.Tests.Runtime
 			Assert.True(line.ExecuteNode("calc"));
 			Assert.Equal(14L, Convert.ToInt64(line["TOTAL"]));
 			Assert.Equal("big", line.Variables["size"]);
+			// Timer gives the seconds since midnight
+			Assert.InRange(Convert.ToDouble(line.Variables["secs"]), 0, 86400);
 			// a member the object does not have fails the script
 			Assert.ThrowsAny<Exception>(() => line.ExecuteNode("wrong"));
 		}

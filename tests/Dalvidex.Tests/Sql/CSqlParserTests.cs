@@ -56,6 +56,7 @@ namespace Dalvidex.Tests.Sql
 		[InlineData("SELECT TOP 5 ID,NAME FROM clients WHERE ID > 0")]
 		[InlineData("UPDATE clients SET CREDIT=CREDIT + 1")]
 		[InlineData("DELETE FROM clients")]
+		[InlineData("(SELECT * FROM clients WHERE ID > 0)", "SELECT * FROM clients WHERE ID > 0")]
 		public void SentenceRegeneratesWhole(string Sentence, string Expected = null)
 		{
 			var p = new CSqlParser("ROWID");

@@ -632,11 +632,12 @@ namespace Dalvidex.SqlManage
                 return (m_sqlType = SqlType.SQLTYPE_ERROR);
 
             // El numero de parentesis restantes debe ser igual al de parentesis al principio
-            if (parenthesisCount > 0)
+            if (parenthesisCount > 0 && m_sqlType != SqlType.SQLTYPE_SELECT)
             {
                 // Each leading "(" must be matched by a ")" token read right after the statement.
                 // The first other token stops the matching, and any unmatched count makes the
-                // result SQLTYPE_ERROR.
+                // result SQLTYPE_ERROR. A SELECT has matched them already, because its parser
+                // reads the sentence from the start.
                 do
                 {
                     bIsToken = false;
@@ -2181,6 +2182,9 @@ namespace Dalvidex.SqlManage
             if (m_bIsUnionQuery && m_lstSelectFields.Count > 0)
                 AddUnionQuery();
 
+            // A "(" opened before SELECT and never closed fails.
+            if (nParenthesisCount > 0)
+                return false;
             m_sqlType = SqlType.SQLTYPE_SELECT;
             return true;
         }

@@ -696,9 +696,9 @@ namespace Dalvidex.Runtime.Core
 
 					try
 					{
-						// Ticks count 100-nanosecond units; a failed assignment is ignored and the
-						// variable keeps its previous value.
-						oRes.AssignValue(DateTime.Now.Ticks);
+						// Seconds since midnight, with their fraction; a failed assignment is ignored
+						// and the variable keeps its previous value.
+						oRes.AssignValue(DateTime.Now.TimeOfDay.TotalSeconds);
 					}
 					catch { }
 					return oRes;

@@ -63,9 +63,11 @@ namespace Dalvidex.Runtime.Core
                 base.NodeData = value;
                 if (m_xmlNodeData != null)
                     ReadNodeParams();
-                // Changing the node data restarts session numbering from 1.
+                // Changing the node data restarts session numbering from 1 and checks the
+                // SESSIONID column again.
                 m_nSessionIdCounter = 0;
                 m_bHasSessionId = false;
+                m_bSessionIdChecked = false;
                 if (!CStringUtils.IsEmptyString(m_strConnString))
                     CheckSessionId();
             }
@@ -186,7 +188,7 @@ namespace Dalvidex.Runtime.Core
                 return null;
 
             // Configure Connection
-            if (!m_strConnString.Contains(";"))
+            if (!m_strConnString.Contains(";") && m_fileUtils != null)
                 NewConnection.ConnectionString = m_fileUtils.GetAbsoluteWritePath(m_strConnString);
             else
             {
@@ -306,20 +308,25 @@ namespace Dalvidex.Runtime.Core
             // Si la operacion se hace con <Replicate>false</Replicate> simplemente ejecutamos la sentencia
             if (!Replicate)
             {
-                var res = ExecuteSqlString(Connection, Sentence.RegenerateSql(), Replicate);
-                m_strLastInsertedTable.Value = Sentence.TableName;
-                switch (Sentence.SqlType)
+                // As in the replicated path, the statement and the reads of its results are kept
+                // together under m_locker.
+                lock (m_locker)
                 {
-                    case SqlType.SQLTYPE_INSERT:
-                        m_nLastInsertedId.Value = lconn.LastInsertedRowId();
-                        // An INSERT records both the new row id and the affected count.
-                        goto case SqlType.SQLTYPE_UPDATE;
-                    case SqlType.SQLTYPE_UPDATE:
-                    case SqlType.SQLTYPE_DELETE:
-                        m_nLastRecordsAffected.Value = lconn.LastRowsAffected();
-                        break;
+                    var res = ExecuteSqlString(Connection, Sentence.RegenerateSql(), Replicate);
+                    m_strLastInsertedTable.Value = Sentence.TableName;
+                    switch (Sentence.SqlType)
+                    {
+                        case SqlType.SQLTYPE_INSERT:
+                            m_nLastInsertedId.Value = lconn.LastInsertedRowId();
+                            // An INSERT records both the new row id and the affected count.
+                            goto case SqlType.SQLTYPE_UPDATE;
+                        case SqlType.SQLTYPE_UPDATE:
+                        case SqlType.SQLTYPE_DELETE:
+                            m_nLastRecordsAffected.Value = lconn.LastRowsAffected();
+                            break;
+                    }
+                    return res;
                 }
-                return res;
             }
             // Cada juego de okups generarán un OperId único que los identificará en el caso de multiples 
             // updates en un registro que no esten ya subidos y en espera de ser procesados
@@ -552,12 +559,13 @@ namespace Dalvidex.Runtime.Core
                     recordset.Dispose();
                     recordset = null;
                 }
-                // Only a connection that came from m_Conn is disposed here. A connection passed in
-                // by the caller is left open.
+                // Only a connection that came from m_Conn is disposed here, and m_Conn is cleared so
+                // the next call makes a new one. A connection passed in by the caller is left open.
                 if ((Connection == null) && (lconn != null))
                 {
                     lconn.Dispose();
                     lconn = null;
+                    m_Conn = null;
                 }
                 throw;
             }
@@ -598,8 +606,8 @@ namespace Dalvidex.Runtime.Core
             string uristr;
             StorageFile rplFile;
 
-            // An explicit replication file name is tried first. A missing file throws with the
-            // name in the message.
+            // An explicit replication file name is tried first and used when found. A missing file
+            // throws with the name in the message.
             if (!CStringUtils.IsEmptyString(m_strRplFilename))
             {
                 // Si disponemos de nombre especifico de fichero de configuracion
@@ -607,6 +615,7 @@ namespace Dalvidex.Runtime.Core
                 try
                 {
                     rplFile = ApplicationData.Current.LocalFolder.GetFileAsync(m_strRplFilename).AsTask().Result;
+                    return true;
                 }
                 catch (Exception x)
                 {
@@ -641,8 +650,8 @@ namespace Dalvidex.Runtime.Core
 
         public void CreateConnection()
         {
-            // The explicit connection is created only once. Later calls return at once and reuse
-            // it.
+            // The explicit connection is created once. Later calls return at once and reuse it,
+            // until a failure clears it.
             if (m_Conn == null)
             {
                 if (!String.IsNullOrEmpty(m_strConnString))
@@ -663,11 +672,13 @@ namespace Dalvidex.Runtime.Core
                 if (!ExecuteInitStrings(m_Conn))
                 {
                     m_Conn.Dispose();
+                    m_Conn = null;
                 }
             }
             catch (Exception)
             {
                 m_Conn.Dispose();
+                m_Conn = null;
                 throw;
             }
         }

@@ -594,7 +594,7 @@ namespace Dalvidex.Update.Common
                                                     if (!conn.Execute(SqlStm))
                                                     {
                                                         conn.Close();
-                                                        return UpdateResult.NotUpdated;
+                                                        throw new Exception("Error executing update script.");
                                                     }
                                                     conn.Close();
                                                 }
@@ -602,6 +602,9 @@ namespace Dalvidex.Update.Common
                                         }
                                         catch (Exception e)
                                         {
+                                            // A script that fails ends the cycle as a failed launch does.
+                                            Application.EndUpdateCycle(string.Concat("Update Error: ", e.Message));
+                                            m_container.EndProgress(false);
                                             return UpdateResult.Error;
                                         }
                                     }
@@ -873,6 +876,7 @@ namespace Dalvidex.Update.Common
             catch (Exception ex)
             {
                 LoggerManager.DebugLog(GetType(), string.Concat("DalvidexUpdateTask::DownloadUpdate error: ", ex.Message));
+                bError = true;
             }
 
             // cleanup if any problem
